@@ -371,4 +371,32 @@ namespace IxviRio
       }
    }
 
+   /// <summary>
+   /// A decoded label: the code type byte and the label's bytes as ASCII text.
+   /// </summary>
+   public class DecodeData : EventArgs
+   {
+      public enum CodeTypes
+      {
+         Unknown = 0
+      }
+
+      protected CodeTypes codeType;
+      protected string text;
+
+      public DecodeData(CodeTypes codeType, byte[] data)
+      {
+         this.codeType = codeType;
+         this.text = ASCIIEncoding.ASCII.GetString(data);
+      }
+
+      public string Text
+      {   // Getter only
+         get
+         {
+            return (text);
+         }
+      }
+   }
+
 }

@@ -67,6 +67,27 @@ namespace IxviRio
 		public const int WM_FW_UPDATED_BAUD = 32782;		// UI connect at desired baud message		
 		public const int WM_FW_UPDATE_FAILED = 32783;		// FW update did not complete for some reason
 
+		/* The same message ids under the names SsiEngine's message handler uses */
+		public const int WM_SSI_DECODE = WM_DECODE;
+		public const int WM_SSI_IMAGE = WM_IMAGE;
+		public const int WM_SSI_VIDEO = WM_VIDEOIMAGE;
+		public const int WM_SSI_ERROR = WM_ERROR;
+		public const int WM_SSI_ACK = WM_CMDCOMPLETEMSG;
+		public const int WM_SSI_PROGRESS = WM_XFERSTATUS;
+		public const int WM_SSI_VERSION = WM_SWVERSION;
+		public const int WM_SSI_PARAMETER = WM_PARAMS;
+		public const int WM_SSI_CAPABILITIES = WM_CAPABILITIES;
+		public const int WM_SSI_TRANSFERRED = WM_FW_UPDATE_PROGRESS;
+		public const int WM_SSI_BAUD = WM_FW_UPDATED_BAUD;
+		public const int WM_SSI_FAILED = WM_FW_UPDATE_FAILED;
+
+		/* Results of the DLL's calls */
+		public enum OpCodes
+		{
+			SR_SUCCESS = SSI_NOERROR,
+			SR_FAILURE = 1
+		}
+
 
 		/* ------------ IMPORTED FUNCTION DEFINITION  ------------*/
 		[DllImport(DLLNAME)]

@@ -21,6 +21,45 @@ namespace IxviRio
 
     public class SsiEngine
     {
+        /// <summary>
+        /// Results of the engine's calls.
+        /// </summary>
+        public enum Status
+        {
+            NO_ERROR = SsiDLL.SSI_NOERROR,
+            OPERATION_NOT_COMPLETED = 1
+        }
+
+        /// <summary>
+        /// Codes of the firmware update messages: the steps of an update, then the failures, which
+        /// are the SSIFW_* codes.
+        /// </summary>
+        public enum FirmwareUpdateStatus
+        {
+            FW_FILE_OPEN_SUCCESS = 1,
+            FW_VALID_CHECKSUM = 2,
+            FW_COMMPORT_OPEN_SUCCESS = 3,
+            FW_SWITCHED2UPDATEMODE = 4,
+            FW_LINK_BAUD_ADJUSTED = 5,
+            FW_STARTING_UPDATE = 6,
+            FW_UPDATE_SUCCESS = 7,
+            FW_OPERATION_FAILED = 8,
+            FW_UPDATE_FAILED = SsiDLL.SSIFW_UPDATE_FAILED,
+            FILE_OPEN_FAIL = SsiDLL.SSIFW_FILE_OPEN_FAIL,
+            INVALID_CHECKSUM = SsiDLL.SSIFW_INVALID_CHECKSUM,
+            COM_PORT_FAIL = SsiDLL.SSIFW_COM_PORT_FAIL,
+            FW_UPDATE_MODE_FAIL = SsiDLL.SSIFW_FW_UPDATE_MODE_FAIL,
+            PROG_COM_PORT_FAIL = SsiDLL.SSIFW_PROG_COM_PORT_FAIL,
+            FILE_READ_FAIL = SsiDLL.SSIFW_FILE_READ_FAIL,
+            TX_FAIL = SsiDLL.SSIFW_TX_FAIL,
+            RX_FAIL = SsiDLL.SSIFW_RX_FAIL,
+            INVALID_REC = SsiDLL.SSIFW_INVALID_REC,
+            FW_UPDATE_FAILED_SCN = SsiDLL.SSIFW_UPDATE_FAILED_IN_SCN,
+            FW_UPDATE_ABORTED = SsiDLL.SSIFW_UPDATE_ABORTED,
+            FW_UPDATE_INPROGRESS = SsiDLL.SSIFW_UPDATE_INPROGRESS,
+            FW_ABORT_FAILED = SsiDLL.SSIFW_ABORT_FAILED
+        }
+
         public delegate void ProgressDelegate(int nTotal, int nExpected);
         public delegate void StatusMsgDelegate(string msg);
 

@@ -40,7 +40,7 @@ namespace MelleRen
         {
             if (mSerialPort != null)
             {
-                return mSerialPort.SendICommCommand(bSetHigh ? ICommCommand.DTR_SIG_ON : ICommCommand.DTR_SIG_OFF,
+                return mSerialPort.SendICommCommand(bSetHigh ? ICommCommand.SET_DTR_HIGH : ICommCommand.SET_DTR_LOW,
                                                     ref Results);
             }
             return false;
@@ -50,8 +50,8 @@ namespace MelleRen
         {
             if (mSerialPort != null)
             {
-                return mSerialPort.SendICommCommand(bRTSEnable == true ? ICommCommand.RTS_SIG_ON :
-                                                    ICommCommand.RTS_SIG_OFF,
+                return mSerialPort.SendICommCommand(bRTSEnable == true ? ICommCommand.SET_RTS_HIGH :
+                                                    ICommCommand.SET_RTS_LOW,
                                                     ref Results);
             }
             return false;

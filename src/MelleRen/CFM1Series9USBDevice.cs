@@ -1211,7 +1211,7 @@ namespace MelleRen
             try
             {
                 TImageType imageType; 
-                if (pImageInfo.nFormat == (int)TImageType.BITMAP)
+                if (pImageInfo.nFormat == ImageFormat.JDK_BITMAP)
                 {
                     imageType = TImageType.BITMAP;
                 }
@@ -1236,7 +1236,7 @@ namespace MelleRen
 
                     MemoryStream is1 = new MemoryStream();
 
-                    if (pImageInfo.nFormat == (int)TImageType.BITMAP)
+                    if (pImageInfo.nFormat == ImageFormat.JDK_BITMAP)
                     {
                         image.Save(is1, System.Drawing.Imaging.ImageFormat.Bmp);
                     }

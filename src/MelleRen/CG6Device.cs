@@ -55,7 +55,7 @@ namespace MelleRen
                 {
                     // A zero handle means not connected, so the mutex is released here and the
                     // method returns early.
-                    if (m_dorvaraSerialHandle != 0U)
+                    if (m_jdkSerialHandle != 0U)
                         Disconnect(ref sResults);    // Disconnect from scanner     
                    else
                        {

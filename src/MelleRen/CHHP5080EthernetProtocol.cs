@@ -92,7 +92,7 @@ namespace MelleRen
                     int datalength = mSocketClient.BytesToRead();
                     if (datalength > 0)
                     {
-                        bool bResult = mSocketClient.Read(ref sResults, 0, datalength, 2000);
+                        bool bResult = mSocketClient.Read(ref sResults, 0, datalength, 2000) > 0;
                         DataReceivedHandler(sResults);
                     }
                 }

@@ -75,6 +75,10 @@ namespace MelleRen
         /// Full registry access mask passed as the sam argument of RegOpenKeyEx.
         /// </summary>
         protected const uint KEY_ALL_ACCESS = 0xF003F;
+        /// <summary>
+        /// RegOpenKeyEx's result on success.
+        /// </summary>
+        protected const int ERROR_SUCCESS = 0;
 
         private const UInt32 FLASH_START_ADDRESS = 0x20000000;
 

@@ -323,9 +323,9 @@ namespace MelleRen
             {
                 MemoryStream pStream = new MemoryStream();
                 if (imageType == TImageType.BITMAP)
-                    barcodeImage.Save(pStream, ImageFormat.Bmp);
+                    barcodeImage.Save(pStream, System.Drawing.Imaging.ImageFormat.Bmp);
                 else
-                    barcodeImage.Save(pStream, ImageFormat.Jpeg);
+                    barcodeImage.Save(pStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 
                  // GetBuffer returns the stream's whole internal array, which may be longer than
                  // the written data. All of it is copied, and nInputBuffer is not checked against
@@ -359,9 +359,9 @@ namespace MelleRen
             {
                 MemoryStream pStream = new MemoryStream();
                 if (imageType == TImageType.BITMAP)
-                    barcodeImage.Save(pStream, ImageFormat.Bmp);
+                    barcodeImage.Save(pStream, System.Drawing.Imaging.ImageFormat.Bmp);
                 else
-                    barcodeImage.Save(pStream, ImageFormat.Jpeg);
+                    barcodeImage.Save(pStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 
                  bmData = Image.FromStream(pStream);
                 return true;

@@ -4,7 +4,7 @@ using System.Text;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.IO;
-using MelleRen.DraviLix;
+using DraviLix;
 namespace MelleRen
 {
     public class CJADAKMVPSecureEthernet : EthernetIDevice, IDevice

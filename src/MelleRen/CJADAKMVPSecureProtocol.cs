@@ -7,8 +7,6 @@ using System.Drawing;
 using System.Timers;
 using DraviLix;
 
-public delegate void MelleRenEventHandler(string msg);
-
 namespace MelleRen
 {
     public class CJADAKMVPSecureProtocol : IDevice

@@ -1173,7 +1173,7 @@ namespace MelleRen
                     Byte[] strCommandBytes = encoder.GetBytes(sCommand);
 
                     //ignore length
-                    cmd = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[0], strCommandBytes[1]);
+                    cmd = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[0], strCommandBytes[1]);
 
                     if (cmd == (byte)(0xc6)) //set sub param, for older scanners
                     {
@@ -1187,8 +1187,8 @@ namespace MelleRen
                         // the value read at index 7 throw.
                         if (strCommandBytes.Length < 7)
                         {
-                            id = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
-                            int value = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
+                            id = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
+                            int value = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
 
                             if (SetParameter(ref CoreScanner, Convert.ToString(id, 10), "L", Convert.ToString(value, 10), true))
                                 sResults = "[ACK]";
@@ -1199,10 +1199,10 @@ namespace MelleRen
                         }
                         else
                         {
-                            byte id1 = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
-                            byte id2 = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
+                            byte id1 = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
+                            byte id2 = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
 
-                            int value = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[6], strCommandBytes[7]);
+                            int value = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[6], strCommandBytes[7]);
 
 
                             // Maps the prefix onto a 256-wide block. For example, F1 with 0x05
@@ -1239,7 +1239,7 @@ namespace MelleRen
                         }
                         else
                         {
-                            SetAttribute(ref CoreScanner, "6000", "X", Convert.ToString(MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]), 10), false); // scanner beep
+                            SetAttribute(ref CoreScanner, "6000", "X", Convert.ToString(DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]), 10), false); // scanner beep
                         }
                     }
                     else if (cmd == 0xC5) // Aim on ?
@@ -1260,7 +1260,7 @@ namespace MelleRen
                             return false;
                         }
 
-                        id = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
+                        id = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
                         ExecSingleIntArgCommand(ref CoreScanner, CoreScannerOpCode.DEVICE_LED_ON, id);
                     }
                     else if (cmd == 0xE8) // LED off
@@ -1271,7 +1271,7 @@ namespace MelleRen
                             return false;
                         }
 
-                        id = MelleRen.DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
+                        id = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
                         ExecSingleIntArgCommand(ref CoreScanner, CoreScannerOpCode.DEVICE_LED_OFF, id);
                     }
                     else if (cmd == 0xEA) // laser off

@@ -1219,9 +1219,9 @@ namespace MelleRen
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
 
                     if (imageType == TImageType.BITMAP)
-                        TempbmData.Save(ms, ImageFormat.Bmp);
+                        TempbmData.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
                     else
-                        TempbmData.Save(ms, ImageFormat.Jpeg);
+                        TempbmData.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                     nNumberRead = (int)ms.Length;
                     // The image is cut to the caller's buffer size. The method still returns true,
                     // with nNumberRead equal to the bytes copied.
@@ -1280,9 +1280,9 @@ namespace MelleRen
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
 
                     if (pImageInfo.nFormat == 0)
-                        TempbmData.Save(ms, ImageFormat.Bmp);
+                        TempbmData.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
                     else
-                        TempbmData.Save(ms, ImageFormat.Jpeg);
+                        TempbmData.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                     nNumberRead = (int)ms.Length;
                     if (buf < nNumberRead)
                     {

@@ -47,8 +47,8 @@ namespace MelleRen
     [ComVisible(true)]
     public enum ImageFormat
     {
-        DORVARA_BITMAP,
-        DORVARA_JPEG
+        JDK_BITMAP,
+        JDK_JPEG
     }
 
     /// <summary>

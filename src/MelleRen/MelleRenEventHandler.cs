@@ -1,45 +1,11 @@
 using System;
-using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace MelleRen
 {
     ///Delegate used to return data received events.
+    [ComVisible(false)]
     public delegate void MelleRenEventHandler( string sData );
-
-    /// <summary>
-    /// Builds the revision text from the assembly version and a fixed date.
-    /// </summary>
-    public class CMelleRenRevision
-    {
-        private static readonly string theRevisionDate = "October 5, 2015";
-
-        static AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
-
-        public static String GetRevision()
-        {
-            String strRevision;
-            
-            String strAssemblyVersion = assemblyName.Version.ToString();
-
-            string[] strArray = strAssemblyVersion.Split(new Char[] { '.' });
-
-            strRevision = "Revision ";
-            strRevision += strArray[0];
-            strRevision += ".";
-            strRevision += strArray[1];
-
-            // The revision number is ignored; only major, minor and a non-zero build appear.
-            if (0 != (int)assemblyName.Version.Build)
-            {
-                strRevision += ".";
-                strRevision += strArray[2];
-            }
-            strRevision += " - ";
-            strRevision += theRevisionDate;
-
-            return strRevision;
-        }
-    }
 
     ///Constant values used by MelleRen. 
     public class MelleRenConst
@@ -67,29 +33,6 @@ namespace MelleRen
         ///This is the lenght used to define a bitmap image.
         public const int BITMAP_BUFFER_LEN = DEVICE_RESPONSE_BUFFER_LEN * DEVICE_RESPONSE_BUFFER_LEN;      
 	}
-
-    ///This enumeration is used to define the type of device.
-    public enum TDeviceType
-    {
-        /// <summary>
-        /// The Ethernet protocol stores whichever value it is given and returns it from
-        /// GetDeviceType.
-        /// </summary>
-        SERIAL_DEVICE,
-        KEYBOARD_WEDGE_DEVICE,
-        ETHERNET_DEVICE
-    };
-
-    ///This enumeration is used to define the state of auto connect.
-	public enum TAutoConnectState
-	{
-			/// <summary>
-			/// AutoConnect in the Ethernet protocol returns only COMPLETE or FAILED.
-			/// </summary>
-			AUTOCONNECT_COMPLETE,
-			AUTOCONNECT_INCOMPLETE,
-			AUTOCONNECT_FAILED
-	};
 
     ///This abstract class has device functions,and should be inherited by specific serial devices.
 	public abstract class BaseProtocol	

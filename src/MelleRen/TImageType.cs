@@ -11,6 +11,7 @@ namespace MelleRen
         GIF, 
         TIFF, 
         PNG, 
+        RAW,
         NUM_OF_TYPES
     }
 }
