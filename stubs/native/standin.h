@@ -1,0 +1,64 @@
+/*
+ * Stand-in, not the maker's code: the one simulated device shared by every native SDK stand-in
+ * in this folder (see ../../README.md). Built once as libstandin.so; every stand-in DLL links to
+ * it, so all of them see the same device: its version, settings, pictures and raw channel.
+ * Inputs come from the environment (STANDIN_LABEL, STANDIN_IMAGE, STANDIN_PORT, STANDIN_BAUD,
+ * STANDIN_HOST, STANDIN_VERSION, STANDIN_USB), read when a call needs them.
+ */
+#ifndef STANDIN_H
+#define STANDIN_H
+
+typedef void (*standin_setpos)(int nPos);
+
+/* The variable's value, or NULL when it is unset or empty. */
+const char *standin_env(const char *name);
+
+/* Whether the device answers on COM<port> / at this baud / at ip:port (unset input: any). */
+int standin_port_ok(int port);
+int standin_baud_ok(int baud);
+int standin_host_ok(const char *ip, int port);
+/* The device's "ip:port" for discovery: STANDIN_HOST, or 127.0.0.1:23 when unset. */
+void standin_host(char *ip, int ipLen, int *port);
+
+/* A new link to the device: a changed STANDIN_VERSION restarts the device at that version. */
+void standin_connect(void);
+
+/* The barcode in view, or NULL when nothing is read. */
+const char *standin_label(void);
+
+const char *standin_version(void);
+void standin_set_version(const char *version);
+
+/* Settings by tag. A tag never set reads "0"; the image-size tags (IMGMXX, IMGMAXX and
+ * IMGMXY, IMGMAXY) read and set the image width and height (640 x 480 at start). */
+void standin_set(const char *tag, const char *value);
+const char *standin_get(const char *tag);
+/* The stored settings in the order first set: tag and value of the i-th, 0 past the end. */
+int standin_setting(int i, const char **tag, const char **value);
+
+void standin_image_size(int *width, int *height);
+/* A picture as the device sends it (malloc'd, *len bytes): the one stored by
+ * standin_store_picture for this id, else the STANDIN_IMAGE file, else an 8-bit grayscale BMP
+ * of the image size. NULL when the STANDIN_IMAGE file can't be read. */
+unsigned char *standin_image(int pictureId, int *len);
+/* The 8-bit pixels of the generated image, row by row, without a header (malloc'd). */
+unsigned char *standin_raw_pixels(int *len);
+/* Takes an uploaded picture, reporting progress as a firmware load does. */
+void standin_store_picture(int pictureId, const unsigned char *data, int len, standin_setpos setPos);
+
+/* Reads the whole file and reports progress up to 100 through setPos (may be NULL). On success
+ * (1) the version becomes the file's name without folder and extension; a missing or empty
+ * file gives 0. */
+int standin_load_firmware(const char *path, standin_setpos setPos);
+/* Reports progress 10, 20 ... 100 through setPos (may be NULL). */
+void standin_progress(standin_setpos setPos);
+
+/* The raw channel: what the device sends by itself, such as the label after a trigger-on. */
+void standin_raw_push(const void *data, int len);
+int standin_raw_read(void *buf, int max);
+int standin_raw_avail(void);
+void standin_raw_flush(void);
+/* Puts the label in view, if any, on the raw channel; returns its length (0: none). */
+int standin_trigger(void);
+
+#endif
