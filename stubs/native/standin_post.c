@@ -23,17 +23,25 @@ typedef void *(*fn_object_unbox)(void *obj);
 int standin_post(void *hwnd, int msg, long wParam, long lParam)
 {
     static void *postMessage;
+    static void *lastDomain;
     fn_root_domain rootDomain = (fn_root_domain)dlsym(RTLD_DEFAULT, "mono_get_root_domain");
+    fn_root_domain currentDomain = (fn_root_domain)dlsym(RTLD_DEFAULT, "mono_domain_get");
     fn_thread_attach threadAttach = (fn_thread_attach)dlsym(RTLD_DEFAULT, "mono_thread_attach");
     fn_runtime_invoke invoke = (fn_runtime_invoke)dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
     fn_object_unbox unbox = (fn_object_unbox)dlsym(RTLD_DEFAULT, "mono_object_unbox");
     void *exc = NULL, *result, *args[4];
     intptr_t h = (intptr_t)hwnd, w = (intptr_t)wParam, l = (intptr_t)lParam;
     int32_t m = msg;
+    void *domain;
 
-    if (rootDomain == NULL || threadAttach == NULL || invoke == NULL || unbox == NULL)
+    if (rootDomain == NULL || currentDomain == NULL || threadAttach == NULL || invoke == NULL || unbox == NULL)
         return 0;
-    threadAttach(rootDomain());
+    /* The caller's application domain (a test runner may run the program in its own), which a
+     * thread of the stand-in takes from the last call made from a managed thread. */
+    domain = currentDomain();
+    if (domain != NULL)
+        lastDomain = domain;
+    threadAttach(lastDomain != NULL ? lastDomain : rootDomain());
     if (postMessage == NULL)
     {
         fn_image_loaded imageLoaded = (fn_image_loaded)dlsym(RTLD_DEFAULT, "mono_image_loaded");
