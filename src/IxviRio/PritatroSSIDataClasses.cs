@@ -166,8 +166,7 @@ namespace IxviRio
          bEvenParitySupported    = ( (bit_test & 0x02) != 0 );
          bNoParitySupported      = ( (bit_test & 0x04) != 0 );
          bCheckParitySupported   = ( (bit_test & 0x08) != 0 );
-         // This bit overwrites the 0x04 result, so only bit 0x10 decides "No Parity".
-         bNoParitySupported      = ( (bit_test & 0x10) != 0 );
+         bNoParitySupported      |= ( (bit_test & 0x10) != 0 );
          bOneStopBitSupported    = ( (bit_test & 0x20) != 0 );
          bTwoStopBitsSupported   = ( (bit_test & 0x40) != 0 );
 

@@ -137,13 +137,14 @@ namespace MelleRen
                 if (nExpected != 0 && nTotal != 0)
                 {
                     // Percentage of the transfer done. For example, 50 of 200 gives 25.
-                    retVal = (nExpected * 100) / nTotal;
+                    retVal = (nTotal * 100) / nExpected;
                     // Progress is only forwarded after FW_STARTING_UPDATE has set bStart, and only
                     // if the caller supplied a progress callback.
                     if (bStart && mSetPos != null)
                         mSetPos(retVal);
                 }
-                switch ((IxviRio.SsiEngine.FirmwareUpdateStatus)nExpected)
+                // A status message carries its code in nExpected with nTotal 0.
+                else switch ((IxviRio.SsiEngine.FirmwareUpdateStatus)nExpected)
                 {
                     case IxviRio.SsiEngine.FirmwareUpdateStatus.FW_UPDATE_SUCCESS:
                         strPassFail = "FW Update Success ";

@@ -61,10 +61,12 @@ void standin_raw_flush(void);
 /* Puts the label in view, if any, on the raw channel; returns its length (0: none). */
 int standin_trigger(void);
 
-/* Issue 6 (SSI scanners): window messages (standin_post.c). */
+/* Issue 6 (SSI scanners): window messages (standin_post.c), JPEG pictures (standin_jpeg.c). */
 /* Posts msg with wParam and lParam to the WinForms window hwnd of this program, as user32's
  * PostMessage does on Windows; the window gets it in WndProc during Application.DoEvents().
  * 1 when posted. */
 int standin_post(void *hwnd, int msg, long wParam, long lParam);
+/* The generated picture (see standin_image) as a grayscale JPEG (malloc'd, *len bytes). */
+unsigned char *standin_jpeg(int *len);
 
 #endif
