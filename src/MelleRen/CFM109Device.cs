@@ -96,9 +96,7 @@ namespace MelleRen
 
                 // Frees the serial port so the native loader can open it.
                 Disconnect(ref sResults);
-                // The return type is uint, so "< 0" is never true and an open failure is not
-                // caught here.
-                if (JdkSdkFM109Open(nPort, nBaudRate) < 0)
+                if (JdkSdkFM109Open(nPort, nBaudRate) == 0)
                 {
                     sResults = "Cannot reconnect to scanner";
                     return false;

@@ -544,7 +544,7 @@ namespace MelleRen
                 DisconnectFromDevice(ref sResults);
 
                 //Reconnect scanner
-                if (JdkSdkFM109Open(nPort, nBaudRate) < 0)
+                if (JdkSdkFM109Open(nPort, nBaudRate) == 0)
                 {
                     if (bDebug)
                     {

@@ -1,0 +1,288 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using MelleRen;
+using Xunit;
+
+namespace MelleRen.Tests
+{
+    /// <summary>
+    /// The SSI scanners: CSSIProtocol's jobs through SSIdll.dll, and each class's own flash way.
+    /// </summary>
+    public class SSITests : IDisposable
+    {
+        private static readonly string[] Inputs = { "STANDIN_PORT", "STANDIN_BAUD", "STANDIN_LABEL", "STANDIN_VERSION", "STANDIN_IMAGE" };
+        private readonly List<int> positions = new List<int>();
+        private readonly SetPos setPos;
+        private readonly SetRange setRange;
+
+        public SSITests()
+        {
+            setPos = p => positions.Add(p);
+            setRange = (lower, upper) => { };
+        }
+
+        public void Dispose()
+        {
+            foreach (string name in Inputs)
+            {
+                Environment.SetEnvironmentVariable(name, null);
+            }
+        }
+
+        private static void Set(string name, string value)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        private IntPtr PosCB { get { return Marshal.GetFunctionPointerForDelegate(setPos); } }
+        private IntPtr RangeCB { get { return Marshal.GetFunctionPointerForDelegate(setRange); } }
+
+        private static T Connected<T>(T device) where T : IDevice
+        {
+            string results = "";
+            Set("STANDIN_PORT", "3");
+            Assert.True(device.Connect("COM3,115200,NONE,8,1", ref results));
+            return device;
+        }
+
+        private static string TempFile(string name, int size)
+        {
+            string path = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllBytes(path, new byte[size]);
+            return path;
+        }
+
+        [Fact]
+        public void ConnectReadsVersionAndDisconnects()
+        {
+            Set("STANDIN_VERSION", "E4.8.11");
+            IDevice device = Connected(new CFM1Series9RS232Device());
+            string version = "", results = "";
+            Assert.True(device.GetVersion(ref version));
+            Assert.Equal("Software Revision : E4.8.11" + Environment.NewLine + "Board Type : SSI-STANDIN" + Environment.NewLine, version);
+            Assert.True(device.Disconnect(ref results));
+            Assert.False(device.GetVersion(ref version));
+        }
+
+        [Theory]
+        [InlineData("COM4,115200")]
+        [InlineData("COM3,9600")]
+        public void ConnectFailsWhereNoDeviceAnswers(string parameters)
+        {
+            string results = "";
+            Set("STANDIN_PORT", "3");
+            Set("STANDIN_BAUD", "115200");
+            Assert.False(new CFM109Device().Connect(parameters, ref results));
+        }
+
+        [Fact]
+        public void AutoConnectTriesOnePortAndBaudPerCall()
+        {
+            string results = "";
+            IDevice device = new CHS1PritatroDevice();
+            Set("STANDIN_PORT", "4");
+            Set("STANDIN_BAUD", "38400");
+            // COM3 at all five rates, then COM4 at 115200 and 57600.
+            for (int i = 0; i < 7; i++)
+            {
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM3,COM4", ref results));
+            }
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM3,COM4", ref results));
+            device.Disconnect(ref results);
+            device = new CHS1PritatroDevice();
+            Set("STANDIN_PORT", "9");
+            for (int i = 0; i < 9; i++)
+            {
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM3,COM4", ref results));
+            }
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_FAILED, device.AutoConnect("COM3,COM4", ref results));
+        }
+
+        [Fact]
+        public void TriggerReadsTheLabelInView()
+        {
+            IDevice device = Connected(new CFM1Series9RS232Device());
+            string label = "";
+            Set("STANDIN_LABEL", "SSI-0042");
+            Assert.True(device.TriggerAndWait(2000, ref label));
+            Assert.Equal("SSI-0042", label);
+
+            List<string> received = new List<string>();
+            device.DataReceived += s => received.Add(s);
+            Assert.True(device.Trigger());
+            for (int i = 0; i < 10 && received.Count == 0; i++)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.Equal(new List<string> { "SSI-0042" }, received);
+
+            device.EnableDataReceived(0);
+            device.Trigger();
+            IntPtr buffer = Marshal.AllocHGlobal(64);
+            Assert.Equal(8, device.ReadBytesFromDevice(buffer, 0, 64, 2000));
+            Assert.Equal("SSI-0042", Marshal.PtrToStringAnsi(buffer, 8));
+            Marshal.FreeHGlobal(buffer);
+            Assert.Single(received);
+        }
+
+        [Fact]
+        public void NoLabelInViewReadsNothing()
+        {
+            IDevice device = Connected(new CFM1Series9RS232Device());
+            string label = "x";
+            Assert.True(device.TriggerAndWait(500, ref label));
+            Assert.Equal("", label);
+        }
+
+        [Fact]
+        public void SetParameterIsReadBack()
+        {
+            IDevice device = Connected(new CFM109Device());
+            string results = "";
+            Assert.True(device.SendCommand("C68A05", 2000, ref results));
+            Assert.Equal("[ACK]", results);
+            Assert.True(device.SendCommand("C78A", 2000, ref results));
+            Assert.Equal("Parameter: 0x8A and the value: 0x05" + Environment.NewLine, results);
+            Assert.True(device.SendCommand("C6F03003", 2000, ref results));
+            Assert.True(device.SendCommand("C7F030", 2000, ref results));
+            Assert.Equal("Parameter: 0xF030 and the value: 0x03" + Environment.NewLine, results);
+        }
+
+        [Fact]
+        public void CapabilitiesNameTheRatesAndParity()
+        {
+            IDevice device = Connected(new CFM109Device());
+            string results = "";
+            Set("STANDIN_BAUD", "115200");
+            Assert.True(device.SendCommand("D3", 2000, ref results));
+            Assert.StartsWith("1 BAUD RATES SUPPORTED: \r\n115200, ", results);
+            Assert.Contains("No Parity", results);
+        }
+
+        [Theory]
+        [InlineData("E602", true, "[ACK]")]
+        [InlineData("C5", true, "[ACK]")]
+        [InlineData("E801", true, "[ACK]")]
+        [InlineData("EA", true, "[ACK]")]
+        [InlineData("EB", true, "[ACK]")]
+        [InlineData("FE", false, "[ENQ]")]
+        public void SimpleCommandsAreAcknowledged(string command, bool expected, string answer)
+        {
+            IDevice device = Connected(new CHS1PritatroDevice());
+            string results = "";
+            Assert.Equal(expected, device.SendCommand(command, 1000, ref results));
+            Assert.Equal(answer, results);
+        }
+
+        [Fact]
+        public void ScanDisabledReadsNothing()
+        {
+            IDevice device = Connected(new CHS1PritatroDevice());
+            string results = "", label = "x";
+            Set("STANDIN_LABEL", "SSI-0042");
+            device.SendCommand("EA", 1000, ref results);
+            Assert.True(device.TriggerAndWait(500, ref label));
+            Assert.Equal("", label);
+        }
+
+        [Theory]
+        [InlineData(TImageType.BITMAP)]
+        [InlineData(TImageType.JPEG)]
+        public void ImageOfTheRequestedTypeDecodes(TImageType type)
+        {
+            IDevice device = Connected(new CFM1Series9RS232Device());
+            Image image = null;
+            Assert.True(device.GetImage(ref image, type, false, 0, RangeCB, PosCB));
+            Assert.Equal(type == TImageType.BITMAP ? System.Drawing.Imaging.ImageFormat.Bmp : System.Drawing.Imaging.ImageFormat.Jpeg, image.RawFormat);
+            Assert.Equal(100, positions[positions.Count - 1]);
+            int width = 0, height = 0;
+            device.GetImageSize(ref width, ref height);
+            Assert.Equal(new[] { 640, 480 }, new[] { width, height });
+
+            IntPtr buffer = Marshal.AllocHGlobal(400000);
+            int read;
+            string results = "";
+            Assert.True(device.GetImage(buffer, 400000, out read, type, false, 0, ref results, IntPtr.Zero, IntPtr.Zero));
+            byte[] bytes = new byte[read];
+            Marshal.Copy(buffer, bytes, 0, read);
+            Assert.Equal(640, new Bitmap(new MemoryStream(bytes)).Width);
+            Marshal.FreeHGlobal(buffer);
+        }
+
+        [Fact]
+        public void ImageInViewIsReturned()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ssi-view.jpg");
+            new Bitmap(320, 200).Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
+            Set("STANDIN_IMAGE", path);
+            IDevice device = Connected(new CFM1Series9RS232Device());
+            ImageInfo info = new ImageInfo();
+            info.nFormat = MelleRen.ImageFormat.JDK_JPEG;
+            IntPtr buffer = Marshal.AllocHGlobal(400000);
+            int read, width = 0, height = 0;
+            string results = "";
+            Assert.True(device.GetImage(buffer, 400000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
+            Marshal.FreeHGlobal(buffer);
+            device.GetImageSize(ref width, ref height);
+            Assert.Equal(new[] { 320, 200 }, new[] { width, height });
+            // A bitmap asked for: the device still sends the JPEG in view, which is not what was asked.
+            Image image = null;
+            Assert.False(device.GetImage(ref image, TImageType.BITMAP, false, 0, IntPtr.Zero, IntPtr.Zero));
+        }
+
+        [Fact]
+        public void FlashChangesTheVersionWithProgress()
+        {
+            IDevice device = Connected(new CSSIProtocol(TDeviceType.FM1_Series9SerialDevice));
+            string results = "", version = "";
+            Assert.True(device.FlashDevice("COM3", TempFile("E5.0.1.bin", 1000), false, ref results, RangeCB, PosCB));
+            Assert.Equal("Flash successful", results);
+            Assert.Equal(100, positions[positions.Count - 1]);
+            device.Disconnect(ref results);
+            Assert.True(device.Connect("COM3,115200", ref results));
+            device.GetVersion(ref version);
+            Assert.StartsWith("Software Revision : E5.0.1" + Environment.NewLine, version);
+        }
+
+        [Fact]
+        public void FM109LoadsLoaderAndProductCode()
+        {
+            IDevice device = Connected(new CFM109Device());
+            string results = "", version = "";
+            string files = TempFile("NBRSYFAA.fdl", 100) + "," + TempFile("FM109-2.0.fdl", 1000);
+            Assert.True(device.FlashDevice("COM3", files, false, ref results, RangeCB, PosCB));
+            Assert.Equal(100, positions[positions.Count - 1]);
+            Assert.True(device.Connect("COM3,115200", ref results));
+            device.GetVersion(ref version);
+            Assert.StartsWith("Software Revision : FM109-2.0" + Environment.NewLine, version);
+        }
+
+        [Theory]
+        [InlineData("NBRSYFAA.fdl", "empty.fdl", "3", "Flash failed, status = 0")]
+        [InlineData("loader.fdl", "product.fdl", "3", "Invalid Product loader file. Expect NBRSYFA*.fdl")]
+        [InlineData("NBRSYFAA.fdl", "product.fdl", "4", "Cannot reconnect to scanner")]
+        public void FM109LoadFailures(string loader, string product, string port, string expected)
+        {
+            IDevice device = Connected(new CFM109Device());
+            string results = "";
+            Set("STANDIN_PORT", port);
+            string files = TempFile(loader, 100) + "," + TempFile(product, product == "empty.fdl" ? 0 : 10);
+            Assert.False(device.FlashDevice("COM3", files, false, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(expected, results);
+        }
+
+        [Fact]
+        public void FlashOfBadFileFails()
+        {
+            IDevice device = Connected(new CSSIProtocol(TDeviceType.FM1_Series9SerialDevice));
+            string results = "";
+            Assert.False(device.FlashDevice("COM3", TempFile("empty.bin", 0), false, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.StartsWith("Flash failed: ", results);
+        }
+    }
+}
