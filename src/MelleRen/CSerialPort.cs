@@ -317,10 +317,8 @@ namespace MelleRen
             {
                 // Reads at most what is buffered, so read_cnt can be less than nCount. cData is
                 // sized nCount, so a nonzero nOffset must leave room for the count.
-                read_cnt = mSerialPort.Read(cData, nOffset, nCount);
-                // The string covers the whole array, including unfilled '\0' slots on a short
-                // read.
-                strData = new string(cData);
+                read_cnt = mSerialPort.Read(cData, nOffset, Math.Min(nCount, mSerialPort.BytesToRead));
+                strData = new string(cData, nOffset, read_cnt);
             }
             else
             {
