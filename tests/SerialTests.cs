@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.InteropServices;
+using System.Threading;
 using MelleRen;
 using Xunit;
 
@@ -6,18 +8,67 @@ namespace MelleRen.Tests
 {
     public class SerialTests
     {
+        private const string Port = "COM7,115200,NONE,8,1";
+
         [Fact]
-        public void CommDeviceSendCommandGetsTheVersion()
+        public void CommDevicePassesCommandsAndBytesThrough()
         {
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", "A1B2");
             using (new StandInDevice(7, "jti"))
             {
                 CCommDevice device = new CCommDevice();
                 string results = "";
-                Assert.True(device.Connect("COM7,115200,NONE,8,1", ref results), results);
+                Assert.True(device.Connect(Port, ref results), results);
                 Assert.True(device.SendCommand("#revsoft\r", 2000, ref results));
                 Assert.Equal("1.00\r", results);
+                Assert.True(device.SendBytesToDevice("#TRGON\\0d", 2000, ref results));
+                Assert.Equal("A1B2", results);
+                Assert.True(device.SetDTR(true, ref results) && device.SetRTS(false, ref results));
+                Assert.True(device.SetHandshake(CCommDevice.HandshakeType.HS_HARDWARE, ref results));
+                Assert.True(device.SetHandshake(CCommDevice.HandshakeType.HS_NONE, ref results));
+                Assert.True(device.Disconnect(ref results));
+            }
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
+        }
+
+        [Fact]
+        public void CommDeviceRaisesDataReceivedOrLeavesTheBytesToRead()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", "A1B2");
+            using (new StandInDevice(7, "jti"))
+            {
+                CCommDevice device = new CCommDevice();
+                string results = "", received = "";
+                device.DataReceived += delegate(string data) { received += data; };
+                Assert.True(device.Connect(Port, ref results), results);
+                device.SendBytesToDevice("#TRGON\r", 0, ref results);
+                Thread.Sleep(1000);
+                Assert.Equal("A1B2", received);
+
+                // SendBytesToDevice hooks the handler back, so forwarding is switched off again
+                // to keep the reply for the reads.
+                device.EnableDataReceived(0);
+                device.SendBytesToDevice("#TRGON\r", 0, ref results);
+                device.EnableDataReceived(0);
+                Thread.Sleep(500);
+                Assert.Equal(4, device.BytesToRead());
+                IntPtr buffer = Marshal.AllocHGlobal(16);
+                Assert.Equal(2, device.ReadBytesFromDevice(buffer, 0, 2, 1000));
+                Assert.Equal("A1", Marshal.PtrToStringAnsi(buffer, 2));
+                Marshal.FreeHGlobal(buffer);
+                device.FlushBuffer();
+                Assert.Equal(0, device.BytesToRead());
+                Assert.Equal("A1B2", received);
                 device.Disconnect(ref results);
             }
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
+        }
+
+        [Fact]
+        public void ConnectToAPortWithoutDeviceFails()
+        {
+            string results = "";
+            Assert.False(new CCommDevice().Connect("COM8,115200,NONE,8,1", ref results));
         }
     }
 }

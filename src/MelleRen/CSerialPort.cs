@@ -201,6 +201,7 @@ namespace MelleRen
                     // then throws.
                     m_strConnectionSettings = sParams;
                     mSerialPort.Open();
+                    DraviLix.SerialDataReceivedFallback.Watch(mSerialPort);
                     sResults = "Opened:" + sParams;
                     return true;
                 }

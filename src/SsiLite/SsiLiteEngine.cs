@@ -169,6 +169,7 @@ namespace SsiLite
                 try
                 {
                     this.commPort.Open();
+                    DraviLix.SerialDataReceivedFallback.Watch(this.commPort);
                     this.commPort.DataReceived += new SerialDataReceivedEventHandler(this.commPort_DataReceived);
                     this.isRxIdle = true;
                     usesOldDebugParams = true;

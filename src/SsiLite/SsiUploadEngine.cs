@@ -109,6 +109,7 @@ namespace SsiLite
 			if (!commPort.IsOpen)
 			{
 				commPort.Open();
+				DraviLix.SerialDataReceivedFallback.Watch(commPort);
 				isRxIdle = true;
 				opMode = OpModes.Standard;
 			}
