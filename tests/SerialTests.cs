@@ -65,6 +65,88 @@ namespace MelleRen.Tests
         }
 
         [Fact]
+        public void JTIDeviceAnswersVersionSettingsAndCustomDefaults()
+        {
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.True(device.GetVersion(ref results));
+                Assert.Equal("1.00\r", results);
+                Assert.True(device.SendCommand("BEEP1.", 2000, ref results));
+                Assert.Equal("\x06", results);
+                Assert.True(device.LoadCustomDefaultCmd("VOL3.,TONE2!", IntPtr.Zero, IntPtr.Zero));
+                Assert.True(((CJTIProtocol)device).SendCommand("VOL?;BEEP?;MUTE?", ref results));
+                Assert.Equal("3\r1\r0\r", results);
+                Assert.True(device.GetAllSettings(ref results));
+                Assert.Contains("VOL 3\r\nTONE 2\r\n", results);
+                Assert.True(device.Disconnect(ref results));
+            }
+        }
+
+        [Fact]
+        public void JTITriggerGivesTheLabelOrNothing()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", "A1B2");
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "", received = "";
+                device.DataReceived += delegate(string data) { received += data; };
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.True(device.TriggerAndWait(2000, ref results));
+                Assert.Equal("A1B2", results);
+                Assert.True(device.Trigger() && device.UnTrigger());
+                Thread.Sleep(1000);
+                Assert.Equal("A1B2", received);
+
+                device.EnableDataReceived(0);
+                device.Trigger();
+                Thread.Sleep(500);
+                Assert.Equal(4, device.BytesToRead());
+                IntPtr buffer = Marshal.AllocHGlobal(16);
+                Assert.Equal(2, device.ReadBytesFromDevice(buffer, 0, 2, 1000));
+                Assert.Equal("A1", Marshal.PtrToStringAnsi(buffer, 2));
+                Marshal.FreeHGlobal(buffer);
+                device.FlushBuffer();
+                Assert.Equal(0, device.BytesToRead());
+                device.Disconnect(ref results);
+            }
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.False(device.TriggerAndWait(1000, ref results));
+                Assert.Equal("", results);
+                device.Disconnect(ref results);
+            }
+        }
+
+        [Fact]
+        public void JTIAutoConnectFindsThePortAndBaudWhereTheDeviceAnswers()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_BAUD", "230400");
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Assert.False(device.Connect(Port, ref results));
+                Assert.Equal("connection fails", results);
+                TAutoConnectState state;
+                while ((state = device.AutoConnect("COM8,COM7", ref results)) == TAutoConnectState.AUTOCONNECT_TRYAGAIN)
+                {
+                }
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, state);
+                Assert.Equal("COM7 230400 NONE 8 1", results);
+                device.Disconnect(ref results);
+            }
+            Environment.SetEnvironmentVariable("STANDIN_BAUD", null);
+        }
+
+        [Fact]
         public void ConnectToAPortWithoutDeviceFails()
         {
             string results = "";

@@ -8,8 +8,9 @@ namespace DraviLix
 {
     /// <summary>
     /// Mono's SerialPort never raises its DataReceived event. On such a runtime, while a watched
-    /// port is open, new bytes waiting on it raise the event, so the handlers subscribed to it run
-    /// as they would on .NET Framework (on a thread of this class). Elsewhere Watch does nothing.
+    /// port is open, bytes waiting on it raise the event (polled every 10 ms), so the handlers
+    /// subscribed to it run as they would on .NET Framework, on a thread of this class. Elsewhere
+    /// Watch does nothing.
     /// </summary>
     public static class SerialDataReceivedFallback
     {
@@ -40,7 +41,6 @@ namespace DraviLix
                 null, new Type[] { typeof(SerialDataReceivedEventArgs) }, null);
             object[] args = { Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance,
                 null, new object[] { SerialData.Chars }, null) };
-            int nSeen = 0;
             while (true)
             {
                 lock (watched)
@@ -53,15 +53,9 @@ namespace DraviLix
                 }
                 try
                 {
-                    // Raised once for bytes that arrive; bytes a handler leaves unread raise it
-                    // again only when more arrive.
-                    int nWaiting = port.BytesToRead;
-                    if (nWaiting > nSeen)
-                    {
+                    // Handlers drain what they take; bytes they leave raise the event again.
+                    if (port.BytesToRead > 0)
                         raise.Invoke(port, args);
-                        nWaiting = port.BytesToRead;
-                    }
-                    nSeen = nWaiting;
                 }
                 catch
                 {
