@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
 using MelleRen;
@@ -144,6 +146,49 @@ namespace MelleRen.Tests
                 device.Disconnect(ref results);
             }
             Environment.SetEnvironmentVariable("STANDIN_BAUD", null);
+        }
+
+        [Fact]
+        public void JADAKGetImageDrawsTheBarsOfTheLabel()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", "A1");
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Assert.True(device.Connect(Port, ref results), results);
+                Image image = null;
+                Assert.True(device.GetImage(ref image, TImageType.BITMAP, false, 0, IntPtr.Zero, IntPtr.Zero));
+                // "A1" is 0x41 0x31: bars of 5, 2, 4, 2 modules (nibbles + 1) from black, 14 in
+                // all with the one added, drawn into the 680 px from x = 10
+                List<int> black = new List<int>();
+                for (int x = 0; x < image.Width; x++)
+                {
+                    if (((Bitmap)image).GetPixel(x, 75).R == 0)
+                        black.Add(x);
+                }
+                Assert.Equal(243 + 194, black.Count);
+                Assert.Equal(new[] { 10, 252, 350, 543 }, new[] { black[0], black[242], black[243], black[436] });
+
+                IntPtr buffer = Marshal.AllocHGlobal(1 << 20);
+                int read;
+                Assert.False(device.GetImage(buffer, 1000, out read, TImageType.BITMAP, false, 0, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.True(device.GetImage(buffer, 1 << 20, out read, TImageType.BITMAP, false, 0, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(new byte[] { (byte)'B', (byte)'M' }, new[] { Marshal.ReadByte(buffer), Marshal.ReadByte(buffer, 1) });
+                Assert.Equal(read, Marshal.ReadInt32(buffer, 2));
+                Marshal.FreeHGlobal(buffer);
+                device.Disconnect(ref results);
+            }
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Image image = null;
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.False(device.GetImage(ref image, TImageType.BITMAP, false, 0, IntPtr.Zero, IntPtr.Zero));
+                device.Disconnect(ref results);
+            }
         }
 
         [Fact]

@@ -267,17 +267,16 @@ namespace MelleRen
                 System.Drawing.Graphics gbarcodeImage = Graphics.FromImage(barcodeImage);
                 gbarcodeImage.FillRectangle(WhiteBrush, 0, 0, nWidth, nHeight);
 
-                // The bars start at x = 10, but their widths are scaled to the full image width.
-                // Wide patterns can therefore run past the right edge.
+                // The bars start at x = 10, with their widths scaled to the rectangle's width.
                 Rectangle rectBarcode = new Rectangle(10, 10, nWidth - 20, nHeight - 20);
                 UInt32 unCurrentPos = (UInt32)rectBarcode.Left;
                 fTemp = 0.0f;
                 for(UInt32 unCount=0; unCount < cSegmentList.Count; unCount++)
                 {
-                    // Scales each bar to image pixels with rounding. For example, a 700 px image,
-                    // a width of 5 and a total of 101 give 35 px. Zero is raised to 1 so that
-                    // every bar stays visible.
-                    UInt32 nTmpWidth = (UInt32)((nWidth * cSegmentList[(int)unCount].nWidth)/(double)unTotalWidth + 0.5);
+                    // Scales each bar to image pixels with rounding. For example, a 680 px wide
+                    // rectangle, a width of 5 and a total of 101 give 34 px. Zero is raised to 1 so
+                    // that every bar stays visible.
+                    UInt32 nTmpWidth = (UInt32)((rectBarcode.Width * cSegmentList[(int)unCount].nWidth)/(double)unTotalWidth + 0.5);
                     if(nTmpWidth == 0)
                         nTmpWidth = 1;
 
@@ -327,10 +326,10 @@ namespace MelleRen
                 else
                     barcodeImage.Save(pStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                 
-                 // GetBuffer returns the stream's whole internal array, which may be longer than
-                 // the written data. All of it is copied, and nInputBuffer is not checked against
-                 // that length.
-                 byte[] b = pStream.GetBuffer();
+                 // An image larger than the caller's buffer is not copied.
+                 byte[] b = pStream.ToArray();
+                 if (b.Length > nInputBuffer)
+                     return false;
                  nNumberRead = b.Length;
                  Marshal.Copy(b, 0, imageData, nNumberRead);
 
