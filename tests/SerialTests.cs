@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using MelleRen;
@@ -187,6 +188,66 @@ namespace MelleRen.Tests
                 Image image = null;
                 Assert.True(device.Connect(Port, ref results), results);
                 Assert.False(device.GetImage(ref image, TImageType.BITMAP, false, 0, IntPtr.Zero, IntPtr.Zero));
+                device.Disconnect(ref results);
+            }
+        }
+
+        // One S-record line: type, count, address and data, checksum.
+        private static string Record(char type, string bytes)
+        {
+            int sum = bytes.Length + 1;
+            string line = "S" + type + (bytes.Length + 1).ToString("X2");
+            foreach (char c in bytes)
+            {
+                line += ((int)c).ToString("X2");
+                sum += c;
+            }
+            return line + (~sum & 0xFF).ToString("X2") + "\n";
+        }
+
+        [Fact]
+        public void JADAKFlashSendsTheFileLineByLineAndChangesTheVersion()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "i5flash")).FullName;
+            string file = Path.Combine(folder, "2.05.s19");
+            File.WriteAllText(file, Record('0', "\0\0" + "2.05") + Record('1', "\0\x10\x01\x02\x03") + Record('9', "\0\0"));
+            List<int> positions = new List<int>();
+            SetRange range = delegate(int lower, int upper) { positions.Add(upper); };
+            SetPos pos = delegate(int n) { positions.Add(n); };
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.True(device.FlashDevice("7", file, false, ref results, Marshal.GetFunctionPointerForDelegate(range),
+                    Marshal.GetFunctionPointerForDelegate(pos)), results);
+                Assert.Equal((int)new FileInfo(file).Length, positions[0]);
+                Assert.Equal(positions[0], positions[positions.Count - 1]);
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.True(device.GetVersion(ref results));
+                Assert.Equal("2.05\r", results);
+                device.Disconnect(ref results);
+            }
+        }
+
+        [Fact]
+        public void JADAKFlashFailsOnANakedLineAMissingFileOrAClosedPort()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, Record('0', "\0\0" + "2.06") + "S1040010FF00\n" + Record('9', "\0\0"));
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "";
+                Assert.False(device.FlashDevice("7", file, false, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal("Port not open", results);
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.False(device.FlashDevice("7", file + ".none", false, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.StartsWith("Exception: ", results);
+                Assert.False(device.FlashDevice("7", file, false, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.EndsWith("Device firmware uploading failed", results);
+                Assert.True(device.GetVersion(ref results));
+                Assert.Equal("1.00\r", results);
                 device.Disconnect(ref results);
             }
         }

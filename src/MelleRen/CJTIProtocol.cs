@@ -680,9 +680,8 @@ namespace MelleRen
 								progress.Value = nTotalDownloaded;
 						}
 
-						// Upload also ends at end of file even if the last line read was not
-						// empty.
-						if (sr.EndOfStream)
+						// Upload also ends at end of file.
+						if (sFileLine == null)
 							break;
 					}
 
