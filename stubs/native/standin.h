@@ -61,4 +61,29 @@ void standin_raw_flush(void);
 /* Puts the label in view, if any, on the raw channel; returns its length (0: none). */
 int standin_trigger(void);
 
+/* ---- Issue 3: the HHP imager family (standin_hhp.c) ---- */
+
+/* Whether the device sits in its boot loader (its version is "boot"): it answers no menu
+ * command then and takes S-record lines instead. */
+int standin_boot_mode(void);
+/* The answer to a menu command: each of the commands joined by ';' is set (TAG + value) or
+ * queried (TAG + '?' or '%'), answered as TAG, value, ACK (0x06), joined by ';' and ended by the
+ * command's terminator ('.', '!', '@'; '.' where it has none). Version queries answer the
+ * version text, "?!" every stored setting. Returns the length (the terminator counted), or -1
+ * when the device gives no answer (boot mode, or not a menu command). */
+int standin_menu_reply(const char *cmd, char *out, int max);
+/* The answer to raw bytes: a leading SYN 'M' CR is skipped, the rest answered as a menu command
+ * followed by "\r\n#"; 0 when there is no answer. */
+int standin_raw_reply(const unsigned char *data, int len, char *out, int max);
+/* Bytes written on the device's own line: answered on the raw channel (as standin_raw_reply);
+ * in boot mode an S-record line gets 0x11, the end record "Done" and the version of the S0
+ * header. */
+void standin_hhp_write(const unsigned char *data, int len);
+/* Waits up to timeoutMs for max bytes on the raw channel, then reads what is there. */
+int standin_raw_wait_read(void *buf, int max, int timeoutMs);
+/* A trigger-and-wait: the label (1), or 0 with *len 0 after timeoutMs when nothing is read. */
+int standin_wait_label(char *buf, int max, int *len, int timeoutMs);
+/* FlashScanner232 of the serial flash tools: BSTR file and port ("COMn"); 0 on success. */
+int standin_flash_scanner(const unsigned short *file, const unsigned short *port, standin_setpos setPos);
+
 #endif
