@@ -24,6 +24,36 @@ namespace MelleRen.Tests
             }
         }
 
+        private readonly List<int> mPositions = new List<int>();
+        private SetRange mSetRange;
+        private SetPos mSetPos;
+
+        /// <summary>Progress callbacks as a caller passes them; positions land in mPositions.</summary>
+        private IntPtr Range()
+        {
+            mSetRange = delegate(int lower, int upper) { mPositions.Clear(); };
+            return System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(mSetRange);
+        }
+
+        private IntPtr Pos()
+        {
+            mSetPos = delegate(int pos) { mPositions.Add(pos); };
+            return System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(mSetPos);
+        }
+
+        private static IDevice Open(string kind)
+        {
+            IDevice device = kind == "5385" ? new CHHP5385Device() : (IDevice)new CHHP5080Device();
+            return Connected(device, "COM5,115200,NONE,8,1");
+        }
+
+        private static string Send(IDevice device, string command)
+        {
+            string results = "";
+            Assert.True(device.SendCommand(command, 2000, ref results), command + " -> " + results);
+            return results;
+        }
+
         private static IDevice Connected(IDevice device, string settings)
         {
             string results = "";
@@ -122,6 +152,86 @@ namespace MelleRen.Tests
             flexpoint = new CFlexpointUSBDevice();
             Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, flexpoint.AutoConnect("COM5,COM6", ref results));
             Assert.Equal(TAutoConnectState.AUTOCONNECT_FAILED, flexpoint.AutoConnect("COM5,COM6", ref results));
+        }
+
+        [Theory]
+        [InlineData("serial")]
+        public void CommandsAreStoredAndAnswered(string kind)
+        {
+            IDevice device = Open(kind);
+            Assert.Equal("BEPLVL3\x06;BEPPIT0\x06.", Send(device, "BEPLVL3;BEPPIT?."));
+            Assert.Equal("BEPLVL3\x06;BEPPIT0\x06!", Send(device, "BEPLVL?;BEPPIT%!"));
+            string results = "";
+            Assert.True(device.SendBytesToDevice("\\x16M\\x0dBEPLVL?.", 2000, ref results));
+            Assert.Equal("BEPLVL3\x06.\r\n#", results);
+            device.FlushBuffer();
+            Assert.True(device.SendBytesToDevice("BEPLVL4.", 0, ref results));
+            Assert.Equal("BEPLVL4\x06.\r\n#".Length, device.BytesToRead());
+            device.FlushBuffer();
+            Assert.True(device.GetAllSettings(ref results));
+            Assert.Contains("BEPLVL4\x06", results);
+            Assert.True(device.LoadCustomDefaultCmd("DECLFT10,DECRGT90", Range(), Pos()));
+            Assert.Equal(new[] { 0, 2, 3, 4, 6 }, mPositions);
+            Assert.Equal("DECLFT10\x06;DECRGT90\x06.", Send(device, "DECLFT?;DECRGT?."));
+            Assert.False(device.LoadCustomDefaultCmd("DECLFT10", IntPtr.Zero, IntPtr.Zero));
+            device.Disconnect(ref results);
+        }
+
+        [Fact]
+        public void SerialRawCommandIsSentWithoutWaiting()
+        {
+            CHHPProtocol device = (CHHPProtocol)Open("serial");
+            string results = "";
+            device.FlushBuffer();
+            Assert.True(device.SendRawCommand("\\x16M\\x0dBEPLVL?.", ref results));
+            Assert.True(device.BytesToRead() > 0);
+            device.Disconnect(ref results);
+            Assert.False(device.SendRawCommand("BEPLVL?.", ref results));
+        }
+
+        [Theory]
+        [InlineData("serial")]
+        public void WindowsSetAreReadBack(string kind)
+        {
+            IDevice device = Open(kind);
+            int w = 0, h = 0, m = 0, l = 0, t = 0, r = 0, b = 0;
+            Assert.True(device.GetImageSize(ref w, ref h));
+            Assert.Equal(new[] { 640, 480 }, new[] { w, h });
+            Assert.True(device.SetupBarcodeWindow(1, 160, 120, 480, 360, true));
+            Assert.True(device.GetBarcodeWindow(ref m, ref l, ref t, ref r, ref b, true));
+            Assert.Equal(new[] { 3, 160, 120, 480, 360 }, new[] { m, l, t, r, b });
+            Assert.True(device.SetupExposureWindow(2, 10, 20, 300, 200, false));
+            Assert.True(device.GetExposureWindow(ref m, ref l, ref t, ref r, ref b, false));
+            Assert.Equal(new[] { 2, 10, 20, 300, 200 }, new[] { m, l, t, r, b });
+            Assert.False(device.SetupExposureWindow(1, 0, 0, 641, 200, false));
+            Assert.True(device.SetupScenarioWindows(1, 100, 80, 10, 20, 2, 3, 5, 6, true));
+            string scenes = "";
+            Assert.True(device.GetScenarioWindows(ref scenes));
+            Assert.Equal("SCEWIN1N100W80H10L20T2R3C5X6Y\x06.", scenes);
+            int[] roi = { 10, 20, 300, 200 };
+            int[][] features = { new[] { 1, 2, 3, 4, 5, -1 }, new[] { 6, 7, 8, 9, 10, 11 } };
+            Assert.True(device.SendTubeLibraryToImager(ref roi, 2, ref features, new[] { "RED", "BLUE" }, 500, 200, 3));
+            Assert.Equal("JTINUM2\x06;JTIN01BLUE\x06;JTIF01000600070008000900100011\x06.", Send(device, "JTINUM?;JTIN01?;JTIF01?."));
+            Assert.True(device.SendTubeLibraryToImager(ref roi, 0, ref features, new string[0], 500, 200, 3));
+            Assert.Equal("JTINUM0\x06.", Send(device, "JTINUM?."));
+            device.Disconnect(ref scenes);
+            Assert.False(device.SetupBarcodeWindow(1, 0, 0, 10, 10));
+            Assert.False(device.GetImageSize(ref w, ref h));
+        }
+
+        [Theory]
+        [InlineData("serial", "BARWN2010020300200", "IMGWNR751")]
+        [InlineData("5385", "BARWN20010002003000200", "IMGWNR1279")]
+        public void BarcodeWindowAndCameraFollowTheModel(string kind, string window, string camera)
+        {
+            IDevice device = Open(kind);
+            Assert.True(device.SetupBarcodeWindow(2, 10, 20, 300, 200));
+            Assert.Equal(window + "\x06.", Send(device, "BARWN2?"));
+            Assert.False(device.SetupBarcodeWindow(5, 10, 20, 300, 200));
+            Assert.True(device.InitializeCamera());
+            Assert.Equal("IMGVGA0\x06;" + camera + "\x06.", Send(device, "IMGVGA?;IMGWNR?"));
+            string results = "";
+            device.Disconnect(ref results);
         }
     }
 }

@@ -962,8 +962,6 @@ namespace MelleRen
                         pImageInfo.nImageID = nPictureID;
                         break;
                 }
-                // The value sent as nImageID is nPictureID exactly as passed by the caller.
-                pImageInfo.nImageID = nPictureID;
                 SetRange delSetRange = null;
                 if (false == pSetRange.Equals(IntPtr.Zero))
                 {
