@@ -233,5 +233,73 @@ namespace MelleRen.Tests
             string results = "";
             device.Disconnect(ref results);
         }
+
+        private static byte[] Bmp(int width, int height)
+        {
+            using (var bitmap = new System.Drawing.Bitmap(width, height))
+            using (var stream = new System.IO.MemoryStream())
+            {
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+                return stream.ToArray();
+            }
+        }
+
+        [Fact]
+        public void SerialImagesComeAtTheReportedSizeAndDecode()
+        {
+            IDevice device = Open("serial");
+            int width = 0, height = 0, read;
+            string results = "";
+            System.Drawing.Image image = null;
+            Send(device, "IMGMXX320;IMGMXY240.");
+            try
+            {
+                Assert.True(device.GetImageSize(ref width, ref height));
+                Assert.True(device.GetImage(ref image, TImageType.BITMAP, false, -2, Range(), Pos()));
+                Assert.Equal(new[] { width, height }, new[] { image.Width, image.Height });
+                Assert.Equal(100, mPositions[mPositions.Count - 1]);
+                IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(400000);
+                Assert.True(((CHHPProtocol)device).GetImage(buffer, 400000, out read, TImageType.BITMAP, "IMGSHP\\x1b.", ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(14 + 40 + 1024 + 320 * 240, read);
+                Assert.False(device.GetImage(buffer, 1000, out read, TImageType.BITMAP, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            }
+            finally
+            {
+                Send(device, "IMGMXX640;IMGMXY480.");
+            }
+            byte[] picture = Bmp(16, 8);
+            Assert.True(device.LoadImage(picture, picture.Length, TImageType.BITMAP, true, ref results, Range(), Pos()));
+            Assert.Equal(100, mPositions[mPositions.Count - 1]);
+            Assert.True(device.GetImage(ref image, TImageType.BITMAP, false, 2, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(16, image.Width);
+            Assert.True(device.TakePicture(2, 1000, true));
+            Assert.Equal("IMGSNP2P1000E1L\x06.", Send(device, "IMGSNP?"));
+            string prefix = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hhp-verify");
+            Assert.True(device.VerifyHistogram(prefix));
+            Assert.True(System.IO.File.Exists(prefix + ".bmp"));
+            device.Disconnect(ref results);
+        }
+
+        [Fact]
+        public void SerialImageInViewIsTheFileGivenOrFails()
+        {
+            string path = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllBytes(path, Bmp(24, 12));
+            Set("STANDIN_IMAGE", path);
+            IDevice device = Open("serial");
+            ImageInfo info = new ImageInfo();
+            info.nFormat = ImageFormat.JDK_JPEG;
+            info.nImageID = -1;
+            string results = "";
+            int read;
+            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(100000);
+            Assert.True(device.GetImage(buffer, 100000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(new System.IO.FileInfo(path).Length, read);
+            System.IO.File.Delete(path);
+            Assert.False(device.GetImage(buffer, 100000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            device.Disconnect(ref results);
+        }
     }
 }
