@@ -301,5 +301,75 @@ namespace MelleRen.Tests
             System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
             device.Disconnect(ref results);
         }
+
+        private static string Firmware(string name, string text)
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name);
+            System.IO.File.WriteAllText(path, text);
+            return path;
+        }
+
+        private static string Version(IDevice device)
+        {
+            string version = "";
+            Assert.True(device.GetVersion(ref version), version);
+            return version;
+        }
+
+        [Fact]
+        public void SerialFlashReportsProgressAndChangesVersion()
+        {
+            Set("STANDIN_VERSION", "before-flash");
+            IDevice device = Open("serial");
+            string results = "", missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "no-such-fw.bin");
+            Assert.True(device.FlashDevice("COM5", Firmware("IT5080-5.1.bin", "firmware"), true, ref results, Range(), Pos()));
+            Assert.Equal("Flash succeed", results);
+            Assert.Equal(new[] { 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 }, mPositions);
+            Assert.Equal("IT5080-5.1", Version(device));
+            Assert.False(device.FlashDevice("COM5", missing, true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Flash failed", results);
+            Assert.False(device.LoadSecurityFirmware("COM5", missing, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.True(device.LoadSecurityFirmware("COM5", Firmware("SEC-2.bin", "security"), ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("SEC-2", Version(device));
+            device.Disconnect(ref results);
+        }
+
+        [Fact]
+        public void JinFlashesS19FromBootModeAndBinInNormalMode()
+        {
+            Set("STANDIN_VERSION", "boot");
+            Set("STANDIN_LABEL", "JIN-EVT");
+            CJIN5080Device jin = new CJIN5080Device();
+            Connected(jin, "COM5,115200,NONE,8,1");
+            string results = "", name = "";
+            Assert.False(jin.GetVersion(ref results));
+            Assert.False(jin.FlashDevice("COM5", Firmware("JIN-7.1.bin", "x"), true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Device in boot mode", results);
+            Assert.False(jin.FlashDevice("COM5", Firmware("JIN-7.1.hex", "x"), true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Invalid file", results);
+            foreach (char c in "JIN-7.2")
+            {
+                name += ((int)c).ToString("X2");
+            }
+            string s19 = Firmware("jin.S19", "S00A0000" + name + "00\nS1070000AABBCCDD00\nS9030000FC\n");
+            Assert.True(jin.FlashDevice("COM5", s19, true, ref results, Range(), Pos()));
+            Assert.Equal("Flash success", results);
+            Assert.Equal((int)new System.IO.FileInfo(s19).Length, mPositions[mPositions.Count - 1]);
+            Assert.Equal("JIN-7.2", Version(jin));
+            Assert.False(jin.FlashDevice("COM5", s19, true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Device not in boot mode", results);
+            Assert.True(jin.FlashDevice("COM5", Firmware("JIN-7.3.BIN", "x"), true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Firmware download succesful", results);
+            Assert.Equal("JIN-7.3", Version(jin));
+
+            jin.Disconnect(ref results);
+            Connected(jin, "COM5,115200,NONE,8,1");
+            var got = new System.Threading.ManualResetEvent(false);
+            jin.DataReceived += delegate(string data) { results = data; got.Set(); };
+            Assert.True(jin.Trigger());
+            Assert.True(got.WaitOne(3000));
+            Assert.Equal("JIN-EVT", results);
+            jin.Disconnect(ref results);
+        }
     }
 }

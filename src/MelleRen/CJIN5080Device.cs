@@ -157,6 +157,7 @@ namespace MelleRen
                     bIsInBootMode = true;
                 }
 
+                myTimer.Start();
                 return true;
             }
 
@@ -342,8 +343,7 @@ namespace MelleRen
                 bool bRet = false;
 
                 // This is a substring match, not an extension check, so a name such as "x.bin.txt"
-                // is accepted. The ToLower check accepts ".BIN", but the branches below compare
-                // case-sensitively, so an upper-case name skips both branches and returns false.
+                // is accepted, in any case.
                 if (!sFilename.ToLower().Contains(".bin") && !sFilename.ToLower().Contains(".s19"))  // must be bin or s19 in current release
                 {
                     sResults = "Invalid file";
@@ -354,7 +354,7 @@ namespace MelleRen
                 SetPos pSetPosD = null;
 
 
-                if (sFilename.Contains(".bin"))
+                if (sFilename.ToLower().Contains(".bin"))
                 {
                     // Flash control firmware ...
 
@@ -396,7 +396,7 @@ namespace MelleRen
                     return bRet;
 
                 }
-                else if (sFilename.Contains(".s19"))
+                else if (sFilename.ToLower().Contains(".s19"))
                 {
                     // Flash processor firmware ...
 
