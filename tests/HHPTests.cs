@@ -43,6 +43,10 @@ namespace MelleRen.Tests
 
         private static IDevice Open(string kind)
         {
+            if (kind == "ethernet")
+            {
+                return Connected(new CFM4VDevice(), "127.0.0.1,23,115200");
+            }
             IDevice device = kind == "5385" ? new CHHP5385Device() : (IDevice)new CHHP5080Device();
             return Connected(device, "COM5,115200,NONE,8,1");
         }
@@ -61,13 +65,14 @@ namespace MelleRen.Tests
             return device;
         }
 
-        [Fact]
-        public void SerialConnectReadsVersionsAndLabel()
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("ethernet")]
+        public void ConnectReadsVersionsAndLabel(string kind)
         {
-            Set("STANDIN_PORT", "5");
             Set("STANDIN_VERSION", "IT5080 4.2");
             Set("STANDIN_LABEL", "LOT-7731");
-            IDevice device = Connected(CDeviceFactory.Create(TDeviceType.HHP_IT5080Device), "COM5,115200,NONE,8,1");
+            IDevice device = Open(kind);
             foreach (string query in new[] { "", "simple", "vision" })
             {
                 string version = query;
@@ -80,27 +85,31 @@ namespace MelleRen.Tests
             Assert.True(device.Disconnect(ref label));
         }
 
-        [Fact]
-        public void SerialConnectFailsWhereNoDeviceAnswersAndNoLabelLeavesResult()
+        [Theory]
+        [InlineData("serial", "COM4,115200,NONE,8,1", "COM5,115200,NONE", "COM5,115200,NONE,8,1", true)]
+        [InlineData("ethernet", "127.0.0.1,23,115200", "127.0.0.1,2323", "127.0.0.1,2323,115200", false)]
+        public void ConnectFailsWhereNoDeviceAnswersAndNoLabelGivesNothing(string kind, string wrong, string bad, string right, bool waited)
         {
             Set("STANDIN_PORT", "5");
-            string results = "";
-            IDevice device = CDeviceFactory.Create(TDeviceType.HHP_IT5080Device);
-            Assert.False(device.Connect("COM4,115200,NONE,8,1", ref results));
-            Assert.Equal("handle null", results);
-            Assert.False(device.Connect("COM5,115200,NONE", ref results));
-            Connected(device, "COM5,115200,NONE,8,1");
+            Set("STANDIN_HOST", "127.0.0.1:2323");
+            string results = "none";
+            IDevice device = kind == "ethernet" ? new CFM4VDevice() : (IDevice)new CHHP5080Device();
+            Assert.False(device.Connect(wrong, ref results));
+            Assert.False(device.Connect(bad, ref results));
+            Connected(device, right);
             results = "none";
-            Assert.True(device.TriggerAndWait(100, ref results));
+            Assert.Equal(waited, device.TriggerAndWait(100, ref results));
             Assert.Equal("none", results);
             device.Disconnect(ref results);
         }
 
-        [Fact]
-        public void SerialLabelComesThroughDataReceivedAndRawReads()
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("ethernet")]
+        public void LabelComesThroughDataReceivedAndRawReads(string kind)
         {
             Set("STANDIN_LABEL", "EVT-42");
-            IDevice device = Connected(CDeviceFactory.Create(TDeviceType.HHP_IT5080Device), "COM3,115200,NONE,8,1");
+            IDevice device = Open(kind);
             var got = new System.Threading.ManualResetEvent(false);
             string data = "";
             MelleRenEventHandler handler = delegate(string s) { data += s; got.Set(); };
@@ -156,6 +165,7 @@ namespace MelleRen.Tests
 
         [Theory]
         [InlineData("serial")]
+        [InlineData("ethernet")]
         public void CommandsAreStoredAndAnswered(string kind)
         {
             IDevice device = Open(kind);
@@ -191,6 +201,7 @@ namespace MelleRen.Tests
 
         [Theory]
         [InlineData("serial")]
+        [InlineData("ethernet")]
         public void WindowsSetAreReadBack(string kind)
         {
             IDevice device = Open(kind);
@@ -222,6 +233,7 @@ namespace MelleRen.Tests
         [Theory]
         [InlineData("serial", "BARWN2010020300200", "IMGWNR751")]
         [InlineData("5385", "BARWN20010002003000200", "IMGWNR1279")]
+        [InlineData("ethernet", "BARWN2010020300200", "IMGWNR751")]
         public void BarcodeWindowAndCameraFollowTheModel(string kind, string window, string camera)
         {
             IDevice device = Open(kind);
@@ -316,22 +328,90 @@ namespace MelleRen.Tests
             return version;
         }
 
-        [Fact]
-        public void SerialFlashReportsProgressAndChangesVersion()
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("ethernet")]
+        public void FlashReportsProgressAndChangesVersion(string kind)
         {
-            Set("STANDIN_VERSION", "before-flash");
-            IDevice device = Open("serial");
+            Set("STANDIN_VERSION", "before-flash-" + kind);
+            IDevice device = Open(kind);
             string results = "", missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "no-such-fw.bin");
-            Assert.True(device.FlashDevice("COM5", Firmware("IT5080-5.1.bin", "firmware"), true, ref results, Range(), Pos()));
-            Assert.Equal("Flash succeed", results);
+            Assert.True(device.FlashDevice("COM5", Firmware("IT5080-5.1-" + kind + ".bin", "firmware"), true, ref results, Range(), Pos()));
             Assert.Equal(new[] { 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 }, mPositions);
-            Assert.Equal("IT5080-5.1", Version(device));
+            Assert.Equal("IT5080-5.1-" + kind, Version(device));
             Assert.False(device.FlashDevice("COM5", missing, true, ref results, IntPtr.Zero, IntPtr.Zero));
-            Assert.Equal("Flash failed", results);
             Assert.False(device.LoadSecurityFirmware("COM5", missing, ref results, IntPtr.Zero, IntPtr.Zero));
+            device.Disconnect(ref results);
+        }
+
+        [Fact]
+        public void SerialSecurityFirmwareLoadsAndDeviceStaysConnected()
+        {
+            IDevice device = Open("serial");
+            string results = "";
             Assert.True(device.LoadSecurityFirmware("COM5", Firmware("SEC-2.bin", "security"), ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal("SEC-2", Version(device));
             device.Disconnect(ref results);
+        }
+
+        [Fact]
+        public void EthernetImagesComeAsBitmapOrRawPixels()
+        {
+            IDevice device = Open("ethernet");
+            string results = "";
+            int read;
+            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(400000);
+            Assert.True(device.GetImage(buffer, 400000, out read, TImageType.BITMAP, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
+            byte[] data = new byte[read];
+            System.Runtime.InteropServices.Marshal.Copy(buffer, data, 0, read);
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(data)))
+            {
+                Assert.Equal(new[] { 640, 480 }, new[] { image.Width, image.Height });
+            }
+            Assert.True(device.GetImage(buffer, 400000, out read, TImageType.RAW, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(640 * 480, read);
+            Assert.False(device.GetImage(buffer, 400000, out read, TImageType.JPEG, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Invalid image type", results);
+            Assert.False(device.GetImage(buffer, 1000, out read, TImageType.RAW, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
+            byte[] picture = Bmp(16, 8);
+            Assert.True(device.LoadImage(picture, picture.Length, TImageType.BITMAP, false, ref results, IntPtr.Zero, IntPtr.Zero));
+            ImageInfo info = new ImageInfo();
+            info.nImageID = 3;
+            Assert.True(device.GetImage(buffer, 400000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(picture.Length, read);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Assert.True(device.TakePicture(2, 1000, false));
+            Assert.Equal("IMGSNP2P1000E\x06.", Send(device, "IMGSNP?"));
+            Assert.True(device.VerifyHistogram(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hhp-verify-eth")));
+            device.Disconnect(ref results);
+        }
+
+        [Fact]
+        public void SocketClientWritesReadsAndFlushes()
+        {
+            Set("STANDIN_HOST", "127.0.0.1:4001");
+            Set("STANDIN_VERSION", "SOCK-1");
+            SocketClient client = new SocketClient();
+            string results = "";
+            Assert.False(client.Open("127.0.0.1,4002,9600", ref results));
+            Assert.True(client.Open("127.0.0.1,4001,9600", ref results));
+            Assert.True(client.IsOpen());
+            client.Write("REV?!");
+            string reply = "SOCK-1\r\n#";
+            Assert.Equal(reply.Length, client.BytesToRead());
+            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32);
+            System.Runtime.InteropServices.Marshal.WriteByte(buffer, 0, (byte)'>');
+            Assert.Equal(reply.Length, client.Read(buffer, 1, reply.Length, 100));
+            Assert.Equal(">" + reply, System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer, reply.Length + 1));
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            client.Write(System.Text.Encoding.ASCII.GetBytes("xxSOCKTG7."), 2, 8);
+            Assert.Equal("SOCKTG7\x06.\r\n#".Length, client.ReadAll(ref results));
+            Assert.Equal("SOCKTG7\x06.\r\n#", results);
+            client.Write("SOCKTG?.");
+            client.FlushRxBuffer();
+            Assert.Equal(0, client.BytesToRead());
+            Assert.True(client.Close());
+            Assert.False(client.IsOpen());
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace MelleRen
 
             // The incoming value of sResults selects the query: "vision" sends the REVVCS menu
             // command and keeps only nLen bytes, while any other value uses the firmware-version
-            // call and converts the whole 200-byte buffer.
+            // call and keeps the text before the NULs.
             if (sResults == "vision")
             {
                 int nLen;
@@ -147,7 +147,7 @@ namespace MelleRen
                 nResult = JdkSdkGetFirmwareVersionCommand(psFirmwareVersion, 200, 2000);
                 if (nResult == 1)
                 {
-                    sResults = CISCPProtocol.byteToAscii(ref psFirmwareVersion, 0, psFirmwareVersion.Length);
+                    sResults = CISCPProtocol.byteToAscii(ref psFirmwareVersion, 0, psFirmwareVersion.Length).TrimEnd('\0');
                     dTimer.Enabled = true;
                     return true;
                 }
@@ -222,8 +222,7 @@ namespace MelleRen
 
         /// <summary>
         /// Sends a menu command. A return code of 1 means success, and any other code is treated as
-        /// failure. On success the whole response buffer, not just nResultLen bytes, is converted
-        /// to text. If an exception is thrown, the timer stays disabled because the catch block
+        /// failure. The nResultLen bytes of the reply are converted to text. If an exception is thrown, the timer stays disabled because the catch block
         /// does not re-enable it.
         /// </summary>
         public bool SendCommand(string sCommand, int nTimeoutInMs, ref string sResults)
@@ -236,7 +235,7 @@ namespace MelleRen
                 int nResult = JdkSdkSendMenuCommand(CHHPProtocol.ConvertStringToByteArray(sCommand, true), nTimeoutInMs, pResultBuffer, pResultBuffer.Length, out nResultLen);
                 if (nResult == 1)
                 {
-                    sResults = CISCPProtocol.byteToAscii(ref pResultBuffer, 0, pResultBuffer.Length);
+                    sResults = CISCPProtocol.byteToAscii(ref pResultBuffer, 0, nResultLen);
                     dTimer.Enabled = true;
                     return true;
                 }
@@ -246,7 +245,7 @@ namespace MelleRen
                     // this test depends on that length and not on what the device returned.
                     if (pResultBuffer.Length > 0)
                     {
-                        sResults = "fail: " + CISCPProtocol.byteToAscii(ref pResultBuffer, 0, pResultBuffer.Length);
+                        sResults = "fail: " + CISCPProtocol.byteToAscii(ref pResultBuffer, 0, nResultLen);
                     }
                     else
                     {
@@ -1119,7 +1118,7 @@ namespace MelleRen
                 {
                     strTerminator = ".";
                 }
-                bResult = SendCommand("IMGMAXX?IMGMAXY?.", 1000, ref strResults);
+                bResult = SendCommand("IMGMXX?;IMGMXY?.", 1000, ref strResults);
                 if (bResult)
                 {
                     string[] results = strResults.Split(new char[] { ';', '.', '!' });

@@ -212,10 +212,10 @@ namespace MelleRen
                     }
                     else
                     {
-                        // The data passes through a temp buffer and is copied to dataPtr from its
-                        // start. nOffset does not move the destination.
+                        // The data passes through a temp buffer and lands nOffset bytes after
+                        // dataPtr.
                         Array.Copy(szBuf, 0, tempBuf, nOffset, nRetCount);
-                        Marshal.Copy(tempBuf, nOffset, dataPtr, nRetCount);
+                        Marshal.Copy(tempBuf, nOffset, dataPtr + nOffset, nRetCount);
                     }
                 }
                 return nRetCount;
