@@ -451,5 +451,26 @@ namespace MelleRen.Tests
             Assert.Equal("JIN-EVT", results);
             jin.Disconnect(ref results);
         }
+
+        [Theory]
+        [InlineData("1300g")]
+        [InlineData("G6")]
+        public void FlashToolLoadsFirmwareAndReconnects(string kind)
+        {
+            Set("STANDIN_PORT", "7");
+            Set("STANDIN_VERSION", "before-" + kind);
+            IDevice device = kind == "G6" ? new CG6Device() : (IDevice)new CHHP1300gDevice();
+            string results = "", missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "no-such-fw.bin");
+            Assert.False(device.FlashDevice("COM7", missing, true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Not connected!", results);
+            Connected(device, "COM7,115200,NONE,8,1");
+            Assert.True(device.FlashDevice("COM7", Firmware(kind + "-2.0.bin", "firmware"), true, ref results, Range(), Pos()));
+            Assert.Equal("Flash succeed", results);
+            Assert.Equal(100, mPositions[mPositions.Count - 1]);
+            Assert.Equal(kind + "-2.0", Version(device));
+            Assert.False(device.FlashDevice("COM7", missing, true, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Flash failed", results);
+            device.Disconnect(ref results);
+        }
     }
 }
