@@ -113,8 +113,11 @@ namespace MelleRen.Tests
             var got = new System.Threading.ManualResetEvent(false);
             string data = "";
             MelleRenEventHandler handler = delegate(string s) { data += s; got.Set(); };
-            device.DataReceived += handler;
             Assert.True(device.Trigger());
+            Assert.True(device.EnableDataReceived(0));
+            device.DataReceived += handler;
+            Assert.False(got.WaitOne(500));
+            Assert.True(device.EnableDataReceived(1));
             Assert.True(got.WaitOne(3000));
             Assert.Equal("EVT-42", data);
             device.DataReceived -= handler;
