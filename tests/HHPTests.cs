@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 using MelleRen;
 using Xunit;
 
@@ -32,13 +35,13 @@ namespace MelleRen.Tests
         private IntPtr Range()
         {
             mSetRange = delegate(int lower, int upper) { mPositions.Clear(); };
-            return System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(mSetRange);
+            return Marshal.GetFunctionPointerForDelegate(mSetRange);
         }
 
         private IntPtr Pos()
         {
             mSetPos = delegate(int pos) { mPositions.Add(pos); };
-            return System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(mSetPos);
+            return Marshal.GetFunctionPointerForDelegate(mSetPos);
         }
 
         private static IDevice Open(string kind)
@@ -110,7 +113,7 @@ namespace MelleRen.Tests
         {
             Set("STANDIN_LABEL", "EVT-42");
             IDevice device = Open(kind);
-            var got = new System.Threading.ManualResetEvent(false);
+            var got = new ManualResetEvent(false);
             string data = "";
             MelleRenEventHandler handler = delegate(string s) { data += s; got.Set(); };
             Assert.True(device.Trigger());
@@ -125,14 +128,14 @@ namespace MelleRen.Tests
 
             Assert.True(device.Trigger());
             Assert.Equal(6, device.BytesToRead());
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(16);
-            System.Runtime.InteropServices.Marshal.WriteByte(buffer, 0, (byte)'>');
+            IntPtr buffer = Marshal.AllocHGlobal(16);
+            Marshal.WriteByte(buffer, 0, (byte)'>');
             Assert.Equal(6, device.ReadBytesFromDevice(buffer, 1, 6, 100));
-            Assert.Equal(">EVT-42", System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer, 7));
+            Assert.Equal(">EVT-42", Marshal.PtrToStringAnsi(buffer, 7));
             Assert.True(device.Trigger());
             device.FlushBuffer();
             Assert.Equal(0, device.BytesToRead());
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Marshal.FreeHGlobal(buffer);
             device.Disconnect(ref data);
         }
 
@@ -252,7 +255,7 @@ namespace MelleRen.Tests
         private static byte[] Bmp(int width, int height)
         {
             using (var bitmap = new System.Drawing.Bitmap(width, height))
-            using (var stream = new System.IO.MemoryStream())
+            using (var stream = new MemoryStream())
             {
                 bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
                 return stream.ToArray();
@@ -273,11 +276,11 @@ namespace MelleRen.Tests
                 Assert.True(device.GetImage(ref image, TImageType.BITMAP, false, -2, Range(), Pos()));
                 Assert.Equal(new[] { width, height }, new[] { image.Width, image.Height });
                 Assert.Equal(100, mPositions[mPositions.Count - 1]);
-                IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(400000);
+                IntPtr buffer = Marshal.AllocHGlobal(400000);
                 Assert.True(((CHHPProtocol)device).GetImage(buffer, 400000, out read, TImageType.BITMAP, "IMGSHP\\x1b.", ref results, IntPtr.Zero, IntPtr.Zero));
                 Assert.Equal(14 + 40 + 1024 + 320 * 240, read);
                 Assert.False(device.GetImage(buffer, 1000, out read, TImageType.BITMAP, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+                Marshal.FreeHGlobal(buffer);
             }
             finally
             {
@@ -290,17 +293,17 @@ namespace MelleRen.Tests
             Assert.Equal(16, image.Width);
             Assert.True(device.TakePicture(2, 1000, true));
             Assert.Equal("IMGSNP2P1000E1L\x06.", Send(device, "IMGSNP?"));
-            string prefix = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hhp-verify");
+            string prefix = Path.Combine(Path.GetTempPath(), "hhp-verify");
             Assert.True(device.VerifyHistogram(prefix));
-            Assert.True(System.IO.File.Exists(prefix + ".bmp"));
+            Assert.True(File.Exists(prefix + ".bmp"));
             device.Disconnect(ref results);
         }
 
         [Fact]
         public void SerialImageInViewIsTheFileGivenOrFails()
         {
-            string path = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllBytes(path, Bmp(24, 12));
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, Bmp(24, 12));
             Set("STANDIN_IMAGE", path);
             IDevice device = Open("serial");
             ImageInfo info = new ImageInfo();
@@ -308,19 +311,19 @@ namespace MelleRen.Tests
             info.nImageID = -1;
             string results = "";
             int read;
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(100000);
+            IntPtr buffer = Marshal.AllocHGlobal(100000);
             Assert.True(device.GetImage(buffer, 100000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
-            Assert.Equal(new System.IO.FileInfo(path).Length, read);
-            System.IO.File.Delete(path);
+            Assert.Equal(new FileInfo(path).Length, read);
+            File.Delete(path);
             Assert.False(device.GetImage(buffer, 100000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Marshal.FreeHGlobal(buffer);
             device.Disconnect(ref results);
         }
 
         private static string Firmware(string name, string text)
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name);
-            System.IO.File.WriteAllText(path, text);
+            string path = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllText(path, text);
             return path;
         }
 
@@ -338,7 +341,7 @@ namespace MelleRen.Tests
         {
             Set("STANDIN_VERSION", "before-flash-" + kind);
             IDevice device = Open(kind);
-            string results = "", missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "no-such-fw.bin");
+            string results = "", missing = Path.Combine(Path.GetTempPath(), "no-such-fw.bin");
             Assert.True(device.FlashDevice("COM5", Firmware("IT5080-5.1-" + kind + ".bin", "firmware"), true, ref results, Range(), Pos()));
             Assert.Equal(new[] { 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 }, mPositions);
             Assert.Equal("IT5080-5.1-" + kind, Version(device));
@@ -363,11 +366,11 @@ namespace MelleRen.Tests
             IDevice device = Open("ethernet");
             string results = "";
             int read;
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(400000);
+            IntPtr buffer = Marshal.AllocHGlobal(400000);
             Assert.True(device.GetImage(buffer, 400000, out read, TImageType.BITMAP, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
             byte[] data = new byte[read];
-            System.Runtime.InteropServices.Marshal.Copy(buffer, data, 0, read);
-            using (System.Drawing.Image image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(data)))
+            Marshal.Copy(buffer, data, 0, read);
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(new MemoryStream(data)))
             {
                 Assert.Equal(new[] { 640, 480 }, new[] { image.Width, image.Height });
             }
@@ -382,10 +385,10 @@ namespace MelleRen.Tests
             info.nImageID = 3;
             Assert.True(device.GetImage(buffer, 400000, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal(picture.Length, read);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Marshal.FreeHGlobal(buffer);
             Assert.True(device.TakePicture(2, 1000, false));
             Assert.Equal("IMGSNP2P1000E\x06.", Send(device, "IMGSNP?"));
-            Assert.True(device.VerifyHistogram(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hhp-verify-eth")));
+            Assert.True(device.VerifyHistogram(Path.Combine(Path.GetTempPath(), "hhp-verify-eth")));
             device.Disconnect(ref results);
         }
 
@@ -402,11 +405,11 @@ namespace MelleRen.Tests
             client.Write("REV?!");
             string reply = "SOCK-1\r\n#";
             Assert.Equal(reply.Length, client.BytesToRead());
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(32);
-            System.Runtime.InteropServices.Marshal.WriteByte(buffer, 0, (byte)'>');
+            IntPtr buffer = Marshal.AllocHGlobal(32);
+            Marshal.WriteByte(buffer, 0, (byte)'>');
             Assert.Equal(reply.Length, client.Read(buffer, 1, reply.Length, 100));
-            Assert.Equal(">" + reply, System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer, reply.Length + 1));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Assert.Equal(">" + reply, Marshal.PtrToStringAnsi(buffer, reply.Length + 1));
+            Marshal.FreeHGlobal(buffer);
             client.Write(System.Text.Encoding.ASCII.GetBytes("xxSOCKTG7."), 2, 8);
             Assert.Equal("SOCKTG7\x06.\r\n#".Length, client.ReadAll(ref results));
             Assert.Equal("SOCKTG7\x06.\r\n#", results);
@@ -437,7 +440,7 @@ namespace MelleRen.Tests
             string s19 = Firmware("jin.S19", "S00A0000" + name + "00\nS1070000AABBCCDD00\nS9030000FC\n");
             Assert.True(jin.FlashDevice("COM5", s19, true, ref results, Range(), Pos()));
             Assert.Equal("Flash success", results);
-            Assert.Equal((int)new System.IO.FileInfo(s19).Length, mPositions[mPositions.Count - 1]);
+            Assert.Equal((int)new FileInfo(s19).Length, mPositions[mPositions.Count - 1]);
             Assert.Equal("JIN-7.2", Version(jin));
             Assert.False(jin.FlashDevice("COM5", s19, true, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal("Device not in boot mode", results);
@@ -447,7 +450,7 @@ namespace MelleRen.Tests
 
             jin.Disconnect(ref results);
             Connected(jin, "COM5,115200,NONE,8,1");
-            var got = new System.Threading.ManualResetEvent(false);
+            var got = new ManualResetEvent(false);
             jin.DataReceived += delegate(string data) { results = data; got.Set(); };
             Assert.True(jin.Trigger());
             Assert.True(got.WaitOne(3000));
@@ -463,7 +466,7 @@ namespace MelleRen.Tests
             Set("STANDIN_PORT", "7");
             Set("STANDIN_VERSION", "before-" + kind);
             IDevice device = kind == "G6" ? new CG6Device() : (IDevice)new CHHP1300gDevice();
-            string results = "", missing = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "no-such-fw.bin");
+            string results = "", missing = Path.Combine(Path.GetTempPath(), "no-such-fw.bin");
             Assert.False(device.FlashDevice("COM7", missing, true, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal("Not connected!", results);
             Connected(device, "COM7,115200,NONE,8,1");

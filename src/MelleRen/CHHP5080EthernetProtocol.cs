@@ -222,8 +222,8 @@ namespace MelleRen
 
         /// <summary>
         /// Sends a menu command. A return code of 1 means success, and any other code is treated as
-        /// failure. The nResultLen bytes of the reply are converted to text. If an exception is thrown, the timer stays disabled because the catch block
-        /// does not re-enable it.
+        /// failure. The nResultLen bytes of the reply are converted to text. If an exception is
+        /// thrown, the timer stays disabled because the catch block does not re-enable it.
         /// </summary>
         public bool SendCommand(string sCommand, int nTimeoutInMs, ref string sResults)
         {
