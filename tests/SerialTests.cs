@@ -253,6 +253,22 @@ namespace MelleRen.Tests
         }
 
         [Fact]
+        public void G6SecurityFirmwareIsWrittenToTheDevice()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[3000]);
+            string results = "";
+            using (new StandInDevice(7, "g6secure"))
+            {
+                Assert.True(new CG6Device().LoadSecurityFirmware("7", file, ref results, IntPtr.Zero, IntPtr.Zero), results);
+                Assert.StartsWith("Flash success.", results);
+                Assert.False(new CG6Device().LoadSecurityFirmware("7", file + ".none", ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.Contains("LoadSecurityFirmware Exception", results);
+            }
+            Assert.False(new CG6Device().LoadSecurityFirmware("8", file, ref results, IntPtr.Zero, IntPtr.Zero));
+        }
+
+        [Fact]
         public void ConnectToAPortWithoutDeviceFails()
         {
             string results = "";
