@@ -77,6 +77,8 @@ namespace MelleRen.Tests
                 Assert.True(device.Connect(Port, ref results), results);
                 Assert.True(device.GetVersion(ref results));
                 Assert.Equal("1.00\r", results);
+                Assert.True(device.SendBytesToDevice("#revsoft\\0d", 2000, ref results));
+                Assert.Equal("1.00\r", results);
                 Assert.True(device.SendCommand("BEEP1.", 2000, ref results));
                 Assert.Equal("\x06", results);
                 Assert.True(device.LoadCustomDefaultCmd("VOL3.,TONE2!", IntPtr.Zero, IntPtr.Zero));
