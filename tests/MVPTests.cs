@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using MelleRen;
 using Xunit;
@@ -22,6 +25,23 @@ namespace MelleRen.Tests
             {
                 Environment.SetEnvironmentVariable(name, null);
             }
+        }
+
+        private readonly List<int> positions = new List<int>();
+        private SetPos setPos;
+
+        /// <summary>A progress callback recording each position.</summary>
+        private IntPtr Progress()
+        {
+            setPos = n => positions.Add(n);
+            return Marshal.GetFunctionPointerForDelegate(setPos);
+        }
+
+        private static T Connected<T>(T device, string settings) where T : IDevice
+        {
+            string r = "";
+            Assert.True(device.Connect(settings, ref r), r);
+            return device;
         }
 
         private static string WaitForData(Func<bool> trigger, Action<MelleRenEventHandler> subscribe)
@@ -109,11 +129,185 @@ namespace MelleRen.Tests
             device.FlushBuffer();
             Assert.True(device.Trigger());
             Assert.Equal(5, device.BytesToRead());
-            IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(16);
+            IntPtr buffer = Marshal.AllocHGlobal(16);
             Assert.Equal(5, device.ReadBytesFromDevice(buffer, 0, 16, 100));
-            Assert.Equal("RAW-7", System.Runtime.InteropServices.Marshal.PtrToStringAnsi(buffer, 5));
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            Assert.Equal("RAW-7", Marshal.PtrToStringAnsi(buffer, 5));
+            Marshal.FreeHGlobal(buffer);
             Assert.True(device.DisconnectFromDevice(ref r));
+        }
+    
+
+        [Fact]
+        public void SerialImagesComeAtTheReportedSizeAndUploadsComeBack()
+        {
+            CJADAKMVPSerialDevice device = Connected(new CJADAKMVPSerialDevice(), "COM1,115200,NONE,8,1");
+            string r = "";
+            int width = 0, height = 0;
+            try
+            {
+                Assert.True(device.SendCommand("IMGMAXX 320.;IMGMAXY 240.", 500, ref r));
+                Assert.True(device.GetImageSize(ref width, ref height));
+                Assert.Equal(new[] { 320, 240 }, new[] { width, height });
+                Image image = null;
+                Assert.True(device.GetImage(ref image, TImageType.BITMAP, false, -1, IntPtr.Zero, Progress()));
+                Assert.Equal(new Size(320, 240), image.Size);
+                Assert.Equal(100, positions[positions.Count - 1]);
+
+                IntPtr buffer = Marshal.AllocHGlobal(400000);
+                int n;
+                Assert.True(device.GetImage(buffer, 400000, out n, TImageType.BITMAP, "IMGSHP", ref r, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(new Size(320, 240), Image.FromStream(new MemoryStream(Copy(buffer, n))).Size);
+                Assert.False(device.GetImage(buffer, 1000, out n, TImageType.BITMAP, false, -1, ref r, IntPtr.Zero, IntPtr.Zero));
+                Assert.False(device.GetImage(buffer, 400000, out n, TImageType.TIFF, false, -1, ref r, IntPtr.Zero, IntPtr.Zero));
+
+                byte[] upload = File.ReadAllBytes(Write("upload.jpg", 3000));
+                Assert.True(device.LoadImage(upload, upload.Length, TImageType.JPEG, false, ref r, IntPtr.Zero, IntPtr.Zero));
+                Assert.True(device.GetImage(buffer, 400000, out n, TImageType.JPEG, false, 1, ref r, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(upload, Copy(buffer, n));
+                Assert.True(device.LoadImage(upload, 100, TImageType.BITMAP, true, ref r, IntPtr.Zero, IntPtr.Zero));
+                ImageInfo info = new ImageInfo();
+                info.nImageID = 2;
+                info.nFormat = ImageFormat.JDK_JPEG;
+                Assert.True(device.GetImage(buffer, 400000, out n, ref info, ref r, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(100, n);
+                Marshal.FreeHGlobal(buffer);
+
+                Assert.True(device.TakePicture(2, 700, true));
+                Assert.True(device.SendCommand("IMGSNAP?", 500, ref r));
+                Assert.Equal("#P=2 E=700 L=1\r\n", r);
+                string prefix = Path.Combine(Path.GetTempPath(), "mvp-histogram");
+                Assert.True(device.VerifyHistogram(prefix));
+                Assert.True(File.Exists(prefix + ".bmp"));
+            }
+            finally
+            {
+                device.SendCommand("IMGMAXX 640.;IMGMAXY 480.", 500, ref r);
+            }
+        }
+
+        [Fact]
+        public void SerialWindowsReadBackAsSet()
+        {
+            CJADAKMVPSerialDevice device = Connected(new CJADAKMVPSerialDevice(), "COM1,115200,NONE,8,1");
+            int mode = 0, left = 0, top = 0, right = 0, bottom = 0, window = 0;
+            Assert.True(device.SetupBarcodeWindow(2, 10, 20, 300, 400, true));
+            Assert.True(device.GetBarcodeWindow(ref mode, ref left, ref top, ref right, ref bottom, true));
+            Assert.Equal(new[] { 2, 10, 20, 300, 400 }, new[] { mode, left, top, right, bottom });
+            Assert.True(device.SetupExposureWindow(1, 50, 60, 250, 160, false));
+            Assert.True(device.GetExposureWindow(ref window, ref left, ref top, ref right, ref bottom, false));
+            Assert.Equal(new[] { 1, 50, 60, 250, 160 }, new[] { window, left, top, right, bottom });
+            Assert.True(device.SetupExposureWindow(1, 0, 0, 641, 100, false));
+            Assert.True(device.GetExposureWindow(ref window, ref left, ref top, ref right, ref bottom, false));
+            Assert.Equal(250, right);
+            Assert.True(device.SetupBarcodeWindow(3, 1, 2, 3, 4));
+            Assert.False(device.SetupBarcodeWindow(5, 1, 2, 3, 4));
+
+            string scenes = "";
+            Assert.True(device.SetupScenarioWindows(1, 100, 80, 0, 0, 2, 3, 5, 5, true));
+            Assert.True(device.GetScenarioWindows(ref scenes));
+            Assert.Equal("1N 100W 80H 0L 0T 2R 3C 5X 5Y 1E\r\n#", scenes);
+
+            int[] roi = { 0, 0, 640, 480 };
+            int[][] features = { new[] { 1, 2, 3, 4, 5, -1 } };
+            Assert.True(device.SendTubeLibraryToImager(ref roi, 1, ref features, new[] { "RED" }, 900, 300, 4));
+            Assert.True(device.SendCommand("JTIN00?", 500, ref scenes));
+            Assert.Equal("#RED\r\n", scenes);
+            Assert.True(device.SendCommand("JTINUM?", 500, ref scenes));
+            Assert.Equal("#1\r\n", scenes);
+        }
+
+        /// <summary>Flashes a file named after the new version and reads the version back.</summary>
+        private void FlashAndCheck(IDevice device, string settings, string file)
+        {
+            string r = "";
+            positions.Clear();
+            Assert.True(device.FlashDevice("", Write(file, 5000), false, ref r, IntPtr.Zero, Progress()), r);
+            Assert.Equal(100, positions[positions.Count - 1]);
+            Assert.True(device.Connect(settings, ref r), r);
+            Assert.True(device.GetVersion(ref r));
+            Assert.Equal("#" + Path.GetFileNameWithoutExtension(file) + "\r\n", r);
+        }
+
+        [Theory]
+        [InlineData(TDeviceType.RenmelioRFIDDevice, "rfid-2.1.s19")]
+        [InlineData(TDeviceType.ED40_MVPDevice, "ed40-3.0.ldr")]
+        [InlineData(TDeviceType.HS2_Device, "hs2-1.7.s19")]
+        public void SerialFlashLoadsTheFileAndChangesTheVersion(TDeviceType type, string file)
+        {
+            IDevice device = type == TDeviceType.RenmelioRFIDDevice ? new CRenmelioRFIDDevice()
+                : type == TDeviceType.ED40_MVPDevice ? (IDevice)new CED40MVPDevice() : new CHS2Device();
+            FlashAndCheck(Connected(device, "COM1,115200,NONE,8,1"), "COM1,115200,NONE,8,1", file);
+        }
+
+        [Fact]
+        public void FlashFailsOnAMissingFileOrWithoutALink()
+        {
+            string r = "";
+            CJADAKMVPSerialDevice device = Connected(new CJADAKMVPSerialDevice(), "COM1,115200,NONE,8,1");
+            Assert.False(device.FlashDevice("", Path.Combine(Path.GetTempPath(), "none.s19"), false, ref r, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Flash failed", r);
+            Assert.False(new CRenmelioDevice().FlashDevice("", Write("cf.s19", 10), false, ref r, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Not connected", r);
+            Assert.False(new CED40MVPDevice().FlashDevice("", Write("ed40.hex", 10), false, ref r, IntPtr.Zero, IntPtr.Zero));
+            CHS2Base hs2Base = Connected(new CHS2Base(), "COM1,115200,NONE,8,1");
+            Assert.False(hs2Base.FlashDevice("", Write("base.hex", 10), false, ref r, IntPtr.Zero, IntPtr.Zero));
+            Assert.False(hs2Base.FlashDevice("", Path.Combine(Path.GetTempPath(), "none.s19"), false, ref r, IntPtr.Zero, IntPtr.Zero));
+        }
+
+        [Fact]
+        public void HS2BaseEntersBootModeFindsItsPortByNameAndFlashes()
+        {
+            Env("STANDIN_PORT", "5");
+            string r = "";
+            CHS2Base hs2Base = Connected(new CHS2Base(), "COM5,115200,NONE,8,1");
+            Assert.True(hs2Base.SendBytesToDevice("#BASEREV\r", 1000, ref r));
+            Assert.NotEqual("\r-\r", r);
+            // In its loader the base answers on another port, found by its name.
+            Env("STANDIN_PORT", "6");
+            FlashAndCheck(hs2Base, "COM6,115200,NONE,8,1", "base-4.2.s19");
+
+            // A base left in its loader: BASEREV answers "\r-\r", and the probe of REVSOFT finds
+            // the loader, so the flash goes straight to the load.
+            Assert.True(hs2Base.SendBytesToDevice("#BASDNLD\r", 0, ref r));
+            Assert.True(hs2Base.SendBytesToDevice("#BASEREV\r", 1000, ref r));
+            Assert.Equal("\r-\r", r);
+            hs2Base = Connected(new CHS2Base(), "COM6,115200,NONE,8,1");
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            FlashAndCheck(hs2Base, "COM6,115200,NONE,8,1", "base-4.3.s19");
+            Assert.InRange(watch.ElapsedMilliseconds, 10000, 14000);
+        }
+
+        [Fact]
+        public void HS2DeviceWakesTheDeviceBeforeEachCommand()
+        {
+            string r = "";
+            CHS2Device device = Connected(new CHS2Device(), "COM1,115200,NONE,8,1");
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.True(device.SendCommand("EXPTIME 50.", 500, ref r));
+            Assert.True(device.SendCommand("EXPTIME?", 500, ref r));
+            Assert.Equal("#50\r\n", r);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+            Assert.Equal(0, device.BytesToRead());
+        }
+
+        private static byte[] Copy(IntPtr buffer, int n)
+        {
+            byte[] bytes = new byte[n];
+            Marshal.Copy(buffer, bytes, 0, n);
+            return bytes;
+        }
+
+        /// <summary>A temporary file of the given name and size; its bytes follow from the size.</summary>
+        private static string Write(string name, int size)
+        {
+            string path = Path.Combine(Path.GetTempPath(), name);
+            byte[] bytes = new byte[size];
+            for (int i = 0; i < size; i++)
+            {
+                bytes[i] = (byte)(i * 7);
+            }
+            File.WriteAllBytes(path, bytes);
+            return path;
         }
     }
 }

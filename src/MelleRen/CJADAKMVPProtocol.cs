@@ -1794,23 +1794,22 @@ namespace MelleRen
                 if (bSucceed)
                 {
                     GetImageSize(ref nImageWidth, ref nImageHeight);
-                    // This decrements the cached size fields themselves. Each call leaves the
-                    // cache one smaller, and the next GetImageSize call restores it.
-                    nImageWidth--;
-                    nImageHeight--;
+                    // The last column and row; the cached size itself stays as read.
+                    int nMaxX = nImageWidth - 1;
+                    int nMaxY = nImageHeight - 1;
                     // interesting: write the defualt values then set the ones we have.
-                    if ((nImageWidth > 0) || (nImageHeight > 0))
+                    if ((nMaxX > 0) || (nMaxY > 0))
                     {
                         strUpdateRegisters = "WINDECL 0" + strWrtAccessFlag;
                         SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
 
-                        strUpdateRegisters = "WINDECR " + nImageWidth + strWrtAccessFlag;
+                        strUpdateRegisters = "WINDECR " + nMaxX + strWrtAccessFlag;
                         SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
 
                         strUpdateRegisters = "WINDECT 0" + strWrtAccessFlag;
                         SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
 
-                        strUpdateRegisters = "WINDECB " + nImageHeight + strWrtAccessFlag;
+                        strUpdateRegisters = "WINDECB " + nMaxY + strWrtAccessFlag;
                         SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
                     }
 
