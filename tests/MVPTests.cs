@@ -54,54 +54,83 @@ namespace MelleRen.Tests
             return data;
         }
 
-        [Fact]
-        public void SerialConnectsReadsVersionTriggersAndSendsCommands()
+        private static IDevice Create(string transport)
         {
-            Env("STANDIN_PORT", "7");
-            Env("STANDIN_BAUD", "115200");
+            switch (transport)
+            {
+                case "serial": return new CJADAKMVPSerialDevice();
+                case "socket": return new CMVPEthernetDevice();
+                case "secureSerial": return new CJADAKMVPSecureProtocol(TDeviceType.FENDELIX_MVPSecureSerialDevice);
+                default: return new CJADAKMVPSecureEthernet(TDeviceType.FENDELIX_MVPSecureSocketDevice);
+            }
+        }
+
+        private static string Settings(string transport)
+        {
+            return transport.EndsWith("ocket") ? "127.0.0.1,23" : "COM1,115200,NONE,8,1";
+        }
+
+        /// <summary>The answer to a query in the transport's reply form.</summary>
+        private static string Reply(string transport, string value)
+        {
+            return (transport.StartsWith("secure") ? " " : "#") + value + "\r\n";
+        }
+
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("socket")]
+        [InlineData("secureSerial")]
+        [InlineData("secureSocket")]
+        public void ConnectsReadsVersionTriggersAndSendsCommands(string transport)
+        {
             Env("STANDIN_VERSION", "2.50");
             Env("STANDIN_LABEL", "MVP-0042");
-            CJADAKMVPSerialDevice device = new CJADAKMVPSerialDevice();
+            IDevice device = Connected(Create(transport), Settings(transport));
             string r = "";
-            Assert.False(device.Connect("COM3,115200,NONE,8,1", ref r));
-            Assert.False(device.Connect("COM7,9600,NONE,8,1", ref r));
-            Assert.True(device.Connect("COM7,115200,NONE,8,1", ref r));
-            Assert.Equal("Opened:COM7 115200 NONE 8 1", r);
-
-            r = "";
             Assert.True(device.GetVersion(ref r));
-            Assert.Equal("#2.50\r\n", r);
+            Assert.Equal(Reply(transport, "2.50"), r);
             r = "vision";
             Assert.True(device.GetVersion(ref r));
-            Assert.Equal("#2.50\r\n", r);
+            Assert.Equal(transport.EndsWith("ocket") ? "" : Reply(transport, "2.50"), r);
 
             Assert.True(device.TriggerAndWait(1000, ref r));
             Assert.Equal("MVP-0042", r);
             device.FlushBuffer();
+            Assert.True(device.Trigger());
+            Assert.Equal(8, device.BytesToRead());
+            IntPtr buffer = Marshal.AllocHGlobal(16);
+            Assert.Equal(8, device.ReadBytesFromDevice(buffer, 0, 16, 100));
+            Assert.Equal("MVP-0042", Marshal.PtrToStringAnsi(buffer, 8));
+            Marshal.FreeHGlobal(buffer);
             Assert.Equal("MVP-0042", WaitForData(device.Trigger, h => device.DataReceived += h));
             Assert.True(device.UnTrigger());
 
             Assert.True(device.SendCommand("EXPTIME 1200.", 500, ref r));
             Assert.True(device.SendCommand("EXPTIME?", 500, ref r));
-            Assert.Equal("#1200\r\n", r);
+            Assert.Equal(Reply(transport, "1200"), r);
             Assert.True(device.SendBytesToDevice("#EXPTIME ?\r", 500, ref r));
             Assert.Equal("1200\r\n#", r);
             Assert.True(device.SendBytesToDevice("#EXPTIME 900.\r", 0, ref r));
             Assert.True(device.GetAllSettings(ref r));
             Assert.Contains("EXPTIME 900", r);
 
+            Env("STANDIN_LABEL", "");
+            Assert.False(device.TriggerAndWait(500, ref r));
             Assert.True(device.Disconnect(ref r));
             Assert.False(device.SendCommand("EXPTIME?", 500, ref r));
-            Assert.False(device.TriggerAndWait(1000, ref r));
         }
 
-        [Fact]
-        public void SerialAutoConnectAndAutoBaudFindPortAndBaud()
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("secureSerial")]
+        public void SerialConnectFailsWhereNoDeviceAnswersAndAutoConnectFindsIt(string transport)
         {
             Env("STANDIN_PORT", "4");
             Env("STANDIN_BAUD", "38400");
-            CJADAKMVPSerialDevice device = new CJADAKMVPSerialDevice();
+            IDevice device = Create(transport);
             string r = "";
+            Assert.False(device.Connect("COM3,38400,NONE,8,1", ref r));
+            Assert.False(device.Connect("COM4,9600,NONE,8,1", ref r));
             TAutoConnectState state;
             int calls = 0;
             do
@@ -114,33 +143,44 @@ namespace MelleRen.Tests
             Assert.Equal("Opened:COM4 38400 NONE 8 1", r);
             Assert.Equal(8 * 2 * 5 * 2 + 6, calls);
 
-            device = new CJADAKMVPSerialDevice();
-            while ((state = device.AutoBaud("COM4", ref r)) == TAutoConnectState.AUTOCONNECT_TRYAGAIN)
+            Func<string, TAutoConnectState> autoBaud = transport == "serial"
+                ? (Func<string, TAutoConnectState>)(p => ((CJADAKMVPProtocol)device).AutoBaud(p, ref r))
+                : p => ((CJADAKMVPSecureProtocol)device).AutoBaud(p, ref r);
+            device = Create(transport);
+            while ((state = autoBaud("COM4")) == TAutoConnectState.AUTOCONNECT_TRYAGAIN)
             {
             }
             Assert.Equal("Opened:COM4 38400 NONE 8 1", r);
-            while ((state = device.AutoBaud("COM2", ref r)) == TAutoConnectState.AUTOCONNECT_TRYAGAIN)
+            while ((state = autoBaud("COM2")) == TAutoConnectState.AUTOCONNECT_TRYAGAIN)
             {
             }
             Assert.Equal(TAutoConnectState.AUTOCONNECT_FAILED, state);
-
-            Assert.True(device.ConnectToDevice("COM4,38400,NONE,8,1", ref r));
-            Env("STANDIN_LABEL", "RAW-7");
-            device.FlushBuffer();
-            Assert.True(device.Trigger());
-            Assert.Equal(5, device.BytesToRead());
-            IntPtr buffer = Marshal.AllocHGlobal(16);
-            Assert.Equal(5, device.ReadBytesFromDevice(buffer, 0, 16, 100));
-            Assert.Equal("RAW-7", Marshal.PtrToStringAnsi(buffer, 5));
-            Marshal.FreeHGlobal(buffer);
-            Assert.True(device.DisconnectFromDevice(ref r));
         }
-    
 
-        [Fact]
-        public void SerialImagesComeAtTheReportedSizeAndUploadsComeBack()
+        [Theory]
+        [InlineData("socket")]
+        [InlineData("secureSocket")]
+        public void SocketFindsTheDeviceAndAutoConnectsToIt(string transport)
         {
-            CJADAKMVPSerialDevice device = Connected(new CJADAKMVPSerialDevice(), "COM1,115200,NONE,8,1");
+            Env("STANDIN_HOST", "127.0.0.1:2101");
+            EthernetIDevice device = (EthernetIDevice)Create(transport);
+            string r = "";
+            Assert.False(device.Connect("127.0.0.1,23", ref r));
+            System.Text.StringBuilder found = new System.Text.StringBuilder(4096);
+            Assert.Equal(1, device.FindDevices(found));
+            Assert.Equal("127.0.0.1@02:00:7F:00:00:01@2101", found.ToString());
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("", ref r));
+            Assert.Equal("127.0.0.1,2101", r);
+        }
+
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("socket")]
+        [InlineData("secureSerial")]
+        [InlineData("secureSocket")]
+        public void ImagesComeAtTheReportedSizeAndUploadsComeBack(string transport)
+        {
+            IDevice device = Connected(Create(transport), Settings(transport));
             string r = "";
             int width = 0, height = 0;
             try
@@ -155,10 +195,13 @@ namespace MelleRen.Tests
 
                 IntPtr buffer = Marshal.AllocHGlobal(400000);
                 int n;
-                Assert.True(device.GetImage(buffer, 400000, out n, TImageType.BITMAP, "IMGSHP", ref r, IntPtr.Zero, IntPtr.Zero));
-                Assert.Equal(new Size(320, 240), Image.FromStream(new MemoryStream(Copy(buffer, n))).Size);
                 Assert.False(device.GetImage(buffer, 1000, out n, TImageType.BITMAP, false, -1, ref r, IntPtr.Zero, IntPtr.Zero));
                 Assert.False(device.GetImage(buffer, 400000, out n, TImageType.TIFF, false, -1, ref r, IntPtr.Zero, IntPtr.Zero));
+                if (transport == "serial")
+                {
+                    Assert.True(((CJADAKMVPProtocol)device).GetImage(buffer, 400000, out n, TImageType.BITMAP, "IMGSHP", ref r, IntPtr.Zero, IntPtr.Zero));
+                    Assert.Equal(new Size(320, 240), Image.FromStream(new MemoryStream(Copy(buffer, n))).Size);
+                }
 
                 byte[] upload = File.ReadAllBytes(Write("upload.jpg", 3000));
                 Assert.True(device.LoadImage(upload, upload.Length, TImageType.JPEG, false, ref r, IntPtr.Zero, IntPtr.Zero));
@@ -174,7 +217,7 @@ namespace MelleRen.Tests
 
                 Assert.True(device.TakePicture(2, 700, true));
                 Assert.True(device.SendCommand("IMGSNAP?", 500, ref r));
-                Assert.Equal("#P=2 E=700 L=1\r\n", r);
+                Assert.Equal(Reply(transport, "P=2 E=700 L=1"), r);
                 string prefix = Path.Combine(Path.GetTempPath(), "mvp-histogram");
                 Assert.True(device.VerifyHistogram(prefix));
                 Assert.True(File.Exists(prefix + ".bmp"));
@@ -185,10 +228,14 @@ namespace MelleRen.Tests
             }
         }
 
-        [Fact]
-        public void SerialWindowsReadBackAsSet()
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("socket")]
+        [InlineData("secureSerial")]
+        [InlineData("secureSocket")]
+        public void WindowsReadBackAsSet(string transport)
         {
-            CJADAKMVPSerialDevice device = Connected(new CJADAKMVPSerialDevice(), "COM1,115200,NONE,8,1");
+            IDevice device = Connected(Create(transport), Settings(transport));
             int mode = 0, left = 0, top = 0, right = 0, bottom = 0, window = 0;
             Assert.True(device.SetupBarcodeWindow(2, 10, 20, 300, 400, true));
             Assert.True(device.GetBarcodeWindow(ref mode, ref left, ref top, ref right, ref bottom, true));
@@ -211,13 +258,13 @@ namespace MelleRen.Tests
             int[][] features = { new[] { 1, 2, 3, 4, 5, -1 } };
             Assert.True(device.SendTubeLibraryToImager(ref roi, 1, ref features, new[] { "RED" }, 900, 300, 4));
             Assert.True(device.SendCommand("JTIN00?", 500, ref scenes));
-            Assert.Equal("#RED\r\n", scenes);
+            Assert.Equal(Reply(transport, "RED"), scenes);
             Assert.True(device.SendCommand("JTINUM?", 500, ref scenes));
-            Assert.Equal("#1\r\n", scenes);
+            Assert.Equal(Reply(transport, "1"), scenes);
         }
 
         /// <summary>Flashes a file named after the new version and reads the version back.</summary>
-        private void FlashAndCheck(IDevice device, string settings, string file)
+        private void FlashAndCheck(IDevice device, string settings, string file, string transport = "serial")
         {
             string r = "";
             positions.Clear();
@@ -225,14 +272,24 @@ namespace MelleRen.Tests
             Assert.Equal(100, positions[positions.Count - 1]);
             Assert.True(device.Connect(settings, ref r), r);
             Assert.True(device.GetVersion(ref r));
-            Assert.Equal("#" + Path.GetFileNameWithoutExtension(file) + "\r\n", r);
+            Assert.Equal(Reply(transport, Path.GetFileNameWithoutExtension(file)), r);
+        }
+
+        [Theory]
+        [InlineData("serial")]
+        [InlineData("socket")]
+        [InlineData("secureSerial")]
+        [InlineData("secureSocket")]
+        public void FlashLoadsTheFileAndChangesTheVersion(string transport)
+        {
+            FlashAndCheck(Connected(Create(transport), Settings(transport)), Settings(transport), "mvp-" + transport + ".s19", transport);
         }
 
         [Theory]
         [InlineData(TDeviceType.RenmelioRFIDDevice, "rfid-2.1.s19")]
         [InlineData(TDeviceType.ED40_MVPDevice, "ed40-3.0.ldr")]
         [InlineData(TDeviceType.HS2_Device, "hs2-1.7.s19")]
-        public void SerialFlashLoadsTheFileAndChangesTheVersion(TDeviceType type, string file)
+        public void EachClassFlashesItsWay(TDeviceType type, string file)
         {
             IDevice device = type == TDeviceType.RenmelioRFIDDevice ? new CRenmelioRFIDDevice()
                 : type == TDeviceType.ED40_MVPDevice ? (IDevice)new CED40MVPDevice() : new CHS2Device();

@@ -349,7 +349,7 @@ namespace MelleRen
                 {
                     string[] strTokens = deviceInfo.ToString().Split(nTokenField);
                     string[] strSubTokens = strTokens[0].Split(nTokenSubField);
-                    if (strSubTokens.Length >= 2)
+                    if (strSubTokens.Length >= 3)
                     {
                         strIP = strSubTokens[0];
                         strPort = strSubTokens[2];

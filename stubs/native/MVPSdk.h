@@ -69,7 +69,7 @@ unsigned char JdkCommCloseSerial(unsigned h) { return 1; }
 
 int JdkSdkMVPDisconnect(unsigned h) { return 1; }
 
-#if MVP_SECURE || !MVP_SOCKET
+#if !MVP_SOCKET
 int JdkSdkMVPIsConnected(unsigned h, int timeout) { return h != 0; }
 #endif
 

@@ -1,0 +1,4 @@
+/* Stand-in, not the maker's code: the MVP SDK over a serial port (secure replies); see MVPSdk.h. */
+#define MVP_SOCKET 0
+#define MVP_SECURE 1
+#include "MVPSdk.h"
