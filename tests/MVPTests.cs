@@ -155,6 +155,14 @@ namespace MelleRen.Tests
             {
             }
             Assert.Equal(TAutoConnectState.AUTOCONNECT_FAILED, state);
+
+            Func<string, bool> connectToDevice = transport == "serial"
+                ? (Func<string, bool>)(p => ((CJADAKMVPProtocol)device).ConnectToDevice(p, ref r))
+                : p => ((CJADAKMVPSecureProtocol)device).ConnectToDevice(p, ref r);
+            Assert.False(connectToDevice("COM3,38400,NONE,8,1"));
+            Assert.True(connectToDevice("COM4,38400,NONE,8,1"));
+            Assert.True(device is CJADAKMVPProtocol ? ((CJADAKMVPProtocol)device).DisconnectFromDevice(ref r)
+                : ((CJADAKMVPSecureProtocol)device).DisconnectFromDevice(ref r));
         }
 
         [Theory]
@@ -240,6 +248,18 @@ namespace MelleRen.Tests
             Assert.True(device.SetupBarcodeWindow(2, 10, 20, 300, 400, true));
             Assert.True(device.GetBarcodeWindow(ref mode, ref left, ref top, ref right, ref bottom, true));
             Assert.Equal(new[] { 2, 10, 20, 300, 400 }, new[] { mode, left, top, right, bottom });
+            if (transport == "serial")
+            {
+                // The next image works with the device's size: 640 x 480 of 409600 bytes, + 10.
+                int upper = 0;
+                SetRange setRange = (lower, u) => upper = u;
+                IntPtr buffer = Marshal.AllocHGlobal(409600);
+                int n;
+                string r = "";
+                Assert.True(device.GetImage(buffer, 409600, out n, TImageType.BITMAP, false, -1, ref r, Marshal.GetFunctionPointerForDelegate(setRange), IntPtr.Zero));
+                Marshal.FreeHGlobal(buffer);
+                Assert.Equal(85, upper);
+            }
             Assert.True(device.SetupExposureWindow(1, 50, 60, 250, 160, false));
             Assert.True(device.GetExposureWindow(ref window, ref left, ref top, ref right, ref bottom, false));
             Assert.Equal(new[] { 1, 50, 60, 250, 160 }, new[] { window, left, top, right, bottom });
