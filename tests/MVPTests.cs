@@ -308,12 +308,37 @@ namespace MelleRen.Tests
         [Theory]
         [InlineData(TDeviceType.RenmelioRFIDDevice, "rfid-2.1.s19")]
         [InlineData(TDeviceType.ED40_MVPDevice, "ed40-3.0.ldr")]
-        [InlineData(TDeviceType.HS2_Device, "hs2-1.7.s19")]
+        [InlineData(TDeviceType.HS2_Device, "hs2-1.7.bin")]
+        [InlineData(TDeviceType.HS1_Device, "hs1-5.0.bin")]
         public void EachClassFlashesItsWay(TDeviceType type, string file)
         {
             IDevice device = type == TDeviceType.RenmelioRFIDDevice ? new CRenmelioRFIDDevice()
-                : type == TDeviceType.ED40_MVPDevice ? (IDevice)new CED40MVPDevice() : new CHS2Device();
+                : type == TDeviceType.ED40_MVPDevice ? new CED40MVPDevice()
+                : type == TDeviceType.HS2_Device ? (IDevice)new CHS2Device() : new CHS1Device();
             FlashAndCheck(Connected(device, "COM1,115200,NONE,8,1"), "COM1,115200,NONE,8,1", file);
+        }
+
+        [Fact]
+        public void HS1TakesImagesOverTheFM204LinkAndHandsTheLinkBack()
+        {
+            CHS1Device device = Connected(new CHS1Device(), "COM1,115200,NONE,8,1");
+            string r = "";
+            MemoryStream picture = new MemoryStream();
+            new Bitmap(64, 48).Save(picture, System.Drawing.Imaging.ImageFormat.Bmp);
+            Assert.True(device.LoadImage(picture.ToArray(), (int)picture.Length, TImageType.JPEG, true, ref r, IntPtr.Zero, IntPtr.Zero));
+            Image image = null;
+            Assert.True(device.GetImage(ref image, TImageType.BITMAP, false, 0, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(new Size(64, 48), image.Size);
+            IntPtr buffer = Marshal.AllocHGlobal(100000);
+            int n;
+            Assert.True(device.GetImage(buffer, 100000, out n, TImageType.JPEG, true, 0, ref r, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(picture.ToArray(), Copy(buffer, n));
+            ImageInfo info = new ImageInfo();
+            info.nFormat = ImageFormat.JDK_BITMAP;
+            Assert.True(device.GetImage(buffer, 100000, out n, ref info, ref r, IntPtr.Zero, IntPtr.Zero));
+            Assert.False(device.GetImage(buffer, 100, out n, ref info, ref r, IntPtr.Zero, IntPtr.Zero));
+            Marshal.FreeHGlobal(buffer);
+            Assert.True(device.SendCommand("REVSOFT", 500, ref r));
         }
 
         [Fact]
@@ -343,12 +368,12 @@ namespace MelleRen.Tests
             Env("STANDIN_PORT", "6");
             FlashAndCheck(hs2Base, "COM6,115200,NONE,8,1", "base-4.2.s19");
 
-            // A base left in its loader: BASEREV answers "\r-\r", and the probe of REVSOFT finds
-            // the loader, so the flash goes straight to the load.
-            Assert.True(hs2Base.SendBytesToDevice("#BASDNLD\r", 0, ref r));
+            // A base that starts in its loader: BASEREV answers "\r-\r", and the probe of REVSOFT
+            // finds the loader, so the flash goes straight to the load.
+            Env("STANDIN_VERSION", "boot");
+            hs2Base = Connected(new CHS2Base(), "COM6,115200,NONE,8,1");
             Assert.True(hs2Base.SendBytesToDevice("#BASEREV\r", 1000, ref r));
             Assert.Equal("\r-\r", r);
-            hs2Base = Connected(new CHS2Base(), "COM6,115200,NONE,8,1");
             System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
             FlashAndCheck(hs2Base, "COM6,115200,NONE,8,1", "base-4.3.s19");
             Assert.InRange(watch.ElapsedMilliseconds, 10000, 14000);

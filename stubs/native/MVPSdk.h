@@ -5,6 +5,8 @@
  * MVP_SECURE (queries answered " <value>\r\n" instead of "#<value>\r\n") set. The device is the
  * shared one of standin.h. A handle is any nonzero number; every link to the device is the same
  * device, so handles of the serial open, the SDK connect and other SDKs' connects mix freely.
+ * "BASDNLD" sends the device into its boot loader (standin_boot_mode) until a firmware load; there
+ * it has no application, and "BASEREV" answers "\r-\r".
  */
 #include "standin.h"
 
@@ -23,8 +25,6 @@ typedef struct
 } ImageInfo;
 
 static unsigned nextHandle = 1;
-/* Set by "BASDNLD": the base runs its loader, with no application, until a firmware load. */
-static int bootMode;
 
 static unsigned new_handle(void)
 {
@@ -102,7 +102,7 @@ static const char *handle_one(char *cmd, char *listing, int listingLen)
              && strcmp(cmd, "IMGMAXX") != 0 && strcmp(cmd, "IMGMAXY") != 0)
     {
         if (strcmp(cmd, "BASDNLD") == 0)
-            bootMode = 1;
+            standin_set_version("boot");
         return NULL;
     }
     else if ((sp = strchr(cmd, ' ')) != NULL)
@@ -138,7 +138,7 @@ static int answer(const char *text, int raw, char *resp, int max)
         if (cmd[0] == '#')
             cmd++;
         value = handle_one(cmd, listing, sizeof listing);
-        if (raw && bootMode && strncmp(cmd, "BASEREV", 7) == 0)
+        if (raw && standin_boot_mode() && strncmp(cmd, "BASEREV", 7) == 0)
             len += snprintf(resp + len, max > len ? max - len : 0, "\r-\r");
         else if (raw)
             len += snprintf(resp + len, max > len ? max - len : 0, "%s\r\n#", value != NULL ? value : "");
@@ -212,10 +212,7 @@ int JdkSdkMVPGetImage(unsigned h, ImageInfo *info, unsigned char *buf, int size,
 
 int JdkSdkMVPLoadFirmware(unsigned h, const char *path, char chIsRom, standin_setpos setPos)
 {
-    if (h == 0 || !standin_load_firmware(path, setPos))
-        return 0;
-    bootMode = 0;
-    return 1;
+    return h != 0 && standin_load_firmware(path, setPos);
 }
 
 int JdkSdkMVPLoadImage(unsigned h, int pictureId, const char *cmd, const unsigned char *data, unsigned size, standin_setpos setPos)
