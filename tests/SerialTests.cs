@@ -271,6 +271,40 @@ namespace MelleRen.Tests
         }
 
         [Fact]
+        public void ED40BootFileGoesToTheBootLoaderWhenTheSdkFindsNoDevice()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_PORT", "5");
+            string file = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "i5boot")).FullName, "boot.bin");
+            File.WriteAllBytes(file, new byte[2500]);
+            List<int> positions = new List<int>();
+            SetRange range = delegate(int lower, int upper) { };
+            SetPos pos = delegate(int n) { positions.Add(n); };
+            string results = "";
+            using (StandInDevice boot = new StandInDevice(7, "ed40boot"))
+            {
+                CED40MVPDevice device = new CED40MVPDevice();
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.True(device.FlashDevice("7", file, false, ref results, Marshal.GetFunctionPointerForDelegate(range),
+                    Marshal.GetFunctionPointerForDelegate(pos)), results);
+                Assert.Equal("Flash successfully", results);
+                Assert.Equal(new[] { 0, 40, 81, 100, 0 }, positions);
+                Thread.Sleep(3500);
+                File.WriteAllBytes(file, new byte[0]);
+                Assert.False(device.FlashDevice("7", file, false, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.StartsWith("failed to open the boot file", results);
+                Assert.Contains("boot file: 2500 bytes", boot.Stop());
+            }
+            using (new StandInDevice(7, "jti"))
+            {
+                CED40MVPDevice device = new CED40MVPDevice();
+                Assert.True(device.Connect(Port, ref results), results);
+                Assert.False(device.FlashDevice("7", file, false, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal("failed to get the ack to @", results);
+            }
+            Environment.SetEnvironmentVariable("STANDIN_PORT", null);
+        }
+
+        [Fact]
         public void ConnectToAPortWithoutDeviceFails()
         {
             string results = "";
