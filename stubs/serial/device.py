@@ -74,6 +74,7 @@ class Device:
         os.write(self.master, data)
 
     def log(self, text):
+        """A line of the device's log (what tests/StandInDevice.cs Stop() gives back)."""
         print(text, flush=True)
 
 
