@@ -9,24 +9,8 @@ using Xunit;
 namespace MelleRen.Tests
 {
     /// <summary>The HHP imagers (serial and Ethernet) against the native stand-ins.</summary>
-    public class HHPTests : IDisposable
+    public class HHPTests : StandInTest
     {
-        private readonly List<string> mSet = new List<string>();
-
-        private void Set(string name, string value)
-        {
-            Environment.SetEnvironmentVariable(name, value);
-            mSet.Add(name);
-        }
-
-        public void Dispose()
-        {
-            foreach (string name in mSet)
-            {
-                Environment.SetEnvironmentVariable(name, null);
-            }
-        }
-
         private readonly List<int> mPositions = new List<int>();
         private SetRange mSetRange;
         private SetPos mSetPos;
@@ -73,8 +57,8 @@ namespace MelleRen.Tests
         [InlineData("ethernet")]
         public void ConnectReadsVersionsAndLabel(string kind)
         {
-            Set("STANDIN_VERSION", "IT5080 4.2");
-            Set("STANDIN_LABEL", "LOT-7731");
+            Env("STANDIN_VERSION", "IT5080 4.2");
+            Env("STANDIN_LABEL", "LOT-7731");
             IDevice device = Open(kind);
             foreach (string query in new[] { "", "simple", "vision" })
             {
@@ -93,8 +77,8 @@ namespace MelleRen.Tests
         [InlineData("ethernet", "127.0.0.1,23,115200", "127.0.0.1,2323", "127.0.0.1,2323,115200", false)]
         public void ConnectFailsWhereNoDeviceAnswersAndNoLabelGivesNothing(string kind, string wrong, string bad, string right, bool waited)
         {
-            Set("STANDIN_PORT", "5");
-            Set("STANDIN_HOST", "127.0.0.1:2323");
+            Env("STANDIN_PORT", "5");
+            Env("STANDIN_HOST", "127.0.0.1:2323");
             string results = "none";
             IDevice device = kind == "ethernet" ? new CFM4VDevice() : (IDevice)new CHHP5080Device();
             Assert.False(device.Connect(wrong, ref results));
@@ -111,7 +95,7 @@ namespace MelleRen.Tests
         [InlineData("ethernet")]
         public void LabelComesThroughDataReceivedAndRawReads(string kind)
         {
-            Set("STANDIN_LABEL", "EVT-42");
+            Env("STANDIN_LABEL", "EVT-42");
             IDevice device = Open(kind);
             var got = new ManualResetEvent(false);
             string data = "";
@@ -142,8 +126,8 @@ namespace MelleRen.Tests
         [Fact]
         public void AutoConnectFindsThePortAndBaud()
         {
-            Set("STANDIN_PORT", "6");
-            Set("STANDIN_BAUD", "115200");
+            Env("STANDIN_PORT", "6");
+            Env("STANDIN_BAUD", "115200");
             string results = "";
             IDevice device = CDeviceFactory.Create(TDeviceType.HHP_IT5080Device);
             TAutoConnectState state;
@@ -157,13 +141,13 @@ namespace MelleRen.Tests
             Assert.Equal(160 + 3, tries);
             device.Disconnect(ref results);
 
-            Set("STANDIN_BAUD", "921600");
+            Env("STANDIN_BAUD", "921600");
             IDevice flexpoint = new CFlexpointUSBDevice();
             Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, flexpoint.AutoConnect("COM5,COM6", ref results));
             Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, flexpoint.AutoConnect("COM5,COM6", ref results));
             Assert.Equal("Opened:COM6 921600 NONE 8 1", results);
             flexpoint.Disconnect(ref results);
-            Set("STANDIN_BAUD", "115200");
+            Env("STANDIN_BAUD", "115200");
             flexpoint = new CFlexpointUSBDevice();
             Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, flexpoint.AutoConnect("COM5,COM6", ref results));
             Assert.Equal(TAutoConnectState.AUTOCONNECT_FAILED, flexpoint.AutoConnect("COM5,COM6", ref results));
@@ -304,7 +288,7 @@ namespace MelleRen.Tests
         {
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, Bmp(24, 12));
-            Set("STANDIN_IMAGE", path);
+            Env("STANDIN_IMAGE", path);
             IDevice device = Open("serial");
             ImageInfo info = new ImageInfo();
             info.nFormat = ImageFormat.JDK_JPEG;
@@ -339,7 +323,7 @@ namespace MelleRen.Tests
         [InlineData("ethernet")]
         public void FlashReportsProgressAndChangesVersion(string kind)
         {
-            Set("STANDIN_VERSION", "before-flash-" + kind);
+            Env("STANDIN_VERSION", "before-flash-" + kind);
             IDevice device = Open(kind);
             string results = "", missing = Path.Combine(Path.GetTempPath(), "no-such-fw.bin");
             Assert.True(device.FlashDevice("COM5", Firmware("IT5080-5.1-" + kind + ".bin", "firmware"), true, ref results, Range(), Pos()));
@@ -395,8 +379,8 @@ namespace MelleRen.Tests
         [Fact]
         public void SocketClientWritesReadsAndFlushes()
         {
-            Set("STANDIN_HOST", "127.0.0.1:4001");
-            Set("STANDIN_VERSION", "SOCK-1");
+            Env("STANDIN_HOST", "127.0.0.1:4001");
+            Env("STANDIN_VERSION", "SOCK-1");
             SocketClient client = new SocketClient();
             string results = "";
             Assert.False(client.Open("127.0.0.1,4002,9600", ref results));
@@ -423,8 +407,8 @@ namespace MelleRen.Tests
         [Fact]
         public void JinFlashesS19FromBootModeAndBinInNormalMode()
         {
-            Set("STANDIN_VERSION", "boot");
-            Set("STANDIN_LABEL", "JIN-EVT");
+            Env("STANDIN_VERSION", "boot");
+            Env("STANDIN_LABEL", "JIN-EVT");
             CJIN5080Device jin = new CJIN5080Device();
             Connected(jin, "COM5,115200,NONE,8,1");
             string results = "", name = "";
@@ -463,8 +447,8 @@ namespace MelleRen.Tests
         [InlineData("G6")]
         public void FlashToolLoadsFirmwareAndReconnects(string kind)
         {
-            Set("STANDIN_PORT", "7");
-            Set("STANDIN_VERSION", "before-" + kind);
+            Env("STANDIN_PORT", "7");
+            Env("STANDIN_VERSION", "before-" + kind);
             IDevice device = kind == "G6" ? new CG6Device() : (IDevice)new CHHP1300gDevice();
             string results = "", missing = Path.Combine(Path.GetTempPath(), "no-such-fw.bin");
             Assert.False(device.FlashDevice("COM7", missing, true, ref results, IntPtr.Zero, IntPtr.Zero));

@@ -9,24 +9,8 @@ using Xunit;
 
 namespace MelleRen.Tests
 {
-    public class MVPTests : IDisposable
+    public class MVPTests : StandInTest
     {
-        private readonly List<string> set = new List<string>();
-
-        private void Env(string name, string value)
-        {
-            Environment.SetEnvironmentVariable(name, value);
-            set.Add(name);
-        }
-
-        public void Dispose()
-        {
-            foreach (string name in set)
-            {
-                Environment.SetEnvironmentVariable(name, null);
-            }
-        }
-
         private readonly List<int> positions = new List<int>();
         private SetPos setPos;
 

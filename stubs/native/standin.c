@@ -78,6 +78,25 @@ void standin_connect(void)
     pthread_mutex_unlock(&lock);
 }
 
+void standin_reset(void)
+{
+    int i;
+    pthread_mutex_lock(&lock);
+    versionInput[0] = '\0';
+    for (i = 0; i < nSettings; i++)
+    {
+        free(tags[i]);
+        free(values[i]);
+    }
+    for (i = 0; i < nPictures; i++)
+        free(pictures[i]);
+    nSettings = nPictures = rawLen = 0;
+    width = 640;
+    height = 480;
+    pthread_mutex_unlock(&lock);
+    standin_connect();
+}
+
 const char *standin_label(void) { return standin_env("STANDIN_LABEL"); }
 
 const char *standin_version(void) { return version; }

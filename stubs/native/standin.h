@@ -22,6 +22,9 @@ void standin_host(char *ip, int ipLen, int *port);
 
 /* A new link to the device: a changed STANDIN_VERSION restarts the device at that version. */
 void standin_connect(void);
+/* Restarts the device: the version of STANDIN_VERSION, no settings, pictures or raw bytes, the
+ * image size 640 x 480 (the tests start each test on a fresh device). */
+void standin_reset(void);
 
 /* The barcode in view, or NULL when nothing is read. */
 const char *standin_label(void);
