@@ -12,9 +12,8 @@ namespace MelleRen.Tests
     /// <summary>
     /// The SSI scanners: CSSIProtocol's jobs through SSIdll.dll, and each class's own flash way.
     /// </summary>
-    public class SSITests : IDisposable
+    public class SSITests : StandInTest
     {
-        private static readonly string[] Inputs = { "STANDIN_PORT", "STANDIN_BAUD", "STANDIN_LABEL", "STANDIN_VERSION", "STANDIN_IMAGE" };
         private readonly List<int> positions = new List<int>();
         private readonly SetPos setPos;
         private readonly SetRange setRange;
@@ -25,26 +24,13 @@ namespace MelleRen.Tests
             setRange = (lower, upper) => { };
         }
 
-        public void Dispose()
-        {
-            foreach (string name in Inputs)
-            {
-                Environment.SetEnvironmentVariable(name, null);
-            }
-        }
-
-        private static void Set(string name, string value)
-        {
-            Environment.SetEnvironmentVariable(name, value);
-        }
-
         private IntPtr PosCB { get { return Marshal.GetFunctionPointerForDelegate(setPos); } }
         private IntPtr RangeCB { get { return Marshal.GetFunctionPointerForDelegate(setRange); } }
 
-        private static T Connected<T>(T device) where T : IDevice
+        private T Connected<T>(T device) where T : IDevice
         {
             string results = "";
-            Set("STANDIN_PORT", "3");
+            Env("STANDIN_PORT", "3");
             Assert.True(device.Connect("COM3,115200,NONE,8,1", ref results));
             return device;
         }
@@ -59,7 +45,7 @@ namespace MelleRen.Tests
         [Fact]
         public void ConnectReadsVersionAndDisconnects()
         {
-            Set("STANDIN_VERSION", "E4.8.11");
+            Env("STANDIN_VERSION", "E4.8.11");
             IDevice device = Connected(new CFM1Series9RS232Device());
             string version = "", results = "";
             Assert.True(device.GetVersion(ref version));
@@ -74,8 +60,8 @@ namespace MelleRen.Tests
         public void ConnectFailsWhereNoDeviceAnswers(string parameters)
         {
             string results = "";
-            Set("STANDIN_PORT", "3");
-            Set("STANDIN_BAUD", "115200");
+            Env("STANDIN_PORT", "3");
+            Env("STANDIN_BAUD", "115200");
             Assert.False(new CFM109Device().Connect(parameters, ref results));
         }
 
@@ -84,8 +70,8 @@ namespace MelleRen.Tests
         {
             string results = "";
             IDevice device = new CHS1PritatroDevice();
-            Set("STANDIN_PORT", "4");
-            Set("STANDIN_BAUD", "38400");
+            Env("STANDIN_PORT", "4");
+            Env("STANDIN_BAUD", "38400");
             // COM3 at all five rates, then COM4 at 115200 and 57600.
             for (int i = 0; i < 7; i++)
             {
@@ -94,7 +80,7 @@ namespace MelleRen.Tests
             Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM3,COM4", ref results));
             device.Disconnect(ref results);
             device = new CHS1PritatroDevice();
-            Set("STANDIN_PORT", "9");
+            Env("STANDIN_PORT", "9");
             for (int i = 0; i < 9; i++)
             {
                 Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM3,COM4", ref results));
@@ -107,7 +93,7 @@ namespace MelleRen.Tests
         {
             IDevice device = Connected(new CFM1Series9RS232Device());
             string label = "";
-            Set("STANDIN_LABEL", "SSI-0042");
+            Env("STANDIN_LABEL", "SSI-0042");
             Assert.True(device.TriggerAndWait(2000, ref label));
             Assert.Equal("SSI-0042", label);
 
@@ -158,7 +144,7 @@ namespace MelleRen.Tests
         {
             IDevice device = Connected(new CFM109Device());
             string results = "";
-            Set("STANDIN_BAUD", "115200");
+            Env("STANDIN_BAUD", "115200");
             Assert.True(device.SendCommand("D3", 2000, ref results));
             Assert.StartsWith("1 BAUD RATES SUPPORTED: \r\n115200, ", results);
             Assert.Contains("No Parity", results);
@@ -184,7 +170,7 @@ namespace MelleRen.Tests
         {
             IDevice device = Connected(new CHS1PritatroDevice());
             string results = "", label = "x";
-            Set("STANDIN_LABEL", "SSI-0042");
+            Env("STANDIN_LABEL", "SSI-0042");
             device.SendCommand("EA", 1000, ref results);
             Assert.True(device.TriggerAndWait(500, ref label));
             Assert.Equal("", label);
@@ -219,7 +205,7 @@ namespace MelleRen.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "ssi-view.jpg");
             new Bitmap(320, 200).Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
-            Set("STANDIN_IMAGE", path);
+            Env("STANDIN_IMAGE", path);
             IDevice device = Connected(new CFM1Series9RS232Device());
             ImageInfo info = new ImageInfo();
             info.nFormat = MelleRen.ImageFormat.JDK_JPEG;
@@ -270,7 +256,7 @@ namespace MelleRen.Tests
         {
             IDevice device = Connected(new CFM109Device());
             string results = "";
-            Set("STANDIN_PORT", port);
+            Env("STANDIN_PORT", port);
             string files = TempFile(loader, 100) + "," + TempFile(product, product == "empty.fdl" ? 0 : 10);
             Assert.False(device.FlashDevice("COM3", files, false, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal(expected, results);
