@@ -270,5 +270,92 @@ namespace MelleRen.Tests
             Assert.False(device.FlashDevice("COM3", TempFile("empty.bin", 0), false, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.StartsWith("Flash failed: ", results);
         }
+
+        private static string DatFile(string name, params byte[][] records)
+        {
+            string path = Path.Combine(Path.GetTempPath(), name);
+            using (FileStream f = File.Create(path))
+            {
+                foreach (byte[] r in records)
+                {
+                    f.Write(r, 0, r.Length);
+                }
+            }
+            return path;
+        }
+
+        private static byte[] Record(byte address, string text)
+        {
+            byte[] r = new byte[5 + text.Length];
+            r[1] = (byte)r.Length;
+            r[2] = address;
+            r[3] = 0x10;
+            System.Text.Encoding.ASCII.GetBytes(text, 0, text.Length, r, 5);
+            return r;
+        }
+
+        [Fact]
+        public void FM104ReadsVersionLabelAndParameters()
+        {
+            Env("STANDIN_VERSION", "PAAAXS00-006-R07");
+            Env("STANDIN_LABEL", "FM104-LABEL");
+            using (new StandInDevice(5, "ssi"))
+            {
+                IDevice device = new CFM104Device();
+                string results = "", label = "";
+                Assert.True(device.Connect("COM5,57600", ref results), results);
+                Assert.True(device.GetVersion(ref results));
+                Assert.Equal("PAAAXS00-006-R07", results);
+                Assert.True(device.TriggerAndWait(2000, ref label));
+                Assert.Equal("FM104-LABEL", label);
+                Assert.True(device.SendCommand("C6F20501", 2000, ref results));
+                Assert.Equal("[ACK]", results);
+                Assert.True(device.SendCommand("C7F205", 2000, ref results));
+                Assert.Equal("1[ACK]", results);
+
+                List<string> received = new List<string>();
+                device.DataReceived += s => received.Add(s);
+                Assert.True(device.SendBytesToDevice("\\04\\E4\\04\\00\\FF\\14", 0, ref results));
+                System.Threading.Thread.Sleep(500);
+                Assert.Equal(new List<string> { "FM104-LABEL" }, received);
+                Assert.True(device.Disconnect(ref results));
+            }
+        }
+
+        [Fact]
+        public void FM104ConnectFailsWhereNoDeviceAnswers()
+        {
+            string results = "";
+            Env("STANDIN_VERSION", "1.00");
+            using (new StandInDevice(5, "ssi"))
+            {
+                Assert.False(new CFM104Device().Connect("COM5,57600", ref results));
+            }
+            Assert.False(new CFM104Device().Connect("COM5,57600", ref results));
+        }
+
+        [Fact]
+        public void FM104FlashChangesTheVersion()
+        {
+            Env("STANDIN_VERSION", "PAAAXS00-006-R07");
+            using (new StandInDevice(5, "ssi"))
+            {
+                IDevice device = new CFM104Device();
+                string results = "";
+                Assert.True(device.Connect("COM5,57600", ref results), results);
+                string file = DatFile("fm104.dat", Record(0x64, "PAAAXS00-007-R01"), Record(0x64, "data"));
+                Assert.True(device.FlashDevice("COM5", file, false, ref results, RangeCB, PosCB), results);
+                Assert.Equal("Successfully reflashed unit", results);
+                Assert.Equal(100, positions[positions.Count - 1]);
+                System.Threading.Thread.Sleep(1000);
+                Assert.True(device.Connect("COM5,57600", ref results), results);
+                device.GetVersion(ref results);
+                Assert.Equal("PAAAXS00-007-R01", results);
+
+                file = DatFile("other.dat", Record(0x65, "data"));
+                device.FlashDevice("COM5", file, false, ref results, IntPtr.Zero, IntPtr.Zero);
+                Assert.Equal("Firmware type not recognized by SE655", results);
+            }
+        }
     }
 }

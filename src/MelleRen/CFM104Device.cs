@@ -440,9 +440,12 @@ namespace MelleRen
                     {
                         nTmp = mEngine.GetParam(nParamNo);
                         // A get returns the value in decimal, followed by "[ACK]", for example
-                        // "5[ACK]".
-                        sResults = nTmp.ToString();
-                        bResult = true;
+                        // "5[ACK]". A NAK or timeout (-1) gives "[NAK]".
+                        if (nTmp >= 0)
+                        {
+                            sResults = nTmp.ToString();
+                            bResult = true;
+                        }
                     }
                 }
 
@@ -515,7 +518,7 @@ namespace MelleRen
 
         private void worker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            strData = "Successfully reflashed unit";
+            strData = (e.Error != null) ? e.Error.Message : (string)e.Result;
         }
 
         private void worker_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
@@ -581,8 +584,8 @@ namespace MelleRen
                 }
             }
 
-            // Success sets only e.Result here. strData is filled by worker_RunWorkerCompleted,
-            // which also overwrites any earlier error text with the success message.
+            // Success sets only e.Result here. strData is filled from it by
+            // worker_RunWorkerCompleted.
             e.Result = "Successfully reflashed unit";
         }
 

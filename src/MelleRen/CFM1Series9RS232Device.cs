@@ -210,6 +210,7 @@ namespace MelleRen
 
                 mSetPos = null;
                 datFile = null;
+                m_UploadEngine.Close();
                 m_UploadEngine = null;
 
                 return bResult;

@@ -364,8 +364,7 @@ namespace SsiLite
             cmdMode[6] = (byte)(chkSum);
 
             currMode = sessType;
-            // cmdMode is built but never sent. Only cmdStart goes out, and currMode just records
-            // the requested mode.
+            IssueCommand(cmdMode);
             IssueCommand(cmdStart);
         }
 
