@@ -357,5 +357,69 @@ namespace MelleRen.Tests
                 Assert.Equal("Firmware type not recognized by SE655", results);
             }
         }
+
+        [Theory]
+        [InlineData(null, "Flash successful. Please reconnect.")]
+        [InlineData("115200", "Flash failed: Failed to enter flash programming mode")]
+        public void Series9FlashesDatAfterThe4500Entry(string deviceBaud, string expected)
+        {
+            Env("STANDIN_BAUD", deviceBaud);
+            IDevice device = Connected(new CFM1Series9RS232Device());
+            using (new StandInDevice(3, "ssi"))
+            {
+                string results = "";
+                string file = DatFile("series9.dat", Record(0x64, "PAAAXS00-008-R02"), Record(0x64, "data"));
+                Assert.Equal(deviceBaud == null, device.FlashDevice("COM3", file, false, ref results, RangeCB, PosCB));
+                Assert.Equal(expected, results);
+            }
+        }
+
+        [Fact]
+        public void HS2FlashesDatAfterTheDownloadLine()
+        {
+            using (new StandInDevice(6, "ssi"))
+            {
+                IDevice device = new CHS2Pritatro();
+                string results = "";
+                Assert.True(device.Connect("COM6,9600,NONE,8,1", ref results));
+                string file = DatFile("hs2.dat", Record(0x64, "data"), Record(0x64, "more"));
+                Assert.True(device.FlashDevice("6", file, false, ref results, RangeCB, PosCB), results);
+                Assert.Equal("Flash successful. Please reconnect.", results);
+                Assert.Equal(100, positions[positions.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void HS1FlashesDatAndS19()
+        {
+            IDevice device = Connected(new CHS1PritatroDevice());
+            string results = "";
+            using (new StandInDevice(3, "ssi"))
+            {
+                string file = DatFile("hs1.dat", Record(0x64, "data"));
+                Assert.True(device.FlashDevice("COM3", file, false, ref results, RangeCB, PosCB), results);
+                Assert.Equal("Flash successful. Please power cycle the unit.", results);
+            }
+            device = Connected(new CHS1PritatroDevice());
+            Assert.True(device.FlashDevice("COM3", TempFile("HS1-3.s19", 100), false, ref results, RangeCB, PosCB), results);
+            Assert.Equal("Flash succeed. Please power cycle the scanner", results);
+            Assert.Equal(100, positions[positions.Count - 1]);
+        }
+
+        [Fact]
+        public void RalnedexConnectsInBootModeAndLoadsEngineCode()
+        {
+            Env("STANDIN_PORT", "3");
+            IDevice device = new CRalnedexDevice();
+            string results = "";
+            Assert.False(device.Connect("COM4,115200,NONE,8,1", ref results));
+            Assert.False(device.FlashDevice("COM4", "x.s19", false, ref results, IntPtr.Zero, IntPtr.Zero));
+            results = "";
+            Assert.True(device.Connect("COM3,115200,NONE,8,1", ref results));
+            Assert.Equal("COM Settings Captured; Device In Boot Mode", results);
+            string files = TempFile("RX-4.1.fdl", 100) + "," + TempFile("NBRSYFAA.fdl", 100);
+            Assert.True(device.FlashDevice("COM3", files, false, ref results, RangeCB, PosCB), results);
+            Assert.Equal(100, positions[positions.Count - 1]);
+        }
     }
 }
