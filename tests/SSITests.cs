@@ -323,6 +323,28 @@ namespace MelleRen.Tests
         }
 
         [Fact]
+        public void FM104AutoConnectsAndTriggers()
+        {
+            Env("STANDIN_VERSION", "PAAAXS00-006-R07");
+            Env("STANDIN_BAUD", "38400");
+            Env("STANDIN_LABEL", "AUTO-7");
+            using (new StandInDevice(5, "ssi"))
+            {
+                IDevice device = new CFM104Device();
+                string results = "";
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM5", ref results));
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM5", ref results));
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM5", ref results));
+                List<string> received = new List<string>();
+                device.DataReceived += s => received.Add(s);
+                Assert.True(device.Trigger());
+                System.Threading.Thread.Sleep(500);
+                Assert.True(device.UnTrigger());
+                Assert.Equal(new List<string> { "AUTO-7" }, received);
+            }
+        }
+
+        [Fact]
         public void FM104ConnectFailsWhereNoDeviceAnswers()
         {
             string results = "";
