@@ -386,9 +386,7 @@ namespace MelleRen
                 {
                     bRetVal = true;
                 }
-                // This message is written even when the load returns zero or less, so the return
-                // value, not the text, shows whether the flash worked.
-                sResults = "Flash succeeded @" + (isPhysicalCom == true ? "115200" : "460800");
+                sResults = (bRetVal ? "Flash succeeded @" : "Flash failed @") + (isPhysicalCom == true ? "115200" : "460800");
                 return bRetVal;
             }
             else

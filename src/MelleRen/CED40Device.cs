@@ -90,12 +90,14 @@ namespace MelleRen
                 bRet = false;
             }
 
-            // The handler is attached only to the device that connected. Calling Connect twice
-            // without Disconnect attaches it twice, and each event is then relayed twice.
+            // The handler is attached only to the device that connected, and detached first so a
+            // second Connect does not relay each event twice.
             if (bRet == true) {
                 if (m_IntDeviceType == TDeviceType.Intermec_ED40Device) {
+                    m_ED40IntermecDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                     m_ED40IntermecDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                 } else if (m_IntDeviceType == TDeviceType.ED40_MVPDevice) {
+                    m_ED40MVPDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                     m_ED40MVPDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                 }
             }
@@ -144,10 +146,10 @@ namespace MelleRen
 
             // A VID/PID match decides the family outright, with no fallback to the other device if
             // that connect fails.
-            if (CSerialPort.FindCommPortByPID(hexIntermecVid, hexIntermecPid, ref ComPortNum) == true) {
+            if (CSerialPort.FindCommPortByPID(hexIntermecPid, hexIntermecVid, ref ComPortNum) == true) {
                 isGranitSeries = true;          // ED80/ED60/Granit
                 bGranitScan = true;
-            } else if (CSerialPort.FindCommPortByPID(hexTopazVid, hexTopazPid, ref ComPortNum) == true) {
+            } else if (CSerialPort.FindCommPortByPID(hexTopazPid, hexTopazVid, ref ComPortNum) == true) {
                 isGranitSeries = true;          // ED40
                 bGranitScan = false;
             } else {

@@ -91,7 +91,7 @@ namespace MelleRen
 		protected int[] mStopBits = { 1, 2 };
         /// <summary>
         /// mAutoConnectPortIdx selects which field of the AutoConnect parameter string is used as
-        /// the port; it stays zero here.
+        /// the port; it advances after the last rate of a port has failed.
         /// </summary>
         protected int mAutoConnectPortIdx = 0;
 		/// <summary>
@@ -472,7 +472,7 @@ namespace MelleRen
 
 		/// <summary>
 		/// Tries one baud rate per call, and the caller repeats the call while it returns TRYAGAIN.
-		/// With five rates, four calls can return TRYAGAIN before the fifth returns FAILED. Success
+		/// With five rates, each port takes five calls, and the last port's fifth returns FAILED. Success
 		/// stores the parsed settings in the m_nCurrent fields.
 		/// </summary>
 		public TAutoConnectState AutoConnect(string sParams, ref string sResults)
@@ -493,11 +493,16 @@ namespace MelleRen
 					return TAutoConnectState.AUTOCONNECT_COMPLETE;
 				}
 
-				// After the last rate fails, the index goes back to zero so the next AutoConnect
-				// sequence starts again at 115200.
+				// After the last rate fails, the next port is tried from 115200; after the last
+				// port both indexes go back to zero so the next AutoConnect sequence starts again.
 				if (mAutoConnectBaudIdx >= nRestartIndex - 1)
 				{
 					mAutoConnectBaudIdx = 0;
+					if (++mAutoConnectPortIdx < sfields.Length)
+					{
+						return TAutoConnectState.AUTOCONNECT_TRYAGAIN;
+					}
+					mAutoConnectPortIdx = 0;
 					sResults = "AutoConnect Failed";
 					return TAutoConnectState.AUTOCONNECT_FAILED;
 				}
