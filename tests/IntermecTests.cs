@@ -156,5 +156,61 @@ namespace MelleRen.Tests
             Assert.True(device.GetVersion(ref results));
             Assert.Equal("ed40fw", results);
         }
+
+        [Fact]
+        public void EVConnectsReadsVersionAndWritesSettings()
+        {
+            Input("PORT", "3"); Input("BAUD", "19200"); Input("VERSION", "EV3.1");
+            IDevice device = CDeviceFactory.Create(TDeviceType.Intermec_EVDevice);
+            string results = "";
+            Assert.True(device.Connect("COM3,19200,NONE,8,1", ref results), results);
+            Assert.True(device.GetVersion(ref results));
+            Assert.Equal("DLL Version: IscpRsPlugin stand-in 1, FW: EV3.1", results);
+            Assert.True(device.Trigger());
+            Assert.True(device.UnTrigger());
+            Assert.True(device.SendBytesToDevice("41424105", 500, ref results));
+            Assert.True(device.SendBytesToDevice("404241", 500, ref results));
+            Assert.Equal("05 ", results);
+            Assert.True(device.SendBytesToDevice("464241", 500, ref results));
+            Assert.Equal("00 FF ", results);
+            Assert.False(device.SendBytesToDevice("474241", 500, ref results));
+            Assert.True(device.GetAllSettings(ref results));
+            Assert.Contains("Code 39: 05 \r\n", results);
+            Assert.Contains("ISCP parameters: 01 01 01 01 \r\n", results);
+            Assert.True(device.Disconnect(ref results));
+            Assert.False(device.GetAllSettings(ref results));
+        }
+
+        [Theory]
+        [InlineData("4", "COM3,19200,NONE,8,1", "Fail to connect")]
+        [InlineData("3", "COM3,9600,NONE,8,1", "Fail to connect")]
+        [InlineData("3", "COM3,19200,EVEN,8,1", "Fail to connect")]
+        [InlineData("3", "COM3,115200,NONE,8,1", "Invalid baud rate")]
+        public void EVConnectFailsWhereReaderDiffers(string port, string settings, string expected)
+        {
+            Input("PORT", port); Input("BAUD", "19200");
+            string results = "";
+            Assert.False(new CEVDevice().Connect(settings, ref results));
+            Assert.Equal(expected, results);
+        }
+
+        [Fact]
+        public void EVAutoConnectFindsPortAndFlashes()
+        {
+            Input("PORT", "3");
+            CEVDevice device = new CEVDevice();
+            string results = "";
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM1,COM3", ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM1,COM3", ref results));
+            Assert.True(device.GetAllSettings(ref results));
+            Assert.False(device.FlashDevice("3", Path.Combine(dir, "none.bin") + "," + File("boot.dat"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal("Error in flashing", results);
+            Assert.True(device.FlashDevice("3", File("evfw.bin") + "," + File("boot.dat"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal("Flashing succeed", results);
+            Assert.Equal(100, progress[progress.Count - 1]);
+            Assert.True(device.GetVersion(ref results));
+            Assert.EndsWith("FW: evfw", results);
+            Assert.True(device.Disconnect(ref results));
+        }
     }
 }

@@ -456,7 +456,9 @@ namespace MelleRen
                 portlist = sParams.Split(' ');
                 try
                 {
-                    if (AutoConnectDevice(portlist[mAutoConnectPortIdx], ref sResults))
+                    // Connects with the reader's own settings, so the setup commands run and the
+                    // link counts as connected.
+                    if (AutoConnectDevice(portlist[mAutoConnectPortIdx], ref sResults) && Connect(sResults, ref sResults))
                     {
                         return TAutoConnectState.AUTOCONNECT_COMPLETE;
                     }
@@ -514,7 +516,6 @@ namespace MelleRen
                     sResults = "Failed to Initialize protocol";
                     return false;
                 }
-                isInitialized = true;
             }
 
             int result;

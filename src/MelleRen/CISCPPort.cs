@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace MelleRen
 {
@@ -10,11 +11,25 @@ namespace MelleRen
     {
         private TDeviceType mDeviceType;
         private DeviceMsgHandler mMsgWindow;
+        private const int WM_USER = 0x0400;
 
         public CISCPPort(TDeviceType deviceType)
         {
             mDeviceType = deviceType;
             mMsgWindow = new DeviceMsgHandler();
+            mMsgWindow.SnapiMsg += new DeviceMsgHandler.MsgHandler(On_PluginMsg);
+        }
+
+        /// <summary>
+        /// The plugin's event, message WM_USER + 1 (the id CEVDevice registers): wParam points to
+        /// the text and lParam is its length. It is raised as DataReceived.
+        /// </summary>
+        private void On_PluginMsg(ref System.Windows.Forms.Message msg)
+        {
+            if (msg.Msg == WM_USER + 1)
+            {
+                RaiseDataReceived(Marshal.PtrToStringAnsi(msg.WParam, msg.LParam.ToInt32()));
+            }
         }
 
         /// <summary>

@@ -699,9 +699,9 @@ namespace MelleRen
             string strResults = "";
 
             if (enabled == 1)
-                return sPort.SendICommCommand(ICommCommand.ENABLE_DATA_RECEIVED, ref strResults);
+                return mSerialPort.SendICommCommand(ICommCommand.ENABLE_DATA_RECEIVED, ref strResults);
             else
-                return sPort.SendICommCommand(ICommCommand.DISABLE_DATA_RECEIVED, ref strResults);
+                return mSerialPort.SendICommCommand(ICommCommand.DISABLE_DATA_RECEIVED, ref strResults);
         }
 
         /// <summary>

@@ -586,6 +586,18 @@ namespace MelleRen
         }
 
         /// <summary>
+        /// Raises DataReceived with data that arrived another way than the port, such as
+        /// CISCPPort's window messages.
+        /// </summary>
+        protected void RaiseDataReceived(string sData)
+        {
+            if (bd != null && bDataReceived)
+            {
+                bd(sData);
+            }
+        }
+
+        /// <summary>
         /// nPort is only meaningful when true is returned; if the native call throws, it is set to
         /// 0.
         /// </summary>

@@ -61,4 +61,10 @@ void standin_raw_flush(void);
 /* Puts the label in view, if any, on the raw channel; returns its length (0: none). */
 int standin_trigger(void);
 
+/* ---- Issue 7: registry values kept by the advapi32 stand-in (standin_reg.c), read by the ISCP
+ * plugin stand-in ---- */
+void standin_reg_set(const char *name, const void *data, int len);
+/* Copies the value into buf (at most max bytes): its length, or -1 when never set. */
+int standin_reg_get(const char *name, void *buf, int max);
+
 #endif
