@@ -173,9 +173,9 @@ namespace MelleRen
                     {
                         byte[] pszResponse = new byte[nDataAvailable];
                         int nResult = (int)JdkCommRead(m_jdkSerialHandle, pszResponse, (uint)nDataAvailable, 2000);
-                        // The whole buffer length is converted, even if the read returned fewer
-                        // bytes. Non-printable bytes other than CR are rendered as hex text.
-                        strMessage = MelleRenUtil.ByteArrayToString(pszResponse, nDataAvailable,
+                        // Only the bytes read are converted. Non-printable bytes other than CR are
+                        // rendered as hex text.
+                        strMessage = MelleRenUtil.ByteArrayToString(pszResponse, nResult,
                             MelleRenUtil.BYTE_ARRAY_TO_STRING_FORMAT.ALL_NONPRINTABLE_TO_HEX_EXCEPT_CR);
 
                         DataReceived(strMessage);

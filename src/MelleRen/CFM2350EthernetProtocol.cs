@@ -331,9 +331,7 @@ namespace MelleRen
                     arrDevices= strResults.ToString().Split(trDevicesToken);
                     arrDeviceInfo = arrDevices[0].Split(trDeviceInfoToken);
                     
-                    // Index 2 is read below, so an entry with exactly two fields throws
-                    // IndexOutOfRange. That exception is swallowed, and the method returns false.
-                    if(arrDeviceInfo.Length >= 2)
+                    if(arrDeviceInfo.Length >= 3)
                      {
                         strIP = arrDeviceInfo[0];
                         strPort = arrDeviceInfo[2];
@@ -482,16 +480,16 @@ namespace MelleRen
             mDataReceivedMutex.WaitOne(); // lock...
             try
             {
-                nSuccess = JdkSdkFM2350SendCommand(m_jdkSocketHandle, sCommand, nTimeoutInMs,strResponse,strResponse.Length, out nRespLen);
+                nSuccess = JdkSdkFM2350SendCommand(m_jdkSocketHandle, sCommand, nTimeoutInMs,strResponse,strResponse.Capacity, out nRespLen);
             }
             catch (Exception e)
             {
                 sResults = e.Message;
             }
             mDataReceivedMutex.ReleaseMutex();
-            // This assignment overwrites any exception message set above. It relies on nRespLen
-            // being within the builder's length, and nRespLen is still 0 if the call threw.
-            sResults = strResponse.ToString(0, nRespLen);
+            // This assignment overwrites any exception message set above. nRespLen is still 0 if
+            // the call threw.
+            sResults = strResponse.ToString(0, Math.Min(nRespLen, strResponse.Length));
             if (nSuccess != 1)
                 return false;
             return true;
@@ -1094,7 +1092,7 @@ namespace MelleRen
 
                 // Expects five ';'-separated replies in the order left, right, top, bottom, user
                 // window. Values are returned as the device reports them, with no scaling.
-                szCommand = "EXPLFT?;EXPRGT?;EXPTOP?;EXPBOT?EXPUSR?" + strKeepInRam;
+                szCommand = "EXPLFT?;EXPRGT?;EXPTOP?;EXPBOT?;EXPUSR?" + strKeepInRam;
                 bSuccess = SendCommand(szCommand, 2000, ref sResults);
                 if (bSuccess)
                 {
