@@ -212,5 +212,139 @@ namespace MelleRen.Tests
             Assert.EndsWith("FW: evfw", results);
             Assert.True(device.Disconnect(ref results));
         }
+
+        static string Received(ref string received)
+        {
+            for (int i = 0; i < 50 && received == null; i++) Thread.Sleep(100);
+            return received;
+        }
+
+        [Fact]
+        public void CINOConnectsTriggersAndSendsCommands()
+        {
+            Input("PORT", "5"); Input("LABEL", "CINO-LABEL");
+            CCINODevice device = new CCINODevice();
+            string results = "", received = null;
+            Assert.True(device.Connect("COM5,115200,NONE,8,1", ref results), results);
+            Assert.True(device.TriggerAndWait(500, ref results));
+            Assert.Equal("CINO-LABEL", results);
+            device.DataReceived += s => received = s;
+            Assert.True(device.Trigger());
+            Assert.Equal("CINO-LABEL", Received(ref received));
+            Assert.True(device.UnTrigger());
+            Assert.True(device.EnableDataReceived(0));
+            Assert.True(device.SendCommand("BEPLVL3.", 500, ref results));
+            Assert.Equal("BEPLVL3\u0006.\r\n#>", results);
+            Assert.True(device.SendBytesToDevice("BEPLVL?.", 0, ref results));
+            Assert.Equal(13, device.BytesToRead());
+            IntPtr buffer = Marshal.AllocHGlobal(64);
+            Assert.Equal(13, device.ReadBytesFromDevice(buffer, 0, 64, 100));
+            Assert.Equal("BEPLVL3\u0006.\r\n#>", Marshal.PtrToStringAnsi(buffer, 13));
+            Marshal.FreeHGlobal(buffer);
+            Assert.True(device.Trigger());
+            device.FlushBuffer();
+            Assert.Equal(0, device.BytesToRead());
+            Assert.True(device.Disconnect(ref results));
+            Assert.False(device.TriggerAndWait(500, ref results));
+            Input("PORT", "6");
+            Assert.False(device.Connect("COM5,115200,NONE,8,1", ref results));
+        }
+
+        [Fact]
+        public void FM2350FindsConnectsAndSendsCommands()
+        {
+            Input("HOST", "127.0.0.1:5050"); Input("VERSION", "2350A"); Input("LABEL", "FM-LABEL");
+            CFM2350EthernetDevice device = (CFM2350EthernetDevice)CDeviceFactory.Create(TDeviceType.FM2350_Socket_Device);
+            var found = new System.Text.StringBuilder(1000);
+            Assert.Equal(1, device.FindDevices(found));
+            Assert.Equal("127.0.0.1@02:00:7F:00:00:01@5050", found.ToString());
+            string results = "", received = null;
+            Assert.True(device.Connect("127.0.0.1,5050", ref results), results);
+            Assert.True(device.Connect("127.0.0.1,5050", ref results), results);
+            Assert.True(device.GetVersion(ref results));
+            Assert.Equal("2350A", results);
+            Assert.True(device.TriggerAndWait(500, ref results));
+            Assert.Equal("FM-LABEL", results);
+            int events = 0;
+            device.DataReceived += s => { received = s; events++; };
+            Assert.True(device.Trigger());
+            Assert.Equal("FM-LABEL", Received(ref received));
+            Thread.Sleep(200);
+            Assert.Equal(1, events);
+            Assert.True(device.UnTrigger());
+            Assert.True(device.EnableDataReceived(0));
+            Assert.True(device.SendCommand("BEPLVL3.", 500, ref results));
+            Assert.True(device.SendCommand("BEPLVL?.", 500, ref results));
+            Assert.Equal("BEPLVL3\u0006.", results);
+            Assert.True(device.SendBytesToDevice("BEPLVL?.", 500, ref results));
+            Assert.Equal("BEPLVL3\u0006.\r\n#", results);
+            Assert.True(device.GetAllSettings(ref results));
+            Assert.Contains("BEPLVL3\u0006;\r\n", results);
+            Assert.True(device.Trigger());
+            Assert.Equal(8, device.BytesToRead());
+            IntPtr buffer = Marshal.AllocHGlobal(64);
+            Assert.Equal(8, device.ReadBytesFromDevice(buffer, 0, 64, 100));
+            Assert.Equal("FM-LABEL", Marshal.PtrToStringAnsi(buffer, 8));
+            Marshal.FreeHGlobal(buffer);
+            Assert.True(device.Trigger());
+            device.FlushBuffer();
+            Assert.Equal(0, device.BytesToRead());
+            Assert.False(device.FlashDevice("", Path.Combine(dir, "none.bin"), false, ref results, IntPtr.Zero, Progress));
+            Assert.True(device.FlashDevice("", File("fm2350b.bin"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal(100, progress[progress.Count - 1]);
+            Assert.True(device.GetVersion(ref results));
+            Assert.Equal("fm2350b", results);
+            Assert.True(device.Disconnect(ref results));
+        }
+
+        [Fact]
+        public void FM2350SetsWindowsAndTakesImage()
+        {
+            IDevice device = new CFM2350EthernetProtocol(TDeviceType.FM2350_Socket_Device);
+            string results = "";
+            Assert.True(device.Connect("127.0.0.1,23", ref results), results);
+            Assert.True(device.SendCommand("IMGMXX320.", 500, ref results));
+            int width = 0, height = 0, win = 0, left = 0, top = 0, right = 0, bottom = 0;
+            Assert.True(device.GetImageSize(ref width, ref height));
+            Assert.Equal(new[] { 320, 480 }, new[] { width, height });
+            Assert.True(device.SetupExposureWindow(2, 10, 20, 300, 400, true));
+            Assert.True(device.GetExposureWindow(ref win, ref left, ref top, ref right, ref bottom, true));
+            Assert.Equal(new[] { 2, 10, 20, 300, 400 }, new[] { win, left, top, right, bottom });
+            Assert.True(device.SetupBarcodeWindow(1, 32, 48, 160, 240, true));
+            Assert.True(device.GetBarcodeWindow(ref win, ref left, ref top, ref right, ref bottom, true));
+            Assert.Equal(new[] { 3, 32, 48, 160, 240 }, new[] { win, left, top, right, bottom });
+            Assert.True(device.SetupBarcodeWindow(1, 1, 2, 3, 4));
+            Assert.False(device.SetupBarcodeWindow(5, 1, 2, 3, 4));
+            Assert.True(device.SetupScenarioWindows(1, 10, 20, 30, 40, 2, 3, 5, 6, true));
+            Assert.True(device.GetScenarioWindows(ref results));
+            Assert.Equal("SCEWIN1N10W20H30L40T2R3C5X6Y\u0006.", results);
+            Assert.True(device.InitializeCamera());
+            Assert.True(device.TakePicture(2, 1000, false));
+            ImageInfo info = new ImageInfo();
+            int read;
+            IntPtr image = Marshal.AllocHGlobal(400000);
+            Assert.True(device.GetImage(image, 400000, out read, ref info, ref results, IntPtr.Zero, Progress));
+            byte[] bytes = new byte[read];
+            Marshal.Copy(image, bytes, 0, read);
+            Marshal.FreeHGlobal(image);
+            using (var bitmap = new System.Drawing.Bitmap(new MemoryStream(bytes)))
+                Assert.Equal(new[] { 320, 480 }, new[] { bitmap.Width, bitmap.Height });
+            Assert.True(device.SendCommand("IMGMXX640.", 500, ref results));
+        }
+
+        [Fact]
+        public void FM2350AutoConnectFindsHostAndConnectFailsElsewhere()
+        {
+            Input("HOST", "127.0.0.1:5050");
+            CFM2350EthernetProtocol device = new CFM2350EthernetProtocol(TDeviceType.FM2350_Socket_Device);
+            string results = "", ip = "", mac = "", port = "";
+            Assert.True(device.FindFirstDevice(ref ip, ref mac, ref port));
+            Assert.Equal("127.0.0.1 5050", ip + " " + port);
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("", ref results));
+            Assert.Equal("127.0.0.1,5050", results);
+            Assert.False(device.Connect("127.0.0.1,5051", ref results));
+            Assert.Equal("handle null", results);
+            Assert.False(device.GetVersion(ref results));
+        }
     }
 }
