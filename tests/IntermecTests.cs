@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MelleRen.Tests
 {
-    public class IntermecTests : IDisposable
+    public class IntermecTests : StandInTest
     {
         delegate void SetPos(int nPos);
         readonly List<int> progress = new List<int>();
@@ -21,15 +21,9 @@ namespace MelleRen.Tests
             Directory.CreateDirectory(dir);
         }
 
-        public void Dispose()
+        void Input(string name, string value)
         {
-            foreach (string name in new[] { "LABEL", "PORT", "BAUD", "VERSION", "HOST", "USB" })
-                Environment.SetEnvironmentVariable("STANDIN_" + name, null);
-        }
-
-        static void Input(string name, string value)
-        {
-            Environment.SetEnvironmentVariable("STANDIN_" + name, value);
+            Env("STANDIN_" + name, value);
         }
 
         string File(string name)
@@ -273,7 +267,7 @@ namespace MelleRen.Tests
             Assert.Equal(1, events);
             Assert.True(device.UnTrigger());
             Assert.True(device.EnableDataReceived(0));
-            Assert.True(device.SendCommand("BEPLVL3.", 500, ref results));
+            Assert.True(device.SendCommand("BEPLVL3;BEPDUR80.", 500, ref results));
             Assert.True(device.SendCommand("BEPLVL?.", 500, ref results));
             Assert.Equal("BEPLVL3\u0006.", results);
             Assert.True(device.SendBytesToDevice("BEPLVL?.", 500, ref results));
