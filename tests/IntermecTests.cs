@@ -340,5 +340,74 @@ namespace MelleRen.Tests
             Assert.Equal("handle null", results);
             Assert.False(device.GetVersion(ref results));
         }
+
+        [Fact]
+        public void EA15FlashRaisesBaudAndChangesVersion()
+        {
+            Input("PORT", "4"); Input("BAUD", "9600");
+            CEA15Device device = new CEA15Device();
+            string results = "";
+            Assert.True(device.Connect("COM4,9600,NONE,8,1", ref results));
+            Assert.False(device.FlashDevice("4", File("ea15drv.bin") + "," + Path.Combine(dir, "none.dat"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal("Flash failed @115200", results);
+            Assert.True(device.Connect("COM4,115200,NONE,8,1", ref results));
+            Assert.True(device.FlashDevice("4", File("ea15drv.bin") + "," + File("ea15fw.dat"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal("Flash succeeded @115200", results);
+            Assert.Equal(100, progress[progress.Count - 1]);
+            Assert.True(device.GetVersion(ref results));
+            Assert.Equal("ea15fw", results);
+            Input("USB", "067E,0803");
+            Assert.True(device.Connect("COM4,9600,NONE,8,1", ref results));
+            Assert.True(device.FlashDevice("4", File("ea15drv.bin") + "," + File("ea15fw2.dat"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal("Flash succeeded @460800", results);
+        }
+
+        [Fact]
+        public void ED40FacadeFindsIntermecByUsbAndFlashes()
+        {
+            Input("PORT", "7"); Input("USB", "067E,0803"); Input("LABEL", "ED40-USB");
+            CED40Device device = new CED40Device();
+            string results = "", received = null;
+            int events = 0;
+            device.DataReceived += s => { received = s; events++; };
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM1", ref results));
+            Assert.Equal("Opened:COM7 115200 NONE 8 1", results);
+            Assert.False(device.GetAllSettings(ref results));
+            Assert.True(device.Trigger());
+            Assert.Equal("ED40-USB", Received(ref received));
+            Thread.Sleep(400);
+            Assert.Equal(1, events);
+            Assert.False(device.FlashDevice("COM7", File("ed40a.bin") + "," + File("ed40b.bin"), false, ref results, IntPtr.Zero, Progress));
+            Assert.True(device.FlashDevice("COM7", File("ed40new.bin") + "," + File("ed40drv.drx"), false, ref results, IntPtr.Zero, Progress));
+            Assert.Equal("Flash successfully", results);
+            Assert.True(device.Connect("COM7,115200,NONE,8,1", ref results));
+            Assert.True(device.GetVersion(ref results));
+            Assert.Contains("ed40new", results);
+            Assert.True(device.Disconnect(ref results));
+        }
+
+        [Fact]
+        public void ED40FacadeSweepsToIntermecAfterMvp()
+        {
+            Input("PORT", "2"); Input("BAUD", "19200");
+            CED40Device device = new CED40Device();
+            string results = "";
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM1,COM2", ref results));
+            Assert.Equal("Opened:COM2 19200 NONE 8 1", results);
+            Assert.False(device.GetAllSettings(ref results));
+            Assert.True(device.Disconnect(ref results));
+            Input("LABEL", "ED40-MVP");
+            string received = null;
+            int events = 0;
+            device.DataReceived += s => { received = s; events++; };
+            Assert.True(device.Connect("COM2,19200,NONE,8,1", ref results));
+            Assert.True(device.Connect("COM2,19200,NONE,8,1", ref results));
+            Assert.True(device.GetAllSettings(ref results));
+            Assert.True(device.Trigger());
+            Assert.Equal("ED40-MVP", Received(ref received));
+            Thread.Sleep(400);
+            Assert.Equal(1, events);
+            Assert.True(device.Disconnect(ref results));
+        }
     }
 }
