@@ -10,7 +10,7 @@ namespace MelleRen.Tests
 {
     public class IntermecTests : StandInTest
     {
-        delegate void SetPos(int nPos);
+        readonly SetRange setRange = (a, b) => { };
         readonly List<int> progress = new List<int>();
         readonly SetPos setPos;
         readonly string dir = Path.Combine(Path.GetTempPath(), "intermectests");
@@ -408,6 +408,26 @@ namespace MelleRen.Tests
             Thread.Sleep(400);
             Assert.Equal(1, events);
             Assert.True(device.Disconnect(ref results));
+        }
+
+        [Fact]
+        public void JADAK1415TwoFileFlashUnlocksAndLoads()
+        {
+            string results = "";
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                Assert.True(device.Connect("COM7,115200,NONE,8,1", ref results), results);
+                IntPtr range = Marshal.GetFunctionPointerForDelegate(setRange);
+                Assert.True(device.FlashDevice("7", File("fm1415new.bin") + "," + File("drv.dat"), false, ref results, range, Progress), results);
+                Assert.Equal("Flashing succeed", results);
+                Assert.Equal(100, progress[progress.Count - 1]);
+                Assert.True(device.GetVersion(ref results));
+                Assert.Contains("fm1415new", results);
+                Assert.False(device.FlashDevice("7", Path.Combine(dir, "none.bin") + "," + File("drv.dat"), false, ref results, range, Progress));
+                Assert.Equal("Error in flashing", results);
+                device.Disconnect(ref results);
+            }
         }
     }
 }

@@ -12,6 +12,7 @@ are noise. To add a command, add a function and its name to COMMANDS.
                         bytes (address, data, checksum as in an S-record). A record whose checksum
                         holds gets 0x06, a bad one 0x15 and ends the download. An S0 record names
                         the firmware; a closing S7/S8/S9 record makes that name the version.
+  #EV15DLD              nothing; the records of #DOWNLDS may follow within 10 s (then 0x06 first)
   #TAG<value><.!@>      stores the setting (TAG: the leading letters) and answers 0x06
   #TAG? or #TAG%        the stored value (0 where never set) and a CR
 Settings joined by ';' are handled one by one; other commands get no answer.
@@ -66,6 +67,15 @@ def downlds(dev, arg):
             return
 
 
+def ev15dld(dev, arg):
+    """The unlock of the two-file flash: the downloader opens the line within 10 s and sends the
+    firmware as #DOWNLDS records."""
+    head = dev.take(1, timeout=10)
+    if head is not None:
+        dev.buf[:0] = head
+        downlds(dev, arg)
+
+
 def setting(dev, cmd):
     if cmd[-1:] in ('?', '%'):
         dev.write(dev.settings.get(cmd[:-1].upper(), '0').encode() + b'\r')
@@ -76,7 +86,7 @@ def setting(dev, cmd):
 
 
 COMMANDS = {'REVSOFT': revsoft, 'HELP': help, 'TRGON': trgon, 'TRGOFF': trgoff,
-            'GETBARS': getbars, 'DOWNLDS': downlds}
+            'GETBARS': getbars, 'DOWNLDS': downlds, 'EV15DLD': ev15dld}
 
 
 def run(dev):
