@@ -89,6 +89,12 @@ int standin_wait_label(char *buf, int max, int *len, int timeoutMs);
 /* FlashScanner232 of the serial flash tools: BSTR file and port ("COMn"); 0 on success. */
 int standin_flash_scanner(const unsigned short *file, const unsigned short *port, standin_setpos setPos);
 
+/* Issue 6 (SSI scanners): window messages (standin_post.c). */
+/* Posts msg with wParam and lParam to the WinForms window hwnd of this program, as user32's
+ * PostMessage does on Windows; the window gets it in WndProc during Application.DoEvents().
+ * 1 when posted. */
+int standin_post(void *hwnd, int msg, long wParam, long lParam);
+
 /* ---- Issue 7: registry values kept by the advapi32 stand-in (standin_reg.c), read by the ISCP
  * plugin stand-in ---- */
 void standin_reg_set(const char *name, const void *data, int len);
