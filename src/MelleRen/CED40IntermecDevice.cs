@@ -472,7 +472,7 @@ namespace MelleRen
 
 		/// <summary>
 		/// Tries one baud rate per call, and the caller repeats the call while it returns TRYAGAIN.
-		/// With five rates, each port takes five calls, and the last port's fifth returns FAILED. Success
+		/// With five rates, each port takes five calls; the last port's fifth returns FAILED. Success
 		/// stores the parsed settings in the m_nCurrent fields.
 		/// </summary>
 		public TAutoConnectState AutoConnect(string sParams, ref string sResults)
