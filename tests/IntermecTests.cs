@@ -339,6 +339,9 @@ namespace MelleRen.Tests
             Assert.False(device.Connect("127.0.0.1,5051", ref results));
             Assert.Equal("handle null", results);
             Assert.False(device.GetVersion(ref results));
+            CFM2350EthernetDevice facade = new CFM2350EthernetDevice();
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, facade.AutoConnect("", ref results));
+            Assert.True(facade.Disconnect(ref results));
         }
 
         [Fact]
