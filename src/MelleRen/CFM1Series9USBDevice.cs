@@ -1268,11 +1268,11 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// The firmware file is copied to the temp folder under the same file name, unless a file
-        /// of that name already exists there. Only a copy made here is deleted afterwards. The
-        /// method waits up to 600 s for completion or "[FLASH-NAK]". Success requires
-        /// "[FLASH-ACK]", which the progress handler sets only on the last step. strPort and isRom
-        /// are not used.
+        /// The firmware file is copied to the temp folder under the same file name, replacing a
+        /// file of that name there unless it is the firmware file itself. Only a copy made here is
+        /// deleted afterwards. The method waits up to 600 s for completion or "[FLASH-NAK]".
+        /// Success requires "[FLASH-ACK]", which the progress handler sets only on the last step.
+        /// strPort and isRom are not used.
         /// </summary>
         public bool FlashDevice(String strPort, string sFilename, bool isRom, ref string sResults, System.IntPtr pSetRangeCB, System.IntPtr pSetPosCB)
         {
@@ -1306,7 +1306,7 @@ namespace MelleRen
 
 
                     strFile = sLocation + fileName;
-                    if (!File.Exists(strFile))
+                    if (Path.GetFullPath(sFilename) != Path.GetFullPath(strFile))
                     {
                         File.Copy(sFilename, strFile, true);
                         File.SetAttributes(strFile, FileAttributes.Normal);

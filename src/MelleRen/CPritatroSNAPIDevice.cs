@@ -429,6 +429,32 @@ namespace MelleRen
             }
         }
 
+        private void RegisterForEvents(ref CoreScanner.CCoreScannerClass cs)
+        {
+            cs.BarcodeEvent += OnBarcodeEvent;
+            cs.ImageEvent += OnImageEvent;
+            cs.PNPEvent += OnPNPEvent;
+            cs.ScanRMDEvent += OnScanRMDEvent;
+            cs.CommandResponseEvent += OnCommandResponseEvent;
+
+            String inXML = "<inArgs></inArgs>";
+            String outXML;
+            cs.ExecCommand((int)CoreScannerOpCode.REGISTER_FOR_EVENTS, ref inXML, out outXML, out status);
+        }
+
+        private void UnRegisterForEvents(ref CoreScanner.CCoreScannerClass cs)
+        {
+            String inXML = "<inArgs></inArgs>";
+            String outXML;
+            cs.ExecCommand((int)CoreScannerOpCode.UNREGISTER_FOR_EVENTS, ref inXML, out outXML, out status);
+
+            cs.BarcodeEvent -= OnBarcodeEvent;
+            cs.ImageEvent -= OnImageEvent;
+            cs.PNPEvent -= OnPNPEvent;
+            cs.ScanRMDEvent -= OnScanRMDEvent;
+            cs.CommandResponseEvent -= OnCommandResponseEvent;
+        }
+
         private void OnPNPEvent(short eventType, ref String ppnpData)
         {
             XmlReader reader = XmlReader.Create(new StringReader(ppnpData));

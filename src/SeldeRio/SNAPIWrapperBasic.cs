@@ -128,6 +128,56 @@ namespace SeldeRio
     }
 
 
+    public class VersionData : EventArgs
+    {
+        protected string softwareRevision, boardType, engineCode, classCode;
+
+        public VersionData(string softwareRevision, string boardType, string engineCode, string classCode)
+        {
+            this.softwareRevision = softwareRevision;
+            this.boardType = boardType;
+            this.engineCode = engineCode;
+            this.classCode = classCode;
+        }
+
+        public string SoftwareRevision
+        {
+            get { return this.softwareRevision; }
+        }
+
+        public string BoardType
+        {
+            get { return this.boardType; }
+        }
+
+        public string EngineCode
+        {
+            get { return this.engineCode; }
+        }
+
+        public string ClassCode
+        {
+            get { return this.classCode; }
+        }
+    }
+
+
+    public class DecodeData : EventArgs
+    {
+        protected string text;
+
+        public DecodeData(string text)
+        {
+            this.text = text;
+        }
+
+        public string Text
+        {
+            get { return this.text; }
+        }
+    }
+
+
     public class ParamData : EventArgs
     {
         protected byte[] data;
