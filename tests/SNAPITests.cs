@@ -200,4 +200,191 @@ namespace MelleRen.Tests
             File.Delete("FW2_31.bin");
         }
     }
+
+    // The scanner service path, reached directly: under Mono the service is never reported
+    // running, so CSNAPIorCoreScannerDevice doesn't pick it.
+    public class CoreScannerTests : IDisposable
+    {
+        readonly List<CPritatroSNAPIDevice> devices = new List<CPritatroSNAPIDevice>();
+        readonly List<int> positions = new List<int>();
+        readonly SetRange setRange = delegate (int lower, int upper) { };
+        readonly SetPos setPos;
+
+        public CoreScannerTests() { setPos = delegate (int pos) { lock (positions) positions.Add(pos); }; }
+
+        public void Dispose()
+        {
+            string results = "";
+            foreach (CPritatroSNAPIDevice device in devices)
+                device.Disconnect(ref results);
+            foreach (string name in new[] { "STANDIN_LABEL", "STANDIN_VERSION", "STANDIN_SCANNERS" })
+                Environment.SetEnvironmentVariable(name, null);
+        }
+
+        CPritatroSNAPIDevice New()
+        {
+            // The device's event worker would count as an operation of xunit's context, which
+            // then holds the test open until the worker ends.
+            SynchronizationContext.SetSynchronizationContext(null);
+            CPritatroSNAPIDevice device = new CPritatroSNAPIDevice();
+            devices.Add(device);
+            return device;
+        }
+
+        CPritatroSNAPIDevice Connected(string id)
+        {
+            CPritatroSNAPIDevice device = New();
+            string results = "";
+            Assert.True(device.Connect(id, ref results));
+            Assert.Equal("Opened:" + id, results);
+            return device;
+        }
+
+        [Fact]
+        public void ScannerListNamesEachScanner()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_SCANNERS", "3");
+            CPritatroSNAPIDevice device = new CPritatroSNAPIDevice();
+            Assert.Equal(new[] { "1 - Imager", "2 - Imager", "3 - Imager" }, device.GetConnectedScannerNames());
+            string names = null;
+            device.GetConnectedScannerNamesC(ref names);
+            Assert.Equal("1 - Imager|2 - Imager|3 - Imager", names);
+        }
+
+        [Fact]
+        public void ConnectByIdReadsVersionAndLabel()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_SCANNERS", "2");
+            Environment.SetEnvironmentVariable("STANDIN_VERSION", "3.10");
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", "AB12");
+            CPritatroSNAPIDevice device = Connected("2");
+            string results = "";
+            Assert.True(device.GetVersion(ref results));
+            Assert.Equal("3.10", results);
+            Assert.True(device.TriggerAndWait(3000, ref results));
+            Assert.Equal("AB12", results);
+            Assert.True(device.Disconnect(ref results));
+            Assert.False(device.GetVersion(ref results));
+            Assert.False(device.Trigger());
+        }
+
+        [Theory]
+        [InlineData("2", "3", false)]
+        [InlineData("0", "", false)]
+        [InlineData("2", "first", true)]
+        public void ConnectFindsOnlyScannersThatAreThere(string scanners, string id, bool ok)
+        {
+            Environment.SetEnvironmentVariable("STANDIN_SCANNERS", scanners);
+            CPritatroSNAPIDevice device = New();
+            string results = "";
+            Assert.Equal(ok, device.Connect(id, ref results));
+            Assert.Equal(ok ? TAutoConnectState.AUTOCONNECT_COMPLETE : TAutoConnectState.AUTOCONNECT_FAILED, New().AutoConnect(id, ref results));
+        }
+
+        [Fact]
+        public void TriggerSendsLabelToDataReceivedOrReadBytes()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", "XY9");
+            CPritatroSNAPIDevice device = Connected("1");
+            string received = null;
+            device.DataReceived += delegate (string data) { received = data; };
+            Assert.True(device.Trigger());
+            for (int i = 0; i < 30 && received == null; i++)
+                Thread.Sleep(100);
+            Assert.Equal("XY9", received);
+            Assert.True(device.UnTrigger());
+
+            Assert.True(device.EnableDataReceived(0));
+            IntPtr buffer = Marshal.AllocHGlobal(16);
+            Assert.True(device.Trigger());
+            Assert.Equal(3, device.ReadBytesFromDevice(buffer, 0, 16, 3000));
+            Assert.Equal("XY9", Marshal.PtrToStringAnsi(buffer, 3));
+            Marshal.FreeHGlobal(buffer);
+
+            Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
+            string results = "x";
+            Assert.True(device.TriggerAndWait(500, ref results));
+            Assert.Equal("", results);
+        }
+
+        [Theory]
+        [InlineData("C68A05", "[ACK]", true)]
+        [InlineData("C6F10322", "[ACK]", true)]
+        [InlineData("C6E00105", "[NAK]", false)]
+        [InlineData("E603", "[ACK]", true)]
+        [InlineData("C5", "[ACK]", true)]
+        [InlineData("C4", "[ACK]", true)]
+        [InlineData("E701", "[ACK]", true)]
+        [InlineData("E801", "[ACK]", true)]
+        [InlineData("E9", "[ACK]", true)]
+        [InlineData("C8", "[ACK]", true)]
+        [InlineData("C78A", "[ENQ]", false)]
+        public void SendCommandAnswersEachCommand(string command, string answer, bool ok)
+        {
+            CPritatroSNAPIDevice device = Connected("1");
+            string results = "";
+            Assert.Equal(ok, device.SendCommand(command, 1000, ref results));
+            Assert.Equal(answer, results);
+        }
+
+        [Theory]
+        [InlineData("C6F03001", "Jpeg")]
+        [InlineData("C6F03003", "Bmp")]
+        public void TakePictureGivesImageOfTypeSetByCommand(string command, string type)
+        {
+            CPritatroSNAPIDevice device = Connected("1");
+            string results = "";
+            Assert.True(device.SendCommand(command, 1000, ref results));
+            Assert.True(device.TakePicture(0, 0, false));
+            IntPtr buffer = Marshal.AllocHGlobal(1 << 20);
+            int read = 0;
+            for (int i = 0; i < 30 && !device.GetImage(buffer, 1 << 20, out read, TImageType.JPEG, false, 0, ref results, IntPtr.Zero, IntPtr.Zero); i++)
+                Thread.Sleep(100);
+            ImageInfo info = new ImageInfo();
+            Assert.True(device.GetImage(buffer, 1 << 20, out read, ref info, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("Got Image", results);
+            byte[] data = new byte[read];
+            Marshal.Copy(buffer, data, 0, read);
+            Marshal.FreeHGlobal(buffer);
+            using (Image image = Image.FromStream(new MemoryStream(data)))
+                Assert.Equal(type, new ImageFormatConverter().ConvertToString(image.RawFormat));
+            int width = 0, height = 0;
+            Assert.True(device.GetImageSize(ref width, ref height));
+            Assert.Equal(new[] { 640, 480 }, new[] { width, height });
+            Assert.True(device.SetupBarcodeWindow(1, 160, 120, 480, 360, false));
+        }
+
+        [Fact]
+        public void FlashBySerialNumberReportsProgressAndChangesVersion()
+        {
+            Environment.SetEnvironmentVariable("STANDIN_SCANNERS", "2");
+            File.WriteAllText("FW3_02.bin", "new firmware");
+            CPritatroSNAPIDevice device = New();
+            string results = "";
+            Assert.False(device.FlashDeviceBySerialNumber("SN9", "", "FW3_02.bin", false, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("NO SCANNER FOUND WITH SERIAL NUMBER SN9", results);
+            Assert.True(device.FlashDeviceBySerialNumber("SN1", "", "FW3_02.bin", false, ref results,
+                Marshal.GetFunctionPointerForDelegate(setRange), Marshal.GetFunctionPointerForDelegate(setPos)));
+            Assert.Contains(100, positions);
+            Assert.True(device.Connect("1", ref results));
+            Assert.True(device.GetVersion(ref results));
+            Assert.Equal("FW3_02", results);
+            File.Delete("FW3_02.bin");
+        }
+
+        [Fact]
+        public void FlashOfEmptyFileFailsOnStatusEvent()
+        {
+            File.WriteAllText("empty.bin", "");
+            CPritatroSNAPIDevice device = Connected("1");
+            string results = "";
+            int start = Environment.TickCount;
+            // A failed flash is retried after a restart of the scanner service, which Mono's
+            // ServiceController can't do: that throws, after the result is set.
+            Record.Exception(() => device.FlashDevice("", "empty.bin", false, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.StartsWith("Flash failed: Error Code ", results);
+            Assert.InRange(Environment.TickCount - start, 0, 5000);
+            File.Delete("empty.bin");
+        }
+    }
 }

@@ -617,10 +617,7 @@ namespace MelleRen
                         reader = XmlReader.Create(new StringReader(prmdData));
 
                         reader.ReadToFollowing("status");
-                        // ReadContentAsInt is called while the reader is still on the status start
-                        // tag, not its text. If it throws, the catch below skips the Set, and the
-                        // flash then ends only by timeout.
-                        strData = "Error Code " + reader.ReadContentAsInt();
+                        strData = "Error Code " + reader.ReadElementContentAsInt();
                         
                         reader.Close();
                         flashDoneEvent.Set();
@@ -836,8 +833,7 @@ namespace MelleRen
 
             XmlReader reader = XmlReader.Create(new StringReader(connectedScannerDetailXML));
 
-            // Keeps scanning after a match. Only the last scanner decides the result, so an
-            // earlier match is overwritten with -1 unless it is the last entry.
+            // Stops at the first match; -1 when no scanner matches.
             for (int i = 0; i < numberOfScanners; ++i)
             {
                 reader.ReadToFollowing("scannerID");
@@ -851,6 +847,10 @@ namespace MelleRen
                 {
                     ret = -1;
                 }               
+                else
+                {
+                    break;
+                }
 
             }
 
@@ -923,7 +923,7 @@ namespace MelleRen
                             Disconnect(ref Results);
 
                             connectedScannerID = scannerID; // maintains connection
-                            Results = Results + "Opened:" + strParams;
+                            Results = "Opened:" + strParams;
 
                             bConnectedSuccess = true;
                         }
@@ -973,10 +973,6 @@ namespace MelleRen
         public bool Disconnect(ref string Results)
         {
             Results = "Disconnected";
-            // The ID is cleared before the release, but ReleaseScanner returns early when the ID
-            // is -1. Because of that, RELEASE_DEVICE is never sent from here, and only the claim
-            // flag changes.
-            connectedScannerID = -1;
 
             if (bScannerClaimed)
             {
@@ -987,6 +983,8 @@ namespace MelleRen
 
                 CoreScanner.Close(0, out status);
             }
+            // The ID is cleared only after the release, which needs it to send RELEASE_DEVICE.
+            connectedScannerID = -1;
 
             if (workerThread.IsBusy)
             {
@@ -1738,12 +1736,12 @@ namespace MelleRen
         public virtual bool GetImageSize(ref int width, ref int height)
         {
           
-           // The size is filled in only when an image is cached, but the method always returns
-           // false.
+           // The size is filled in, and true returned, only when an image is cached.
            if(nLastImageSize > 0)
            {
                width = nLastImageWidth;
                height = nLastImageHeight;
+               return true;
            }
 
            return false;

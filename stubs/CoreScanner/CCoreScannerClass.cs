@@ -51,16 +51,16 @@ namespace CoreScanner
 
         public void GetScanners(out short numberOfScanners, int[] sfScannerIDList, out string outXML, out int status)
         {
-            StringBuilder xml = new StringBuilder("<scanners>");
+            XElement xml = new XElement("scanners");
             numberOfScanners = (short)(open ? StandinDevice.Scanners : 0);
             for (int k = 1; k <= numberOfScanners; k++)
             {
                 if (k <= sfScannerIDList.Length)
                     sfScannerIDList[k - 1] = k;
-                xml.Append("<scanner><scannerID>" + k + "</scannerID><modelnumber>Imager</modelnumber><GUID>SN" + k +
-                           "</GUID><firmware>" + StandinDevice.Version + "</firmware></scanner>");
+                xml.Add(new XElement("scanner", new XElement("scannerID", k), new XElement("modelnumber", "Imager"),
+                                     new XElement("GUID", "SN" + k), new XElement("firmware", StandinDevice.Version)));
             }
-            outXML = xml.Append("</scanners>").ToString();
+            outXML = xml.ToString(); // indented, as the service writes it
             status = open ? OK : NOT_OPEN;
         }
 
@@ -131,22 +131,30 @@ namespace CoreScanner
 
         void PullTrigger(int id)
         {
-            string scanner = "<outArgs><scannerID>" + id + "</scannerID>";
             if (capturing.Remove(id))
             {
                 object picture = StandinDevice.Image();
                 byte[] data = (byte[])picture;
                 short format = (short)(data != null && data[0] == 0xFF ? 1 : 3); // JPEG 1, BMP 3
-                string xml = scanner + "</outArgs>";
+                string xml = OutArgs(id);
                 if (data != null)
-                    Later(50, delegate () { foreach (CCoreScannerClass c in Registered()) if (c.ImageEvent != null) c.ImageEvent(1, data.Length, format, ref picture, ref xml); });
+                    Later(50, delegate ()
+                    {
+                        foreach (CCoreScannerClass c in Registered())
+                            if (c.ImageEvent != null)
+                                c.ImageEvent(1, data.Length, format, ref picture, ref xml);
+                    });
             }
             else if (!disabled.Contains(id) && StandinDevice.Label != null)
             {
-                string xml = scanner + "<arg-xml><datalabel>" +
-                             string.Join(" ", Encoding.ASCII.GetBytes(StandinDevice.Label).Select(b => "0x" + b.ToString("X2"))) +
-                             "</datalabel></arg-xml></outArgs>";
-                Later(50, delegate () { foreach (CCoreScannerClass c in Registered()) if (c.BarcodeEvent != null) c.BarcodeEvent(1, ref xml); });
+                string xml = OutArgs(id, new XElement("datalabel",
+                    string.Join(" ", Encoding.ASCII.GetBytes(StandinDevice.Label).Select(b => "0x" + b.ToString("X2")))));
+                Later(50, delegate ()
+                {
+                    foreach (CCoreScannerClass c in Registered())
+                        if (c.BarcodeEvent != null)
+                            c.BarcodeEvent(1, ref xml);
+                });
             }
         }
 
@@ -160,30 +168,38 @@ namespace CoreScanner
             if (path == null || !StandinDevice.FirmwareReadable(path))
             {
                 status = FIRMWARE_UNREADABLE;
-                Rmd(16, id, "<status>" + status + "</status>");
+                Rmd(16, id, new XElement("status", status));
             }
             else
             {
-                Rmd(11, id, "<maxcount>" + StandinDevice.FirmwareSteps + "</maxcount>");
-                Rmd(12, id, "");
+                Rmd(11, id, new XElement("maxcount", StandinDevice.FirmwareSteps));
+                Rmd(12, id);
+                // A step every 300 ms: the caller polls progress every 250 ms.
                 for (int step = 1; step <= StandinDevice.FirmwareSteps; step++)
                 {
-                    Thread.Sleep(50);
-                    Rmd(13, id, "<progress>" + step + "</progress>");
+                    Thread.Sleep(300);
+                    Rmd(13, id, new XElement("progress", step));
                 }
                 StandinDevice.FirmwareLoaded(path);
-                Rmd(14, id, "");
-                Rmd(15, id, "");
+                Rmd(14, id);
+                Thread.Sleep(300);
+                Rmd(15, id);
             }
-            string xml = "<outArgs><scannerID>" + id + "</scannerID></outArgs>";
+            string xml = OutArgs(id);
             foreach (CCoreScannerClass c in Registered())
                 if (c.CommandResponseEvent != null)
                     c.CommandResponseEvent((short)status, ref xml);
         }
 
-        static void Rmd(short eventType, int id, string data)
+        // An event's XML, indented as the service writes it.
+        static string OutArgs(int id, params XElement[] data)
         {
-            string xml = "<outArgs><scannerID>" + id + "</scannerID><arg-xml>" + data + "</arg-xml></outArgs>";
+            return new XElement("outArgs", new XElement("scannerID", id), new XElement("arg-xml", data)).ToString();
+        }
+
+        static void Rmd(short eventType, int id, params XElement[] data)
+        {
+            string xml = OutArgs(id, data);
             foreach (CCoreScannerClass c in Registered())
                 if (c.ScanRMDEvent != null)
                     c.ScanRMDEvent(eventType, ref xml);
