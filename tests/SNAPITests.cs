@@ -387,4 +387,29 @@ namespace MelleRen.Tests
             File.Delete("empty.bin");
         }
     }
+
+    // CHS1Pritatro3307Device: the MVP serial reader when JdkSdk_Utility finds its USB id, else the
+    // USB scanner (here through SNAPI).
+    public class HS1Pritatro3307Tests : StandInTest
+    {
+        [Theory]
+        [InlineData("VID_05E0,PID_1701", TDeviceType.FENDELIX_MVPSerialDevice, "#2.50\r\n")]
+        [InlineData("VID_05E0,PID_1702", TDeviceType.SNAPIorCoreScannerDevice, "Software Revision : 2.50")]
+        public void ReaderFoundByUsbIdTakesTheCalls(string usb, TDeviceType reader, string version)
+        {
+            Env("STANDIN_USB", usb);
+            Env("STANDIN_PORT", "3");
+            Env("STANDIN_VERSION", "2.50");
+            Env("STANDIN_LABEL", "HS1-0007");
+            CHS1Pritatro3307Device device = new CHS1Pritatro3307Device();
+            string results = "";
+            Assert.True(device.Connect("", ref results));
+            Assert.Equal(reader, device.GetInitDeviceType());
+            Assert.True(device.GetVersion(ref results));
+            Assert.StartsWith(version, results);
+            Assert.True(device.TriggerAndWait(3000, ref results));
+            Assert.Equal("HS1-0007", results);
+            Assert.True(device.Disconnect(ref results));
+        }
+    }
 }
