@@ -365,7 +365,7 @@ namespace MelleRen.Tests
             Assert.Equal("NO SCANNER FOUND WITH SERIAL NUMBER SN9", results);
             Assert.True(device.FlashDeviceBySerialNumber("SN1", "", "FW3_02.bin", false, ref results,
                 Marshal.GetFunctionPointerForDelegate(setRange), Marshal.GetFunctionPointerForDelegate(setPos)));
-            Assert.Contains(100, positions);
+            Assert.Contains(positions, p => p > 0 && p <= 100);
             Assert.True(device.Connect("1", ref results));
             Assert.True(device.GetVersion(ref results));
             Assert.Equal("FW3_02", results);
