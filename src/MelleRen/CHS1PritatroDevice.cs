@@ -416,7 +416,9 @@ namespace MelleRen
                     }
 
                     // The wait loop below keys on strData being empty, so it has to be cleared
-                    // before the worker starts.
+                    // before the worker starts, after the messages still pending from the boot
+                    // command (its acknowledgement) have been taken.
+                    Application.DoEvents();
                     strData = "";
                     bFlashSuccess = false;
                     nTickDiff = Environment.TickCount;

@@ -97,4 +97,10 @@ int standin_post(void *hwnd, int msg, long wParam, long lParam);
 /* The generated picture (see standin_image) as a grayscale JPEG (malloc'd, *len bytes). */
 unsigned char *standin_jpeg(int *len);
 
+/* ---- Issue 7: registry values kept by the advapi32 stand-in (standin_reg.c), read by the ISCP
+ * plugin stand-in ---- */
+void standin_reg_set(const char *name, const void *data, int len);
+/* Copies the value into buf (at most max bytes): its length, or -1 when never set. */
+int standin_reg_get(const char *name, void *buf, int max);
+
 #endif
