@@ -397,18 +397,20 @@ namespace MelleRen.Tests
         }
 
         [Fact]
-        public void HS2FlashesDatAfterTheDownloadLine()
+        public void HS2FlashesDatAfterTheDownloadLineAndS19()
         {
+            IDevice device = new CHS2Pritatro();
+            string results = "";
+            Assert.True(device.Connect("COM6,9600,NONE,8,1", ref results));
             using (new StandInDevice(6, "ssi"))
             {
-                IDevice device = new CHS2Pritatro();
-                string results = "";
-                Assert.True(device.Connect("COM6,9600,NONE,8,1", ref results));
                 string file = DatFile("hs2.dat", Record(0x64, "data"), Record(0x64, "more"));
                 Assert.True(device.FlashDevice("6", file, false, ref results, RangeCB, PosCB), results);
                 Assert.Equal("Flash successful. Please reconnect.", results);
                 Assert.Equal(100, positions[positions.Count - 1]);
             }
+            Env("STANDIN_PORT", "6");
+            Assert.True(device.FlashDevice("6", TempFile("HS2-5.s19", 100), false, ref results, RangeCB, PosCB), results);
         }
 
         [Fact]
