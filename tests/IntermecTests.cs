@@ -432,5 +432,25 @@ namespace MelleRen.Tests
                 device.Disconnect(ref results);
             }
         }
+
+        [Fact]
+        public void EVRawReadTakesWhatTheReaderSent()
+        {
+            Input("PORT", "3"); Input("LABEL", "EV-RAW");
+            using (new StandInDevice(3, "iscp"))
+            {
+                CEVDevice device = new CEVDevice();
+                string results = "";
+                Assert.True(device.Connect("COM3,9600,NONE,8,1", ref results), results);
+                IntPtr buffer = Marshal.AllocHGlobal(64);
+                Assert.Equal(6, device.ReadBytesFromDevice(buffer, 0, 64, 300));
+                Assert.Equal("EV-RAW", Marshal.PtrToStringAnsi(buffer, 6));
+                Assert.Equal(0, device.ReadBytesFromDevice(buffer, 0, 64, 300));
+                Marshal.FreeHGlobal(buffer);
+                Assert.True(device.GetVersion(ref results));
+                Assert.EndsWith("FW: 1.00", results);
+                Assert.True(device.Disconnect(ref results));
+            }
+        }
     }
 }
