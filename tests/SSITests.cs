@@ -312,6 +312,8 @@ namespace MelleRen.Tests
                 Assert.Equal("[ACK]", results);
                 Assert.True(device.SendCommand("C7F205", 2000, ref results));
                 Assert.Equal("1[ACK]", results);
+                Assert.False(device.SendCommand("C7F5", 2000, ref results));
+                Assert.Equal("[NAK]", results);
 
                 List<string> received = new List<string>();
                 device.DataReceived += s => received.Add(s);

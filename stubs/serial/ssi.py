@@ -3,9 +3,10 @@ SsiLiteEngine and SsiUploadEngine speak).
 
 SSI packets: [len][opcode][source][status][data...][checksum hi][lo], the checksum being the
 16-bit two's complement of the sum of the bytes before it. The device ACKs (0xD0) what it takes,
-answers REVREQ (0xA3) with REVRESP (0xA4, the version), a parameter request (0xC7) with the
-stored value (0xC6), a session start (0xE4) in decode mode with DECDATA (0xF3, the label of
-STANDIN_LABEL) when a label is in view.
+NAKs (0xD1) a parameter of a page it doesn't have (numbers from 0xF3 on are page prefixes; it
+has pages F0..F2), answers REVREQ (0xA3) with REVRESP (0xA4, the version), a parameter request
+(0xC7) with the stored value (0xC6), a session start (0xE4) in decode mode with DECDATA (0xF3,
+the label of STANDIN_LABEL) when a label is in view.
 
 Boot mode: frames 02 L body checksum (the checksum taken over L and body). Each frame
 gets a reply frame with the echoed opcode and a status: 0, or 1 for a record not meant for this
@@ -17,7 +18,7 @@ or any boot frame.
 import os
 import re
 
-ACK, REVREQ, REVRESP, SETPARAM, GETPARAM, DECDATA = 0xD0, 0xA3, 0xA4, 0xC6, 0xC7, 0xF3
+ACK, NAK, REVREQ, REVRESP, SETPARAM, GETPARAM, DECDATA = 0xD0, 0xD1, 0xA3, 0xA4, 0xC6, 0xC7, 0xF3
 STARTSESS, SETMODE, REFLASH, REFLASH_OLD = 0xE4, 0xF7, 0xEE, 0xFE
 
 
@@ -44,7 +45,10 @@ def standard(dev, first):
     if checksum(pkt[:-2]) != pkt[-2:]:
         return
     op, data = pkt[1], pkt[4:-2]
-    if op in (ACK, 0xD1, 0xEB):
+    if op in (ACK, NAK, 0xEB):
+        return
+    if op in (GETPARAM, SETPARAM) and data[op == SETPARAM:][:1] >= b'\xf3':
+        dev.write(packet(NAK, b'\x02'))  # no such parameter page
         return
     if op == REVREQ:
         dev.write(packet(REVRESP, dev.version.encode()))
