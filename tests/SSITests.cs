@@ -446,6 +446,8 @@ namespace MelleRen.Tests
             string files = TempFile("RX-4.1.fdl", 100) + "," + TempFile("NBRSYFAA.fdl", 100);
             Assert.True(device.FlashDevice("COM3", files, false, ref results, RangeCB, PosCB), results);
             Assert.Equal(100, positions[positions.Count - 1]);
+            Assert.True(device.FlashDevice("COM3", TempFile("RX-5.s19", 100), false, ref results, RangeCB, PosCB), results);
+            Assert.Equal(100, positions[positions.Count - 1]);
         }
     }
 }

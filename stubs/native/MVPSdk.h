@@ -215,6 +215,14 @@ int JdkSdkMVPLoadFirmware(unsigned h, const char *path, char chIsRom, standin_se
     return h != 0 && standin_load_firmware(path, setPos);
 }
 
+#if !MVP_SOCKET && !MVP_SECURE
+/* The boot code's 128-byte-block load (CRalnedexDevice): the same load. */
+int JdkSdkMVPLoadFirmware128(unsigned h, const char *path, char chIsRom, standin_setpos setPos)
+{
+    return JdkSdkMVPLoadFirmware(h, path, chIsRom, setPos);
+}
+#endif
+
 int JdkSdkMVPLoadImage(unsigned h, int pictureId, const char *cmd, const unsigned char *data, unsigned size, standin_setpos setPos)
 {
     if (h == 0)
