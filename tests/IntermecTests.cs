@@ -452,5 +452,27 @@ namespace MelleRen.Tests
                 Assert.True(device.Disconnect(ref results));
             }
         }
+
+        [Fact]
+        public void EVRaisesLabelAfterTrigger()
+        {
+            Input("PORT", "3"); Input("LABEL", "EV-LABEL");
+            string results = "", received = null;
+            CEVDevice first = new CEVDevice();
+            Assert.True(first.Connect("COM3,9600,NONE,8,1", ref results) && first.Disconnect(ref results));
+            IDevice device = CDeviceFactory.Create(TDeviceType.Intermec_EVDevice);
+            Assert.True(device.GetVersion(ref results));
+            device.DataReceived += s => received = s;
+            Assert.True(device.Connect("COM3,9600,NONE,8,1", ref results), results);
+            Assert.True(device.Trigger());
+            for (int i = 0; i < 50 && received == null; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+            Assert.Equal("EV-LABEL", received);
+            received = null;
+            device.EnableDataReceived(0);
+            Assert.True(device.Trigger());
+            for (int i = 0; i < 10; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+            Assert.Null(received);
+            Assert.True(device.Disconnect(ref results));
+        }
     }
 }
