@@ -26,26 +26,6 @@ void InitializeDownload(void)
     initialized = 1;
 }
 
-static unsigned char *read_all(const char *path, int *len)
-{
-    FILE *f = path != NULL ? fopen(path, "rb") : NULL;
-    unsigned char *data = NULL;
-    long n;
-    if (f == NULL)
-        return NULL;
-    fseek(f, 0, SEEK_END);
-    n = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    if (n > 0 && (data = malloc(n)) != NULL && fread(data, 1, n, f) != (size_t)n)
-    {
-        free(data);
-        data = NULL;
-    }
-    fclose(f);
-    *len = (int)n;
-    return data;
-}
-
 /* Sends one record and takes the device's answers (acks of them); 1 when all are 0x06. */
 static int record(int fd, char type, const unsigned char *body, int len, int acks)
 {
@@ -135,8 +115,8 @@ int DownloadFirmware(int nPort, const char *driverFile, const char *fwFile, setr
         }
         return 1;
     }
-    driver = read_all(driverFile, &driverLen);
-    firmware = read_all(fwFile, &fwLen);
+    driver = standin_read_file(driverFile, &driverLen);
+    firmware = standin_read_file(fwFile, &fwLen);
     slash = strrchr(fwFile != NULL ? fwFile : "", '/');
     base = slash != NULL ? slash + 1 : (fwFile != NULL ? fwFile : "");
     dot = strrchr(base, '.');

@@ -209,9 +209,9 @@ static unsigned char *make_bmp(int *len)
     return b;
 }
 
-static unsigned char *read_file(const char *path, int *len)
+unsigned char *standin_read_file(const char *path, int *len)
 {
-    FILE *f = fopen(path, "rb");
+    FILE *f = path != NULL ? fopen(path, "rb") : NULL;
     unsigned char *data;
     long n;
     if (f == NULL)
@@ -244,7 +244,7 @@ unsigned char *standin_image(int pictureId, int *len)
             return copy;
         }
     if (file != NULL)
-        return read_file(file, len);
+        return standin_read_file(file, len);
     return make_bmp(len);
 }
 
@@ -281,7 +281,7 @@ int standin_load_firmware(const char *path, standin_setpos setPos)
     int len;
     const char *name, *slash, *dot;
     char newVersion[256];
-    unsigned char *data = path != NULL ? read_file(path, &len) : NULL;
+    unsigned char *data = standin_read_file(path, &len);
     if (data == NULL)
         return 0;
     free(data);

@@ -49,6 +49,8 @@ unsigned char *standin_raw_pixels(int *len);
 /* Takes an uploaded picture, reporting progress as a firmware load does. */
 void standin_store_picture(int pictureId, const unsigned char *data, int len, standin_setpos setPos);
 
+/* The whole file (malloc'd, *len bytes), or NULL when it is missing or empty (or path NULL). */
+unsigned char *standin_read_file(const char *path, int *len);
 /* Reads the whole file and reports progress up to 100 through setPos (may be NULL). On success
  * (1) the version becomes the file's name without folder and extension; a missing or empty
  * file gives 0. */
