@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MelleRen.Tests
 {
-    public class FactoryTests
+    public class FactoryTests : StandInTest
     {
         [Theory]
         [InlineData(TDeviceType.HHP_IT5080Device)]

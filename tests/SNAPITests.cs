@@ -12,7 +12,7 @@ namespace MelleRen.Tests
 {
     // The USB scanner through the SNAPI wrapper: under Mono the scanner service is never reported
     // running, so CSNAPIorCoreScannerDevice takes this path.
-    public class SNAPITests : IDisposable
+    public class SNAPITests : StandInTest
     {
         readonly List<int> positions = new List<int>();
         readonly SetRange setRange = delegate (int lower, int upper) { };
@@ -20,8 +20,9 @@ namespace MelleRen.Tests
 
         public SNAPITests() { setPos = delegate (int pos) { lock (positions) positions.Add(pos); }; }
 
-        public void Dispose()
+        public override void Dispose()
         {
+            base.Dispose();
             foreach (string name in new[] { "STANDIN_LABEL", "STANDIN_IMAGE", "STANDIN_VERSION", "STANDIN_SCANNERS" })
                 Environment.SetEnvironmentVariable(name, null);
         }
@@ -203,7 +204,7 @@ namespace MelleRen.Tests
 
     // The scanner service path, reached directly: under Mono the service is never reported
     // running, so CSNAPIorCoreScannerDevice doesn't pick it.
-    public class CoreScannerTests : IDisposable
+    public class CoreScannerTests : StandInTest
     {
         readonly List<CPritatroSNAPIDevice> devices = new List<CPritatroSNAPIDevice>();
         readonly List<int> positions = new List<int>();
@@ -212,8 +213,9 @@ namespace MelleRen.Tests
 
         public CoreScannerTests() { setPos = delegate (int pos) { lock (positions) positions.Add(pos); }; }
 
-        public void Dispose()
+        public override void Dispose()
         {
+            base.Dispose();
             string results = "";
             foreach (CPritatroSNAPIDevice device in devices)
                 device.Disconnect(ref results);

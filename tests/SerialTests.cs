@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MelleRen.Tests
 {
-    public class SerialTests
+    public class SerialTests : StandInTest
     {
         private const string Port = "COM7,115200,NONE,8,1";
 

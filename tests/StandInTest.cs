@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
 
 namespace MelleRen.Tests
 {
     /// <summary>
     /// Base of the tests on the native stand-ins: each test starts on a fresh simulated device, and
-    /// the STANDIN_* variables it sets through Env are cleared after it.
+    /// the STANDIN_* variables it sets through Env are cleared after it. Under Mono a WinForms
+    /// context sends its posts to the thread of the first control ever made, which the thread of a
+    /// later test doesn't pump; so no control installs one, and the library's BackgroundWorkers
+    /// complete on the thread pool, as in a console program.
     /// </summary>
     public abstract class StandInTest : IDisposable
     {
@@ -18,6 +23,8 @@ namespace MelleRen.Tests
         protected StandInTest()
         {
             standin_reset();
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(null);
         }
 
         protected void Env(string name, string value)
@@ -26,7 +33,7 @@ namespace MelleRen.Tests
             set.Add(name);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             foreach (string name in set)
             {
