@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace MelleRen.Tests
 {
     /// <summary>
-    /// Base of the tests on the native stand-ins: each test starts on a fresh simulated device, and
+    /// Base of the device tests: each test starts on a fresh simulated device, and
     /// the STANDIN_* variables it sets through Env are cleared after it. Under Mono a WinForms
     /// context sends its posts to the thread of the first control ever made, which the thread of a
     /// later test doesn't pump; so no control installs one, and the library's BackgroundWorkers
