@@ -185,6 +185,8 @@ namespace MelleRen.Tests
             device.FlushBuffer();
             Assert.True(device.SendRawCommand("\\x16M\\x0dBEPLVL?.", ref results));
             Assert.True(device.BytesToRead() > 0);
+            device.SetRtsValue(true);
+            device.SetRtsValue(false);
             device.Disconnect(ref results);
             Assert.False(device.SendRawCommand("BEPLVL?.", ref results));
         }
@@ -263,6 +265,12 @@ namespace MelleRen.Tests
                 IntPtr buffer = Marshal.AllocHGlobal(400000);
                 Assert.True(((CHHPProtocol)device).GetImage(buffer, 400000, out read, TImageType.BITMAP, "IMGSHP\\x1b.", ref results, IntPtr.Zero, IntPtr.Zero));
                 Assert.Equal(14 + 40 + 1024 + 320 * 240, read);
+                byte plain = Marshal.ReadByte(buffer, 1078);
+                Assert.True(device.GetImage(buffer, 400000, out read, TImageType.BITMAP, true, -1, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(255 - plain, Marshal.ReadByte(buffer, 1078));
+                Assert.True(device.GetImage(ref image, TImageType.JPEG, false, -1, IntPtr.Zero, IntPtr.Zero));
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
+                Assert.Equal(320, image.Width);
                 Assert.False(device.GetImage(buffer, 1000, out read, TImageType.BITMAP, false, -1, ref results, IntPtr.Zero, IntPtr.Zero));
                 Marshal.FreeHGlobal(buffer);
             }

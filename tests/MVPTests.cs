@@ -374,6 +374,8 @@ namespace MelleRen.Tests
             Assert.Equal("#50\r\n", r);
             Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
             Assert.Equal(0, device.BytesToRead());
+            Assert.True(device.ConnectToDevice("COM1,115200,NONE,8,1", ref r), r);
+            Assert.True(device.DisconnectFromDevice(ref r));
         }
 
         private static byte[] Copy(IntPtr buffer, int n)

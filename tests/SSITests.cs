@@ -117,6 +117,27 @@ namespace MelleRen.Tests
         }
 
         [Fact]
+        public void EngineSendsAVideoFrameAndTakesMacroPdfCalls()
+        {
+            Env("STANDIN_PORT", "3");
+            IxviRio.SsiEngine engine = new IxviRio.SsiEngine();
+            IxviRio.ImageData frame = null;
+            engine.Video += (sender, e) => frame = (IxviRio.ImageData)e;
+            Assert.True(engine.Connect(3, 115200));
+            Assert.Equal(0, engine.FlushMacroPdf());
+            Assert.Equal(0, engine.AbortMacroPdf());
+            Assert.Equal(0, engine.TransmitVideo());
+            for (int i = 0; i < 50 && frame == null; i++)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.Equal(IxviRio.SSIImageTypes.Jpeg, frame.ImageType);
+            Assert.Equal(new[] { 640, 480 }, new[] { frame.Image.Width, frame.Image.Height });
+            engine.DisConnect();
+        }
+
+        [Fact]
         public void NoLabelInViewReadsNothing()
         {
             IDevice device = Connected(new CFM1Series9RS232Device());

@@ -28,6 +28,7 @@ typedef struct
 } ImageInfo;
 
 static int links[MAX_LINKS];
+static int rts[MAX_LINKS];
 
 static int open_link(const RS232Config *cfg)
 {
@@ -59,6 +60,16 @@ static int close_link(uint32_t h)
 uint32_t JdkSdkFM204Connect(const RS232Config *pParams, uint32_t nTimeoutMsecs) { return open_link(pParams); }
 int JdkSdkFM204Disconnect(uint32_t nHandle) { return close_link(nHandle); }
 uint32_t JdkCommOpen(const RS232Config *pDriverInfo) { return open_link(pDriverInfo); }
+unsigned char JdkCommClose(uint32_t nHandle) { return (unsigned char)close_link(nHandle); }
+
+/* Code 0 sets RTS, code 2 clears it; the link keeps the state. */
+uint32_t JdkCommDevControl(uint32_t nHandle, uint32_t nCode, void *pParam)
+{
+    if (!linked(nHandle) || (nCode != 0 && nCode != 2))
+        return 0;
+    rts[nHandle] = nCode == 0;
+    return 1;
+}
 
 int JdkSdkFM204IsConnected(uint32_t nHandle, int nTimeoutMsecs)
 {
@@ -112,9 +123,10 @@ int JdkSdkFM204TriggerAndWait(uint32_t nHandle, char *pResultBuffer, int nBuffer
 int JdkSdkFM204GetImage(uint32_t nHandle, ImageInfo *pImgInfo, unsigned char *pResultBuffer, int nBufferSize,
     int *pnResultLen, standin_setpos pSetPosCB)
 {
-    /* Pictures 2 and 3 (the uploaded bitmaps) are asked for as image 0 and 1 in colour. */
+    /* Pictures 2 and 3 (the uploaded bitmaps) are asked for as image 0 and 1 in colour; nFormat 1
+     * is JPEG. */
     int id = pImgInfo->nImageID + (pImgInfo->bColor && pImgInfo->nImageID >= 0 ? 2 : 0), len;
-    unsigned char *image = linked(nHandle) ? standin_image(id, &len) : NULL;
+    unsigned char *image = linked(nHandle) ? standin_picture(id, pImgInfo->nFormat == 1, pImgInfo->bInvert, &len) : NULL;
     *pnResultLen = 0;
     if (image == NULL || len > nBufferSize)
     {

@@ -15,6 +15,7 @@
 
 #define WM_DECODE 32769
 #define WM_IMAGE 32770
+#define WM_VIDEOIMAGE 32771
 #define WM_CMDCOMPLETEMSG 32774
 #define WM_XFERSTATUS 32775
 #define WM_SWVERSION 32776
@@ -32,7 +33,7 @@ typedef struct { unsigned char *data; int max; } Buffer;
 
 static void *window;
 static int openPort, scanEnabled, snapShot;
-static Buffer decodeBuf, imageBuf, versionBuf, paramBuf, capsBuf;
+static Buffer decodeBuf, imageBuf, videoBuf, versionBuf, paramBuf, capsBuf;
 
 static int ok(int port) { return openPort != 0 && port == openPort; }
 
@@ -87,7 +88,7 @@ static int set_buffer(Buffer *b, int port, void *data, int max)
 
 int SetDecodeBuffer(int port, void *data, int max) { return set_buffer(&decodeBuf, port, data, max); }
 int SetImageBuffer(int port, void *data, int max) { return set_buffer(&imageBuf, port, data, max); }
-int SetVideoBuffer(int port, void *data, int max) { (void)data; (void)max; return ok(port) ? 0 : 1; }
+int SetVideoBuffer(int port, void *data, int max) { return set_buffer(&videoBuf, port, data, max); }
 int SetVersionBuffer(int port, void *data, int max) { return set_buffer(&versionBuf, port, data, max); }
 int SetParameterBuffer(int port, void *data, int max) { return set_buffer(&paramBuf, port, data, max); }
 int SetCapabilitiesBuffer(int port, void *data, int max) { return set_buffer(&capsBuf, port, data, max); }
@@ -227,6 +228,23 @@ int SnapShot(int port)
     snapShot = 1;
     return 1;
 }
+
+/* One video frame: the generated picture as a JPEG. */
+int TransmitVideo(int port)
+{
+    int len;
+    unsigned char *frame;
+    if (!ok(port))
+        return 1;
+    frame = standin_jpeg(&len);
+    answer(&videoBuf, WM_VIDEOIMAGE, frame, len);
+    free(frame);
+    return 0;
+}
+
+/* No Macro PDF is ever buffered here: there is nothing to send or to drop. */
+int FlushMacroPdf(int port) { return ok(port) ? 0 : 1; }
+int AbortMacroPdf(int port) { return ok(port) ? 0 : 1; }
 
 int ReleaseTrigger(int port) { return ack(port); }
 int AimOn(int port) { return ack(port); }

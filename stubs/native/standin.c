@@ -24,6 +24,7 @@ static unsigned char *pictures[MAX_PICTURES];
 static int nPictures;
 static unsigned char raw[RAW_SIZE];
 static int rawLen;
+static __thread int inverted;
 
 const char *standin_env(const char *name)
 {
@@ -167,7 +168,7 @@ static unsigned char pixel(int x, int y)
     int v = (x * 255 / (width > 1 ? width - 1 : 1) + y) & 0xFF;
     if (label != NULL && y >= height / 3 && y < 2 * height / 3)
         v = (label[(x / 8) % strlen(label)] & 1) ? 0 : 255;
-    return (unsigned char)v;
+    return (unsigned char)(inverted ? 255 - v : v);
 }
 
 unsigned char *standin_raw_pixels(int *len)
@@ -246,6 +247,20 @@ unsigned char *standin_image(int pictureId, int *len)
     if (file != NULL)
         return standin_read_file(file, len);
     return make_bmp(len);
+}
+
+unsigned char *standin_picture(int pictureId, int jpeg, int invert, int *len)
+{
+    unsigned char *image;
+    int i;
+    for (i = 0; i < nPictures && pictureIds[i] != pictureId; i++)
+        ;
+    if (i < nPictures || standin_env("STANDIN_IMAGE") != NULL)
+        return standin_image(pictureId, len);
+    inverted = invert;
+    image = jpeg ? standin_jpeg(len) : make_bmp(len);
+    inverted = 0;
+    return image;
 }
 
 void standin_progress(standin_setpos setPos)

@@ -98,6 +98,9 @@ int standin_flash_scanner(const unsigned short *file, const unsigned short *port
 int standin_post(void *hwnd, int msg, long wParam, long lParam);
 /* The generated picture (see standin_image) as a grayscale JPEG (malloc'd, *len bytes). */
 unsigned char *standin_jpeg(int *len);
+/* standin_image, but a generated picture comes as a JPEG when jpeg is set and with its pixels
+ * inverted when invert is set (a stored picture or the STANDIN_IMAGE file comes as it is). */
+unsigned char *standin_picture(int pictureId, int jpeg, int invert, int *len);
 
 /* ---- Issue 7: registry values kept by the advapi32 stand-in (standin_reg.c), read by the ISCP
  * plugin stand-in ---- */
