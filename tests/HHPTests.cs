@@ -405,6 +405,12 @@ namespace MelleRen.Tests
             client.Write(System.Text.Encoding.ASCII.GetBytes("xxSOCKTG7."), 2, 8);
             Assert.Equal("SOCKTG7\x06.\r\n#".Length, client.ReadAll(ref results));
             Assert.Equal("SOCKTG7\x06.\r\n#", results);
+            IntPtr text = Marshal.StringToHGlobalAnsi("qqSOCKTG8.");
+            client.Write(text.ToInt64(), 2, 8);
+            Marshal.FreeHGlobal(text);
+            results = "> ";
+            Assert.Equal(12, client.Read(ref results, 2, 12, 100));
+            Assert.Equal("> SOCKTG8\x06.\r\n#", results);
             client.Write("SOCKTG?.");
             client.FlushRxBuffer();
             Assert.Equal(0, client.BytesToRead());

@@ -179,13 +179,14 @@ namespace MelleRen.Tests
         [Fact]
         public void FlashReportsProgressAndChangesVersion()
         {
-            File.WriteAllText("FW2_31.bin", "new firmware");
+            string firmware = Path.Combine(Directory.CreateDirectory("fw").FullName, "FW2_31.bin");
+            File.WriteAllText(firmware, "new firmware");
             // A stale file of that name in the temp folder is replaced, not flashed.
             string stale = Path.Combine(Path.GetTempPath(), "FW2_31.bin");
             File.WriteAllText(stale, "");
             CSNAPIorCoreScannerDevice device = Connected();
             string results = "";
-            Assert.True(device.FlashDevice("", "FW2_31.bin", false, ref results,
+            Assert.True(device.FlashDevice("", firmware, false, ref results,
                 Marshal.GetFunctionPointerForDelegate(setRange), Marshal.GetFunctionPointerForDelegate(setPos)));
             Assert.Equal("Flash successful!", results);
             Assert.Equal(100, positions[positions.Count - 1]);
@@ -198,7 +199,7 @@ namespace MelleRen.Tests
             Assert.False(device.FlashDevice("", "empty.bin", false, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal("Flash failed!", results);
             File.Delete("empty.bin");
-            File.Delete("FW2_31.bin");
+            File.Delete(firmware);
         }
     }
 
@@ -360,18 +361,19 @@ namespace MelleRen.Tests
         public void FlashBySerialNumberReportsProgressAndChangesVersion()
         {
             Environment.SetEnvironmentVariable("STANDIN_SCANNERS", "2");
-            File.WriteAllText("FW3_02.bin", "new firmware");
+            string firmware = Path.Combine(Directory.CreateDirectory("fw").FullName, "FW3_02.bin");
+            File.WriteAllText(firmware, "new firmware");
             CPritatroSNAPIDevice device = New();
             string results = "";
-            Assert.False(device.FlashDeviceBySerialNumber("SN9", "", "FW3_02.bin", false, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.False(device.FlashDeviceBySerialNumber("SN9", "", firmware, false, ref results, IntPtr.Zero, IntPtr.Zero));
             Assert.Equal("NO SCANNER FOUND WITH SERIAL NUMBER SN9", results);
-            Assert.True(device.FlashDeviceBySerialNumber("SN1", "", "FW3_02.bin", false, ref results,
+            Assert.True(device.FlashDeviceBySerialNumber("SN1", "", firmware, false, ref results,
                 Marshal.GetFunctionPointerForDelegate(setRange), Marshal.GetFunctionPointerForDelegate(setPos)));
             Assert.Contains(positions, p => p > 0 && p <= 100);
             Assert.True(device.Connect("1", ref results));
             Assert.True(device.GetVersion(ref results));
             Assert.Equal("FW3_02", results);
-            File.Delete("FW3_02.bin");
+            File.Delete(firmware);
         }
 
         [Fact]

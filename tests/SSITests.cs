@@ -78,6 +78,7 @@ namespace MelleRen.Tests
                 Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM3,COM4", ref results));
             }
             Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM3,COM4", ref results));
+            Assert.True(device.FlashDevice("COM4", TempFile("HS1-4.s19", 100), false, ref results, RangeCB, PosCB), results);
             device.Disconnect(ref results);
             device = new CHS1PritatroDevice();
             Env("STANDIN_PORT", "9");
@@ -463,7 +464,7 @@ namespace MelleRen.Tests
             Assert.False(device.Connect("COM4,115200,NONE,8,1", ref results));
             Assert.False(device.FlashDevice("COM4", "x.s19", false, ref results, IntPtr.Zero, IntPtr.Zero));
             results = "";
-            Assert.True(device.Connect("COM3,115200,NONE,8,1", ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM3", ref results));
             Assert.Equal("COM Settings Captured; Device In Boot Mode", results);
             string files = TempFile("RX-4.1.fdl", 100) + "," + TempFile("NBRSYFAA.fdl", 100);
             Assert.True(device.FlashDevice("COM3", files, false, ref results, RangeCB, PosCB), results);

@@ -48,11 +48,8 @@ namespace MelleRen.Tests
                 Thread.Sleep(1000);
                 Assert.Equal("A1B2", received);
 
-                // SendBytesToDevice hooks the handler back, so forwarding is switched off again
-                // to keep the reply for the reads.
                 device.EnableDataReceived(0);
                 device.SendBytesToDevice("#TRGON\r", 0, ref results);
-                device.EnableDataReceived(0);
                 Thread.Sleep(500);
                 Assert.Equal(4, device.BytesToRead());
                 IntPtr buffer = Marshal.AllocHGlobal(16);
@@ -260,12 +257,13 @@ namespace MelleRen.Tests
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, new byte[3000]);
             string results = "";
-            using (new StandInDevice(7, "g6secure"))
+            using (StandInDevice device = new StandInDevice(7, "g6secure"))
             {
                 Assert.True(new CG6Device().LoadSecurityFirmware("7", file, ref results, IntPtr.Zero, IntPtr.Zero), results);
                 Assert.StartsWith("Flash success.", results);
                 Assert.False(new CG6Device().LoadSecurityFirmware("7", file + ".none", ref results, IntPtr.Zero, IntPtr.Zero));
                 Assert.Contains("LoadSecurityFirmware Exception", results);
+                Assert.Equal("secure data: 3000 bytes\n", device.Stop());
             }
             Assert.False(new CG6Device().LoadSecurityFirmware("8", file, ref results, IntPtr.Zero, IntPtr.Zero));
         }

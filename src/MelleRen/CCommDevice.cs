@@ -178,9 +178,12 @@ namespace MelleRen
                 }
             }
 
-            // The handler is reattached even if EnableDataReceived(0) had turned forwarding off.
-            // Because bEnableDataReceived stays false, nothing is forwarded anyway.
-            mSerialPort.DataReceived += mSerialHandler;
+            // The handler is reattached only while forwarding is on, so after
+            // EnableDataReceived(0) the reply stays for BytesToRead and ReadBytesFromDevice.
+            if (bEnableDataReceived)
+            {
+                mSerialPort.DataReceived += mSerialHandler;
+            }
 
             return bResult;
         }

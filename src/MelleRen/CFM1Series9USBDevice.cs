@@ -1298,10 +1298,7 @@ namespace MelleRen
                     }
                     int nStart;
 
-                    // The file name is the text after the last backslash. If there is no
-                    // backslash, nIndex is -1 and the whole string is used.
-                    int nIndex = sFilename.LastIndexOf(@"\"); 
-                    string fileName = sFilename.Substring(nIndex+1, sFilename.Length - nIndex - 1);
+                    string fileName = Path.GetFileName(sFilename);
                     string sLocation = Path.GetTempPath();
 
 

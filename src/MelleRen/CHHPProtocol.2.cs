@@ -1278,8 +1278,8 @@ namespace MelleRen
         /// <summary>
         /// Turns escape text into bytes: "\x" plus two hex digits becomes one byte, and so does "\"
         /// plus two hex digits. So "\x1bE" gives 0x1B 0x45. Other characters are truncated to their
-        /// low byte. The array is sized for the raw text length, so bytes past the last one written
-        /// stay 0.
+        /// low byte. The array holds the decoded bytes, and a 0 after them when bNulTerminate is
+        /// set.
         /// </summary>
         public static byte[] ConvertStringToByteArray(string strInput, bool bNulTerminate = false)
         {
@@ -1308,10 +1308,10 @@ namespace MelleRen
                           cmd1[i++] = (byte)Convert.ToChar(strInput.Substring(j, 1));
                       }
                 }
+                Array.Resize(ref cmd1, i + (bNulTerminate ? 1 : 0));
                 if (bNulTerminate)
                 {
-                    // With escapes present, i is below the array length, so the terminator lands
-                    // right after the decoded data.
+                    // The terminator lands right after the decoded data.
                     cmd1[i] = 0;
                 }
             }

@@ -1456,10 +1456,7 @@ namespace MelleRen
             try
             {
                 // for unc path to access (client mode)
-                int indexOfLastBackSlash = sFilename.LastIndexOf(@"\");
-                // Takes the text after the last backslash. With no backslash the index is -1, and
-                // the whole string is used.
-                String filename = sFilename.Substring(indexOfLastBackSlash + 1, sFilename.Length - indexOfLastBackSlash - 1);
+                String filename = Path.GetFileName(sFilename);
 
                 String tempDirectory = Path.GetTempPath();
        

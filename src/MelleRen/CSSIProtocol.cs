@@ -491,7 +491,7 @@ namespace MelleRen
                     // call again while TRYAGAIN is returned. Speeds are tried in mBaudRates order,
                     // from 115200 down to 9600, then the next port. With 2 ports and 5 speeds, a
                     // full search takes up to 10 calls.
-                    sTempParams = portArgs[mAutoConnectPortIdx] + "," + mBaudRates[mAutoConnectBaudIdx];//default is USB
+                    sTempParams = portArgs[mAutoConnectPortIdx] + "," + mBaudRates[mAutoConnectBaudIdx] + ",NONE,8,1";//default is USB
                    
                     if (Connect(sTempParams, ref sResults) == true)
                     {

@@ -161,9 +161,9 @@ namespace MelleRen
                     }
                     else
                     {
-                        // Remove(nOffset) cuts strData at nOffset before appending, and throws if
-                        // nOffset exceeds its length. The catch then returns 0.
-                        strData = strData.Remove(nOffset);
+                        // strData is cut to its first nOffset characters before appending, and an
+                        // nOffset past its length throws. The catch then returns 0.
+                        strData = strData.Substring(0, nOffset);
                         strData = strData + szReadBuf;
                     }
                 }
@@ -251,9 +251,9 @@ namespace MelleRen
         {
             byte[] tempBuf = new byte[nCount + nOffset];
             IntPtr szData = new IntPtr( dataPtr );
-            // The copy from native memory starts at dataPtr, not at dataPtr plus nOffset. The
-            // bytes then sit at tempBuf[nOffset].
-            Marshal.Copy(szData, tempBuf, nOffset, nCount);
+            // The copy from native memory starts at dataPtr plus nOffset. The bytes then sit at
+            // tempBuf[nOffset].
+            Marshal.Copy(szData + nOffset, tempBuf, nOffset, nCount);
 
             if (nOffset == 0)
             {
