@@ -187,8 +187,7 @@ int RequestScannerCapabilities(int port)
 static void send_image(void)
 {
     int len, step;
-    unsigned char *image = strcmp(standin_get("F030"), "01") == 0 && standin_env("STANDIN_IMAGE") == NULL
-        ? standin_jpeg(&len) : standin_image(0, &len);
+    unsigned char *image = standin_picture(0, strcmp(standin_get("F030"), "01") == 0, 0, &len);
     if (image == NULL)
         return;
     for (step = 1; step <= 4; step++)

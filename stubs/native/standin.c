@@ -24,7 +24,7 @@ static unsigned char *pictures[MAX_PICTURES];
 static int nPictures;
 static unsigned char raw[RAW_SIZE];
 static int rawLen;
-static __thread int inverted;
+static __thread int inverted, jpegWanted;
 
 const char *standin_env(const char *name)
 {
@@ -246,20 +246,16 @@ unsigned char *standin_image(int pictureId, int *len)
         }
     if (file != NULL)
         return standin_read_file(file, len);
-    return make_bmp(len);
+    return jpegWanted ? standin_jpeg(len) : make_bmp(len);
 }
 
 unsigned char *standin_picture(int pictureId, int jpeg, int invert, int *len)
 {
     unsigned char *image;
-    int i;
-    for (i = 0; i < nPictures && pictureIds[i] != pictureId; i++)
-        ;
-    if (i < nPictures || standin_env("STANDIN_IMAGE") != NULL)
-        return standin_image(pictureId, len);
+    jpegWanted = jpeg;
     inverted = invert;
-    image = jpeg ? standin_jpeg(len) : make_bmp(len);
-    inverted = 0;
+    image = standin_image(pictureId, len);
+    jpegWanted = inverted = 0;
     return image;
 }
 
