@@ -238,7 +238,14 @@ namespace MelleRen.Tests
             Assert.True(device.Trigger());
             device.FlushBuffer();
             Assert.Equal(0, device.BytesToRead());
+            string reply = "";
+            bool answered = false;
+            received = null;
+            device.DataReceived += s => { Thread.Sleep(500); answered = device.SendCommand("BEPLVL?.", 500, ref reply); };
+            Assert.True(device.EnableDataReceived(1) && device.Trigger());
+            Assert.Equal("CINO-LABEL", Received(ref received));
             Assert.True(device.Disconnect(ref results));
+            Assert.True(answered);
             Assert.False(device.TriggerAndWait(500, ref results));
             Input("PORT", "6");
             Assert.False(device.Connect("COM5,115200,NONE,8,1", ref results));
@@ -288,7 +295,14 @@ namespace MelleRen.Tests
             Assert.Equal(100, progress[progress.Count - 1]);
             Assert.True(device.GetVersion(ref results));
             Assert.Equal("fm2350b", results);
+            string reply = "";
+            bool answered = false;
+            received = null;
+            device.DataReceived += s => { Thread.Sleep(500); answered = device.SendCommand("BEPLVL?.", 500, ref reply); };
+            Assert.True(device.EnableDataReceived(1) && device.Trigger());
+            Assert.Equal("FM-LABEL", Received(ref received));
             Assert.True(device.Disconnect(ref results));
+            Assert.True(answered);
         }
 
         [Fact]

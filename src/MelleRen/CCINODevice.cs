@@ -297,9 +297,19 @@ namespace MelleRen
         {
             // The disconnect is called even when the handle is already 0. Only a native result of
             // 1 counts as success, so a first Connect with no earlier link depends on what the SDK
-            // returns for handle 0.
-            int result = JdkSdkIE1003Disconnect(m_jdkSerialHandle);
-            m_jdkSerialHandle = 0;
+            // returns for handle 0. The handle is closed under the mutex, so a polling read on it
+            // finishes first.
+            int result;
+            mDataReceivedMutex.WaitOne();
+            try
+            {
+                result = JdkSdkIE1003Disconnect(m_jdkSerialHandle);
+                m_jdkSerialHandle = 0;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
+            }
             myTimer.Stop();
 
             if (result != 1)
@@ -382,9 +392,9 @@ namespace MelleRen
                     if (JdkSdkIE1003IsConnected(m_jdkSerialHandle, 2000) == 1)
                     {
                         // The timeout is narrowed from ulong to int. The result is ASCII-decoded
-                        // only when bytes came back, and the call still returns true when nothing
-                        // was read.
-                        JdkSdkIE1003TriggerAndWait(m_jdkSerialHandle, bResult, bResult.Length, out iLen,
+                        // only when bytes came back, and the call returns true only when the
+                        // native call reports 1.
+                        int nRet = JdkSdkIE1003TriggerAndWait(m_jdkSerialHandle, bResult, bResult.Length, out iLen,
                                                                         (int)lTimeout);
 
                         if (iLen > 0)
@@ -392,7 +402,7 @@ namespace MelleRen
                             System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
                             strResults = asciiEncoding.GetString(bResult, 0, iLen);
                         }
-                        result = true;
+                        result = (nRet == 1);
                     }
                     else
                         result = false;

@@ -230,10 +230,10 @@ namespace MelleRen
                 mDataReceivedMutex.ReleaseMutex();
 
                 // A handle of 0 means the connect failed, and the result text is overwritten with
-                // "handle null". On this path and on the exception paths, the HGlobal block
-                // allocated above is not freed.
+                // "handle null". The HGlobal block allocated above is freed on this path too.
                 if (m_jdkSocketHandle == 0)
                 {
+                    Marshal.FreeHGlobal(ptrSockParams);
                     strResults = "handle null";
                     return false;
                 }
@@ -255,14 +255,22 @@ namespace MelleRen
         /// <summary>
         /// Calls the native disconnect even when no handle is held. The handle is cleared and
         /// polling stops whatever the result, and the method returns true only when the library
-        /// reports 1.
+        /// reports 1. The socket is closed under the mutex, so a polling read on it finishes first.
         /// </summary>
         public bool Disconnect(ref String Results)
         {
             int success;
 
-            success = JdkSdkFM2350Disconnect(m_jdkSocketHandle);
-            m_jdkSocketHandle = 0;
+            mDataReceivedMutex.WaitOne(); // lock...
+            try
+            {
+                success = JdkSdkFM2350Disconnect(m_jdkSocketHandle);
+                m_jdkSocketHandle = 0;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
+            }
             myTimer.Stop();
             if (success != 1)
             {
