@@ -409,7 +409,7 @@ namespace MelleRen.Tests
             client.Write(text.ToInt64(), 2, 8);
             Marshal.FreeHGlobal(text);
             results = "> ";
-            Assert.Equal(12, client.Read(ref results, 2, 12, 100));
+            Assert.Equal(12, client.Read(ref results, 2, 32, 100));
             Assert.Equal("> SOCKTG8\x06.\r\n#", results);
             client.Write("SOCKTG?.");
             client.FlushRxBuffer();

@@ -116,9 +116,9 @@ namespace MelleRen
                     Thread.Sleep(10);
                 }
 
-                // After the loop, nTimeout is above 0 only if data arrived before the budget ran
+                // After the loop, nTimeout is -1 only if no data arrived before the budget ran
                 // out.
-                if (nTimeout > 0)
+                if (nTimeout >= 0)
                 {
                     int nCnt = BytesToRead();
                     // Keeps reading while more data shows up within 25 ms of the last chunk, so a
@@ -126,9 +126,10 @@ namespace MelleRen
                     while (nCnt > 0)
                     {
                         byte[] szBuf = new byte[nCnt];
-                        // The full nCnt bytes are converted even if the native read returns fewer.
-                        nReadCount += JdkSdkCommRead(szBuf, nCnt, 1000);
-                        string szReadBuf = CISCPProtocol.byteToAscii(ref szBuf, 0, nCnt);
+                        // Only the bytes the native read returns are converted.
+                        int nRead = JdkSdkCommRead(szBuf, nCnt, 1000);
+                        nReadCount += nRead;
+                        string szReadBuf = CISCPProtocol.byteToAscii(ref szBuf, 0, nRead);
                         strData = strData + szReadBuf;
 
                         Thread.Sleep(25);
@@ -154,7 +155,7 @@ namespace MelleRen
                 int nRetCount = JdkSdkCommRead(szBuf, nCount, nReadTimeoutInMs);
                 if (nRetCount > 0)
                 {
-                    string szReadBuf = CISCPProtocol.byteToAscii(ref szBuf, 0, nCount);
+                    string szReadBuf = CISCPProtocol.byteToAscii(ref szBuf, 0, nRetCount);
                     if (nOffset == 0)
                     {
                         strData = szReadBuf;
