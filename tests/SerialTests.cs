@@ -43,6 +43,7 @@ namespace MelleRen.Tests
                 CCommDevice device = new CCommDevice();
                 string results = "", received = "";
                 device.DataReceived += delegate(string data) { received += data; };
+                device.EnableDataReceived(1);
                 Assert.True(device.Connect(Port, ref results), results);
                 device.SendBytesToDevice("#TRGON\r", 0, ref results);
                 Thread.Sleep(1000);
@@ -62,6 +63,21 @@ namespace MelleRen.Tests
                 device.Disconnect(ref results);
             }
             Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
+        }
+
+        [Fact]
+        public void SerialPortReadsIntoAStringAtAnOffset()
+        {
+            using (new StandInDevice(7, "jti"))
+            {
+                CSerialPort port = new CSerialPort();
+                string results = "";
+                Assert.True(port.Open(Port, ref results), results);
+                port.Write("#revsoft\r");
+                Assert.Equal(5, port.Read(ref results, 2, 5, 2000));
+                Assert.Equal("1.00\r", results);
+                port.Close();
+            }
         }
 
         [Fact]

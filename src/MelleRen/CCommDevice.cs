@@ -160,29 +160,35 @@ namespace MelleRen
 
             mSerialPort.DataReceived -= mSerialHandler;
 
-            mSerialPort.Write(barr, 0, barr.Length);
-
-            if (nTimeoutInMs > 0)
+            try
             {
-                int nResult = mSerialPort.Read(ref sResults, 0, 1000, nTimeoutInMs);
+                mSerialPort.Write(barr, 0, barr.Length);
 
-                if (nResult > 0)
+                if (nTimeoutInMs > 0)
                 {
-                    bResult = true;
-                    // Trims sResults to the count actually read.
-                    sResults = sResults.Substring(0, nResult);
-                }
-                else
-                {
-                    bResult = false;
+                    int nResult = mSerialPort.Read(ref sResults, 0, 1000, nTimeoutInMs);
+
+                    if (nResult > 0)
+                    {
+                        bResult = true;
+                        // Trims sResults to the count actually read.
+                        sResults = sResults.Substring(0, nResult);
+                    }
+                    else
+                    {
+                        bResult = false;
+                    }
                 }
             }
-
-            // The handler is reattached only while forwarding is on, so after
-            // EnableDataReceived(0) the reply stays for BytesToRead and ReadBytesFromDevice.
-            if (bEnableDataReceived)
+            finally
             {
-                mSerialPort.DataReceived += mSerialHandler;
+                // The handler is reattached only while forwarding is on, so after
+                // EnableDataReceived(0) the reply stays for BytesToRead and ReadBytesFromDevice.
+                // A write or read that throws still reattaches it.
+                if (bEnableDataReceived)
+                {
+                    mSerialPort.DataReceived += mSerialHandler;
+                }
             }
 
             return bResult;
@@ -234,14 +240,15 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// Turning forwarding on twice adds the handler twice, which can deliver the same data
-        /// twice. Removing a handler that is not attached does nothing.
+        /// The handler is removed before it is added, so turning forwarding on twice attaches it
+        /// once. Removing a handler that is not attached does nothing.
         /// </summary>
         public bool EnableDataReceived(int enabled)
         {
             if (enabled == 1)
             {
                 bEnableDataReceived = true;
+                mSerialPort.DataReceived -= mSerialHandler;
                 mSerialPort.DataReceived += mSerialHandler;
             }
             else

@@ -275,9 +275,9 @@ namespace MelleRen
                 System.Threading.Thread.Sleep(10);
             }
 
-            // If data shows up on the last poll, nCount ends at -1 and is not above zero, so that
-            // data is left unread.
-            if (nCount > 0)
+            // nCount ends at -1 only when nothing arrived; data that shows up on the last poll
+            // leaves it at 0 and is read.
+            if (nCount >= 0)
             {
                 int nSize = mSerialPort.BytesToRead;
                 // Keeps draining while bytes keep arriving within 25 ms of each chunk, so a steady
@@ -297,7 +297,9 @@ namespace MelleRen
 
         public int Read(ref string strData, int nOffset, int nCount, int nReadTimeoutInMs)
         {
-            char[] cData = new char[nCount];
+            // Buffer is nOffset + nCount chars, so the read lands after the first nOffset
+            // positions, as in the pointer overload.
+            char[] cData = new char[nCount + nOffset];
 
             int tickout = Environment.TickCount;
             // Waits for nCount bytes or the timeout. Once any byte is present the timeout is reset
@@ -316,8 +318,7 @@ namespace MelleRen
             int read_cnt;
             if (mSerialPort.BytesToRead > 0)
             {
-                // Reads at most what is buffered, so read_cnt can be less than nCount. cData is
-                // sized nCount, so a nonzero nOffset must leave room for the count.
+                // Reads at most what is buffered, so read_cnt can be less than nCount.
                 read_cnt = mSerialPort.Read(cData, nOffset, Math.Min(nCount, mSerialPort.BytesToRead));
                 strData = new string(cData, nOffset, read_cnt);
             }
