@@ -66,14 +66,16 @@ namespace MelleRen.Tests
         }
 
         [Fact]
-        public void SerialPortReadsIntoAStringAtAnOffset()
+        public void SerialPortWritesAndReadsAtAnOffset()
         {
             using (new StandInDevice(7, "jti"))
             {
                 CSerialPort port = new CSerialPort();
                 string results = "";
                 Assert.True(port.Open(Port, ref results), results);
-                port.Write("#revsoft\r");
+                IntPtr text = Marshal.StringToHGlobalAnsi("qq#revsoft\r");
+                port.Write(text.ToInt64(), 2, 9);
+                Marshal.FreeHGlobal(text);
                 Assert.Equal(5, port.Read(ref results, 2, 5, 2000));
                 Assert.Equal("1.00\r", results);
                 port.Close();

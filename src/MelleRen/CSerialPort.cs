@@ -409,11 +409,10 @@ namespace MelleRen
 
         public void Write(long dataPtr, int nOffset, int nCount)
         {
-            // Bytes are copied to position nOffset of a local array, so the data is taken from the
-            // start of dataPtr, not from dataPtr + nOffset.
+            // Bytes are copied from dataPtr + nOffset to position nOffset of a local array.
             byte[] nData = new byte[(nCount + nOffset)];
             System.IntPtr x = new System.IntPtr(dataPtr);
-            System.Runtime.InteropServices.Marshal.Copy(x, nData, nOffset, nCount);
+            System.Runtime.InteropServices.Marshal.Copy(x + nOffset, nData, nOffset, nCount);
             mSerialPort.Write(nData, nOffset, nCount);
         }
 
