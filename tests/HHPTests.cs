@@ -174,6 +174,8 @@ namespace MelleRen.Tests
             Assert.Equal(new[] { 0, 2, 3, 4, 6 }, mPositions);
             Assert.Equal("DECLFT10\x06;DECRGT90\x06.", Send(device, "DECLFT?;DECRGT?."));
             Assert.False(device.LoadCustomDefaultCmd("DECLFT10", IntPtr.Zero, IntPtr.Zero));
+            Assert.False(device.LoadCustomDefaultCmd("DECLFT20,AB", IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("DDCPRV0\x06.", Send(device, "DDCPRV?."));
             device.Disconnect(ref results);
         }
 
@@ -448,6 +450,8 @@ namespace MelleRen.Tests
 
             jin.Disconnect(ref results);
             Connected(jin, "COM5,115200,NONE,8,1");
+            Assert.False(jin.LoadCustomDefaultCmd("DECLFT20,AB", IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal("DDCPRV0\x06.", Send(jin, "DDCPRV?."));
             var got = new ManualResetEvent(false);
             jin.DataReceived += delegate(string data) { results = data; got.Set(); };
             Assert.True(jin.Trigger());

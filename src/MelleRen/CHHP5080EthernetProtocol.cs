@@ -637,9 +637,10 @@ namespace MelleRen
                     for (int i = 0; i < cmds.Length; i++)
                     {
                         nPos++;
-                        // Stops at the first failed command without leaving custom-default mode.
+                        // Stops at the first failed command, after leaving custom-default mode.
                         if (!SendPrvCmd(cmds[i]))
                         {
+                            ExitCustomDefaultMode();
                             return bResult;
                         }
                         if (SetPosCB != null)

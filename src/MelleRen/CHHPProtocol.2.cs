@@ -1460,10 +1460,11 @@ namespace MelleRen
 					for (int i = 0; i < strArrary.Length; i++)
 					{
                         nPos++;
-						// A failed command returns false straight away, without calling
-						// ExitCustomDefaultMode, so the device stays in custom-default mode.
+						// A failed command returns false straight away, after leaving
+						// custom-default mode.
 						if (!SendPrvCmd(strArrary[i]))
 						{
+							ExitCustomDefaultMode();
 							return bRet;
 						}
                         if (null != delSetPos)

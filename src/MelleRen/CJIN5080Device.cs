@@ -584,12 +584,13 @@ namespace MelleRen
                             continue;
                         }
 
-                        // The first failed token aborts without ExitCustomDefaultMode, so the
-                        // device stays in custom default mode.
+                        // The first failed token aborts the load; the device still leaves custom
+                        // default mode.
                         bRet = SendPrvCmd(strTokens[i]);
 
                         if (!bRet)
                         {
+                            ExitCustomDefaultMode();
                             return bRet;
                         }
 
@@ -609,6 +610,7 @@ namespace MelleRen
 
                         if (!bRet)
                         {
+                            ExitCustomDefaultMode();
                 return bRet;
             }
 

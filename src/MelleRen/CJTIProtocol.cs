@@ -990,10 +990,11 @@ namespace MelleRen
 					for(int nx = 0; nx < pszArray.Length; nx++)
 					{
 						currPos++;
-						// The first failed field aborts the load while the device is still in
-						// custom default mode.
+						// The first failed field aborts the load, after leaving custom default
+						// mode.
 						if(!SendPrvCmd(pszArray[nx]))
 						{
+							ExitCustomDefaultMode();
 							return bRetVal;
 						}
 
