@@ -140,6 +140,9 @@ namespace MelleRen.Tests
             Assert.Equal("Opened:COM6 115200 NONE 8 1", results);
             Assert.Equal(160 + 3, tries);
             device.Disconnect(ref results);
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM6", ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM6", ref results));
+            device.Disconnect(ref results);
 
             Env("STANDIN_BAUD", "921600");
             IDevice flexpoint = new CFlexpointUSBDevice();

@@ -148,7 +148,7 @@ namespace MelleRen.Tests
         [Fact]
         public void JTIAutoConnectFindsThePortAndBaudWhereTheDeviceAnswers()
         {
-            Environment.SetEnvironmentVariable("STANDIN_BAUD", "230400");
+            Env("STANDIN_BAUD", "230400");
             using (new StandInDevice(7, "jti"))
             {
                 IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
@@ -162,8 +162,10 @@ namespace MelleRen.Tests
                 Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, state);
                 Assert.Equal("COM7 230400 NONE 8 1", results);
                 device.Disconnect(ref results);
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM7", ref results));
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM7", ref results));
+                device.Disconnect(ref results);
             }
-            Environment.SetEnvironmentVariable("STANDIN_BAUD", null);
         }
 
         [Fact]

@@ -440,9 +440,10 @@ namespace MelleRen
                     }
                     catch (Exception ex)
                     {
-                        // An exception inside the attempt ends up at the TRYAGAIN return below,
-                        // and the indices are not advanced.
+                        // An exception inside the attempt, such as a saved port index past the
+                        // given ports, ends up at the TRYAGAIN return below, from the first port.
                         sParams = ex.Message;
+                        mAutoConnectPortIdx = 0;
                     }
                 }
             }

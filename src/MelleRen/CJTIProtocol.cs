@@ -169,7 +169,8 @@ namespace MelleRen
 				{
 					// Builds "port,baud,parity,databits,stopbits" from the current indices, e.g.
 					// "COM3,115200,NONE,8,1" on the first try. An index past the end of pArray
-					// throws, and the inner catch then falls through to TRYAGAIN.
+					// throws, and the inner catch then goes back to the first port and falls
+					// through to TRYAGAIN.
 					sConnectionString = pArray[mAutoConnectPortIdx] + "," + mBaudRates[mAutoConnectBaudIdx] +","+ mParity[mAutoConnectParityIdx] + "," + mDataBits[mAutoConnectDataIdx].ToString() + "," + mStopBits[mAutoConnectStopIdx];
 
 					if( Connect( sConnectionString, ref sResults) )
@@ -237,6 +238,7 @@ namespace MelleRen
 				catch (Exception ex)
 				{
 					sParams = ex.Message;
+					mAutoConnectPortIdx = 0;
 				}
 			}
 			catch(Exception e)
@@ -247,7 +249,7 @@ namespace MelleRen
 			}
 
 			// Only reached when the inner catch swallowed an exception. The caller is told to try
-			// again and the indices stay where they were.
+			// again, from the first port.
 			sResults = "AutoConnect Failed";
 			return TAutoConnectState.AUTOCONNECT_TRYAGAIN;
 		}
