@@ -509,6 +509,7 @@ namespace MelleRen
 
 		public bool FlashDeviceInternal(string strPort, string sFilename, ref string sResults, ref ProgressBar progress, SetRange pSetRangeCB, SetPos pSetPosCB)
 		{
+			StreamReader sr = null;
 			try
 			{
 				string sFileLine = "";
@@ -523,7 +524,7 @@ namespace MelleRen
 				CSerialPort pPort = this.mSerialPort;
 
 				int x = 0;
-				StreamReader sr = new StreamReader(new FileStream(sFilename, FileMode.Open, FileAccess.Read));
+				sr = new StreamReader(new FileStream(sFilename, FileMode.Open, FileAccess.Read));
 				if(sr == null)
 				{
 					sResults = "Error in reading file";
@@ -641,28 +642,26 @@ namespace MelleRen
 						if(pBuffer[0] == ACK_CHAR)
 						{	// ok
 							sFileLine = sr.ReadLine();
+							nnNak = 0;
 						}
 						else
 						{
-							// no ack
-							if(pBuffer[0] != NAK_CHAR)
+							// no ack: a NAK or a timeout, the record is sent again
+							if(nnNak >= RETRIES)
 							{
-								if(nnNak >= RETRIES)
-								{
-									sResults = "Got 0x" + pBuffer[0] + " len ( " + nBytesToRead  + "). Device firmware uploading failed";
-									this.mSerialPort.DataReceived += new ICommEventHandler(this.On_DataReceived);
+								sResults = "Got 0x" + pBuffer[0] + " len ( " + nBytesToRead  + "). Device firmware uploading failed";
+								this.mSerialPort.DataReceived += new ICommEventHandler(this.On_DataReceived);
 
-									// Update the progress bar
-									if (progress != null)
-										progress.Value = 0;
-									else if (pSetPosCB != null)
-										pSetPosCB(0);
+								// Update the progress bar
+								if (progress != null)
+									progress.Value = 0;
+								else if (pSetPosCB != null)
+									pSetPosCB(0);
 
-									return false;
-								}  
-								
-								nnNak++;
+								return false;
 							}
+
+							nnNak++;
 							continue;
 						}
 
@@ -723,7 +722,15 @@ namespace MelleRen
 			catch(Exception e)
 			{
 				sResults = "Exception: " + e.Message;
+				// OnData processing back on, once, wherever the exception came
+				this.mSerialPort.DataReceived -= new ICommEventHandler(this.On_DataReceived);
+				this.mSerialPort.DataReceived += new ICommEventHandler(this.On_DataReceived);
 				return false;
+			}
+			finally
+			{
+				if (sr != null)
+					sr.Close();
 			}
 		}
 

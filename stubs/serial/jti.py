@@ -10,8 +10,9 @@ are noise. To add a command, add a function and its name to COMMANDS.
                         its high and its low nibble + 1 modules wide
   #DOWNLDS              0x06, then download records: 'S', type digit, length byte, that many
                         bytes (address, data, checksum as in an S-record). A record whose checksum
-                        holds gets 0x06, a bad one 0x15 and ends the download. An S0 record names
-                        the firmware; a closing S7/S8/S9 record makes that name the version.
+                        holds gets 0x06, a bad one 0x15 (the host may send it again); bytes that
+                        start no record end the download. An S0 record names the firmware; a
+                        closing S7/S8/S9 record makes that name the version.
   #EV15DLD              nothing; the records of #DOWNLDS may follow within 10 s (then 0x06 first)
   #TAG<value><.!@>      stores the setting (TAG: the leading letters) and answers 0x06
   #TAG? or #TAG%        the stored value (0 where never set) and a CR
@@ -52,12 +53,15 @@ def downlds(dev, arg):
     name = None
     while True:
         head = dev.take(3, timeout=2)
+        if head is not None and head[:1] != b'S':
+            dev.buf[:0] = head
+            return  # no record: the host has left the download
         data = head and dev.take(head[2], timeout=2)
         if data is None:
             return  # the host stopped sending
-        if head[:1] != b'S' or not head[1:2].isdigit() or (head[2] + sum(data)) & 0xFF != 0xFF:
+        if not head[1:2].isdigit() or (head[2] + sum(data)) & 0xFF != 0xFF:
             dev.write(NAK)
-            return
+            continue
         dev.write(ACK)
         if head[1:2] == b'0':
             name = data[2:-1].decode('latin-1')
