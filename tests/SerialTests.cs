@@ -209,6 +209,26 @@ namespace MelleRen.Tests
                 Assert.False(device.GetImage(ref image, TImageType.BITMAP, false, 0, IntPtr.Zero, IntPtr.Zero));
                 device.Disconnect(ref results);
             }
+            // 300 characters give 1204 bytes of bars, more than GetBitmap takes
+            string label = new string('7', 300);
+            Env("STANDIN_LABEL", label);
+            using (new StandInDevice(7, "jti"))
+            {
+                IDevice device = CDeviceFactory.Create(TDeviceType.FENDELIX_FM1415Device);
+                string results = "", received = "";
+                IntPtr buffer = Marshal.AllocHGlobal(1 << 20);
+                int read;
+                device.DataReceived += delegate(string data) { received += data; };
+                Assert.True(device.Connect(Port, ref results), results);
+                results = "";
+                Assert.False(device.GetImage(buffer, 1 << 20, out read, TImageType.BITMAP, false, 0, ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.NotEqual("", results);
+                Marshal.FreeHGlobal(buffer);
+                Assert.True(device.Trigger());
+                Thread.Sleep(1000);
+                Assert.EndsWith(label, received);
+                device.Disconnect(ref results);
+            }
         }
 
         // One S-record line: type, count, address and data, checksum.

@@ -189,8 +189,8 @@ namespace MelleRen
         /// <summary>
         /// Asks the scanner for its bar widths and draws them as alternating black and white
         /// stripes onto the given bitmap. The DataReceived handler is unhooked so that the normal
-        /// data handler does not consume the reply. It is rehooked on the normal and short-read
-        /// paths.
+        /// data handler does not consume the reply. It is rehooked on every path, and an error is
+        /// reported in sResults.
         /// </summary>
         public bool GetBitmap(ref Bitmap barcodeImage, bool bIsInverted, ref string sResults)
         {
@@ -296,8 +296,12 @@ namespace MelleRen
                 mSerialPort.DataReceived += this.On_DataReceived;
                 return bRet;
             }
-            catch
+            catch (Exception ex)
             {
+                // The error is reported and the handler hooked again, once.
+                sResults = ex.Message;
+                mSerialPort.DataReceived -= this.On_DataReceived;
+                mSerialPort.DataReceived += this.On_DataReceived;
                 return false;
             }
         }
