@@ -303,7 +303,13 @@ namespace MelleRen.Tests
                 Assert.StartsWith("Flash success.", results);
                 Assert.False(new CG6Device().LoadSecurityFirmware("7", file + ".none", ref results, IntPtr.Zero, IntPtr.Zero));
                 Assert.Contains("LoadSecurityFirmware Exception", results);
-                Assert.Equal("secure data: 3000 bytes\n", device.Stop());
+                // a connected device stays connected, and its port is free again
+                CG6Device g6 = new CG6Device();
+                Assert.True(g6.Connect(Port, ref results), results);
+                Assert.False(g6.LoadSecurityFirmware("7", file + ".none", ref results, IntPtr.Zero, IntPtr.Zero));
+                Assert.True(g6.GetVersion(ref results), results);
+                Assert.True(g6.LoadSecurityFirmware("7", file, ref results, IntPtr.Zero, IntPtr.Zero), results);
+                Assert.Equal("secure data: 3000 bytes\nsecure data: 3000 bytes\n", device.Stop());
             }
             Assert.False(new CG6Device().LoadSecurityFirmware("8", file, ref results, IntPtr.Zero, IntPtr.Zero));
         }

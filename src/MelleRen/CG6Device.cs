@@ -195,10 +195,10 @@ namespace MelleRen
         /// </summary>
         public override bool LoadSecurityFirmware(string strPort, string sFilename, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
         {
+            bool bDisconnected = false;
             try
             {
                 bool bRev = false;
-                bool bDisconnected = false;
                 // Disconnect if connected
                 bDisconnected = DeviceConnected();
                 if (bDisconnected)
@@ -294,6 +294,14 @@ namespace MelleRen
             catch (Exception ex)
             {
                 sResults += "LoadSecurityFirmware Exception: " + ex.Message;
+                // A missing or locked file: the port is freed and the device connected again.
+                if (mSerialPort.IsOpen)
+                    mSerialPort.Close();
+                if (bDisconnected)
+                {
+                    string strResults = "";
+                    Connect(m_strConnectionSettings, ref strResults);
+                }
                 return false;
             }
         }
