@@ -41,6 +41,7 @@ namespace MelleRen
                 bool ret = false;
                 int nRev = 0;
                 string s = "";
+                string sError = "";
                 SetRange cbSetRange=null;
                 if (!pSetRange.Equals(IntPtr.Zero)) 
                 {
@@ -75,7 +76,7 @@ namespace MelleRen
                 }
                 catch (Exception ex)
                 {
-                    sResults = ex.Message;
+                    sError = ": " + ex.Message;
                 }
                 mDataReceivedMutex.ReleaseMutex();
                 // Reconnect runs even after a failed flash, so the device is reopened in both
@@ -94,7 +95,7 @@ namespace MelleRen
                     ret = true;
                 }
                 else
-                    sResults = "Flash failed" + s;
+                    sResults = "Flash failed" + sError + s;
                 return ret;
                 
             }

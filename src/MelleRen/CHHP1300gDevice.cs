@@ -39,6 +39,7 @@ namespace MelleRen
                 // Here 1 means success and 0 failure; the DLL result is mapped into this sense
                 // after the call.
                 int nRetCode = 0; //0 means failed. Mark the value is different from DLL In 1300G.dll, the value is 0 means SUCCESS.
+                string sError = "";
                 SetRange SetRangeDelegate = null;
                 if (!pSetRange.Equals(IntPtr.Zero))
                 {
@@ -70,7 +71,7 @@ namespace MelleRen
                     nRetCode = FlashScanner232(sFilename, settings[0], pSetPos); // Flash and then callback pSetPos during upload
                     nRetCode = (nRetCode == CUR_SUCCESS) ? 1 : 0;
                 }
-                catch (Exception error) { sResults = error.Message; }
+                catch (Exception error) { sError = ": " + error.Message; }
                 // Released on both the success and the exception path, since the inner catch does
                 // not rethrow.
                 mDataReceivedMutex.ReleaseMutex(); // release mutex after operating is completed
@@ -90,7 +91,7 @@ namespace MelleRen
                 }
                 else
                 {
-                    sResults = "Flash failed" + sReconnect;
+                    sResults = "Flash failed" + sError + sReconnect;
                 }
                 return (bRetval);
             }
