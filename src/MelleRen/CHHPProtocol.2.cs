@@ -327,6 +327,8 @@ namespace MelleRen
         {
             if (this.m_jdkSerialHandle != 0)
             {
+                // Holding the mutex keeps a timer tick from reading the handle while it closes.
+                this.mDataReceivedMutex.WaitOne();
                 try
                 {
                     // The handle is cleared and polling stopped whatever the native return value
@@ -342,6 +344,10 @@ namespace MelleRen
                 {
                     Results = ex.Message;
                     return false;
+                }
+                finally
+                {
+                    this.mDataReceivedMutex.ReleaseMutex();
                 }
             }
             else
