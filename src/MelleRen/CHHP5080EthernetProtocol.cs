@@ -85,7 +85,9 @@ namespace MelleRen
         private void On_DataReceived(object myObject, ElapsedEventArgs myEventArgs)
         {
             string sResults = "";
-            if (DataReceivedHandler != null)
+            // Read once, so the last handler removed on another thread leaves no null to call.
+            MelleRenEventHandler handler = DataReceivedHandler;
+            if (handler != null)
             {
                 if (mSocketClient.IsOpen())
                 {
@@ -93,7 +95,7 @@ namespace MelleRen
                     if (datalength > 0)
                     {
                         bool bResult = mSocketClient.Read(ref sResults, 0, datalength, 2000) > 0;
-                        DataReceivedHandler(sResults);
+                        handler(sResults);
                     }
                 }
             }
@@ -697,6 +699,7 @@ namespace MelleRen
         public bool VerifyHistogram(string pszFileNamePrefix)
         {
             bool bResult = false;
+            IntPtr ptrImageData = IntPtr.Zero;
             try
             {
                 bResult = TakePicture(2, 1000, false);
@@ -709,7 +712,7 @@ namespace MelleRen
                     int nNumberRead=0;
                     string strResults = "";
 
-                    IntPtr ptrImageData = System.Runtime.InteropServices.Marshal.AllocHGlobal(nInputBuffer);
+                    ptrImageData = System.Runtime.InteropServices.Marshal.AllocHGlobal(nInputBuffer);
                     bResult = GetImage(ptrImageData, nInputBuffer, out nNumberRead, TImageType.BITMAP, false, -1, ref strResults, IntPtr.Zero, IntPtr.Zero);
                     if (bResult)
                     {
@@ -722,15 +725,18 @@ namespace MelleRen
                         {
                             bmImageData.Save(pszFileNamePrefix + ".bmp");
                         }
+                        bmImageData.Dispose();
+                        MemStr.Dispose();
                     }
-                    // The unmanaged buffer is freed only on this path. If an exception is thrown
-                    // between allocation and this line, the buffer is not released.
+                    // The unmanaged buffer is freed here, or in the catch if an exception is thrown
+                    // between allocation and this line.
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrImageData);
                 }
                 return bResult;
             }
             catch
             {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrImageData);
                 return bResult;
             }
         }
@@ -842,7 +848,7 @@ namespace MelleRen
                 // the following checking is important , otherwise, the device is disconnected 
                 if (GetImageSize(ref nImageWidth, ref nImageHeight))
                 {
-                    if ((nLeft < 0) || (nTop < 0) || (nRight > nImageWidth) || (nBottom > nImageHeight))
+                    if ((nLeft < 0) || (nTop < 0) || (nRight >= nImageWidth) || (nBottom >= nImageHeight))
                     {
                         return false;
                     }

@@ -882,17 +882,16 @@ namespace MelleRen
         /// <returns></returns>
         public bool GetImage(ref System.Drawing.Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
+            IntPtr pData = IntPtr.Zero;
             try
             {
                 bool bRet = false;
                 int nNumberRead = 0;
                 string sResults = "";
 
-                IntPtr pData;
-                pData = new IntPtr();
                 // The 1,440,000-byte buffer is the upper limit for an image read; larger images
-                // cannot be returned here. It is freed after decoding, but not when an exception
-                // skips past this point.
+                // cannot be returned here. It is freed after decoding, or in the catch when an
+                // exception skips past this point.
                 pData = Marshal.AllocHGlobal(1440000);
                 bRet = GetImage(pData, 1440000, out nNumberRead, imageType, bIsInverted, nPictureID, ref sResults, pSetRange, pSetPos);
                 if (bRet == true)
@@ -910,6 +909,7 @@ namespace MelleRen
             }
             catch
             {
+                Marshal.FreeHGlobal(pData);
                 return false;
             }
         }

@@ -111,8 +111,8 @@ namespace MelleRen
                 //get image size
                 if (GetImageSize(ref nWidth, ref nHeight) == true)
                 {
-                    //ROI sanity check
-                    if (nLeft < 0 || nTop < 0 || nRight > nWidth || nBottom > nHeight)
+                    //ROI sanity check: the last valid edges are nWidth - 1 and nHeight - 1
+                    if (nLeft < 0 || nTop < 0 || nRight >= nWidth || nBottom >= nHeight)
                     {
                         bRet = false;
                     }
