@@ -126,6 +126,12 @@ namespace MelleRen.Tests
             Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, state);
             Assert.Equal("Opened:COM4 38400 NONE 8 1", r);
             Assert.Equal(8 * 2 * 5 * 2 + 6, calls);
+            // The port cursor stays on the second port; a list of one port starts the search afresh.
+            calls = 0;
+            while ((state = device.AutoConnect("COM4", ref r)) == TAutoConnectState.AUTOCONNECT_TRYAGAIN && ++calls < 50)
+            {
+            }
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, state);
 
             Func<string, TAutoConnectState> autoBaud = transport == "serial"
                 ? (Func<string, TAutoConnectState>)(p => ((CJADAKMVPProtocol)device).AutoBaud(p, ref r))

@@ -366,10 +366,12 @@ namespace MelleRen
 
         /// <summary>
         /// A zero handle counts as already disconnected and returns true. The handle is cleared and
-        /// polling stopped even when the native disconnect fails.
+        /// polling stopped even when the native disconnect fails. The handle is closed under the
+        /// mutex, so a timer tick never reads from it while it closes.
         /// </summary>
         public virtual bool Disconnect(ref string Results)
         {
+            mDataReceivedMutex.WaitOne();
             try
             {
                 int ret = (m_jdkSerialHandle != 0) ? JdkSdkMVPDisconnect(this.m_jdkSerialHandle) : 1;
@@ -381,6 +383,10 @@ namespace MelleRen
             {
                 Results = e.Message;
                 return false;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
             }
         }
 
@@ -507,6 +513,9 @@ namespace MelleRen
                 }
                 catch (Exception e)
                 {
+                    // An attempt that throws, such as a port cursor past a shorter port list,
+                    // sets every cursor back to zero, so the next call starts the search afresh.
+                    mAutoConnectPortIdx = mAutoConnectBaudIdx = mAutoConnectDataIdx = mAutoConnectParityIdx = mAutoConnectStopIdx = 0;
                     sParams = e.Message;
                 }
             }
@@ -2173,13 +2182,15 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// Closes the raw port and clears the handle even if the close fails. It returns true only
-        /// when the close returns 1.
+        /// Closes the raw port and clears the handle even if the close fails, under the mutex as
+        /// Disconnect does. It returns true only when the close returns 1.
         /// </summary>
         public virtual bool DisconnectFromDevice(ref string Results)
         {
+            mDataReceivedMutex.WaitOne();
             int ret = (int)JdkCommCloseSerial(m_jdkSerialHandle);
             m_jdkSerialHandle = 0;
+            mDataReceivedMutex.ReleaseMutex();
             myTimer.Stop();
                        
             if (ret == 1)

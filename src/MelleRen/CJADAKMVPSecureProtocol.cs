@@ -477,9 +477,10 @@ namespace MelleRen
                 }
                 catch (Exception e)
                 {
-                    // An inner exception, such as a port index beyond the list, is swallowed here.
-                    // The method then falls through and reports TRYAGAIN with "AutoConnect
-                    // Failed".
+                    // An inner exception, such as a port index beyond the list, sets every index
+                    // back to zero, so the next call starts the scan afresh. The method then falls
+                    // through and reports TRYAGAIN with "AutoConnect Failed".
+                    mAutoConnectPortIdx = mAutoConnectBaudIdx = mAutoConnectDataIdx = mAutoConnectParityIdx = mAutoConnectStopIdx = 0;
                     sParams = e.Message;
                 }
             }
