@@ -244,6 +244,7 @@ namespace MelleRen
 					strResults = ex.Message;
 				}
 				mDataReceivedMutex.ReleaseMutex();
+				Marshal.FreeHGlobal(pConfig);
 
 				if (m_jdkSocketHandle == 0)
 				{
@@ -252,7 +253,6 @@ namespace MelleRen
 				}
 
 				m_strConnectionSettings = config.strIpAddr + "," + config.nPort;
-				Marshal.FreeHGlobal(pConfig);
 				strResults = m_strConnectionSettings;
 				myTimer.Start();
 				return true;
@@ -266,14 +266,23 @@ namespace MelleRen
 
 		/// <summary>
 		/// Always clears the handle and stops polling, even if the SDK call fails. Returns true
-		/// only when the SDK returns 1.
+		/// only when the SDK returns 1. The socket is closed under the mutex, so a poll never
+		/// reads from it while it closes.
 		/// </summary>
 		public bool Disconnect(ref string Results)
 		{
-			int nResult = JdkSdkMVPDisconnect(m_jdkSocketHandle);
-			m_jdkSocketHandle = 0;
-			myTimer.Stop();
-			return nResult == 1;
+			mDataReceivedMutex.WaitOne();
+			try
+			{
+				int nResult = JdkSdkMVPDisconnect(m_jdkSocketHandle);
+				m_jdkSocketHandle = 0;
+				myTimer.Stop();
+				return nResult == 1;
+			}
+			finally
+			{
+				mDataReceivedMutex.ReleaseMutex();
+			}
 		}
 
 		public int FindDevices(StringBuilder deviceInfo)

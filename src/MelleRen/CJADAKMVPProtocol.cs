@@ -2187,10 +2187,17 @@ namespace MelleRen
         /// </summary>
         public virtual bool DisconnectFromDevice(ref string Results)
         {
+            int ret;
             mDataReceivedMutex.WaitOne();
-            int ret = (int)JdkCommCloseSerial(m_jdkSerialHandle);
-            m_jdkSerialHandle = 0;
-            mDataReceivedMutex.ReleaseMutex();
+            try
+            {
+                ret = (int)JdkCommCloseSerial(m_jdkSerialHandle);
+                m_jdkSerialHandle = 0;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
+            }
             myTimer.Stop();
                        
             if (ret == 1)

@@ -263,6 +263,7 @@ namespace MelleRen
                     strResults = ex.Message;
                 }
                 mDataReceivedMutex.ReleaseMutex();
+                Marshal.FreeHGlobal(pUnmanagedParams);
 
                 if (m_jdkSocketHandle == 0)
                 {
@@ -272,8 +273,6 @@ namespace MelleRen
 
                 // Stored and returned as "host,port", the same form Connect accepts.
                 m_strConnectionSettings = Conn.strIpAddr + "," + Conn.nPort;
-
-                Marshal.FreeHGlobal(pUnmanagedParams);
 
                 strResults = m_strConnectionSettings;
                 // Disconnect stopped the timer, so it is restarted here once a handle exists.
@@ -290,16 +289,25 @@ namespace MelleRen
 
         /// <summary>
         /// The handle is always cleared and polling always stopped, even when the native disconnect
-        /// reports failure. Only a native result of 1 counts as success.
+        /// reports failure. Only a native result of 1 counts as success. The handle is closed under
+        /// the mutex, so a poll never uses it while it closes.
         /// </summary>
         public bool Disconnect(ref String Results)
         {
-            int nRet = JdkSdkMVPDisconnect(m_jdkSocketHandle);
-            m_jdkSocketHandle = 0;
-            myTimer.Stop();
-            if (nRet != 1)
-                return false;
-            return true;
+            mDataReceivedMutex.WaitOne();
+            try
+            {
+                int nRet = JdkSdkMVPDisconnect(m_jdkSocketHandle);
+                m_jdkSocketHandle = 0;
+                myTimer.Stop();
+                if (nRet != 1)
+                    return false;
+                return true;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
+            }
         }
 
         public int FindDevices(StringBuilder deviceInfo)

@@ -337,6 +337,8 @@ namespace MelleRen
 
         public virtual bool Disconnect(ref string Results)
         {
+            // Held so a poll never reads from the handle while it closes.
+            mDataReceivedMutex.WaitOne();
             try
             {
                 int nRetval;
@@ -356,6 +358,10 @@ namespace MelleRen
             {
                 Results = ex.Message;
                 return false;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
             }
         }
 
@@ -1890,9 +1896,17 @@ namespace MelleRen
             int nRetval;
 
             // Pairs with ConnectToDevice. The handle is cleared and polling stops even if the
-            // close fails.
-            nRetval = JdkCommCloseSerial(m_jdkSerialHandle);
-            m_jdkSerialHandle = 0;
+            // close fails. The close is under the mutex, so a poll never reads from it meanwhile.
+            mDataReceivedMutex.WaitOne();
+            try
+            {
+                nRetval = JdkCommCloseSerial(m_jdkSerialHandle);
+                m_jdkSerialHandle = 0;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
+            }
 
             myTimer.Stop();
 
