@@ -537,7 +537,7 @@ namespace MelleRen
 			{
 				bool bSuccess = false;
 				int nResult = 0;
-				char chIsRom = '.';
+				char chIsRom = isRom ? '!' : '.'; // "." for RAM, and "!" for ROM
 				if (!pSetRange.Equals(IntPtr.Zero))
 				{
 					SetRange setRange = (SetRange)Marshal.GetDelegateForFunctionPointer(pSetRange, typeof(SetRange));

@@ -780,9 +780,9 @@ namespace MelleRen
 
 
         /// <summary>
-        /// Loads firmware through the SDK. strPort and isRom are not used; chIsRom is always '.'.
-        /// The progress range is set to 0-100 before loading, and pSetPos is passed through to the
-        /// native call for progress updates.
+        /// Loads firmware through the SDK. strPort is not used; isRom loads into ROM ('!'), else the
+        /// load goes into RAM ('.'). The progress range is set to 0-100 before loading, and pSetPos
+        /// is passed through to the native call for progress updates.
         /// </summary>
         public virtual bool FlashDevice(string strPort, string sFilename, bool isRom, ref string sResults, IntPtr pSetRange, IntPtr pSetPos)
         {
@@ -791,7 +791,7 @@ namespace MelleRen
                 bool bFlashOk = false;
                 int ret = 0;
 
-                char chIsRom = '.';  // "." for RAM, and "!" for ROM
+                char chIsRom = isRom ? '!' : '.'; // "." for RAM, and "!" for ROM
 
                 SetRange setRange = null;
                 if (!pSetRange.Equals(System.IntPtr.Zero))

@@ -598,7 +598,7 @@ namespace MelleRen
             {
                 bool bRet = false;
                 int nRet = 0;
-                char chIsRom = '.';
+                char chIsRom = isRom ? '!' : '.'; // "." for RAM, and "!" for ROM
                 SetRange pfnSetRange = null;
 
                 // The progress callback is optional. When given, its range is set to 0..100 before

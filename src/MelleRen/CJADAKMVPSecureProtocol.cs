@@ -741,7 +741,7 @@ namespace MelleRen
             {
                 bool bRetval = false;
                 int nResult = 0;
-                char efile = '.';
+                char efile = isRom ? '!' : '.'; // "." for RAM, and "!" for ROM
                 SetRange setRange = null;
                 if (!pSetRange.Equals(IntPtr.Zero))
                 {
