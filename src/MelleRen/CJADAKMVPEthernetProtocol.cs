@@ -606,6 +606,7 @@ namespace MelleRen
 		/// </summary>
 		public bool GetImage(ref Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
 		{
+			IntPtr pBuffer = IntPtr.Zero;
 			try
 			{
 				int nNumberRead = 0;
@@ -619,7 +620,7 @@ namespace MelleRen
 				{
 					nBufferSize = nImageWidth * nImageHeight * 3 + 10240;
 				}
-				IntPtr pBuffer = Marshal.AllocHGlobal(nBufferSize);
+				pBuffer = Marshal.AllocHGlobal(nBufferSize);
 				bool bSuccess = GetImage(pBuffer, nBufferSize, out nNumberRead, imageType, bIsInverted, nPictureID, ref strResults, pSetRange, pSetPos);
 				if (bSuccess)
 				{
@@ -630,12 +631,14 @@ namespace MelleRen
 					MemoryStream stream = new MemoryStream(imageBytes, 0, nNumberRead);
 					bmData = Image.FromStream(stream);
 				}
-				// The unmanaged buffer is released whether or not the read succeeded.
+				// The unmanaged buffer is released whether or not the read succeeded, and by the
+				// catch when the bytes do not decode.
 				Marshal.FreeHGlobal(pBuffer);
 				return bSuccess;
 			}
 			catch
 			{
+				Marshal.FreeHGlobal(pBuffer);
 				return false;
 			}
 		}

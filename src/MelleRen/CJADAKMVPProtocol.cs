@@ -878,13 +878,12 @@ namespace MelleRen
         /// </summary>
         public virtual bool GetImage(ref System.Drawing.Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
+            IntPtr nImageData = default(IntPtr);
             try
             {
                 bool ret = false;
                 int nNumberRead = 0;
                 string strDebugInfo = "";
-
-                IntPtr nImageData = default(IntPtr);
 
                 // Uses the cached size, and queries the device only while width or height is still
                 // -1.
@@ -915,14 +914,15 @@ namespace MelleRen
                     bmData = Image.FromStream(stream);
                 }
 
-                // Freed only on the normal path. An exception thrown before this line skips the
-                // free.
+                // Freed here on the normal path. An exception thrown before this line, such as bytes
+                // that do not decode, has the catch free it.
                 Marshal.FreeHGlobal(nImageData);
 
                 return ret;
             }
             catch
             {
+                Marshal.FreeHGlobal(nImageData);
                 return false;
             }
         }

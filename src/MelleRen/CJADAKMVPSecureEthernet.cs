@@ -674,13 +674,13 @@ namespace MelleRen
 
         public bool GetImage(ref Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
+            IntPtr pUnmanagedInputData = new IntPtr(0);
             try
             {
                 bool bRet = false;
 
                 int nNumBytesRead = 0;
                 string sResults = "";
-                IntPtr pUnmanagedInputData = new IntPtr(0);
 
 
                 // The image size is queried from the device once and then cached. -1 in either
@@ -701,7 +701,7 @@ namespace MelleRen
                 pUnmanagedInputData = Marshal.AllocHGlobal(nInputBuffer);
 
                 // The unmanaged buffer is owned here and freed below whether or not the download
-                // succeeds.
+                // succeeds, and by the catch when the bytes do not decode.
                 bRet = this.GetImage(pUnmanagedInputData, nInputBuffer, out nNumBytesRead, imageType, bIsInverted, nPictureID, ref sResults, pSetRange, pSetPos);
 
                 if (bRet == true)
@@ -718,6 +718,7 @@ namespace MelleRen
             }
             catch
             {
+                Marshal.FreeHGlobal(pUnmanagedInputData);
                 return false;
             }
         }

@@ -813,12 +813,12 @@ namespace MelleRen
         //The data is returned in image
         public virtual bool GetImage(ref Image bmData, TImageType imageType, bool bIsInverted, Int32 nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
+            IntPtr nResultBuffer = new IntPtr();
             try
             {
                 bool bSuccess = false;
                 int nNumBytesRead = 0;
                 string errmsg = "";
-                IntPtr nResultBuffer = new IntPtr();
                 // The image size is queried from the device once and cached. While the query fails
                 // the size stays negative, so it is asked again on the next call.
                 if (nImageWidth < 0 || nImageHeight < 0)
@@ -843,13 +843,14 @@ namespace MelleRen
                     // The bytes must form a complete image file that GDI+ can decode.
                     bmData = Image.FromStream(stream);
                 }
-                // The unmanaged buffer is freed on both the success and failure paths. The bytes
-                // have already been copied out before that.
+                // The unmanaged buffer is freed on both the success and failure paths, and by the
+                // catch when the bytes do not decode. The bytes have already been copied out.
                 Marshal.FreeHGlobal(nResultBuffer);
                 return bSuccess;
             }
             catch
             {
+                Marshal.FreeHGlobal(nResultBuffer);
                 return false;
             }
         }
