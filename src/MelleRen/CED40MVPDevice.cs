@@ -253,12 +253,12 @@ namespace MelleRen
                             nRemaining = 0;
                             do
                             {
-                                if(mSerialPort.BytesToRead()>0)
+                                if(mSerialPort.BytesToRead()>nRemaining)
                                 {
                                     // BytesToRead returns the total waiting, not the new bytes, so
-                                    // adding it on each pass can count the same bytes twice. That
-                                    // makes the total only a rough guide.
-                                    nRemaining += mSerialPort.BytesToRead();
+                                    // it replaces the count, and only new bytes restart the
+                                    // timeout.
+                                    nRemaining = mSerialPort.BytesToRead();
                                     nTickStart = Environment.TickCount;
                                 }
 

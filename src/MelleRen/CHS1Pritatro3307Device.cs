@@ -71,8 +71,9 @@ namespace MelleRen
 
                 if (bReturn == true)
                 {
-                    // Subscribing on each successful Connect adds one more handler per call.
-                    // Repeated connects without Disconnect deliver each scan more than once.
+                    // Any handler of an earlier connect is taken off first, so repeated connects
+                    // without Disconnect still deliver each scan once.
+                    m_MVPDev.DataReceived -= this.On_DataReceived;
                     m_MVPDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                 }                
             }
@@ -81,6 +82,7 @@ namespace MelleRen
                 bReturn = m_PritatroDev.Connect(sParams, ref Results);               
                 if(bReturn == true)
                 {
+                    m_PritatroDev.DataReceived -= this.On_DataReceived;
                     m_PritatroDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                 }                
             }
@@ -91,11 +93,12 @@ namespace MelleRen
         {
             bool bReturn = false;
 
-            // Detection runs again, so if the hardware changed since Connect, the other backend is
-            // disconnected.
+            // Detection runs again for the calls that follow, but the backend disconnected is the
+            // one chosen before it, even if the hardware changed since Connect.
+            TDeviceType connectedType = m_InitDeviceType;
             FindDeviceType();
 
-            if (m_InitDeviceType == TDeviceType.FENDELIX_MVPSerialDevice)
+            if (connectedType == TDeviceType.FENDELIX_MVPSerialDevice)
             {
                 m_MVPDev.DataReceived -= this.On_DataReceived;
                 bReturn = m_MVPDev.Disconnect(ref Results);
@@ -127,6 +130,7 @@ namespace MelleRen
 
                         if(bRes == TAutoConnectState.AUTOCONNECT_COMPLETE)
                         {
+                            m_MVPDev.DataReceived -= this.On_DataReceived;
                             m_MVPDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                             return TAutoConnectState.AUTOCONNECT_COMPLETE;
                         }
@@ -138,6 +142,7 @@ namespace MelleRen
                     TAutoConnectState bReturn = m_PritatroDev.AutoConnect(sParams, ref sResults);
                     if (bReturn == TAutoConnectState.AUTOCONNECT_COMPLETE)
                     {
+                        m_PritatroDev.DataReceived -= this.On_DataReceived;
                         m_PritatroDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                         return TAutoConnectState.AUTOCONNECT_COMPLETE;
                     }

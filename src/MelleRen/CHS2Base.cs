@@ -120,6 +120,8 @@ namespace MelleRen
                     }
                     else
                     {
+                        // The port is closed again, so a failed connect leaves no handle open.
+                        DisconnectFromDevice(ref strData);
                         strResults = "Failed to connect";
                         return false;
                     }

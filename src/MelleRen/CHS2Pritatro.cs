@@ -232,7 +232,11 @@ namespace MelleRen
                 catch
                 {
                     // Exceptions fall through to the final return with false, leaving sResults as
-                    // it was.
+                    // it was. The handlers come off and the port is closed, as after the wait.
+                    ProcDispatch.DoWork -= new DoWorkEventHandler(this.ProcDispatch_Flash);
+                    ProcDispatch.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(this.worker_RunWorkerCompleted);
+                    if (m_UploadEngine != null)
+                        m_UploadEngine.Close();
                     bResult = false;
                 }
                 #endregion
@@ -248,9 +252,9 @@ namespace MelleRen
                 if (tDevice.Connect(SaveParams, ref tResults))
                 {
                     bResult = tDevice.FlashDevice(strPort, sFilename, isRom, ref sResults, pSetRangeCB, pSetPosCB);
-                    // Disconnect writes its message into sResults after the flash, so it can
-                    // replace the flash result text.
-                    tDevice.Disconnect(ref sResults);       
+                    // Disconnect writes its message into tResults, so sResults keeps the flash
+                    // result text.
+                    tDevice.Disconnect(ref tResults);       
                 }
                 #endregion
             }
