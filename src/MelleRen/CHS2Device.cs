@@ -214,13 +214,21 @@ namespace MelleRen
 
         /// <summary>
         /// The handle is cleared and the timer stopped even if the close fails. Only a return of 1
-        /// counts as success.
+        /// counts as success. The close is under the mutex, so a timer tick never reads meanwhile.
         /// </summary>
         public override bool DisconnectFromDevice(ref String Results)
         {
             int bRet;
-            bRet=JdkSdk204CommClose(m_jdkSerialHandle);
-            m_jdkSerialHandle = 0;
+            mDataReceivedMutex.WaitOne();
+            try
+            {
+                bRet=JdkSdk204CommClose(m_jdkSerialHandle);
+                m_jdkSerialHandle = 0;
+            }
+            finally
+            {
+                mDataReceivedMutex.ReleaseMutex();
+            }
             myTimer.Stop();
             if (bRet != 1)
             {
