@@ -356,6 +356,10 @@ namespace MelleRen.Tests
             {
                 IDevice device = new CFM104Device();
                 string results = "";
+                for (int i = 0; i < 5; i++)
+                    Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM9,COM5", ref results));
+                // the stored port index is past the shorter list: the sweep starts it again
+                Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM5", ref results));
                 Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM5", ref results));
                 Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM5", ref results));
                 Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM5", ref results));
@@ -383,8 +387,8 @@ namespace MelleRen.Tests
         [Fact]
         public void FM104FlashChangesTheVersion()
         {
-            Env("STANDIN_VERSION", "PAAAXS00-006-R07");
-            using (new StandInDevice(5, "ssi"))
+            Env("STANDIN_VERSION", "PAAAXS00-005-N01D0");
+            using (StandInDevice ssi = new StandInDevice(5, "ssi"))
             {
                 IDevice device = new CFM104Device();
                 string results = "";
@@ -399,8 +403,10 @@ namespace MelleRen.Tests
                 Assert.Equal("PAAAXS00-007-R01", results);
 
                 file = DatFile("other.dat", Record(0x65, "data"));
-                device.FlashDevice("COM5", file, false, ref results, IntPtr.Zero, IntPtr.Zero);
+                Assert.False(device.FlashDevice("COM5", file, false, ref results, IntPtr.Zero, IntPtr.Zero));
                 Assert.Equal("Firmware type not recognized by SE655", results);
+                // the connected engine's old firmware took the old reflash command
+                Assert.StartsWith("reflash old\n", ssi.Stop());
             }
         }
 

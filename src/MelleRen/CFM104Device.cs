@@ -112,6 +112,8 @@ namespace MelleRen
                 strParams = strParams.ToUpper();
                 string[] strArr = strParams.Split(' ');
                 int BaudRate = Convert.ToInt32(strArr[1]);
+                // An engine left open by an earlier connect is closed first, so its port is free.
+                Disconnect(ref Results);
                 mEngine = new SsiLiteEngine(strArr[0], BaudRate);
                 mEngine.Open();
 
@@ -190,8 +192,9 @@ namespace MelleRen
                 try
                 {
                     // The indexes persist across calls. If a later call passes a shorter port
-                    // list, the port index can be out of range; the inner catch takes that, and
-                    // the call ends with TRYAGAIN.
+                    // list, the port index can be out of range; the inner catch takes that, sets
+                    // both indexes back to 0 and the call ends with TRYAGAIN, so the next call
+                    // starts the sweep again on the new list.
                     strTmp = strArr[mAutoConnectPortIdx] + "," +mBaudRates[mAutoConnectBaudIdx];
 
                     if (Connect(strTmp, ref sResults) == true) //Try and connect to it.
@@ -229,6 +232,8 @@ namespace MelleRen
                 catch (Exception e)
                 {
                     sParams = e.Message;
+                    mAutoConnectPortIdx = 0;
+                    mAutoConnectBaudIdx = 0;
                 }
 
             }
@@ -610,7 +615,7 @@ namespace MelleRen
 
         /// <summary>
         /// Reflashes the engine and blocks for up to 100 seconds while pumping messages. It returns
-        /// true when any result text was produced, and that includes error text from the worker.
+        /// true when the worker reflashed the unit or found the firmware already there.
         /// strPort and isRom are not used; the port and baud come from the last successful Connect.
         /// </summary>
         public bool FlashDevice(string strPort, string sFilename,bool isRom, ref string sResults,
@@ -645,14 +650,13 @@ namespace MelleRen
                     mSetPos = null;
                 }
 
-                // The firmware check runs only when no engine is already connected. With an open
-                // connection, bFirmwareRev stays false.
+                // An engine is opened when none is connected; the firmware check runs on either.
                 if (mEngine == null)
                 {
                     mEngine = new SsiLiteEngine(strComPort, nBaud);
                     mEngine.Open();
-                    bFirmwareRev = CheckFirmwareRev();
                 }
+                bFirmwareRev = CheckFirmwareRev();
 
                 // The normal engine must release the port before the upload engine opens the same
                 // port.
@@ -694,14 +698,18 @@ namespace MelleRen
 
                 sResults = strData;
                 se625.Close();
-                // Any text counts as a result, so "Error during reprogramming" still returns true.
-                // Only a timeout with no text returns false.
-                bResult = !strData.Equals(String.Empty);
+                // Only the worker's success text, or firmware already in the unit, returns true;
+                // an error text, such as "Error during reprogramming", or a timeout returns false.
+                bResult = strData.Equals("Successfully reflashed unit") || strData.Equals("Firmware already resident in unit");
 
             }
             catch (Exception e)
             {
                 sResults = e.Message;
+                if (se625 != null)
+                {
+                    se625.Close();
+                }
             }
 
             return bResult;

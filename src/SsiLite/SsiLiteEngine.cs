@@ -205,7 +205,10 @@ namespace SsiLite
                         this.Close();
                 }
                 catch
-                { }
+                {
+                    // A port that failed its firmware check is not left open.
+                    this.Close();
+                }
             }
         }
 
@@ -587,6 +590,14 @@ namespace SsiLite
                 Thread.Sleep(10);
             }
 
+            // A resend flag left in a shared command buffer by an earlier retry is cleared, so the
+            // first send is not marked as a retransmission.
+            if ((cmd[3] & 0x01) != 0)
+            {
+                cmd[3] &= 0xFE;
+                addChecksum(cmd, length - 2);
+            }
+
             for (int i = 0; i < 2; i++)
             {
                 // Prepare for response to a (binary) SSI_OP_PARAMDATA command by
@@ -826,6 +837,10 @@ namespace SsiLite
                 }
 
                 rxBuf[rxIndex++] = (byte)ch;
+
+                // Plain text stops at a full buffer; the rest stays in the port for the next pass.
+                if (dumpBuf && rxIndex == rxBuf.Length)
+                    break;
 
                 if (!dumpBuf && rxIndex == (int)rxLen)
                 {

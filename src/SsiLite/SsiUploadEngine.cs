@@ -485,7 +485,8 @@ namespace SsiLite
 								else if (opMode == OpModes.Standard)
 								{
 									// A damaged ACK or NAK is never NAKed back, since that could
-									// loop. The wait just ends with true.
+									// loop. The wait just ends with true, with no response code,
+									// so it counts as neither ACK nor NAK.
 									if ((rxBuf[1] != (byte) SSI_OP_ACK) &&
 										(rxBuf[1] != (byte) SSI_OP_NAK))
 									{
@@ -496,6 +497,7 @@ namespace SsiLite
 									}
 									else
 									{
+										respOp = 0;
 										bReturn = true;
 									}
 								}

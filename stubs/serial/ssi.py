@@ -12,8 +12,8 @@ Boot mode: frames 02 L body checksum (the checksum taken over L and body). Each 
 gets a reply frame with the echoed opcode and a status: 0, or 1 for a record not meant for this
 device (address byte other than 0x64). Once frames have come and the line is quiet, the device
 sends a single 04 and runs the new firmware: its version becomes the first run of 16 printable
-characters in the records. Entry: the reflash packet (0xEE, 0xFE), "#MOTDNLD\\r" (answered '+'),
-or any boot frame.
+characters in the records. Entry: the reflash packet (0xEE, logged as "reflash", or 0xFE,
+logged as "reflash old"), "#MOTDNLD\\r" (answered '+'), or any boot frame.
 """
 import os
 import re
@@ -69,7 +69,7 @@ def standard(dev, first):
         elif op == STARTSESS and dev.mode == 0 and os.environ.get('STANDIN_LABEL'):
             dev.write(packet(DECDATA, b'\x00' + os.environ['STANDIN_LABEL'].encode()))
         elif op in (REFLASH, REFLASH_OLD):
-            dev.log('reflash')
+            dev.log('reflash old' if op == REFLASH_OLD else 'reflash')
 
 
 def boot(dev, records):
