@@ -168,6 +168,7 @@ namespace MelleRen.Tests
             Assert.True(device.SendBytesToDevice("464241", 500, ref results));
             Assert.Equal("00 FF ", results);
             Assert.False(device.SendBytesToDevice("474241", 500, ref results));
+            Assert.False(device.SendBytesToDevice("4142", 500, ref results));
             Assert.True(device.GetAllSettings(ref results));
             Assert.Contains("Code 39: 05 \r\n", results);
             Assert.Contains("ISCP parameters: 01 01 01 01 \r\n", results);
@@ -194,6 +195,8 @@ namespace MelleRen.Tests
             Input("PORT", "3");
             CEVDevice device = new CEVDevice();
             string results = "";
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM,COM1", ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_FAILED, device.AutoConnect("COM,COM1", ref results));
             Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM1,COM3", ref results));
             Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM1,COM3", ref results));
             Assert.True(device.GetAllSettings(ref results));
@@ -204,6 +207,19 @@ namespace MelleRen.Tests
             Assert.Equal(100, progress[progress.Count - 1]);
             Assert.True(device.GetVersion(ref results));
             Assert.EndsWith("FW: evfw", results);
+            Assert.True(device.Disconnect(ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_TRYAGAIN, device.AutoConnect("COM3", ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, device.AutoConnect("COM3", ref results));
+            Assert.True(device.Disconnect(ref results));
+        }
+
+        [Fact]
+        public void EVConnectsOnTwoDigitPort()
+        {
+            Input("PORT", "12");
+            CEVDevice device = new CEVDevice();
+            string results = "";
+            Assert.True(device.Connect("COM12,9600,NONE,8,1", ref results), results);
             Assert.True(device.Disconnect(ref results));
         }
 

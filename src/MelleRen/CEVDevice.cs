@@ -349,11 +349,11 @@ namespace MelleRen
                 ISCP_REGISTRY_KEY, 0, CISCPProtocol.KEY_ALL_ACCESS, out hKey) == CISCPProtocol.ERROR_SUCCESS)
             { //go to the setting directory sucessfully
                 pPort = Marshal.AllocHGlobal(BUFFERSIZE);
-                // Takes the fourth character of a name like "COM3" and stores it as a single
-                // binary byte, so only ports 0 to 9 can be expressed; "COM12" stores 1.
+                // Takes the number after the first three characters of a name like "COM12" and
+                // stores it as a single binary byte, so "COM12" stores 12.
                 p[0] = port.ToCharArray()[3];
                 byte[] e = new byte[1];
-                e[0] = (byte)((int)p[0]-(int)'0');
+                e[0] = (byte)Convert.ToInt32(port.Substring(3));
                 Marshal.Copy(e, 0, pPort, 1);
                 // Value type 1 with a length of 1 writes only the single byte copied into pPort.
                 CISCPProtocol.RegSetValueEx(hKey, ISCP_PORT_KEY, 0, 1, pPort, 1);
@@ -475,10 +475,23 @@ namespace MelleRen
                 }
                 catch (Exception e)
                 {
-                    // An exception from the inner block, such as an index past the end of a
-                    // shorter list, falls through to the final block and reports TRYAGAIN without
-                    // advancing the index.
+                    // An entry that throws, such as a name shorter than four characters, counts as
+                    // a failed port; an index past the end of a shorter list starts that list
+                    // again. Either way the final block reports TRYAGAIN unless the list is done.
                     sParams = e.Message;
+                    if (mAutoConnectPortIdx >= portlist.Length)
+                    {
+                        mAutoConnectPortIdx = 0;
+                    }
+                    else if (mAutoConnectPortIdx < (portlist.Length - 1))
+                    {
+                        mAutoConnectPortIdx++;
+                    }
+                    else
+                    {
+                        mAutoConnectPortIdx = 0;
+                        return TAutoConnectState.AUTOCONNECT_FAILED;
+                    }
                 }
 
             }
@@ -630,50 +643,70 @@ namespace MelleRen
                     idxTemp += 2; idxCmd ++ ;
                 }
 
-                // The plugin return codes are not checked; output from the previous call may
-                // remain in the shared buffers.
+                // A failed plugin call returns false, so output left in the shared buffers by an
+                // earlier call is never reported.
                 switch(cmdType)
                 {
                     case (byte)'A':
-                        SetupWrite(sentCommand,
+                        if (SetupWrite(sentCommand,
                             (uint) sentCommand.Length,
                             pOutputString,
                             BUFFERSIZE,
-                            out pnBytesReturned);
+                            out pnBytesReturned) != 0)
+                        {
+                            sResults = "Command failed";
+                            return false;
+                        }
                         sResults = pOutputString.ToString();
                         break;
                     case (byte)'@':
-                        SetupRead(sentCommand,
+                        if (SetupRead(sentCommand,
                             (uint)sentCommand.Length,
                             pOutputByte,
                             BUFFERSIZE,
-                            out pnBytesReturned);
+                            out pnBytesReturned) != 0)
+                        {
+                            sResults = "Command failed";
+                            return false;
+                        }
                         sResults = byteToString(ref pOutputByte, 2, (int)pnBytesReturned - 2);
                         On_DataReceived(sResults);
                         break;
                     case (byte)'F':
-                        ParameterRangeRead(sentCommand,
+                        if (ParameterRangeRead(sentCommand,
                             (uint)sentCommand.Length,
                             pOutputByte,
                             BUFFERSIZE,
-                            out pnBytesReturned);
+                            out pnBytesReturned) != 0)
+                        {
+                            sResults = "Command failed";
+                            return false;
+                        }
                         sResults = byteToString(ref pOutputByte, 2, (int)pnBytesReturned - 2);
                         On_DataReceived(sResults);
                         break;
                     case (byte)'B':
-                        ControlCommand(sentCommand,
+                        if (ControlCommand(sentCommand,
                             (uint)sentCommand.Length,
                             pOutputString,
                             BUFFERSIZE,
-                            out pnBytesReturned);
+                            out pnBytesReturned) != 0)
+                        {
+                            sResults = "Command failed";
+                            return false;
+                        }
                         sResults = pOutputString.ToString();
                         break;
                     case (byte)'C':
-                        StatusRead(sentCommand,
+                        if (StatusRead(sentCommand,
                             (uint)sentCommand.Length,
                             pOutputByte,
                             BUFFERSIZE,
-                            out pnBytesReturned);
+                            out pnBytesReturned) != 0)
+                        {
+                            sResults = "Command failed";
+                            return false;
+                        }
                         sResults = byteToString(ref pOutputByte, 2, (int)pnBytesReturned - 2);
                         On_DataReceived(sResults);
                         break;

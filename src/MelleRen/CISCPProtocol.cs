@@ -397,10 +397,9 @@ namespace MelleRen
             // For other devices, nBytesToRead must be non-zero
 
             int bytesToRead = (nBytesToRead < availableBytes ? nBytesToRead : availableBytes);
-            // Counts down by each chunk read. Going below zero ends the loop early.
+            // Counts down by each chunk read. Reaching zero ends the loop.
             int requestedNumBytes = nBytesToRead;
-            // Starts with the bytes already queued and adds every later BytesToRead result. That
-            // total is what the method returns.
+            // Starts with the bytes already queued and adds every later BytesToRead result.
             int currentNumBytes = availableBytes;
 
             int startTickCount = System.Environment.TickCount;
@@ -418,10 +417,10 @@ namespace MelleRen
                     // Otherwise read the bytes into the request buffer
                     sPort.Read(ref data, totalNumBytesRead, bytesToRead, sPort.CPortReadTimeout);
 
-                    totalNumBytesRead += availableBytes;
-                    requestedNumBytes -= availableBytes;
+                    totalNumBytesRead += bytesToRead;
+                    requestedNumBytes -= bytesToRead;
                     
-                    if (requestedNumBytes < 0) 
+                    if (requestedNumBytes <= 0) 
                         break;
                 }
 
@@ -437,7 +436,7 @@ namespace MelleRen
                 // Max out at the requested amount
                 bytesToRead = (requestedNumBytes < availableBytes ? requestedNumBytes : availableBytes);
             }
-            return currentNumBytes;
+            return totalNumBytesRead;
         }
 
         /// <summary>
@@ -608,10 +607,10 @@ namespace MelleRen
                     System.Threading.Thread.Sleep(100);
 
                     // The reply overwrites dwByte[0]. On timeout it still holds param8's low sum
-                    // byte.
-                    ReadByte(ref dwByte, TIME_OUT);
+                    // byte, so only a byte that was read counts as the ACK.
+                    bool bRead = ReadByte(ref dwByte, TIME_OUT);
 
-                    if (dwByte[0] == CMD_ACK)
+                    if (bRead && dwByte[0] == CMD_ACK)
                     {
                         switch( cmd )
                         {
