@@ -419,6 +419,17 @@ namespace MelleRen.Tests
             Assert.True(device.Disconnect(ref results));
         }
 
+        class ED40Relay : CED40Device
+        {
+            public void Relay(string data) { On_DataReceived(data); }
+        }
+
+        [Fact]
+        public void ED40FacadeRelaysWithNoSubscriber()
+        {
+            new ED40Relay().Relay("ED40-LABEL");
+        }
+
         [Fact]
         public void ED40FacadeSweepsToIntermecAfterMvp()
         {

@@ -66,13 +66,15 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// Relays events from the inner device to subscribers of this class. The event is raised
-        /// without a null check, so a relayed event with no subscriber throws
-        /// NullReferenceException.
+        /// Relays events from the inner device to subscribers of this class; with no subscriber
+        /// the event is dropped.
         /// </summary>
         protected void On_DataReceived(string strAgs)
         {
-            DataReceived(strAgs);
+            if (DataReceived != null)
+            {
+                DataReceived(strAgs);
+            }
         }
 
         public bool Connect(string strParams, ref string strResults)
@@ -106,19 +108,20 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// m_IntDeviceType is not reset here, so later calls still dispatch to the disconnected
-        /// device.
+        /// m_IntDeviceType is reset here, so later calls find no device until the next connect.
         /// </summary>
         public bool Disconnect(ref string Results)
         {
-            if (m_IntDeviceType == TDeviceType.Intermec_ED40Device)
+            TDeviceType intDeviceType = m_IntDeviceType;
+            m_IntDeviceType = TDeviceType.NUM_DEVICE_TYPES;
+            if (intDeviceType == TDeviceType.Intermec_ED40Device)
             {
                   // Removing a fresh delegate works because delegate equality compares target and
                   // method, so this detaches the handler added on connect.
                   this.m_ED40IntermecDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                   return this.m_ED40IntermecDev.Disconnect(ref Results);
             }
-            else if (m_IntDeviceType == TDeviceType.ED40_MVPDevice)
+            else if (intDeviceType == TDeviceType.ED40_MVPDevice)
             {
                   this.m_ED40MVPDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                   return this.m_ED40MVPDev.Disconnect(ref Results);
@@ -171,6 +174,7 @@ namespace MelleRen
                 if (bGranitScan == true) {
                     if (m_ED40IntermecDev.Connect(sParams, ref sResults) == true) {
                         m_IntDeviceType = TDeviceType.Intermec_ED40Device;
+                        m_ED40IntermecDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                         m_ED40IntermecDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                         return TAutoConnectState.AUTOCONNECT_COMPLETE;
                     }
@@ -179,6 +183,7 @@ namespace MelleRen
                     
                 if (m_ED40MVPDev.Connect(sParams, ref sResults) == true) {
                     m_IntDeviceType = TDeviceType.ED40_MVPDevice;
+                    m_ED40MVPDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                     m_ED40MVPDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                     return TAutoConnectState.AUTOCONNECT_COMPLETE;
                 }
@@ -193,6 +198,7 @@ namespace MelleRen
                 if (retState == TAutoConnectState.AUTOCONNECT_COMPLETE)
                 {
                     m_IntDeviceType = TDeviceType.ED40_MVPDevice;
+                    m_ED40MVPDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                     m_ED40MVPDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                     return TAutoConnectState.AUTOCONNECT_COMPLETE;
                 }
@@ -207,6 +213,7 @@ namespace MelleRen
                 if (retState == TAutoConnectState.AUTOCONNECT_COMPLETE)
                 {
                     m_IntDeviceType = TDeviceType.Intermec_ED40Device;
+                    m_ED40IntermecDev.DataReceived -= new MelleRenEventHandler(On_DataReceived);
                     m_ED40IntermecDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                     return TAutoConnectState.AUTOCONNECT_COMPLETE;
                 }
@@ -713,7 +720,7 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// This overload returns true when no device is selected, unlike the other setters.
+        /// Like the other setters, this overload returns false when no device is selected.
         /// </summary>
         public bool SetupBarcodeWindow(
             int nDecMode,
@@ -731,7 +738,7 @@ namespace MelleRen
             {
                 return m_ED40MVPDev.SetupBarcodeWindow(nDecMode, nLeft, nTop, nRight, nBottom, bRam);
             }
-            return true;
+            return false;
         }
 
         public bool GetBarcodeWindow(

@@ -373,8 +373,11 @@ namespace MelleRen
 
 		public bool Disconnect(ref string Results)
 		{
+			// Taken under the poll mutex, so a timer tick never reads with a closing handle.
+			mDataReceivedMutex.WaitOne();
 			int res = JdkSdkIntermecDisconnect(m_jdkSerialHandle);
 			m_jdkSerialHandle = 0;
+			mDataReceivedMutex.ReleaseMutex();
 
 			if ( res != 1 )
 			{
@@ -669,9 +672,9 @@ namespace MelleRen
             }
             mDataReceivedMutex.ReleaseMutex();
 
-            // The handle is always cleared after a flash attempt, whether it succeeded or failed.
-            // The caller must reconnect, for example with ReconnectForFlashing.
-            m_jdkSerialHandle = 0;
+            // The handle is always closed and cleared after a flash attempt, whether it succeeded
+            // or failed. The caller must reconnect, for example with ReconnectForFlashing.
+            Disconnect(ref sResults);
 
             if (bStatus == true)
             {
