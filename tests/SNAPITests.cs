@@ -302,6 +302,9 @@ namespace MelleRen.Tests
             Assert.True(device.Trigger());
             Assert.Equal(3, device.ReadBytesFromDevice(buffer, 0, 16, 3000));
             Assert.Equal("XY9", Marshal.PtrToStringAnsi(buffer, 3));
+            Assert.True(device.Trigger());
+            Assert.Equal(2, device.ReadBytesFromDevice(buffer, 1, 2, 3000));
+            Assert.Equal("XXY", Marshal.PtrToStringAnsi(buffer, 3));
             Marshal.FreeHGlobal(buffer);
 
             Environment.SetEnvironmentVariable("STANDIN_LABEL", null);
@@ -348,6 +351,8 @@ namespace MelleRen.Tests
             Assert.Equal("Got Image", results);
             byte[] data = new byte[read];
             Marshal.Copy(buffer, data, 0, read);
+            Assert.False(device.GetImage(buffer, 16, out read, TImageType.JPEG, false, 0, ref results, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal(0, read);
             Marshal.FreeHGlobal(buffer);
             using (Image image = Image.FromStream(new MemoryStream(data)))
                 Assert.Equal(type, new ImageFormatConverter().ConvertToString(image.RawFormat));

@@ -107,18 +107,23 @@ namespace MelleRen
                     {
                         if (bRet) break;
 
-                        foreach (ProcessModule module in process.Modules)
+                        // A process whose modules can't be read (a system process, or one that
+                        // has ended) is skipped.
+                        try
                         {
-                            if (bRet) break;
-
-                            // FileName holds a full path, so this equals test matches only a
-                            // module whose path is exactly the bare file name.
-                            if (module.FileName.Equals(CORESCANNERSDK_PROCESS_NAME))
+                            foreach (ProcessModule module in process.Modules)
                             {
-                                process.Kill(); // woooo - target acquired (I know - not very elegant, but it does work)
-                                bRet = true;
+                                if (bRet) break;
+
+                                // FileName holds a full path, so its file name part is compared.
+                                if (Path.GetFileName(module.FileName).Equals(CORESCANNERSDK_PROCESS_NAME, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    process.Kill(); // woooo - target acquired (I know - not very elegant, but it does work)
+                                    bRet = true;
+                                }
                             }
                         }
+                        catch (Exception) { }
                     }
 
                     // try to stop it one more time for kicks
@@ -1206,10 +1211,10 @@ namespace MelleRen
                             return false;
                         }
 
-                        // Six characters give a one-byte parameter ID. Seven or more give the
-                        // extended form with an F0, F1 or F2 prefix. Seven characters exactly make
-                        // the value read at index 7 throw.
-                        if (strCommandBytes.Length < 7)
+                        // Six characters give a one-byte parameter ID; a trailing odd character
+                        // is ignored. Eight or more give the extended form with an F0, F1 or F2
+                        // prefix.
+                        if (strCommandBytes.Length < 8)
                         {
                             id = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
                             int value = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
@@ -1321,9 +1326,16 @@ namespace MelleRen
                 catch
                 {
                 }
+                finally
+                {
+                    // Also closes the session on the early returns above.
+                    CoreScanner.Close(0, out status);
+                }
             }
-
-            CoreScanner.Close(0, out status);
+            else
+            {
+                CoreScanner.Close(0, out status);
+            }
             CoreScanner = null;
 
             // "[ACK]" and "[NAK]" both return true. Callers must look at sResults to tell
@@ -1369,9 +1381,9 @@ namespace MelleRen
             IntPtr  pSetPos)
         {
             nNumberRead = 0;
-            // Returns the image cached by the last image event. The caller's buffer must hold
-            // nLastImageSize bytes, because nInputBuffer is not checked.
-            if( nLastImageSize > 0)
+            // Returns the image cached by the last image event. Nothing is copied, and false
+            // returned, when it is larger than the caller's buffer of nInputBuffer bytes.
+            if( nLastImageSize > 0 && nLastImageSize <= nInputBuffer)
             {
                 nNumberRead = nLastImageSize;
                 System.Runtime.InteropServices.Marshal.Copy(lastImageData, 0, nImageData, nNumberRead);
@@ -1395,7 +1407,7 @@ namespace MelleRen
         {
             nNumberRead = 0;
 
-            if (nLastImageSize > 0)
+            if (nLastImageSize > 0 && nLastImageSize <= nInputBuffer)
             {
                 nNumberRead = nLastImageSize;
                 System.Runtime.InteropServices.Marshal.Copy(lastImageData, 0, nImageData, nNumberRead);
@@ -1697,9 +1709,8 @@ namespace MelleRen
             strBarcode = "";
             do
             {
-                // Waits for the next barcode event, polling every 50 ms up to the timeout. The
-                // barcode is copied as ASCII, with no check against the caller's buffer size or
-                // nOffset.
+                // Waits for the next barcode event, polling every 50 ms up to the timeout. At most
+                // nCount bytes of the barcode are copied as ASCII, from nOffset in nData.
                 if (strBarcode != "")
                     break;
                 Thread.Sleep(50);
@@ -1712,9 +1723,8 @@ namespace MelleRen
 
                 ASCIIEncoding encoder = new ASCIIEncoding();
                 Byte[] strCommandBytes = encoder.GetBytes(strBarcode);
-                Marshal.Copy(strCommandBytes, 0, nData, strCommandBytes.Length);
-
-                nBytesRead = strCommandBytes.Length;
+                nBytesRead = Math.Min(strCommandBytes.Length, nCount);
+                Marshal.Copy(strCommandBytes, 0, IntPtr.Add(nData, nOffset), nBytesRead);
 
             }
 
