@@ -48,6 +48,9 @@ namespace MelleRen.Tests
             Assert.StartsWith("Software Revision : 2.07" + Environment.NewLine, results);
             Assert.True(device.TriggerAndWait(3000, ref results));
             Assert.Equal("AB12", results);
+            // At once again, while the last trigger's worker might still wait for its reply.
+            Assert.True(device.TriggerAndWait(3000, ref results));
+            Assert.Equal("AB12", results);
             Assert.True(device.Disconnect(ref results));
             Assert.False(device.GetVersion(ref results));
         }

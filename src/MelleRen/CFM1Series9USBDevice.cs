@@ -409,7 +409,7 @@ namespace MelleRen
                 byte nSecondCmd = MelleRenUtil.ConvertAsciiToHex(abBytes[0], abBytes[1]);
 
                 // Set-data takes an opcode, a parameter and a value, so at least 6 characters are
-                // needed. Longer commands carry a two-byte extended parameter number.
+                // needed. Commands of eight or more carry a two-byte extended parameter number.
                 if (nSecondCmd == 0xc6) //set data
                 {
                     if (abBytes.Length < 6)
@@ -417,7 +417,7 @@ namespace MelleRen
                         return;
                     }
                     // need to do this depending on the size of the parameter
-                    if (abBytes.Length < 7)
+                    if (abBytes.Length < 8)
                     {
                         nParam = MelleRenUtil.ConvertAsciiToHex(abBytes[2], abBytes[3]);
                         nValue = MelleRenUtil.ConvertAsciiToHex(abBytes[4], abBytes[5]);
@@ -681,8 +681,8 @@ namespace MelleRen
 
 
         /// <summary>
-        /// A non-zero status from starting the update is reported as "[FLASH-NAK]", which ends
-        /// FlashDevice's wait loop at once.
+        /// A non-zero status from starting the update, or an exception, is reported as
+        /// "[FLASH-NAK]", which ends FlashDevice's wait loop at once.
         /// </summary>
         void ProcDispatch_Flash(object sender, DoWorkEventArgs e)
         {
@@ -701,7 +701,7 @@ namespace MelleRen
             }
             catch
             {
-
+                strData = "[FLASH-NAK]";
             }
 
         }
@@ -754,12 +754,14 @@ namespace MelleRen
                     ProcDispatch.RunWorkerAsync();
 
 
+                    // The worker's 300 ms wait is also let run out, so the next call finds it
+                    // free.
                     do
                     {
                         Application.DoEvents();
                         Thread.Sleep(100);
 
-                    } while ((strData == "") && ((Environment.TickCount - nStart) < (int)lTimeout));
+                    } while (((strData == "") || ProcDispatch.IsBusy) && ((Environment.TickCount - nStart) < (int)lTimeout));
 
                     strResults = strData;
 
@@ -807,7 +809,7 @@ namespace MelleRen
                         return false;
                     }
                     // need to do this depending on the size of the parameter
-                    if (abBytes.Length < 7)
+                    if (abBytes.Length < 8)
                     {
 
                         nParam = MelleRenUtil.ConvertAsciiToHex(abBytes[2], abBytes[3]);
@@ -1110,7 +1112,7 @@ namespace MelleRen
                             pos = 0; 
                         }
 
-                    } while ((mImage == null) && ((Environment.TickCount - nStart) < 10000));
+                    } while (((mImage == null) || ProcDispatch.IsBusy) && ((Environment.TickCount - nStart) < 10000));
 
                     ProcDispatch.DoWork -= new DoWorkEventHandler(ProcDispatch_GetImage);
 
