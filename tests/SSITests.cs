@@ -172,6 +172,19 @@ namespace MelleRen.Tests
             Assert.Contains("No Parity", results);
         }
 
+        [Fact]
+        public void CapabilitiesListEveryCommandOfALongReplyOnEachRead()
+        {
+            byte[] reply = new byte[120];
+            reply[1] = 0x20;
+            for (int i = 4; i < reply.Length; i++)
+                reply[i] = (byte)i;
+            IxviRio.CapabilitiesData data = new IxviRio.CapabilitiesData(reply, reply.Length);
+            string list = data.Capabilities;
+            Assert.EndsWith("76, 77, ", list);
+            Assert.Equal(list, data.Capabilities);
+        }
+
         [Theory]
         [InlineData("E602", true, "[ACK]")]
         [InlineData("C5", true, "[ACK]")]

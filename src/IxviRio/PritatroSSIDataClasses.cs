@@ -128,9 +128,8 @@ namespace IxviRio
          this.data = data;
          this.length = length;
          baudrates_supported = new int[16];
-         // Holds up to 100 commands. With length at most 255, as many as 251 can be written, which
-         // would go out of range.
-         SSICommands_supported = new int[100];
+         // With length at most 255, as many as 251 commands can be written.
+         SSICommands_supported = new int[251];
          nBaudRatesSupported = -1;
          nSSICommandsSupported = -1;
       }
@@ -196,9 +195,9 @@ namespace IxviRio
          {
             string capabilitiesList;
 
-            // Getter that parses every time it is read. Since the arrays are set to null below, a
-            // second read throws.
-            if (this.ParseData())
+            // Parses on the first read only, since ParseData shortens length; a later read lists
+            // the same data again.
+            if ((nSSICommandsSupported != -1) || this.ParseData())
             {
                int i;
 
@@ -253,10 +252,6 @@ namespace IxviRio
             {
                capabilitiesList = "Bad capacities";
             }
-            // Kind of a little memory cleanup
-            baudrates_supported = null;
-            SSICommands_supported = null;
-               
             return(capabilitiesList);
          }
       } // End Capabilities()

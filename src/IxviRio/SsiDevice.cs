@@ -230,11 +230,11 @@ namespace IxviRio
                                 byte[] trimBuf = new byte[lParam-1];
                                 Array.Copy((Array)this.dataBuffer, 1, (Array)trimBuf, 0, lParam - 1);
 
-                                // The decode buffer is re-registered before Decode is raised.
-                                // dataBuffer[0] is read after this call, so the code type comes
-                                // from whatever the buffer holds at that moment.
+                                // The decode buffer is re-registered before Decode is raised, so
+                                // the code type is read from dataBuffer[0] before that call.
+                                DecodeData.CodeTypes codeType = (DecodeData.CodeTypes)this.dataBuffer[0];
                                 SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                                this.Decode((object)this, new DecodeData((DecodeData.CodeTypes)this.dataBuffer[0], trimBuf));
+                                this.Decode((object)this, new DecodeData(codeType, trimBuf));
                             }
                         }
                         break;
@@ -404,9 +404,8 @@ namespace IxviRio
 
             if (this.bIsOpen)
             {
-                // This forces persistent writes whatever ParametersArePermanent holds, and leaves
-                // the DLL in that mode afterwards.
-                SsiDLL.SetParamPersistance(this.nComport, 1);
+                // The write is persistent as ParametersArePermanent says.
+                SsiDLL.SetParamPersistance(this.nComport, (this.paramPersist ? 1 : 0));
                 nRetVal = (int)SsiDLL.SetParameters(param, (int)nlen, this.nComport);
             }
 
