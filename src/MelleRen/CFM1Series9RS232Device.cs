@@ -122,8 +122,7 @@ namespace MelleRen
 
         /// <summary>
         /// Returns true only when the completion handler confirmed the flash. sResults always
-        /// carries a message except when an exception is caught, which returns false with sResults
-        /// unchanged.
+        /// carries a message; a caught exception gives its own and closes the upload port.
         /// </summary>
         public override bool FlashDevice(string Port, string sFilename, bool isRom, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
         {
@@ -215,8 +214,11 @@ namespace MelleRen
 
                 return bResult;
             }
-            catch 
+            catch (Exception ex)
             {
+                sResults = "Exception: " + ex.Message;
+                if (m_UploadEngine != null)
+                    m_UploadEngine.Close();
                 return false;
             }
         }

@@ -255,11 +255,12 @@ namespace MelleRen
 
         /// <summary>
         /// Captures into a fixed 1,440,000-byte unmanaged buffer and decodes the bytes with
-        /// Bitmap.FromStream. A larger image can't be fetched this way. If an exception is thrown
-        /// before FreeHGlobal runs, the buffer is not freed.
+        /// Bitmap.FromStream. A larger image can't be fetched this way. The buffer is freed also
+        /// when the bytes don't decode.
         /// </summary>
         public bool GetImageNet(ref Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
+            IntPtr testData = new IntPtr();
             try
             {
                 //if get bitmap fails return false
@@ -267,7 +268,6 @@ namespace MelleRen
                 int nReceivedLength = 0;
                 string sResultsLocal = "";
 
-                IntPtr testData = new IntPtr();
                 testData = Marshal.AllocHGlobal(1440000);
                 bRetVal = GetImageFullParam(testData, 1440000, out nReceivedLength, imageType, bIsInverted, nPictureID, ref sResultsLocal, pSetRange, pSetPos);
                 if (bRetVal)
@@ -283,6 +283,7 @@ namespace MelleRen
             }
             catch
             {
+                Marshal.FreeHGlobal(testData);
                 return false;
             }
         }
@@ -516,8 +517,8 @@ namespace MelleRen
         }
 
         /// <summary>
-        /// Unlike GetImage, this does not close the native connection after flashing. The base
-        /// connection is reopened over the same port anyway.
+        /// As GetImage does, this closes the native connection after flashing and then reopens the
+        /// base connection over the same port.
         /// </summary>
         public override bool FlashDevice(string strPort, string sFilename, bool isRom, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
         {
@@ -528,6 +529,7 @@ namespace MelleRen
                 if (ConnectToDevice(m_strConnectionSettings,ref sResults))
                 {
                     bRetVal = Flash5080Device(strPort, sFilename, isRom, ref sResults, pSetRangeCB, pSetPosCB);
+                    DisconnectFromDevice(ref sResults);
                 }
                 base.Connect(m_strConnectionSettings, ref sResults);
             }

@@ -523,8 +523,10 @@ namespace MelleRen
                 {
                     // An inner failure, such as a port index past the end of a shorter port list,
                     // falls through to the "AutoConnect Failed" TRYAGAIN return below rather than
-                    // FAILED.
+                    // FAILED, with both indices reset so the next call starts from the first port.
                     sParams = ex.Message;
+                    mAutoConnectPortIdx = 0;
+                    mAutoConnectBaudIdx = 0;
                 }
             }
             catch (Exception ex)
