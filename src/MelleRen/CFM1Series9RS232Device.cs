@@ -41,23 +41,27 @@ namespace MelleRen
         /// </summary>
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if(m_UploadEngine.WaitOnFlashComplete())
+            // FlashDevice closes and drops the engine once strData is set, which can be while this
+            // runs, so the engine is held here.
+            SsiUploadEngine uploadEngine = m_UploadEngine;
+            if(uploadEngine.WaitOnFlashComplete())
             {
                 //unit has been reflashed
-                this.strData += "Successfully reflashed unit";
+                // Set before strData, which ends FlashDevice's loop that then reads it.
                 this.bFlashSuccess = true;
+                this.strData += "Successfully reflashed unit";
             }
             else
             {
                 // Appending to strData makes it non-empty, which ends the polling loop in
                 // FlashDevice.
-                this.strData += "Flash failure, do not receive the flash completion code, get "+Convert.ToString(m_UploadEngine.LastCommandStatus);
+                this.strData += "Flash failure, do not receive the flash completion code, get "+Convert.ToString(uploadEngine.LastCommandStatus);
             }
 
             // Turns the data-received handling back on that the worker switched off, before the
             // port is closed.
-            m_UploadEngine.EnableDataReceived(true);
-            m_UploadEngine.Close();
+            uploadEngine.EnableDataReceived(true);
+            uploadEngine.Close();
         }
 
         private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
