@@ -126,7 +126,8 @@ namespace MelleRen
 
         /// <summary>
         /// Returns true only when the completion handler confirmed the flash. sResults always
-        /// carries a message; a caught exception gives its own and closes the upload port.
+        /// carries a message; a caught exception gives its own, unhooks the flash handlers and
+        /// closes the upload port.
         /// </summary>
         public override bool FlashDevice(string Port, string sFilename, bool isRom, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
         {
@@ -221,6 +222,8 @@ namespace MelleRen
             catch (Exception ex)
             {
                 sResults = "Exception: " + ex.Message;
+                ProcDispatch.DoWork -= new DoWorkEventHandler(this.ProcDispatch_Flash);
+                ProcDispatch.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(this.worker_RunWorkerCompleted);
                 if (m_UploadEngine != null)
                     m_UploadEngine.Close();
                 return false;
