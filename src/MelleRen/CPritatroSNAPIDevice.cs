@@ -1849,9 +1849,10 @@ namespace MelleRen
             String outXML = "";
             String inXML = "";
 
-            // Returns here without closing the session opened above.
+            // Closes the session opened above before returning.
             if (connectedScannerID == -1)
             {
+                CoreScanner.Close(0, out status);
                 return false;
             }
 
