@@ -122,6 +122,7 @@ namespace IxviRio
       private bool bMultipacketOpt1Supported;
       private bool bMultipacketOpt2Supported;
       private bool bMultipacketOpt3Supported;
+      private string capabilities;
 
       public CapabilitiesData(byte[] data, int length)
       {
@@ -195,9 +196,11 @@ namespace IxviRio
          {
             string capabilitiesList;
 
-            // Parses on the first read only, since ParseData shortens length; a later read lists
-            // the same data again.
-            if ((nSSICommandsSupported != -1) || this.ParseData())
+            // Parses on the first read only, since ParseData shortens length and the arrays are
+            // released below; a later read gives the list made then.
+            if (capabilities != null)
+               return(capabilities);
+            if (this.ParseData())
             {
                int i;
 
@@ -252,6 +255,10 @@ namespace IxviRio
             {
                capabilitiesList = "Bad capacities";
             }
+            // Kind of a little memory cleanup
+            baudrates_supported = null;
+            SSICommands_supported = null;
+            capabilities = capabilitiesList;
             return(capabilitiesList);
          }
       } // End Capabilities()
