@@ -360,6 +360,14 @@ namespace SsiLite
 			if (!IsOpen)
 				return false;
 
+			// A resend flag left in a shared command by an earlier retry is cleared, so the first
+			// send is not marked as a retransmission.
+			if ((cmd[3] & 1) != 0)
+			{
+				cmd[3] &= 0xFE;
+				addChecksum(cmd, length - 2);
+			}
+
 			// Up to two attempts, each waiting 300 ms for OnRxPacket to signal an ACK or NAK. A
 			// NAK also counts as a response.
 			for (int dex = 0; dex < 2; dex++)
@@ -372,8 +380,8 @@ namespace SsiLite
 						return true;
 
 					// On retry, bit 0 of byte 3 is set once (the retransmit flag) and the checksum
-					// is recomputed. The caller's array is changed in place, so a reused static
-					// command keeps the flag set.
+					// is recomputed. The caller's array is changed in place, and the flag is
+					// cleared again at the next call.
 					if ((cmd[3] & 1) == 0)
 					{
 						cmd[3] |= 1;
