@@ -359,7 +359,7 @@ namespace MelleRen.Tests
         [Fact]
         public void FM2350AutoConnectFindsHostAndConnectFailsElsewhere()
         {
-            Input("HOST", "127.0.0.1:5050");
+            Input("HOST", "127.0.0.1:5050"); Input("LABEL", "FM-LABEL");
             CFM2350EthernetProtocol device = new CFM2350EthernetProtocol(TDeviceType.FM2350_Socket_Device);
             string results = "", ip = "", mac = "", port = "";
             Assert.True(device.FindFirstDevice(ref ip, ref mac, ref port));
@@ -371,6 +371,14 @@ namespace MelleRen.Tests
             Assert.False(device.GetVersion(ref results));
             CFM2350EthernetDevice facade = new CFM2350EthernetDevice();
             Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, facade.AutoConnect("", ref results));
+            Assert.Equal(TAutoConnectState.AUTOCONNECT_COMPLETE, facade.AutoConnect("", ref results));
+            string received = null;
+            int events = 0;
+            facade.DataReceived += s => { received = s; events++; };
+            Assert.True(facade.Trigger());
+            Assert.Equal("FM-LABEL", Received(ref received));
+            Thread.Sleep(200);
+            Assert.Equal(1, events);
             Assert.True(facade.Disconnect(ref results));
         }
 

@@ -79,6 +79,9 @@ namespace MelleRen
             bool bRet = true;
             //Default initialize device type
             m_InitDeviceType = TDeviceType.NUM_DEVICE_TYPES;
+            //drop the eventhandler of an earlier connection on either back end
+            m_2350Dev.DataReceived -= On_DataReceived;
+            m_MVPDev.DataReceived -= On_DataReceived;
 
             //if the 2350 device connect is failing, we should using MVP device connect , truly this mode
             if (m_2350Dev.Connect(sParams, ref Results))
@@ -137,6 +140,8 @@ namespace MelleRen
             {
                 // Try to use MVP socket connection first
                 TAutoConnectState bRetVal = TAutoConnectState.AUTOCONNECT_FAILED;
+                m_2350Dev.DataReceived -= On_DataReceived;
+                m_MVPDev.DataReceived -= On_DataReceived;
                 // Retries while the MVP back end asks to try again. Unlike Connect, auto-connect
                 // prefers MVP over 2350.
                 do
