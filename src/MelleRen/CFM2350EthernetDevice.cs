@@ -101,14 +101,12 @@ namespace MelleRen
             {
                 if (m_InitDeviceType == TDeviceType.FM2350_Socket_Device)
                 {
-                    //register the eventhandler once in 2350 socket device
-                    m_2350Dev.DataReceived -= On_DataReceived;
+                    //register the eventhandler in 2350 socket device
                     m_2350Dev.DataReceived += On_DataReceived;
                 }
                 else if (m_InitDeviceType == TDeviceType.FENDELIX_MVPSocketDevice)
                 {
-                    //register the eventhandler once in MVP socket device
-                    m_MVPDev.DataReceived -= On_DataReceived;
+                    //register the eventhandler in MVP socket device
                     m_MVPDev.DataReceived += On_DataReceived;
                 }
             }
