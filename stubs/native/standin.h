@@ -66,7 +66,7 @@ void standin_raw_flush(void);
 /* Puts the label in view, if any, on the raw channel; returns its length (0: none). */
 int standin_trigger(void);
 
-/* ---- Issue 3: the HHP imager family (standin_hhp.c) ---- */
+/* ---- The HHP imager family (standin_hhp.c) ---- */
 
 /* Whether the device sits in its boot loader (its version is "boot"): it answers no menu
  * command then and takes S-record lines instead. */
@@ -91,7 +91,7 @@ int standin_wait_label(char *buf, int max, int *len, int timeoutMs);
 /* FlashScanner232 of the serial flash tools: BSTR file and port ("COMn"); 0 on success. */
 int standin_flash_scanner(const unsigned short *file, const unsigned short *port, standin_setpos setPos);
 
-/* Issue 6 (SSI scanners): window messages (standin_post.c), JPEG pictures (standin_jpeg.c). */
+/* SSI scanners: window messages (standin_post.c), JPEG pictures (standin_jpeg.c). */
 /* Posts msg with wParam and lParam to the WinForms window hwnd of this program, as user32's
  * PostMessage does on Windows; the window gets it in WndProc during Application.DoEvents().
  * 1 when posted. */
@@ -102,7 +102,7 @@ unsigned char *standin_jpeg(int *len);
  * inverted when invert is set (a stored picture or the STANDIN_IMAGE file comes as it is). */
 unsigned char *standin_picture(int pictureId, int jpeg, int invert, int *len);
 
-/* ---- Issue 7: registry values kept by the advapi32 stand-in (standin_reg.c), read by the ISCP
+/* ---- Registry values kept by the advapi32 stand-in (standin_reg.c), read by the ISCP
  * plugin stand-in ---- */
 void standin_reg_set(const char *name, const void *data, int len);
 /* Copies the value into buf (at most max bytes): its length, or -1 when never set. */
