@@ -26,8 +26,8 @@ namespace MelleRen
         private SerialPort mSerialPort = null;
         private string m_strConnectionSettings = "";
         private int ReadBufferSize;
-        private bool bDataReceived;
-        private ICommEventHandler bd;
+        private bool bEnableDataReceived;
+        private ICommEventHandler mDataReceived;
 
         ///<summary>
         ///CSerialPort Constructor
@@ -45,7 +45,7 @@ namespace MelleRen
 			// the port when Open runs.
 			ReadBufferSize = (int)SerialPortBufSize.TWENTY_K;
             // Received-data events are delivered by default; DISABLE_DATA_RECEIVED turns them off.
-            bDataReceived = true;
+            bEnableDataReceived = true;
         }
 
         ///<summary>
@@ -60,7 +60,7 @@ namespace MelleRen
             }
             // The size is stored but not validated; it is only pushed to the port on Open.
             ReadBufferSize = size;
-            bDataReceived = true;
+            bEnableDataReceived = true;
         }
 
         public enum StopBitsType
@@ -511,12 +511,12 @@ namespace MelleRen
                     {
                         // Returns true when enabling and false when disabling, even though both
                         // succeed.
-                        bRetVal = bDataReceived = true;
+                        bRetVal = bEnableDataReceived = true;
                         break;
                     }
                 case ICommCommand.DISABLE_DATA_RECEIVED:
                     {
-                        bRetVal = bDataReceived = false;
+                        bRetVal = bEnableDataReceived = false;
                         break;
                     }
             }
@@ -533,31 +533,31 @@ namespace MelleRen
        public event ICommEventHandler DataReceived
         {
             // Lock-free add: retries until CompareExchange installs the combined delegate over an
-            // unchanged bd, so concurrent subscribers are not lost.
+            // unchanged mDataReceived, so concurrent subscribers are not lost.
             add
             {
-                ICommEventHandler rd;
-                ICommEventHandler d = bd;
+                ICommEventHandler expected;
+                ICommEventHandler current = mDataReceived;
                 do
                 {
-                    rd = d;
-                    ICommEventHandler combined = (ICommEventHandler)Delegate.Combine(rd, value);
-                    d = System.Threading.Interlocked.CompareExchange<ICommEventHandler>(ref bd, combined, rd);
+                    expected = current;
+                    ICommEventHandler combined = (ICommEventHandler)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<ICommEventHandler>(ref mDataReceived, combined, expected);
                 }
-                while ((object)d != (object)rd);
+                while ((object)current != (object)expected);
             }
             // Same retry rule as add, for removal.
             remove
             {
-                ICommEventHandler rd;
-                ICommEventHandler d = bd;
+                ICommEventHandler expected;
+                ICommEventHandler current = mDataReceived;
                 do
                 {
-                    rd = d;
-                    ICommEventHandler removed = (ICommEventHandler)Delegate.Remove(rd, value);
-                    d = System.Threading.Interlocked.CompareExchange<ICommEventHandler>(ref bd, removed, rd);
+                    expected = current;
+                    ICommEventHandler removed = (ICommEventHandler)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<ICommEventHandler>(ref mDataReceived, removed, expected);
                 }
-                while ((object)d != (object)rd);
+                while ((object)current != (object)expected);
             }
         }
        
@@ -568,18 +568,18 @@ namespace MelleRen
         {
             // Nothing is read when no handler is registered or events are disabled, so the data
             // stays in the buffer for the Read methods.
-            if (bd != null && bDataReceived)
+            if (mDataReceived != null && bEnableDataReceived)
             {
                 string sData = "";
                 // Runs on the SerialPort event thread and can block for at least 25 ms while
                 // draining.
                 ReadAll(ref sData);
 
-                if (bd != null)            // only invoke if someone is registered
+                if (mDataReceived != null) // only invoke if someone is registered
                 {
                     // Handlers run on the port's event thread, not the UI thread; WinForms
                     // handlers must marshal back before touching controls.
-                    bd(sData);              // note the event is invoked on the receiving thread!
+                    mDataReceived(sData);   // note the event is invoked on the receiving thread!
                 }
             }
         }
@@ -590,9 +590,9 @@ namespace MelleRen
         /// </summary>
         protected void RaiseDataReceived(string sData)
         {
-            if (bd != null && bDataReceived)
+            if (mDataReceived != null && bEnableDataReceived)
             {
-                bd(sData);
+                mDataReceived(sData);
             }
         }
 
