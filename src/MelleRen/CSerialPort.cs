@@ -301,11 +301,11 @@ namespace MelleRen
             // positions, as in the pointer overload.
             char[] cData = new char[nCount + nOffset];
 
-            int tickout = Environment.TickCount;
+            int nStartTickCount = Environment.TickCount;
             // Waits for nCount bytes or the timeout. Once any byte is present the timeout is reset
             // to 1000 ms from the original start, so a caller's longer timeout shrinks to one
             // second after the first byte.
-            while (((Environment.TickCount - tickout) < nReadTimeoutInMs) &&
+            while (((Environment.TickCount - nStartTickCount) < nReadTimeoutInMs) &&
                 (BytesToRead() < nCount))
             {
                 System.Threading.Thread.Sleep(50);
@@ -334,8 +334,8 @@ namespace MelleRen
         public int Read(ref byte[] nData, int nOffset, int nCount, int nReadTimeoutInMs)
         {
 
-            int tickout = Environment.TickCount;
-            while (((Environment.TickCount - tickout) < nReadTimeoutInMs) &&
+            int nStartTickCount = Environment.TickCount;
+            while (((Environment.TickCount - nStartTickCount) < nReadTimeoutInMs) &&
                 (BytesToRead() < nCount))
             {
                 System.Threading.Thread.Sleep(50);
@@ -361,8 +361,8 @@ namespace MelleRen
             // positions, mirroring the native buffer layout.
             byte[] nData = new byte[nCount + nOffset];
 
-            int tickout = Environment.TickCount;
-            while (((Environment.TickCount - tickout) < nReadTimeoutInMs) &&
+            int nStartTickCount = Environment.TickCount;
+            while (((Environment.TickCount - nStartTickCount) < nReadTimeoutInMs) &&
                 (BytesToRead() < nCount))
             {
                 // Same wait rule as the other Read overloads, but polled every 10 ms.
@@ -411,8 +411,7 @@ namespace MelleRen
         {
             // Bytes are copied from dataPtr + nOffset to position nOffset of a local array.
             byte[] nData = new byte[(nCount + nOffset)];
-            System.IntPtr x = new System.IntPtr(dataPtr);
-            System.Runtime.InteropServices.Marshal.Copy(x + nOffset, nData, nOffset, nCount);
+            System.Runtime.InteropServices.Marshal.Copy(new System.IntPtr(dataPtr) + nOffset, nData, nOffset, nCount);
             mSerialPort.Write(nData, nOffset, nCount);
         }
 
