@@ -186,7 +186,7 @@ namespace MelleRen
                     default: bStopError = true;
                         break;
                 }
-                mSerialPort.ReadBufferSize = 10240;
+                mSerialPort.ReadBufferSize = (int)SerialPortBufSize.TEN_K;
                 // Only this second assignment takes effect; the driver buffer must be set before
                 // Open, which is why it happens here.
                 mSerialPort.ReadBufferSize = ReadBufferSize;
