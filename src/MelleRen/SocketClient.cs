@@ -238,33 +238,32 @@ namespace MelleRen
             {
                 // Every write uses a fixed 2000 ms native timeout, and its return value is
                 // discarded.
-                JdkSdkCommWrite(nData, (long)nCount, (long)2000);
+                JdkSdkCommWrite(nData, nCount, 2000);
             }
             else
             {
                 byte[] tempBuf = new byte[nCount];
                 Array.Copy(nData, nOffset, tempBuf, 0, nCount);
-                JdkSdkCommWrite(tempBuf, (long)nCount, (long)2000);
+                JdkSdkCommWrite(tempBuf, nCount, 2000);
             }
         }
 
         public void Write(Int64 dataPtr, int nOffset, int nCount)
         {
             byte[] tempBuf = new byte[nCount + nOffset];
-            IntPtr szData = new IntPtr( dataPtr );
             // The copy from native memory starts at dataPtr plus nOffset. The bytes then sit at
             // tempBuf[nOffset].
-            Marshal.Copy(szData + nOffset, tempBuf, nOffset, nCount);
+            Marshal.Copy(new IntPtr( dataPtr ) + nOffset, tempBuf, nOffset, nCount);
 
             if (nOffset == 0)
             {
-                JdkSdkCommWrite(tempBuf, (long)nCount, (long)2000);
+                JdkSdkCommWrite(tempBuf, nCount, 2000);
             }
             else
             {
                 byte[] buf = new byte[nCount];
                 Array.Copy(tempBuf, nOffset, buf, 0, nCount);
-                JdkSdkCommWrite(buf, (long)nCount, (long)2000);
+                JdkSdkCommWrite(buf, nCount, 2000);
             }
         }
 
