@@ -154,7 +154,7 @@ namespace MelleRen
         {
             bool bResult = true;
 
-            byte[] barr = CHHPProtocol.ConvertStringToByteArray(bCommand, false);
+            byte[] commandBytes = CHHPProtocol.ConvertStringToByteArray(bCommand, false);
 
             //Disable data received
 
@@ -162,7 +162,7 @@ namespace MelleRen
 
             try
             {
-                mSerialPort.Write(barr, 0, barr.Length);
+                mSerialPort.Write(commandBytes, 0, commandBytes.Length);
 
                 if (nTimeoutInMs > 0)
                 {
@@ -283,11 +283,7 @@ namespace MelleRen
         /// </summary>
         public int ReadBytesFromDevice(IntPtr nData, int nOffset, int nCount, int nReadTimeoutInMs)
         {
-            int retCount = 0;
-
-            retCount = mSerialPort.Read(nData, nOffset, nCount, nReadTimeoutInMs);
-            
-            return retCount;
+            return mSerialPort.Read(nData, nOffset, nCount, nReadTimeoutInMs);
         }
 
         public int BytesToRead()
