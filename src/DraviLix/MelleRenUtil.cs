@@ -99,31 +99,31 @@ namespace DraviLix
         public static string JDKROI2String(int[] roi, bool bExtra)
         {
             int i, number;
-            string sTemp = "";
+            string sResult = "";
 
             for (i = 0; i < 4; i++)
             {
                 if ((roi[i]) <= 0)
                 {
                     if (bExtra)
-                        sTemp = sTemp + "0000";
+                        sResult = sResult + "0000";
                     else
-                        sTemp = sTemp + "000";
+                        sResult = sResult + "000";
                 }
                 else
                 {
                     number = roi[i];
                     if (bExtra)
-                        sTemp = sTemp + System.Convert.ToString(number / 1000);
+                        sResult = sResult + System.Convert.ToString(number / 1000);
                     number -= (number / 1000) * 1000;
-                    sTemp = sTemp + System.Convert.ToString(number / 100);
+                    sResult = sResult + System.Convert.ToString(number / 100);
                     number -= (number / 100) * 100;
-                    sTemp = sTemp + System.Convert.ToString(number / 10);
+                    sResult = sResult + System.Convert.ToString(number / 10);
                     number -= (number / 10) * 10;
-                    sTemp = sTemp + System.Convert.ToString(number);
+                    sResult = sResult + System.Convert.ToString(number);
                 }
             }
-            return sTemp;
+            return sResult;
         }
 
         /// <summary>
@@ -134,26 +134,26 @@ namespace DraviLix
         public static string JDKFeatures2String(int[] features)
         {
             int i, number;
-            string sTemp = "";
+            string sResult = "";
 
             for (i = 0; i < 6; i++)
             {
                 if (features[i] == -1)
                 {
-                    sTemp = sTemp + "1000";
+                    sResult = sResult + "1000";
                 }
                 else
                 {
                     number = features[i];
-                    sTemp = sTemp + "0";
-                    sTemp = sTemp + System.Convert.ToString(number / 100);
+                    sResult = sResult + "0";
+                    sResult = sResult + System.Convert.ToString(number / 100);
                     number -= (number / 100) * 100;
-                    sTemp = sTemp + System.Convert.ToString(number / 10);
+                    sResult = sResult + System.Convert.ToString(number / 10);
                     number -= (number / 10) * 10;
-                    sTemp = sTemp + System.Convert.ToString(number);
+                    sResult = sResult + System.Convert.ToString(number);
                 }
             }
-            return sTemp;
+            return sResult;
         }
 
         // Convert a certain int of bytes in the passed in array to a string.
