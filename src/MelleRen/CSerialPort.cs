@@ -129,7 +129,7 @@ namespace MelleRen
         {
             bool bParityError = false;
             bool bStopError = false;
-            string[] strings;
+            string[] fields;
 
             try
             {
@@ -147,18 +147,18 @@ namespace MelleRen
                 // Upper-casing lets parity be written in any case, and it also changes the stored
                 // settings string and the port name.
                 sParams = sParams.ToUpper();
-                strings = sParams.Split(' ');
-                if (strings.Length != 5)
+                fields = sParams.Split(' ');
+                if (fields.Length != 5)
                 {
                     sResults = "Invalid Connections Paramaters";
                     return false;
                 }
 
-                mSerialPort.PortName = strings[0];
+                mSerialPort.PortName = fields[0];
                 // Convert.ToInt32 throws on a non-numeric baud rate; the catch below turns that
                 // into an "Exception:" result.
-                mSerialPort.BaudRate = Convert.ToInt32(strings[1]);
-                switch (strings[2])
+                mSerialPort.BaudRate = Convert.ToInt32(fields[1]);
+                switch (fields[2])
                 {
                     case "EVEN": mSerialPort.Parity = Parity.Even;
                         break;
@@ -174,8 +174,8 @@ namespace MelleRen
                         break;
                 }
 
-                mSerialPort.DataBits = Convert.ToInt32(strings[3]);
-                switch (Convert.ToInt32(strings[4]))
+                mSerialPort.DataBits = Convert.ToInt32(fields[3]);
+                switch (Convert.ToInt32(fields[4]))
                 {
                     case 1: mSerialPort.StopBits = StopBits.One;
                         break;
