@@ -55,16 +55,16 @@ namespace MelleRen
                 else
                 {
                     // The parameters must be in IP,port,baud format
-                    string[] sp = sParams.Split( new Char[] { ',' } );
+                    string[] fields = sParams.Split( new Char[] { ',' } );
                     // Fewer than three comma-separated fields leaves IP empty and port and baud at
                     // 0, and these are still passed to the native open.
-                    if (sp.Length > 2)
+                    if (fields.Length > 2)
                     {
-                        IP = sp[0];
+                        IP = fields[0];
                         // A non-numeric field throws, which the catch below turns into a false
                         // return.
-                        Port = Convert.ToInt32( sp[1] );
-                        Baud = Convert.ToInt32( sp[2] );
+                        Port = Convert.ToInt32( fields[1] );
+                        Baud = Convert.ToInt32( fields[2] );
                     }
                 }
 
