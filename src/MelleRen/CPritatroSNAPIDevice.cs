@@ -296,7 +296,7 @@ namespace MelleRen
             {
                 // Opcode 2017 stores the parameter persistently; 2016 applies it without storing.
                 // Any failure or exception is reported as false.
-                cs.ExecCommand((persistent ? 2017 : 2016), ref inXML, out outXML, out status);
+                cs.ExecCommand((int)(persistent ? CoreScannerOpCode.SET_PARAMETER_PERSISTENCE : CoreScannerOpCode.DEVICE_SET_PARAMETERS), ref inXML, out outXML, out status);
             }
             catch (Exception)
             {
@@ -341,7 +341,7 @@ namespace MelleRen
             try
             {
                 // Opcode 5005 stores the attribute persistently; 5004 does not.
-                cs.ExecCommand((persistent ? 5005 : 5004), ref inXML, out outXML, out status);
+                cs.ExecCommand((int)(persistent ? CoreScannerOpCode.ATTR_STORE : CoreScannerOpCode.ATTR_SET), ref inXML, out outXML, out status);
             }
             catch (Exception)
             {
@@ -475,7 +475,7 @@ namespace MelleRen
             }
             catch (System.Exception) { }
 
-            if (eventType == 0x1) // Disconnect
+            if ((PNPEventTypes)eventType == PNPEventTypes.SCANNER_DETACHED) // Disconnect
             {
                 connectedScannerID = -1;
                 bScannerClaimed = false;
@@ -1546,11 +1546,11 @@ namespace MelleRen
                         // usually finds the event already set.
                         if (!bFlashAsync)
                         {
-                            CoreScanner.ExecCommand(5016, ref inXML, out outXML, out status); // update firmware
+                            CoreScanner.ExecCommand((int)CoreScannerOpCode.UPDATE_FIRMWARE, ref inXML, out outXML, out status); // update firmware
                         }
                         else
                         {
-                            CoreScanner.ExecCommandAsync(5016, ref inXML, out status); // update firmware
+                            CoreScanner.ExecCommandAsync((int)CoreScannerOpCode.UPDATE_FIRMWARE, ref inXML, out status); // update firmware
                         }
 
                         int tmp = Environment.TickCount;
@@ -1841,7 +1841,7 @@ namespace MelleRen
             double rightPer = ((double)nRight / (double)nLastImageWidth) * 100;
             double bottomPer = ((double)nBottom / (double)nLastImageHeight) * 100;
 
-            int opcode = 5005;
+            int opcode = (int)CoreScannerOpCode.ATTR_STORE;
 
             CoreScanner.CCoreScannerClass CoreScanner = new CoreScanner.CCoreScannerClass();
             CoreScanner.Open(0, scannerTypes, numberOfScannerTypes, out status);
@@ -1868,7 +1868,7 @@ namespace MelleRen
 
             CoreScanner.ExecCommand(opcode, ref inXML, out outXML, out status);
 
-            opcode = 5005;
+            opcode = (int)CoreScannerOpCode.ATTR_STORE;
             inXML = @"<inArgs><scannerID>" + connectedScannerID + @"</scannerID><cmdArgs><arg-xml><attrib_list><attribute><id>677</id><datatype>F</datatype><value>True</value></attribute></attrib_list></arg-xml></cmdArgs></inArgs>";
             CoreScanner.ExecCommand(opcode, ref inXML, out outXML, out status);
 
