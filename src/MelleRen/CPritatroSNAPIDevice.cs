@@ -224,7 +224,7 @@ namespace MelleRen
 
         public bool FlashDeviceBySerialNumber(String sn, string strPort, string sFilename, bool isRom, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
         {
-            bool rs = false;
+            bool bFlashed = false;
 
             CoreScanner.CCoreScannerClass CoreScanner = new CoreScanner.CCoreScannerClass();
 
@@ -244,7 +244,7 @@ namespace MelleRen
                 {
                     // FlashDevice claims the scanner again and releases it in its own finally. The
                     // ReleaseScanner call after it normally finds nothing left to release.
-                    rs = FlashDevice(strPort, sFilename, isRom, ref sResults, pSetRangeCB, pSetPosCB);
+                    bFlashed = FlashDevice(strPort, sFilename, isRom, ref sResults, pSetRangeCB, pSetPosCB);
 
                     ReleaseScanner(ref CoreScanner);
                 }
@@ -254,7 +254,7 @@ namespace MelleRen
 
             CoreScanner.Close(0, out status);
 
-            return rs;
+            return bFlashed;
         }
 
         #region CoreScanner helpers
@@ -706,8 +706,8 @@ namespace MelleRen
             {
                 string path = GetServiceImagePath(CORESCANNERSDK_SERVICE_NAME);
 
-                FileVersionInfo fig = FileVersionInfo.GetVersionInfo(path);
-                string fileVersion = fig.FileVersion;
+                FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(path);
+                string fileVersion = versionInfo.FileVersion;
                 // Splits only on commas. A version string using dots gives a single part that
                 // fails TryParse, which leaves bBelowDelta true and selects async.
                 string[] enteries = fileVersion.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
@@ -721,31 +721,31 @@ namespace MelleRen
                 // "3,0,0,0" stops at part 0, while "2,0,12,5" checks all four parts.
                 for (int i = 0; i < enteries.Length && !bSet; ++i)
                 {
-                    int tmp;
+                    int part;
 
-                    if (int.TryParse(enteries[i], out tmp))
+                    if (int.TryParse(enteries[i], out part))
                     {
                         switch (i)
                         {
                             // base
                             case 0:
-                                bBelowDelta &= (tmp >= 2);
+                                bBelowDelta &= (part >= 2);
 
-                                bSet = (tmp > 2);
+                                bSet = (part > 2);
                                 break;
                             // major
                             case 1:
-                                bBelowDelta &= (tmp >= 0);
-                                bSet = (tmp > 0);
+                                bBelowDelta &= (part >= 0);
+                                bSet = (part > 0);
                                 break;
                             // minor
                             case 2:
-                                bBelowDelta &= (tmp >= 12);
-                                bSet = (tmp > 12);
+                                bBelowDelta &= (part >= 12);
+                                bSet = (part > 12);
                                 break;
                             // increment
                             case 3:
-                                bBelowDelta &= (tmp >= 0);
+                                bBelowDelta &= (part >= 0);
                                 break;
                         }
                     }
@@ -787,16 +787,16 @@ namespace MelleRen
 
             for (int i = 0; i < numberOfScanners; ++i)
             {
-                String tmp = "";
+                String name = "";
 
                 reader.ReadToFollowing("scannerID");
 
-                tmp += reader.ReadElementContentAsString() + " - ";
+                name += reader.ReadElementContentAsString() + " - ";
 
                 reader.ReadToFollowing("modelnumber");
-                tmp += reader.ReadElementContentAsString();
+                name += reader.ReadElementContentAsString();
 
-                connectedScannerNames[i] = tmp.Trim();
+                connectedScannerNames[i] = name.Trim();
             }
 
             CoreScanner.Close(0, out status);
@@ -1142,7 +1142,7 @@ namespace MelleRen
         {
             try
             {
-                bool retBool = false;
+                bool success = false;
 
                 if (connectedScannerID != -1)
                 {
@@ -1175,10 +1175,10 @@ namespace MelleRen
                         UnTrigger();
                     }
 
-                    retBool = true;
+                    success = true;
                 }
 
-                return retBool;
+                return success;
             }
             catch
             {
@@ -1228,20 +1228,20 @@ namespace MelleRen
                         }
                         else
                         {
-                            byte id1 = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
-                            byte id2 = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
+                            byte headByte = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[2], strCommandBytes[3]);
+                            byte offsetByte = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[4], strCommandBytes[5]);
 
                             int value = DraviLix.MelleRenUtil.ConvertAsciiToHex(strCommandBytes[6], strCommandBytes[7]);
 
 
                             // Maps the prefix onto a 256-wide block. For example, F1 with 0x05
                             // gives parameter 0x0205, which is 517.
-                            if (id1 == 0xF0)
-                                id = (short)(0x0100 + id2);
-                            else if (id1 == 0xF1)
-                                id = (short)(0x0200 + id2);
-                            else if (id1 == 0xF2)
-                                id = (short)(0x0300 + id2);
+                            if (headByte == 0xF0)
+                                id = (short)(0x0100 + offsetByte);
+                            else if (headByte == 0xF1)
+                                id = (short)(0x0200 + offsetByte);
+                            else if (headByte == 0xF2)
+                                id = (short)(0x0300 + offsetByte);
                             else
                             {
                                 sResults = "[NAK]";
@@ -1442,7 +1442,7 @@ namespace MelleRen
 
         public virtual bool FlashDevice(string strPort, string sFilename, bool isRom, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
         {
-            bool rs = false;
+            bool bFlashed = false;
 
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = false;
@@ -1553,13 +1553,13 @@ namespace MelleRen
                             CoreScanner.ExecCommandAsync((int)CoreScannerOpCode.UPDATE_FIRMWARE, ref inXML, out status); // update firmware
                         }
 
-                        int tmp = Environment.TickCount;
+                        int waitStart = Environment.TickCount;
 
                         // Waits for SESS_END or STATUS to set flashDoneEvent, polling every 250
                         // ms. The 20 s timeout restarts whenever progress rises, so it bounds only
                         // a stall, not the whole flash. A slow but steady flash can run far past
                         // 20 s.
-                        while (!flashDoneEvent.WaitOne(250) && Environment.TickCount - tmp < FLASH_TIMEOUT_MS)
+                        while (!flashDoneEvent.WaitOne(250) && Environment.TickCount - waitStart < FLASH_TIMEOUT_MS)
                         {
                             // Progress counts only when it rises above the last reported value. A
                             // drop back to 0 from DL_START or SESS_START does not reset the timer.
@@ -1572,7 +1572,7 @@ namespace MelleRen
                                 if(mSetPos != null)
                                     mSetPos(progBarPos);
                                 
-                                tmp = Environment.TickCount; // don't time out yet
+                                waitStart = Environment.TickCount; // don't time out yet
                             }
 
                             Application.DoEvents();
@@ -1595,7 +1595,7 @@ namespace MelleRen
                             if (ExecNoArgCommand(ref CoreScanner, CoreScannerOpCode.START_NEW_FIRMWARE)) // restart new firmware
                             {
                                 sResults = "Flash successful";
-                                rs = true;
+                                bFlashed = true;
                             }
                             else
                                 sResults = "Flash successful but failed to start new firmware!";
@@ -1629,7 +1629,7 @@ namespace MelleRen
                     File.Delete(temp_path);
 
                 // Release and Close run even if the body throws. The exception itself is
-                // swallowed, so the caller sees only rs == false.
+                // swallowed, so the caller sees only bFlashed == false.
                 ReleaseScanner(ref CoreScanner);
                 CoreScanner.Close(0, out status);
             }
@@ -1637,7 +1637,7 @@ namespace MelleRen
 
             // 09/27/2011 - sometimes updating firmware fails first time around with status event with status 105
             // found that restarting the CoreSDK service seems to fix the problem
-            if (!rs && flashRetryCount < NUM_FLASH_RETRIES)
+            if (!bFlashed && flashRetryCount < NUM_FLASH_RETRIES)
             {
                 ++flashRetryCount;
 
@@ -1657,7 +1657,7 @@ namespace MelleRen
             // independent flash call its full retry budget.
             flashRetryCount = 0;
 
-            return rs;
+            return bFlashed;
         }
 
         public bool LoadSecurityFirmware(string strPort, string sFilename, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
@@ -1722,9 +1722,9 @@ namespace MelleRen
             {
 
                 ASCIIEncoding encoder = new ASCIIEncoding();
-                Byte[] strCommandBytes = encoder.GetBytes(strBarcode);
-                nBytesRead = Math.Min(strCommandBytes.Length, nCount);
-                Marshal.Copy(strCommandBytes, 0, IntPtr.Add(nData, nOffset), nBytesRead);
+                Byte[] barcodeBytes = encoder.GetBytes(strBarcode);
+                nBytesRead = Math.Min(barcodeBytes.Length, nCount);
+                Marshal.Copy(barcodeBytes, 0, IntPtr.Add(nData, nOffset), nBytesRead);
 
             }
 
