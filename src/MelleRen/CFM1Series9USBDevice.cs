@@ -233,9 +233,9 @@ namespace MelleRen
         {
             DecodeData decodeData = (DecodeData)e;
             SnapiScanner sender2 = (SnapiScanner)sender;
-            if ((ah != null) && bEnableDataReceived)
+            if ((mDataReceivedHandler != null) && bEnableDataReceived)
             {
-                ah.Invoke(decodeData.Text);
+                mDataReceivedHandler.Invoke(decodeData.Text);
             }
             else
             {
@@ -1157,22 +1157,22 @@ namespace MelleRen
                 {
                     // convert the bitmap into appropriate buffer. first we need a stream. 
 
-                    MemoryStream is1 = new MemoryStream();
+                    MemoryStream imageStream = new MemoryStream();
 
                     if (imageType == TImageType.BITMAP)
                     {
-                        image.Save(is1, System.Drawing.Imaging.ImageFormat.Bmp);
+                        image.Save(imageStream, System.Drawing.Imaging.ImageFormat.Bmp);
                     }
                     else
                     {
-                        image.Save(is1, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        image.Save(imageStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
 
-                    nNumberRead = (int)is1.Length;
+                    nNumberRead = (int)imageStream.Length;
                     byte[] abData = new byte[nNumberRead];
 
-                    is1.Position = 0;
-                    is1.Read(abData, 0, nNumberRead);
+                    imageStream.Position = 0;
+                    imageStream.Read(abData, 0, nNumberRead);
 
                     if (nNumberRead > nInputBuffer)
                     {
@@ -1236,22 +1236,22 @@ namespace MelleRen
                 {
                     // convert the bitmap into appropriate buffer. first we need a stream. 
 
-                    MemoryStream is1 = new MemoryStream();
+                    MemoryStream imageStream = new MemoryStream();
 
                     if (pImageInfo.nFormat == ImageFormat.JDK_BITMAP)
                     {
-                        image.Save(is1, System.Drawing.Imaging.ImageFormat.Bmp);
+                        image.Save(imageStream, System.Drawing.Imaging.ImageFormat.Bmp);
                     }
                     else
                     {
-                        image.Save(is1, System.Drawing.Imaging.ImageFormat.Jpeg);
+                        image.Save(imageStream, System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
 
-                    nNumberRead = (int)is1.Length;
+                    nNumberRead = (int)imageStream.Length;
                     byte[] abData = new byte[nNumberRead];
 
-                    is1.Position = 0;
-                    is1.Read(abData, 0, nNumberRead);
+                    imageStream.Position = 0;
+                    imageStream.Read(abData, 0, nNumberRead);
 
                     if (nNumberRead > nInputBuffer)
                     {
@@ -1442,37 +1442,37 @@ namespace MelleRen
 
         /// <summary>
         /// Subscribers are added and removed with a compare-exchange retry loop, so concurrent
-        /// changes to ah are not lost without a lock.
+        /// changes to mDataReceivedHandler are not lost without a lock.
         /// </summary>
         public event MelleRenEventHandler DataReceived
         {
             add
             {
-                MelleRenEventHandler handler = ah;
-                MelleRenEventHandler newHandler; 
+                MelleRenEventHandler handler = mDataReceivedHandler;
+                MelleRenEventHandler previous; 
                 do
                 {
-                    handler = ah;
-                    MelleRenEventHandler newHandler2 = (MelleRenEventHandler)System.Delegate.Combine(handler, value);
-                    newHandler = System.Threading.Interlocked.CompareExchange(ref ah, newHandler2, handler);
+                    handler = mDataReceivedHandler;
+                    MelleRenEventHandler updated = (MelleRenEventHandler)System.Delegate.Combine(handler, value);
+                    previous = System.Threading.Interlocked.CompareExchange(ref mDataReceivedHandler, updated, handler);
                 }
-                while (newHandler != handler);
+                while (previous != handler);
             }
             remove
             {
-                MelleRenEventHandler handler = ah;
-                MelleRenEventHandler newHandler;
+                MelleRenEventHandler handler = mDataReceivedHandler;
+                MelleRenEventHandler previous;
                 do
                 {
-                    handler = ah;
-                    MelleRenEventHandler newHandler2 = (MelleRenEventHandler)System.Delegate.Remove(handler, value);
-                    newHandler = System.Threading.Interlocked.CompareExchange(ref ah, newHandler2, handler);
+                    handler = mDataReceivedHandler;
+                    MelleRenEventHandler updated = (MelleRenEventHandler)System.Delegate.Remove(handler, value);
+                    previous = System.Threading.Interlocked.CompareExchange(ref mDataReceivedHandler, updated, handler);
                 }
-                while (newHandler != handler);
+                while (previous != handler);
             }
         }
 
-        MelleRenEventHandler ah;
+        MelleRenEventHandler mDataReceivedHandler;
         public int BytesToRead()
         {
             return 0;
