@@ -116,7 +116,6 @@ namespace MelleRen
         void m_Scanner_FirmwareUpdate(object sender, EventArgs e)
         {
             FirmwareUpdateData data = (FirmwareUpdateData)e;
-            SnapiScanner sender2 = (SnapiScanner)sender;
 
             if (data.IsStart)
             {
@@ -158,7 +157,6 @@ namespace MelleRen
                 try
                 {
                     ParamData data = (ParamData)e;
-                    SnapiScanner sender2 = (SnapiScanner)sender;
                     strData = "Parameter: 0x" + data.ParamID.ToString("X") +
                         " and the value: 0x" + data.ParamValue.ToString("X") +
                         Environment.NewLine;
@@ -181,7 +179,6 @@ namespace MelleRen
         void m_Scanner_Version(object sender, EventArgs e)
         {
             VersionData versionData = (VersionData)e;
-            SnapiScanner sender2 = (SnapiScanner)sender;
 
             strData = "Software Revision : " + versionData.SoftwareRevision + Environment.NewLine;
             strData += "Board Type : " + versionData.BoardType + Environment.NewLine;
@@ -200,7 +197,6 @@ namespace MelleRen
             try
             {
                 ImageData imageData = (ImageData)e;
-                SnapiScanner sender2 = (SnapiScanner)sender;
                 mImage = imageData.Image;
                 if (imageData.ImageType == SnapiImageTypes.Bmp)
                 {
@@ -232,7 +228,6 @@ namespace MelleRen
         void m_Scanner_Decode(object sender, EventArgs e)
         {
             DecodeData decodeData = (DecodeData)e;
-            SnapiScanner sender2 = (SnapiScanner)sender;
             if ((mDataReceivedHandler != null) && bEnableDataReceived)
             {
                 mDataReceivedHandler.Invoke(decodeData.Text);
@@ -1045,8 +1040,7 @@ namespace MelleRen
 
         public bool SendBytesToDevice(string bCommand, int nTimeoutInMs, ref string sResults)
         {
-            bool bSuccess = true;
-            return bSuccess;
+            return true;
         }
 
         /// <summary>

@@ -604,7 +604,7 @@ namespace MelleRen
                         // Progress is a percentage of the record count read at SESS_START. With
                         // maxcount 400 and progress 100 this gives 25. If SESS_START never
                         // arrived, numRecords stays int.MaxValue and the result stays 0.
-                        progBarPos = (int)(((float)reader.ReadElementContentAsFloat() / (float)numRecords) * 100.0f);
+                        progBarPos = (int)((reader.ReadElementContentAsFloat() / (float)numRecords) * 100.0f);
 
                         reader.Close();
                         break;
@@ -1355,10 +1355,7 @@ namespace MelleRen
 
         public bool SendBytesToDevice(string bCommand, int nTimeoutInMs, ref string sResults)
         {
-            bool retBool = false;
-
-
-            return retBool;
+            return false;
 
 
         }

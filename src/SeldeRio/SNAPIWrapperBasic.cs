@@ -194,8 +194,7 @@ namespace SeldeRio
                 // The ID is little-endian: data[0] is the low byte. For example, bytes {0x8A,
                 // 0x00, ...} give 138. At least 3 bytes are needed because ParamValue reads
                 // data[2].
-                short paramId = (short)((data[1]  << 8) + data[0]);
-                return paramId; 
+                return (short)((data[1]  << 8) + data[0]);
             }
         }
 
@@ -204,8 +203,7 @@ namespace SeldeRio
             get 
             {
                 // Only a single byte is read, so values range from 0 to 255.
-                short paramVal = data[2];
-                return paramVal; 
+                return data[2];
             }
         }
     }
