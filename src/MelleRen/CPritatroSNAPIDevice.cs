@@ -670,7 +670,7 @@ namespace MelleRen
 
         AutoResetEvent flashDoneEvent;
 
-        bool bold_enableDataReceived;
+        bool bOldEnableDataReceived;
         String strFirmware;
 
         ManualResetEvent workerThreadDoneEvent;
@@ -1152,7 +1152,7 @@ namespace MelleRen
 
                     // The callback setting is saved and cleared so OnBarcodeEvent writes into
                     // strBarcode instead of raising DataReceived. It is put back after the wait.
-                    bold_enableDataReceived = bEnableDataReceived;
+                    bOldEnableDataReceived = bEnableDataReceived;
                     bEnableDataReceived = false;
 
                     Trigger();
@@ -1166,7 +1166,7 @@ namespace MelleRen
 
                     strResults = strBarcode;
 
-                    bEnableDataReceived = bold_enableDataReceived;
+                    bEnableDataReceived = bOldEnableDataReceived;
 
                     // The trigger is released only when nothing was read within the timeout. The
                     // method returns true even then.
@@ -1676,7 +1676,7 @@ namespace MelleRen
             else
                 bEnableDataReceived = false;
 
-            bold_enableDataReceived = bEnableDataReceived;
+            bOldEnableDataReceived = bEnableDataReceived;
 
             return true;
         }
