@@ -207,13 +207,13 @@ namespace IxviRio
                             // raised, so the next image is written into the same pinned array that
                             // the handlers are reading from.
                             SsiDLL.SetImageBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), 400000);
-                            this.Image(this, ImageDataFactory.CreateImageData((byte[])this.dllImageBuffer, lParam));
+                            this.Image(this, ImageDataFactory.CreateImageData(this.dllImageBuffer, lParam));
                         }
                         break;
                     case SsiDLL.WM_SSI_VIDEO:
                         if (this.Video != null)
                         {
-                            this.Video(this, ImageDataFactory.CreateImageData((byte[])this.dllImageBuffer, lParam));
+                            this.Video(this, ImageDataFactory.CreateImageData(this.dllImageBuffer, lParam));
                         }
                         break;
                     case SsiDLL.WM_SSI_DECODE:
@@ -228,13 +228,13 @@ namespace IxviRio
                             {
                                 // Skip over the code type.
                                 byte[] trimBuf = new byte[lParam-1];
-                                Array.Copy((Array)this.dataBuffer, 1, (Array)trimBuf, 0, lParam - 1);
+                                Array.Copy(this.dataBuffer, 1, trimBuf, 0, lParam - 1);
 
                                 // The decode buffer is re-registered before Decode is raised, so
                                 // the code type is read from dataBuffer[0] before that call.
                                 DecodeData.CodeTypes codeType = (DecodeData.CodeTypes)this.dataBuffer[0];
                                 SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                                this.Decode((object)this, new DecodeData(codeType, trimBuf));
+                                this.Decode(this, new DecodeData(codeType, trimBuf));
                             }
                         }
                         break;
@@ -246,9 +246,9 @@ namespace IxviRio
                             if (lParam != 0 && ((wParam & 3) == 3))
                             {
                                 data2 = new byte[lParam];
-                                Array.Copy((Array)this.dataBuffer, 0, (Array)data2, 0, (int)lParam);
+                                Array.Copy(this.dataBuffer, 0, data2, 0, lParam);
                                 SsiDLL.SetVersionBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                                this.Version((object)this, new VersionData(data2, (int)lParam));
+                                this.Version(this, new VersionData(data2, lParam));
                             }
                         }
                         break;
@@ -261,8 +261,8 @@ namespace IxviRio
                                 // Unlike the version, parameter and decode paths, this one does
                                 // not hand the buffer back to the DLL. RequestScannerCapabilities
                                 // registers it again before each request.
-                                Array.Copy((Array)this.dataBuffer, 0, (Array)data4, 0, (int)lParam);
-                                this.Capabilities((object)this, new CapabilitiesData(data4, (int)lParam));
+                                Array.Copy(this.dataBuffer, 0, data4, 0, lParam);
+                                this.Capabilities(this, new CapabilitiesData(data4, lParam));
                             }
                         }
                         break;
@@ -284,16 +284,16 @@ namespace IxviRio
                             if (lParam != 0 && ((wParam & 3) == 3))
                             {
                                 data3 = new byte[lParam];
-                                Array.Copy((Array)this.dataBuffer, 0, (Array)data3, 0, (int)lParam);
+                                Array.Copy(this.dataBuffer, 0, data3, 0, lParam);
                                 SsiDLL.SetParameterBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                                this.Params((object)this, new ParamData(data3, (int)lParam));
+                                this.Params(this, new ParamData(data3, lParam));
                             }
                         }
                         break;
                     case SsiDLL.WM_SSI_PROGRESS:
                         if (this.TransferProgress != null)
                         {
-                            this.TransferProgress((int)wParam, (int)lParam);
+                            this.TransferProgress(wParam, lParam);
                         }
                         break;
                 }
@@ -331,7 +331,7 @@ namespace IxviRio
                     // sent, as a number/value pair.
                     pData[0] = 238; pData[1] = 1; pData[2] = 0;
                     SsiDLL.SetParamPersistance(nComport, 0);
-                    retval = SsiDLL.SetParameters(pData, (int)2, this.nComport);
+                    retval = SsiDLL.SetParameters(pData, 2, this.nComport);
                     // Gives the scanner time to apply the format change before the next parameter
                     // is written.
                     System.Threading.Thread.Sleep(500);
@@ -340,7 +340,7 @@ namespace IxviRio
                     pData[0] = (byte)SWTRIG_PARAMNUM;  // 0x8A 138
                     pData[1] = HOST_SWTRIG;  // 0x08
                     SsiDLL.SetParamPersistance(nComport, 0);
-                    retval = SsiDLL.SetParameters(pData, (int)2, this.nComport);
+                    retval = SsiDLL.SetParameters(pData, 2, this.nComport);
 
                     Monitor.Enter(this);
 
@@ -348,10 +348,10 @@ namespace IxviRio
                     // and video buffers share one 400000-byte array, and decode, version,
                     // capabilities and parameters share one 512-byte array.
                     this.dllImageBuffer = new byte[400000];
-                    this.pinnedImageBuffer = GCHandle.Alloc((object)this.dllImageBuffer, GCHandleType.Pinned);
+                    this.pinnedImageBuffer = GCHandle.Alloc(this.dllImageBuffer, GCHandleType.Pinned);
 
                     this.dataBuffer = new byte[512];
-                    this.pinnedDataBuffer = GCHandle.Alloc((object)this.dataBuffer, GCHandleType.Pinned);
+                    this.pinnedDataBuffer = GCHandle.Alloc(this.dataBuffer, GCHandleType.Pinned);
 
                     SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
                     SsiDLL.SetImageBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), 400000);
@@ -406,7 +406,7 @@ namespace IxviRio
             {
                 // The write is persistent as ParametersArePermanent says.
                 SsiDLL.SetParamPersistance(this.nComport, (this.paramPersist ? 1 : 0));
-                nRetVal = (int)SsiDLL.SetParameters(param, (int)nlen, this.nComport);
+                nRetVal = SsiDLL.SetParameters(param, nlen, this.nComport);
             }
 
             return nRetVal == (int)SsiDLL.OpCodes.SR_SUCCESS;
@@ -417,7 +417,7 @@ namespace IxviRio
             // Every command method below returns SR_FAILURE without calling the DLL while
             // disconnected.
             if (!this.bIsOpen) return (int)SsiDLL.OpCodes.SR_FAILURE;
-            return SsiDLL.RequestParameters(ParamId, (int)nlen, this.nComport);
+            return SsiDLL.RequestParameters(ParamId, nlen, this.nComport);
         }
 
         public int TransmitVersion()
