@@ -131,7 +131,7 @@ namespace IxviRio
         /// </summary>
         private void msg_SnapiMsg(ref Message msg)
         {
-            if (msg.Msg < 32768)
+            if (msg.Msg < SsiDLL.WM_APP)
             {
                 return;
             }
@@ -206,7 +206,7 @@ namespace IxviRio
                             // The image buffer is re-registered with the DLL before the event is
                             // raised, so the next image is written into the same pinned array that
                             // the handlers are reading from.
-                            SsiDLL.SetImageBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), 400000);
+                            SsiDLL.SetImageBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), SsiDLL.MAX_VIDEO_LEN);
                             this.Image(this, ImageDataFactory.CreateImageData(this.dllImageBuffer, lParam));
                         }
                         break;
@@ -224,7 +224,7 @@ namespace IxviRio
                             // dataBuffer holds the code type, so the payload is lParam - 1 bytes
                             // long. For example, lParam = 13 gives a 12-byte trimBuf copied from
                             // index 1.
-                            if (lParam < 400000 && ((wParam & 3) == 3))
+                            if (lParam < 400000 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
                                 // Skip over the code type.
                                 byte[] trimBuf = new byte[lParam-1];
@@ -233,7 +233,7 @@ namespace IxviRio
                                 // The decode buffer is re-registered before Decode is raised, so
                                 // the code type is read from dataBuffer[0] before that call.
                                 DecodeData.CodeTypes codeType = (DecodeData.CodeTypes)this.dataBuffer[0];
-                                SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
+                                SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
                                 this.Decode(this, new DecodeData(codeType, trimBuf));
                             }
                         }
@@ -243,11 +243,11 @@ namespace IxviRio
                         {
                             // A zero length, or either of the low two wParam bits clear, drops the
                             // message without raising Version.
-                            if (lParam != 0 && ((wParam & 3) == 3))
+                            if (lParam != 0 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
                                 data2 = new byte[lParam];
                                 Array.Copy(this.dataBuffer, 0, data2, 0, lParam);
-                                SsiDLL.SetVersionBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
+                                SsiDLL.SetVersionBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
                                 this.Version(this, new VersionData(data2, lParam));
                             }
                         }
@@ -255,7 +255,7 @@ namespace IxviRio
                     case SsiDLL.WM_SSI_CAPABILITIES:
                         if (this.Capabilities != null)
                         {
-                            if (lParam != 0 && ((wParam & 3) == 3))
+                            if (lParam != 0 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
                                 data4 = new byte[lParam];
                                 // Unlike the version, parameter and decode paths, this one does
@@ -281,11 +281,11 @@ namespace IxviRio
                     case SsiDLL.WM_SSI_PARAMETER:
                         if (this.Params != null)
                         {
-                            if (lParam != 0 && ((wParam & 3) == 3))
+                            if (lParam != 0 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
                                 data3 = new byte[lParam];
                                 Array.Copy(this.dataBuffer, 0, data3, 0, lParam);
-                                SsiDLL.SetParameterBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
+                                SsiDLL.SetParameterBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
                                 this.Params(this, new ParamData(data3, lParam));
                             }
                         }
@@ -329,7 +329,7 @@ namespace IxviRio
                     byte[] pData = new byte[4];
                     // Parameter 238 (DECODE_PACKET_FORMAT) set to 1. Only the first two bytes are
                     // sent, as a number/value pair.
-                    pData[0] = 238; pData[1] = 1; pData[2] = 0;
+                    pData[0] = DECODE_PACKET_FORMAT; pData[1] = 1; pData[2] = 0;
                     SsiDLL.SetParamPersistance(nComport, 0);
                     retval = SsiDLL.SetParameters(pData, 2, this.nComport);
                     // Gives the scanner time to apply the format change before the next parameter
@@ -347,18 +347,18 @@ namespace IxviRio
                     // The buffers are pinned so the DLL can write to fixed addresses. The image
                     // and video buffers share one 400000-byte array, and decode, version,
                     // capabilities and parameters share one 512-byte array.
-                    this.dllImageBuffer = new byte[400000];
+                    this.dllImageBuffer = new byte[SsiDLL.MAX_VIDEO_LEN];
                     this.pinnedImageBuffer = GCHandle.Alloc(this.dllImageBuffer, GCHandleType.Pinned);
 
-                    this.dataBuffer = new byte[512];
+                    this.dataBuffer = new byte[SsiDLL.MAX_DATA_BUFFER_LEN];
                     this.pinnedDataBuffer = GCHandle.Alloc(this.dataBuffer, GCHandleType.Pinned);
 
-                    SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                    SsiDLL.SetImageBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), 400000);
-                    SsiDLL.SetVideoBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), 400000);
-                    SsiDLL.SetVersionBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                    SsiDLL.SetCapabilitiesBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
-                    SsiDLL.SetParameterBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
+                    SsiDLL.SetDecodeBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
+                    SsiDLL.SetImageBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), SsiDLL.MAX_VIDEO_LEN);
+                    SsiDLL.SetVideoBuffer(this.nComport, this.pinnedImageBuffer.AddrOfPinnedObject(), SsiDLL.MAX_VIDEO_LEN);
+                    SsiDLL.SetVersionBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
+                    SsiDLL.SetCapabilitiesBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
+                    SsiDLL.SetParameterBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
 
                     // Restores the caller's persistence choice after the two setup writes, which
                     // were forced to be non-persistent.
@@ -445,7 +445,7 @@ namespace IxviRio
 
             // The shared data buffer is handed back to the DLL here, because the capabilities
             // handler does not do it after a reply.
-            SsiDLL.SetCapabilitiesBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), 512);
+            SsiDLL.SetCapabilitiesBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
 
             return SsiDLL.RequestScannerCapabilities(this.nComport);
         }
