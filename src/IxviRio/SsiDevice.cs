@@ -196,7 +196,7 @@ namespace IxviRio
         {
             try
             {
-                byte[] data2, data3, data4;
+                byte[] versionBytes, paramBytes, capabilityBytes;
 
                 switch (msg)
                 {
@@ -245,10 +245,10 @@ namespace IxviRio
                             // message without raising Version.
                             if (lParam != 0 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
-                                data2 = new byte[lParam];
-                                Array.Copy(this.dataBuffer, 0, data2, 0, lParam);
+                                versionBytes = new byte[lParam];
+                                Array.Copy(this.dataBuffer, 0, versionBytes, 0, lParam);
                                 SsiDLL.SetVersionBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
-                                this.Version(this, new VersionData(data2, lParam));
+                                this.Version(this, new VersionData(versionBytes, lParam));
                             }
                         }
                         break;
@@ -257,12 +257,12 @@ namespace IxviRio
                         {
                             if (lParam != 0 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
-                                data4 = new byte[lParam];
+                                capabilityBytes = new byte[lParam];
                                 // Unlike the version, parameter and decode paths, this one does
                                 // not hand the buffer back to the DLL. RequestScannerCapabilities
                                 // registers it again before each request.
-                                Array.Copy(this.dataBuffer, 0, data4, 0, lParam);
-                                this.Capabilities(this, new CapabilitiesData(data4, lParam));
+                                Array.Copy(this.dataBuffer, 0, capabilityBytes, 0, lParam);
+                                this.Capabilities(this, new CapabilitiesData(capabilityBytes, lParam));
                             }
                         }
                         break;
@@ -283,10 +283,10 @@ namespace IxviRio
                         {
                             if (lParam != 0 && ((wParam & SsiDLL.BUFFERSIZE_MASK) == SsiDLL.BUFFERSIZE_GOOD))
                             {
-                                data3 = new byte[lParam];
-                                Array.Copy(this.dataBuffer, 0, data3, 0, lParam);
+                                paramBytes = new byte[lParam];
+                                Array.Copy(this.dataBuffer, 0, paramBytes, 0, lParam);
                                 SsiDLL.SetParameterBuffer(this.nComport, this.pinnedDataBuffer.AddrOfPinnedObject(), SsiDLL.MAX_DATA_BUFFER_LEN);
-                                this.Params(this, new ParamData(data3, lParam));
+                                this.Params(this, new ParamData(paramBytes, lParam));
                             }
                         }
                         break;
