@@ -209,8 +209,7 @@ namespace IxviRio
                   capabilitiesList = nBaudRatesSupported + " BAUD RATES SUPPORTED: \r\n";
                   for (i=0; i < nBaudRatesSupported; i++)
                   {
-                     string temp = baudrates_supported[i].ToString() + ", ";
-                     capabilitiesList += temp;
+                     capabilitiesList += baudrates_supported[i].ToString() + ", ";
                   }
                   capabilitiesList += "\r\nParity Options Supported: ";
                   if (bOddParitySupported) 
@@ -239,8 +238,7 @@ namespace IxviRio
                   capabilitiesList += "\r\nSSI Commands Supported: ";
                   for (i=0; i < nSSICommandsSupported; i++)
                   {
-                     string temp = SSICommands_supported[i].ToString("X") + ", ";
-                     capabilitiesList += temp;
+                     capabilitiesList += SSICommands_supported[i].ToString("X") + ", ";
                      // Inserts a line break after the sixth command code.
                      if (i==5)
                         capabilitiesList += "\r\n";
@@ -290,13 +288,13 @@ namespace IxviRio
                uint paramid;
             
                // For example, 0x01 0x23 gives ID 0x0123.
-               paramid = (uint)(((uint)data[0]<<8) + ( uint )data[1]);
+               paramid = ((uint)data[0]<<8) + ( uint )data[1];
                return ((ushort)paramid);
             }
             else
             {
                byte paramid;
-               paramid = (byte)data[0];
+               paramid = data[0];
                return(paramid);
             }
 
