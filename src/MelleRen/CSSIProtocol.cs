@@ -307,7 +307,7 @@ namespace MelleRen
                 try
                 {
                     ParamData prm = (ParamData)e;
-                    byte[] byteArrayValue = (byte[])prm.ParamValue;
+                    byte[] byteArrayValue = prm.ParamValue;
 
                     // Example result: ID 0xF0 with value {0x01} gives "Parameter: 0xF0 and the
                     // value: 0x01".
@@ -575,7 +575,7 @@ namespace MelleRen
                 byte[] ASCIIbyteArray;
                 ASCIIbyteArray = ascii.GetBytes(strInput);
 
-                byte bCommand = (byte)MelleRenUtil.ConvertAsciiToHex(ASCIIbyteArray[0], ASCIIbyteArray[1]);
+                byte bCommand = MelleRenUtil.ConvertAsciiToHex(ASCIIbyteArray[0], ASCIIbyteArray[1]);
 
                 byte[] outArray = new byte[ASCIIbyteArray.Length];
 
@@ -921,7 +921,7 @@ namespace MelleRen
                 byte[] ASCIIbyteArray;                
                 ASCIIbyteArray = ascii.GetBytes(sCommand);
 
-                byte bCommand = (byte)MelleRenUtil.ConvertAsciiToHex(ASCIIbyteArray[0], ASCIIbyteArray[1]);
+                byte bCommand = MelleRenUtil.ConvertAsciiToHex(ASCIIbyteArray[0], ASCIIbyteArray[1]);
 
                 byte[] outArray = new byte[ASCIIbyteArray.Length];
 
@@ -1235,10 +1235,10 @@ namespace MelleRen
 
                     byte[] image = new byte[nNumberRead];
                     ms.Position = 0;
-                    ms.Read(image, 0, (int)nNumberRead);
+                    ms.Read(image, 0, nNumberRead);
 
                     // Use Marshal to Copy byte[] image to Intptr memory (unmanaged memory)
-                    Marshal.Copy(image, 0, nImageData, (int)nNumberRead);
+                    Marshal.Copy(image, 0, nImageData, nNumberRead);
                 }
             }
             catch { }
@@ -1294,10 +1294,10 @@ namespace MelleRen
 
                     byte[] image = new byte[nNumberRead];
                     ms.Position = 0;
-                    ms.Read(image, 0, (int)nNumberRead);
+                    ms.Read(image, 0, nNumberRead);
 
                     // Use Marshal to Copy byte[] image to Intptr memory (unmanaged memory)
-                    Marshal.Copy(image, 0, nImageData, (int)nNumberRead);
+                    Marshal.Copy(image, 0, nImageData, nNumberRead);
                 }
             }
             catch { }
