@@ -275,11 +275,7 @@ namespace MelleRen
         {
             if (ReceivedData != null && bEnableDataReceived)
             {
-                System.String eventArgString;
-
-                eventArgString = "Status: " + msg;
-
-                ReceivedData(eventArgString);
+                ReceivedData("Status: " + msg);
             }
         }
 
@@ -365,11 +361,7 @@ namespace MelleRen
             // strBarcode for polling callers instead of the event.
             if (ReceivedData != null && bEnableDataReceived == true)
             {
-                System.String eventArgString;
-
-                eventArgString = data.Text;
-
-                ReceivedData(eventArgString);
+                ReceivedData(data.Text);
             }
             else
             {
@@ -382,11 +374,7 @@ namespace MelleRen
         {
             if (ReceivedData != null && bEnableDataReceived == true)
             {
-                System.String eventArgString;
-
-                eventArgString = strArgs;
-
-                ReceivedData(eventArgString);
+                ReceivedData(strArgs);
             }
         }
         #endregion Private
