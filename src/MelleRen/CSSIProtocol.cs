@@ -1092,8 +1092,8 @@ namespace MelleRen
             // Four bytes are allocated but only the first three are sent: 0xF0, 0x30 and the
             // selection.
             byte[] tempArray=new byte[4];
-            tempArray[0]= (byte)0xF0;
-            tempArray[1]= (byte)0x30;
+            tempArray[0]= SsiDLL.EXTENDED_PARAMNUM;
+            tempArray[1]= SsiDLL.IMAGE_FILETYPE_PARAMNUM;
             tempArray[2]= nSelection;
             tempArray[3]= (byte)0;
 
@@ -1137,14 +1137,14 @@ namespace MelleRen
 
                     if (imageType == TImageType.BITMAP)
                     {
-                        setImageType((byte)3);//black/white,used for scaner with lastest firmware
+                        setImageType(SsiDLL.BMP_FILE_SELECTION);//black/white,used for scaner with lastest firmware
                         // "loop" is a timeout in milliseconds compared against the tick count:
                         // about 1000 s for a bitmap and 100 s for JPEG.
                         loop = 1000000;
                     }
                     else
                     {
-                        setImageType((byte)1);//jpeg,used for scaner with lastest firmware                        
+                        setImageType(SsiDLL.JPEG_FILE_SELECTION);//jpeg,used for scaner with lastest firmware                        
                         loop = 100000;
                     }
                     // Cleared so that only an image arriving after this point ends the wait.
