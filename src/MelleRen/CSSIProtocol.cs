@@ -130,18 +130,18 @@ namespace MelleRen
         {
             try
             {
-                int retVal;
+                int percentage;
 
                 string strPassFail = "";
 
                 if (nExpected != 0 && nTotal != 0)
                 {
                     // Percentage of the transfer done. For example, 50 of 200 gives 25.
-                    retVal = (nTotal * 100) / nExpected;
+                    percentage = (nTotal * 100) / nExpected;
                     // Progress is only forwarded after FW_STARTING_UPDATE has set bStart, and only
                     // if the caller supplied a progress callback.
                     if (bStart && mSetPos != null)
-                        mSetPos(retVal);
+                        mSetPos(percentage);
                 }
                 // A status message carries its code in nExpected with nTotal 0.
                 else switch ((IxviRio.SsiEngine.FirmwareUpdateStatus)nExpected)
@@ -263,12 +263,12 @@ namespace MelleRen
 
         void m_Engine_TransferProgress(int nTotal, int nExpected)
         {
-            int retVal;
+            int percentage;
             // Percentage of the image transfer done. For example, nTotal 300 of nExpected 1200
             // gives 25.
-            retVal = (nTotal * 100) / nExpected;
+            percentage = (nTotal * 100) / nExpected;
             if (mSetPos != null)
-                mSetPos(retVal);
+                mSetPos(percentage);
         }
 
         protected void m_Engine_OnStatus(string msg)
