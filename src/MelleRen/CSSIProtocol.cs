@@ -1118,7 +1118,7 @@ namespace MelleRen
 
                 if (m_Engine.ScannerConnected)
                 {
-                    int initialTime, loop;
+                    int initialTime, nTimeout;
 
                     // Progress is reported only when both callbacks are supplied. Otherwise both
                     // are cleared, so a stale callback from an earlier call is never used.
@@ -1138,14 +1138,14 @@ namespace MelleRen
                     if (imageType == TImageType.BITMAP)
                     {
                         setImageType(SsiDLL.BMP_FILE_SELECTION);//black/white,used for scaner with lastest firmware
-                        // "loop" is a timeout in milliseconds compared against the tick count:
-                        // about 1000 s for a bitmap and 100 s for JPEG.
-                        loop = 1000000;
+                        // The timeout in milliseconds, compared against the tick count: about
+                        // 1000 s for a bitmap and 100 s for JPEG.
+                        nTimeout = 1000000;
                     }
                     else
                     {
                         setImageType(SsiDLL.JPEG_FILE_SELECTION);//jpeg,used for scaner with lastest firmware                        
-                        loop = 100000;
+                        nTimeout = 100000;
                     }
                     // Cleared so that only an image arriving after this point ends the wait.
                     mImage = null;
@@ -1161,7 +1161,7 @@ namespace MelleRen
                         Application.DoEvents();
                         Thread.Sleep(100);
 
-                    } while (mImage == null && ((Environment.TickCount - initialTime) < loop));
+                    } while (mImage == null && ((Environment.TickCount - initialTime) < nTimeout));
 
                     //Finish                                        
                     ProcDispatch.DoWork -= new DoWorkEventHandler(ProcDispatch_GetImage);
