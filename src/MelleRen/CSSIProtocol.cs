@@ -1520,29 +1520,29 @@ namespace MelleRen
             // list, so concurrent subscriptions are never lost.
             add
             {
-                MelleRenEventHandler handler2;
-                MelleRenEventHandler receivedData = this.ReceivedData;
+                MelleRenEventHandler expected;
+                MelleRenEventHandler current = this.ReceivedData;
                 do
                 {
-                    handler2 = receivedData;
-                    MelleRenEventHandler handler3 = (MelleRenEventHandler)Delegate.Combine(handler2, value);
-                    receivedData = Interlocked.CompareExchange<MelleRenEventHandler>(ref this.ReceivedData, handler3, handler2);
+                    expected = current;
+                    MelleRenEventHandler combined = (MelleRenEventHandler)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange<MelleRenEventHandler>(ref this.ReceivedData, combined, expected);
                 }
-                while (receivedData != handler2);
+                while (current != expected);
             }
             // Mirror of the add accessor. Delegate.Remove is applied in a compare-exchange loop,
             // so a concurrent add or remove is not overwritten.
             remove
             {
-                MelleRenEventHandler handler2;
-                MelleRenEventHandler receivedData = this.ReceivedData;
+                MelleRenEventHandler expected;
+                MelleRenEventHandler current = this.ReceivedData;
                 do
                 {
-                    handler2 = receivedData;
-                    MelleRenEventHandler handler3 = (MelleRenEventHandler)Delegate.Remove(handler2, value);
-                    receivedData = Interlocked.CompareExchange<MelleRenEventHandler>(ref this.ReceivedData, handler3, handler2);
+                    expected = current;
+                    MelleRenEventHandler removed = (MelleRenEventHandler)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange<MelleRenEventHandler>(ref this.ReceivedData, removed, expected);
                 }
-                while (receivedData != handler2);
+                while (current != expected);
             }
         }
 
