@@ -23,14 +23,14 @@ namespace MelleRen
         /// once would overwrite each other's progress.
         /// </summary>
         static int nProgMaximum = 0;
-        static int nValue = 0;
+        static int nProgPercent = 0;
 
         public CFM1Series9RS232Device() : base(MelleRen.TDeviceType.FM1_Series9SerialDevice)
         {
             // Starts at 1 so the percentage division in worker_ProgressChanged cannot divide by
             // zero before a file sets the real count.
             nProgMaximum = 1;
-            nValue = 0;
+            nProgPercent = 0;
         }
 
         #region MelleRen.IDevice Members
@@ -111,7 +111,7 @@ namespace MelleRen
                     }
                     // Pre-increment makes the last record give exactly 100; for example, record 3
                     // of 4 gives 75. The caller reads this value and passes it to the host.
-                    nValue = (((++iProgress)*100) / nProgMaximum);
+                    nProgPercent = (((++iProgress)*100) / nProgMaximum);
                 }
 
                 e.Result = "Successfully reflashed unit";
@@ -190,8 +190,8 @@ namespace MelleRen
                     Application.DoEvents();
                     if (mSetPos != null)
                     {
-                        if (nValue <= 100)
-                            mSetPos(nValue);
+                        if (nProgPercent <= 100)
+                            mSetPos(nProgPercent);
                     }
                     Thread.Sleep(10);
                     

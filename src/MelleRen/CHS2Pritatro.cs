@@ -19,7 +19,7 @@ namespace MelleRen
         SsiUploadEngine m_UploadEngine;
         DATFile datFile;
         static int nProgMaximum = 0;
-        static int nValue = 0;
+        static int nProgPercent = 0;
         public IDevice tDevice = null;
         string tResults = "";
         /// <summary>
@@ -31,7 +31,7 @@ namespace MelleRen
         public CHS2Pritatro() : base(MelleRen.TDeviceType.FM1_Series9SerialDevice)
         {
             nProgMaximum = 1;
-            nValue = 0;
+            nProgPercent = 0;
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace MelleRen
                     }
                     // Pre-increment makes the last record report exactly 100%; for example, record
                     // 2 of 8 gives 25.
-                    nValue = (((++iProgress) * 100) / nProgMaximum);
+                    nProgPercent = (((++iProgress) * 100) / nProgMaximum);
                 }
                 e.Result = "Successfully reflashed unit";
             }
@@ -198,8 +198,8 @@ namespace MelleRen
                         Application.DoEvents();
                         if (mSetPos != null)
                         {
-                            if (nValue <= 100)
-                                mSetPos(nValue);
+                            if (nProgPercent <= 100)
+                                mSetPos(nProgPercent);
                         }
                         Thread.Sleep(10);
 
