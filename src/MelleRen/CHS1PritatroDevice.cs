@@ -65,7 +65,7 @@ namespace MelleRen
                     return false;
 
                 uint nTimeout = 3000;
-                bool bFalse = false;
+                bool bParseError = false;
                 // Commas and spaces both count as separators. Doubled separators leave empty
                 // tokens, which then fail the count check.
                 strParams = strParams.Replace(',', ' ');
@@ -108,14 +108,14 @@ namespace MelleRen
                         config.nParity = ParityType.Parity_SPACE;
                         break;
                     default:
-                        bFalse = true;
+                        bParseError = true;
                         break;
                 }
                 // Data and stop bits are converted before the parity error is reported. A
                 // non-numeric value throws and ends up as "Exception:" in the catch.
                 config.nDataBits = Convert.ToUInt32(strToken[3]);
                 config.nStopBits = Convert.ToUInt32(strToken[4]);
-                if (bFalse)
+                if (bParseError)
                 {
                     strResults = "Parsing error";
                     return false;
@@ -173,11 +173,11 @@ namespace MelleRen
                 bool bRetVal = false;
                 int ret = 0;
 
-                SetRange r_fptrCallBack = null;
+                SetRange setRangeDelegate = null;
                 if (!pSetRange.Equals(IntPtr.Zero))
                 {
-                    r_fptrCallBack = (SetRange)Marshal.GetDelegateForFunctionPointer(pSetRange, typeof(SetRange));
-                    r_fptrCallBack(0, 100); //Set front progress bar range
+                    setRangeDelegate = (SetRange)Marshal.GetDelegateForFunctionPointer(pSetRange, typeof(SetRange));
+                    setRangeDelegate(0, 100); //Set front progress bar range
                 }
 
                 ret = JdkSdkMVPLoadFirmware(m_jdkSerialHandle, sFilename, '.', pSetPos);
@@ -302,7 +302,7 @@ namespace MelleRen
                         nProgValue += 1;
                         // Integer percent of records sent. With 250 records, packet 125 gives
                         // 125*100/250 = 50. The check keeps reported values at or below 100.
-                        nProgPercent = (int)(nProgValue * 100 / nProgMaximum);
+                        nProgPercent = nProgValue * 100 / nProgMaximum;
                         if (nProgPercent <= 100)
                             mSetPos(nProgPercent);
                     }
@@ -377,7 +377,7 @@ namespace MelleRen
                 // The record count becomes the 100% mark for progress. It is stored in a static
                 // field, so all instances share it.
                 nProgMaximum = datFile.RecordCount;    //Progress Bar Maximum Value
-                int nTickDiff = Environment.TickCount;
+                int nStartTick = Environment.TickCount;
 
                 // When the boot command fails, nothing further happens and sResults keeps the text
                 // from SendCommand.
@@ -421,7 +421,7 @@ namespace MelleRen
                     Application.DoEvents();
                     strData = "";
                     bFlashSuccess = false;
-                    nTickDiff = Environment.TickCount;
+                    nStartTick = Environment.TickCount;
 
                     ProcDispatch.DoWork += new System.ComponentModel.DoWorkEventHandler(ProcDispatch_Flash);
                     ProcDispatch.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
@@ -433,7 +433,7 @@ namespace MelleRen
                         Application.DoEvents();
                         Thread.Sleep(10);
                     }
-                    while (strData == "" && (System.Environment.TickCount - nTickDiff < 600000)); // Must wait due to Post, else issue
+                    while (strData == "" && (System.Environment.TickCount - nStartTick < 600000)); // Must wait due to Post, else issue
 
                     // Handlers are detached so that a later flash does not attach a second copy to
                     // ProcDispatch.
