@@ -410,9 +410,8 @@ namespace SsiLite
             // Status 8 marks the defaults as permanent. The checksum byte changes by the same 8
             // (48 to 40) so it stays valid.
             cmdDefaults[3] = (permanent == true) ? (byte)8 : (byte)0;
-            byte[] cmd = cmdDefaults;
-            cmd[5] = (permanent == true) ? (byte)40 : (byte)48;
-            IssueCommand(cmd);
+            cmdDefaults[5] = (permanent == true) ? (byte)40 : (byte)48;
+            IssueCommand(cmdDefaults);
             if (_statMsgProc != null)
                 _statMsgProc (string.Format ("[{0:d8}] >SetDefaults()", RelTime));
         }
@@ -503,7 +502,7 @@ namespace SsiLite
                 cmdGetParams [ix++] = 0xF0;
             cmdGetParams[ix++] = (byte)id;
             cmdGetParams[0] = (byte)(ix);
-            addChecksum (cmdGetParams, (int)ix);
+            addChecksum (cmdGetParams, ix);
 
             if (! IssueCommand (cmdGetParams, ix + 2))
                 return -1;
@@ -842,7 +841,7 @@ namespace SsiLite
                 if (dumpBuf && rxIndex == rxBuf.Length)
                     break;
 
-                if (!dumpBuf && rxIndex == (int)rxLen)
+                if (!dumpBuf && rxIndex == rxLen)
                 {
                     ushort chk = 0x00;
                     for (int ix = 0; ix < rxLen - 2; ix++)
