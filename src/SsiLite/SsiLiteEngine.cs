@@ -409,7 +409,7 @@ namespace SsiLite
             byte[] cmdDefaults =  { 0x04, SSI_OP_SETDEFAULTS, 0x04, 0x00, 0xFF, 0x00 };
             // Status 8 marks the defaults as permanent. The checksum byte changes by the same 8
             // (48 to 40) so it stays valid.
-            cmdDefaults[3] = (permanent == true) ? (byte)8 : (byte)0;
+            cmdDefaults[3] = (permanent == true) ? SSI_S_ISPERM : (byte)0;
             cmdDefaults[5] = (permanent == true) ? (byte)40 : (byte)48;
             IssueCommand(cmdDefaults);
             if (_statMsgProc != null)
@@ -445,7 +445,7 @@ namespace SsiLite
                 id = id - 800 + 1008;
 
             // Status bit 0x08 (SSI_S_ISPERM) asks for the value to be stored permanently.
-            cmdParam [3] = (byte) (UseFixedParams ? 0x08 : 0x00);
+            cmdParam [3] = (byte) (UseFixedParams ? SSI_S_ISPERM : 0x00);
 
             int ix = 5;
             // IDs of 0x100 and above are sent as a prefix byte (F0, F1 or F2) followed by the low
@@ -591,7 +591,7 @@ namespace SsiLite
 
             // A resend flag left in a shared command buffer by an earlier retry is cleared, so the
             // first send is not marked as a retransmission.
-            if ((cmd[3] & 0x01) != 0)
+            if ((cmd[3] & SSI_S_RESEND) != 0)
             {
                 cmd[3] &= 0xFE;
                 addChecksum(cmd, length - 2);
@@ -625,9 +625,9 @@ namespace SsiLite
                         return true;
 
                     // If this command hasn't been sent once yet, resend it
-                    if ((cmd[3] & 0x01) == 0)
+                    if ((cmd[3] & SSI_S_RESEND) == 0)
                     {
-                        cmd[3] |= 0x01;
+                        cmd[3] |= SSI_S_RESEND;
                         addChecksum(cmd, length - 2);
                     }
                 }
@@ -751,7 +751,7 @@ namespace SsiLite
                         paramStream.Write(rxBuf, 5, rxBuf[0] - 5);
                     // The waiting command is released only after the last fragment, so GetParam
                     // sees the whole reassembled reply.
-                    if ((rxBuf[3] & 2) == 0)
+                    if ((rxBuf[3] & SSI_S_CONTINUATION) == 0)
                     {
                         respOp = rxBuf[1];
                         paramResp = paramStream.ToArray();
