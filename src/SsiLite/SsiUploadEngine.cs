@@ -287,7 +287,7 @@ namespace SsiLite
 
 		public bool LastAckNak
 		{
-			get { return (this.respOp == (byte) SSI_OP_ACK); }
+			get { return (this.respOp == SSI_OP_ACK); }
 		}
 
 		internal byte IssueBootCmd(byte[] cmd)
@@ -495,8 +495,8 @@ namespace SsiLite
 									// A damaged ACK or NAK is never NAKed back, since that could
 									// loop. The wait just ends with true, with no response code,
 									// so it counts as neither ACK nor NAK.
-									if ((rxBuf[1] != (byte) SSI_OP_ACK) &&
-										(rxBuf[1] != (byte) SSI_OP_NAK))
+									if ((rxBuf[1] != SSI_OP_ACK) &&
+										(rxBuf[1] != SSI_OP_NAK))
 									{
 										// At most two checksum NAKs are sent before the peer's
 										// retransmits are ignored.
@@ -606,11 +606,11 @@ namespace SsiLite
 				lastOp = rxBuf[1];
 
 				// Process the Ack or Nak
-				if (rxBuf[1] == (byte)SSI_OP_ACK)
+				if (rxBuf[1] == SSI_OP_ACK)
 				{
 					respOp = rxBuf[1];
 				}
-				else if (rxBuf[1] == (byte)SSI_OP_NAK)
+				else if (rxBuf[1] == SSI_OP_NAK)
 				{
 					respOp = rxBuf[1];
 					nakReason = rxBuf[4];
@@ -788,7 +788,7 @@ namespace SsiLite
 
 				if (WaitForAck(nTimeout))
 				{
-					if (respOp == (byte) SSI_OP_ACK)
+					if (respOp == SSI_OP_ACK)
 						return true;
 					else
 						return false;
@@ -872,12 +872,12 @@ namespace SsiLite
 				lastOp = rxBuf[1];
 
 				// Process the Ack or Nak
-				if (rxBuf[1] == (byte)SSI_OP_ACK)
+				if (rxBuf[1] == SSI_OP_ACK)
 				{
 					respOp = rxBuf[1];
 					haveResp.Set();
 				}
-				else if (rxBuf[1] == (byte)SSI_OP_NAK)
+				else if (rxBuf[1] == SSI_OP_NAK)
 				{
 					respOp = rxBuf[1];
 					nakReason = rxBuf[4];
@@ -989,8 +989,8 @@ namespace SsiLite
 				      rxResendCount = 0;
 				        
 				    } else if ((opMode == OpModes.Standard) &&
-				        (rxBuf[1] != (byte) SSI_OP_ACK) &&
-				        (rxBuf[1] != (byte) SSI_OP_NAK))
+				        (rxBuf[1] != SSI_OP_ACK) &&
+				        (rxBuf[1] != SSI_OP_NAK))
 				    {
 				      // The same limit applies as in WaitForAck: at most two checksum NAKs, and
 				      // the counter resets on any good packet.
