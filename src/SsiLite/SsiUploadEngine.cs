@@ -164,12 +164,12 @@ namespace SsiLite
             opMode = OpModes.Bootloader;
 
 			// If the slate is in bootloader then a ping command will get an ack
-			byte Ok = IssueBootCmd(bootPing);
-			if (Ok == (byte)AckNakReasons.Ok)
+			byte status = IssueBootCmd(bootPing);
+			if (status == (byte)AckNakReasons.Ok)
 			{
 				// bump baudrate to 57600 for good measure
-				Ok = IssueBootCmd(bootBaud);
-				if (Ok == (byte)AckNakReasons.Ok)
+				status = IssueBootCmd(bootBaud);
+				if (status == (byte)AckNakReasons.Ok)
 				{
 					// Reopening closes and reopens the port, and Open resets opMode to Standard,
 					// so Bootloader mode is set again afterwards.
@@ -185,7 +185,7 @@ namespace SsiLite
 
 		public bool EnterFlashModeFor4500()
 		{
-			byte Ok = 0;
+			byte status = 0;
 			// For the 4500, we do not wait for the ACK for this packet because the slate
 			// timing on the switch to an 115K baudrate incorrectly happens after the slate
 			// as sent an ACK here.  The only way to work around this is to not wait for it.
@@ -204,9 +204,9 @@ namespace SsiLite
 			opMode = OpModes.Bootloader;
 			// The 1000 ms passed here is only the first wait. WaitForAck cuts it to 250 ms after
 			// each received byte.
-			Ok = IssueBootCmdAndWait(bootBaud115k, 1000); 
+			status = IssueBootCmdAndWait(bootBaud115k, 1000); 
 
-			if (Ok == (byte)AckNakReasons.Ok)
+			if (status == (byte)AckNakReasons.Ok)
 			{
 				// bump baudrate to 115200 for quick programming
 				ReOpenAt(115200);
