@@ -351,47 +351,47 @@ namespace MelleRen
         /// </summary>
         private int GetBaudIndex(System.Int32 nBaud)
         {
-            Int32 nIndex = (Int32)(-1);
+            Int32 nIndex = -1;
             switch (nBaud)
             {
                 case 460800:
-                    nIndex = (Int32)(15);
+                    nIndex = 15;
                     break;
 
                 case 256000:
-                    nIndex = (Int32)(14);
+                    nIndex = 14;
                     break;
 
                 case 230400:
-                    nIndex = (Int32)(13);
+                    nIndex = 13;
                     break;
 
                 case 128000:
-                    nIndex = (Int32)(12);
+                    nIndex = 12;
                     break;
 
                 case 115200:
-                    nIndex = (Int32)(11);
+                    nIndex = 11;
                     break;
 
                 case 57600:
-                    nIndex = (Int32)(10);
+                    nIndex = 10;
                     break;
 
                 case 38400:
-                    nIndex = (Int32)(9);
+                    nIndex = 9;
                     break;
 
                 case 19200:
-                    nIndex = (Int32)(8);
+                    nIndex = 8;
                     break;
 
                 case 9600:
-                    nIndex = (Int32)(7);
+                    nIndex = 7;
                     break;
 
                 default:
-                    nIndex = (Int32)(-1);
+                    nIndex = -1;
                     break;
             }
             return nIndex;
