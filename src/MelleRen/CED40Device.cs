@@ -406,11 +406,11 @@ namespace MelleRen
         {
             bool bRet = false;
             string[] parts;
-            string sEDITFilename, sBINFilename, sLDRFilename, sFlashFilename;
+            string sDRXFilename, sBINFilename, sLDRFilename, sFlashFilename;
             try
             {
                 parts = sFilename.Split(',');
-                sEDITFilename = "";
+                sDRXFilename = "";
                 sBINFilename = "";
                 sLDRFilename = "";
                 sFlashFilename = "";
@@ -430,10 +430,10 @@ namespace MelleRen
                     }
                     else if (sLowerPart.Contains(".drx"))
                     {
-                        if (sEDITFilename != "") {
+                        if (sDRXFilename != "") {
                             return false;
                         }
-                        sEDITFilename = sLowerPart;
+                        sDRXFilename = sLowerPart;
                     }
                     else if (sLowerPart.Contains(".ldr"))
                     {
@@ -449,10 +449,10 @@ namespace MelleRen
                 {
                     // This family needs both an image (.bin/.raw) and a .drx file, passed on as
                     // "bin,drx".
-                    if (sBINFilename == "" || sEDITFilename == "")
+                    if (sBINFilename == "" || sDRXFilename == "")
                         return false;
 
-                    sFlashFilename = sBINFilename + "," + sEDITFilename;
+                    sFlashFilename = sBINFilename + "," + sDRXFilename;
 
                     // The device is switched to 115200 and the link is reopened before flashing.
                     // The order matters: flashing at the old rate would fail after the device
