@@ -270,7 +270,7 @@ namespace MelleRen
 
                 uint nTimeoutMsecs = 3000;
 
-                bool iError = false;
+                bool bParsingError = false;
 
 				strParams = strParams.Replace(',',' ');
 				strParams = strParams.ToUpper();
@@ -314,7 +314,7 @@ namespace MelleRen
                         break;
                     default:
                         {
-                            iError = true;
+                            bParsingError = true;
                             break;
                         }
                 }
@@ -326,7 +326,7 @@ namespace MelleRen
                 // The parity error is reported only after data bits and stop bits are converted,
                 // so a bad number in those fields is reported as an exception rather than a
                 // parsing error.
-                if (iError)
+                if (bParsingError)
                 {
                     strResults = "Parsing error";
                     return false;
