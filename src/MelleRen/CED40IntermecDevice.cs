@@ -635,9 +635,8 @@ namespace MelleRen
 		public bool FlashDevice(string strPort, string sFilename, bool isRom, ref string sResults, IntPtr pSetRangeCB, IntPtr pSetPosCB)
 		{
 			bool bStatus = false;
-			string commandLine = sFilename;
             
-			string[] pFiles = commandLine.Split(',');
+			string[] pFiles = sFilename.Split(',');
 			string firmwarePath;
 			string driverPath;
             if ((pFiles[0].ToLower().Contains(".bin") || pFiles[0].ToLower().Contains(".raw")))
