@@ -345,7 +345,7 @@ namespace MelleRen
             char[] p = new char[2];
             // If the key cannot be opened, the plugin still initialises with whatever port value
             // is already stored there.
-            if (CISCPProtocol.RegOpenKeyEx((UInt32)(CISCPProtocol.HKEY_LOCAL_MACHINE),
+            if (CISCPProtocol.RegOpenKeyEx(CISCPProtocol.HKEY_LOCAL_MACHINE,
                 ISCP_REGISTRY_KEY, 0, CISCPProtocol.KEY_ALL_ACCESS, out hKey) == CISCPProtocol.ERROR_SUCCESS)
             { //go to the setting directory sucessfully
                 pPort = Marshal.AllocHGlobal(BUFFERSIZE);
