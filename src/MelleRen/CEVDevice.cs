@@ -110,7 +110,7 @@ namespace MelleRen
             mSerialPort.DataReceived += new ICommEventHandler(On_DataReceived);
             // Raw reads go through the port's own buffer, so it is sized well above the 200-byte
             // plugin buffers.
-            sPort.CPortReadBufferSize = 5120;
+            sPort.CPortReadBufferSize = (int)SerialPortBufSize.FIVE_K;
             // These two buffers are shared by every plugin call in this class, so calls must not
             // overlap; each result is read out before the next call reuses them.
             pOutputString = new StringBuilder(BUFFERSIZE);
