@@ -352,9 +352,9 @@ namespace MelleRen
                 // Takes the number after the first three characters of a name like "COM12" and
                 // stores it as a single binary byte, so "COM12" stores 12.
                 p[0] = port.ToCharArray()[3];
-                byte[] e = new byte[1];
-                e[0] = (byte)Convert.ToInt32(port.Substring(3));
-                Marshal.Copy(e, 0, pPort, 1);
+                byte[] portNumber = new byte[1];
+                portNumber[0] = (byte)Convert.ToInt32(port.Substring(3));
+                Marshal.Copy(portNumber, 0, pPort, 1);
                 // Value type 1 with a length of 1 writes only the single byte copied into pPort.
                 CISCPProtocol.RegSetValueEx(hKey, ISCP_PORT_KEY, 0, 1, pPort, 1);
                 CISCPProtocol.RegCloseKey(hKey);
