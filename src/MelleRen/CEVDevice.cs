@@ -369,7 +369,6 @@ namespace MelleRen
                 sResults = "Failed to Initialize protocol";
                 return false;
             }
-            string des = sOutputBuf.ToString();
 
             uResult = Connect();
 
