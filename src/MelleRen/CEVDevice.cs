@@ -615,31 +615,31 @@ namespace MelleRen
         public override bool SendBytesToDevice(string sCommand, int nTimeoutInMs, ref string sResults)
         {
             //convert the command from string to byte array
-            byte[] tempCommand, sentCommand;
+            byte[] hexCommand, sentCommand;
             byte cmdType;
-            int idxTemp, idxCmd;
+            int idxHex, idxCmd;
             try
             {
                 sCommand = sCommand.Replace("\\", "");
-                tempCommand = CISCPProtocol.StrToByteArray(sCommand.ToUpper());
+                hexCommand = CISCPProtocol.StrToByteArray(sCommand.ToUpper());
                 // The payload size assumes StrToByteArray gives one byte per hex digit: 2n digits
                 // yield n-1 payload bytes after the two type digits. An odd digit count reads past
                 // the end and throws into the catch.
-                sentCommand = new byte[(tempCommand.Length / 2) - 1];
+                sentCommand = new byte[(hexCommand.Length / 2) - 1];
                 cmdType = 0;
-                SetHighBit(ref cmdType, tempCommand[0]);
-                SetLowBit(ref cmdType, tempCommand[1]);
-                idxTemp = 2;
+                SetHighBit(ref cmdType, hexCommand[0]);
+                SetLowBit(ref cmdType, hexCommand[1]);
+                idxHex = 2;
                 idxCmd = 0;
-                while (idxTemp < tempCommand.Length)
+                while (idxHex < hexCommand.Length)
                 {
-                    if (!SetHighBit(ref sentCommand[idxCmd], tempCommand[idxTemp])
-                        || !SetLowBit(ref sentCommand[idxCmd], tempCommand[idxTemp + 1]))
+                    if (!SetHighBit(ref sentCommand[idxCmd], hexCommand[idxHex])
+                        || !SetLowBit(ref sentCommand[idxCmd], hexCommand[idxHex + 1]))
                     {
                         sResults = "Invalid command string format, should have hex input";
                         return false;
                     }
-                    idxTemp += 2; idxCmd ++ ;
+                    idxHex += 2; idxCmd ++ ;
                 }
 
                 // A failed plugin call returns false, so output left in the shared buffers by an
