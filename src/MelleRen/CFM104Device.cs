@@ -342,20 +342,20 @@ namespace MelleRen
             bool bResult = false;
             try
             {
-                int nTmp = -1;
+                int nParamValue = -1;
                 int nParamNo = -1;
                 sResults = "";
 
                 ASCIIEncoding asciiEncoding = new ASCIIEncoding();
-                byte[] str1 = asciiEncoding.GetBytes(sCommand);
-                if (str1.Length < 4)
+                byte[] asciiCommand = asciiEncoding.GetBytes(sCommand);
+                if (asciiCommand.Length < 4)
                 {
                     sResults = "[NAK]";
                     return false;
                 }
-                byte bopCode = MelleRenUtil.ConvertAsciiToHex(str1[0], str1[1]);
+                byte bopCode = MelleRenUtil.ConvertAsciiToHex(asciiCommand[0], asciiCommand[1]);
 
-                byte[] buf2 = new byte[str1.Length];
+                byte[] paramBytes = new byte[asciiCommand.Length];
 
                 SsiLiteEngine.UseFixedParams = true;
 
@@ -363,7 +363,7 @@ namespace MelleRen
                 {
                     // Counts whole byte pairs after the opcode. An odd trailing character is
                     // ignored.
-                    int nLength = (str1.Length - 2) / 2;
+                    int nLength = (asciiCommand.Length - 2) / 2;
 
                     if ((bopCode == 0xC6) && (nLength < 2))
                     {
@@ -378,41 +378,41 @@ namespace MelleRen
 
                     for (int i = 0; i < nLength; i++)
                     {
-                        buf2[i] = MelleRenUtil.ConvertAsciiToHex(str1[(i * 2) + 2], str1[(i * 2) + 3]);
+                        paramBytes[i] = MelleRenUtil.ConvertAsciiToHex(asciiCommand[(i * 2) + 2], asciiCommand[(i * 2) + 3]);
                     }
 
                     // A prefix byte F0, F1 or F2 selects an extended parameter page, numbered
                     // 0x100, 0x200 or 0x300 plus the next byte. For example, "C6F20501" sets
                     // parameter 0x305 to 1.
-                    if (buf2[0] == 0xf2)
+                    if (paramBytes[0] == 0xf2)
                     {
-                        nParamNo = 0x300 + buf2[1];
+                        nParamNo = 0x300 + paramBytes[1];
 
-                        // With a page prefix, a set needs a third byte. With only two bytes, nTmp
-                        // stays -1 and the command gets NAK.
+                        // With a page prefix, a set needs a third byte. With only two bytes,
+                        // nParamValue stays -1 and the command gets NAK.
                         if ((bopCode == 0xC6) && (nLength >= 3))
                         {
-                            nTmp = buf2[2];
+                            nParamValue = paramBytes[2];
                         }
                     }
 
-                    else if (buf2[0] == 0xf1)
+                    else if (paramBytes[0] == 0xf1)
                     {
-                        nParamNo = 0x200 + buf2[1];
+                        nParamNo = 0x200 + paramBytes[1];
 
                         if ((bopCode == 0xC6) && (nLength >= 3))
                         {
-                            nTmp = buf2[2];
+                            nParamValue = paramBytes[2];
                         }
                     }
 
-                    else if (buf2[0] == 0xf0)
+                    else if (paramBytes[0] == 0xf0)
                     {
-                        nParamNo = 0x100 + buf2[1];
+                        nParamNo = 0x100 + paramBytes[1];
 
                         if ((bopCode == 0xC6) && (nLength >= 3))
                         {
-                            nTmp = buf2[2];
+                            nParamValue = paramBytes[2];
                         }
                     }
 
@@ -420,11 +420,11 @@ namespace MelleRen
                     {
                         // A plain one-byte parameter number. For example, "C60A01" sets parameter
                         // 0x0A to 1.
-                        nParamNo = (buf2[0]);
+                        nParamNo = (paramBytes[0]);
 
                         if (bopCode == 0xC6)
                         {
-                            nTmp = buf2[1];
+                            nParamValue = paramBytes[1];
                         }
                     }
                 }
@@ -433,9 +433,9 @@ namespace MelleRen
                 // sResults holds the exception message instead of NAK.
                 if (bopCode == 0xC6)
                 {
-                    if ((nParamNo >= 0) && (nTmp >= 0))
+                    if ((nParamNo >= 0) && (nParamValue >= 0))
                     {
-                        mEngine.SetParam(nParamNo, nTmp);
+                        mEngine.SetParam(nParamNo, nParamValue);
                         bResult = true;
                     }
                 }
@@ -443,12 +443,12 @@ namespace MelleRen
                 {
                     if (nParamNo >= 0)
                     {
-                        nTmp = mEngine.GetParam(nParamNo);
+                        nParamValue = mEngine.GetParam(nParamNo);
                         // A get returns the value in decimal, followed by "[ACK]", for example
                         // "5[ACK]". A NAK or timeout (-1) gives "[NAK]".
-                        if (nTmp >= 0)
+                        if (nParamValue >= 0)
                         {
-                            sResults = nTmp.ToString();
+                            sResults = nParamValue.ToString();
                             bResult = true;
                         }
                     }
