@@ -179,7 +179,7 @@ namespace MelleRen
         /// </summary>
         public TAutoConnectState AutoConnect(string sParams, ref string sResults)
         {
-            string strTmp = "";
+            string sConnectString = "";
             int nBaudRates = mBaudRates.Length;
             TAutoConnectState eState;
 
@@ -195,9 +195,9 @@ namespace MelleRen
                     // list, the port index can be out of range; the inner catch takes that, sets
                     // both indexes back to 0 and the call ends with TRYAGAIN, so the next call
                     // starts the sweep again on the new list.
-                    strTmp = strArr[mAutoConnectPortIdx] + "," +mBaudRates[mAutoConnectBaudIdx];
+                    sConnectString = strArr[mAutoConnectPortIdx] + "," +mBaudRates[mAutoConnectBaudIdx];
 
-                    if (Connect(strTmp, ref sResults) == true) //Try and connect to it.
+                    if (Connect(sConnectString, ref sResults) == true) //Try and connect to it.
                     {
                         eState = TAutoConnectState.AUTOCONNECT_COMPLETE;
                     }
