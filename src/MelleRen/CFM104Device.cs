@@ -765,14 +765,12 @@ namespace MelleRen
 
         public int ReadBytesFromDevice(IntPtr nData, int nOffset, int nCount, int nReadTimeoutInMs)
         {
-            int retCount = 0;
-            return retCount;
+            return 0;
         }
 
         public int BytesToRead()
         {
-            int Counter = 0;
-            return Counter;
+            return 0;
         }
 
         public void FlushBuffer()
