@@ -137,36 +137,36 @@ namespace MelleRen
             try
             {
                 // Try to use MVP socket connection first
-                TAutoConnectState bRetVal = TAutoConnectState.AUTOCONNECT_FAILED;
+                TAutoConnectState retState = TAutoConnectState.AUTOCONNECT_FAILED;
                 m_2350Dev.DataReceived -= On_DataReceived;
                 m_MVPDev.DataReceived -= On_DataReceived;
                 // Retries while the MVP back end asks to try again. Unlike Connect, auto-connect
                 // prefers MVP over 2350.
                 do
                 {
-                    bRetVal = m_MVPDev.AutoConnect(sParams, ref sResults);
-                    if (bRetVal == TAutoConnectState.AUTOCONNECT_COMPLETE)
+                    retState = m_MVPDev.AutoConnect(sParams, ref sResults);
+                    if (retState == TAutoConnectState.AUTOCONNECT_COMPLETE)
                     {
                         m_InitDeviceType = TDeviceType.FENDELIX_MVPSocketDevice;
                         m_MVPDev.DataReceived += On_DataReceived;
                         return (TAutoConnectState.AUTOCONNECT_COMPLETE);
                     }
                 }
-                while (bRetVal == TAutoConnectState.AUTOCONNECT_TRYAGAIN);
+                while (retState == TAutoConnectState.AUTOCONNECT_TRYAGAIN);
 
                 // If MVP wasn't successful, try 2350 socket connection
-                bRetVal = TAutoConnectState.AUTOCONNECT_FAILED;
+                retState = TAutoConnectState.AUTOCONNECT_FAILED;
                 do
                 {
-                    bRetVal = m_2350Dev.AutoConnect(sParams, ref sResults);
-                    if (bRetVal == TAutoConnectState.AUTOCONNECT_COMPLETE)
+                    retState = m_2350Dev.AutoConnect(sParams, ref sResults);
+                    if (retState == TAutoConnectState.AUTOCONNECT_COMPLETE)
                     {
                         m_InitDeviceType = TDeviceType.FM2350_Socket_Device;
                         m_2350Dev.DataReceived += On_DataReceived;
                         return (TAutoConnectState.AUTOCONNECT_COMPLETE);
                     }
                 }
-                while (bRetVal == TAutoConnectState.AUTOCONNECT_TRYAGAIN);
+                while (retState == TAutoConnectState.AUTOCONNECT_TRYAGAIN);
             }
             catch { }
             return (TAutoConnectState.AUTOCONNECT_FAILED);
