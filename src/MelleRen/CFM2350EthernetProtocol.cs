@@ -514,7 +514,7 @@ namespace MelleRen
             Byte[] strResponse = new Byte[MelleRenUtil.DEVICE_RESPONSE_BUFFER_LEN];
             ASCIIEncoding ascii = new ASCIIEncoding();
             // convert to byte string to avoid encoding issue
-            Byte[] strTmp = CHHPProtocol.ConvertStringToByteArray(sCommand, true);
+            Byte[] commandBytes = CHHPProtocol.ConvertStringToByteArray(sCommand, true);
             
             if (nTimeoutInMs > 0)
             {
@@ -523,7 +523,7 @@ namespace MelleRen
                 mDataReceivedMutex.WaitOne(); // lock...
                 try
                 {
-                    nSuccess = JdkSdkFM2350SendDataAndWaitForResponse(m_jdkSocketHandle, strTmp,
+                    nSuccess = JdkSdkFM2350SendDataAndWaitForResponse(m_jdkSocketHandle, commandBytes,
                          "\r\n#", nTimeoutInMs, strResponse, strResponse.Length, out nRespLen);
                 }
                 catch (Exception e)
@@ -543,7 +543,7 @@ namespace MelleRen
             }
             else
             {
-                nSuccess = JdkSdkFM2350SendBytesToDevice(m_jdkSocketHandle, strTmp, strTmp.Length, nTimeoutInMs);
+                nSuccess = JdkSdkFM2350SendBytesToDevice(m_jdkSocketHandle, commandBytes, commandBytes.Length, nTimeoutInMs);
                 if (nSuccess <= 0)
                     return false;
                 return true;
