@@ -152,11 +152,11 @@ namespace MelleRen
                         if ( bytecount > 0 )
                         {
                             ASCIIEncoding ascii = new ASCIIEncoding();
-                            Byte[] myData = new Byte[bytecount];
+                            Byte[] receivedBytes = new Byte[bytecount];
                             // The read can return fewer bytes than were available, so only the
                             // bytes actually returned are decoded.
-                            bytecount = (int)JdkCommRead(m_jdkSocketHandle, myData, (UInt32)bytecount, 200);
-                            strData = ascii.GetString(myData, 0, bytecount);
+                            bytecount = (int)JdkCommRead(m_jdkSocketHandle, receivedBytes, (UInt32)bytecount, 200);
+                            strData = ascii.GetString(receivedBytes, 0, bytecount);
                             DataReceived(strData);
                         }
                     }
