@@ -316,7 +316,7 @@ namespace MelleRen
         /// </summary>
         private bool AutoHex(byte Number, out byte Binary)
         {
-            bool k = true;
+            bool isHexDigit = true;
 
             int m_Char = Number;
 
@@ -335,9 +335,9 @@ namespace MelleRen
             else
             {
                 Binary = 000;
-                k = false;
+                isHexDigit = false;
             }
-            return k;
+            return isHexDigit;
         }
 
         /// <summary>
