@@ -680,8 +680,7 @@ namespace MelleRen
 
          public string Read(int nLength)
         {
-            string str = "";
-            return str ;
+            return "";
         }
         #endregion
 
