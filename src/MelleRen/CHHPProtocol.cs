@@ -210,7 +210,7 @@ namespace MelleRen
                 }
 
                 uint nTimeout = 3000;
-                bool nRet = false;
+                bool bParseError = false;
 
                 // Commas and spaces both act as separators, and exactly five fields are required:
                 // port, baud, parity, data bits, stop bits. For example "com3,115200,none,8,1"
@@ -238,8 +238,7 @@ namespace MelleRen
                 }
 
 
-                // nRet is used here as a parse-error flag, not as a device result. Unknown parity
-                // text makes it true.
+                // Unknown parity text sets bParseError.
                 switch (sParamSplit[2])
                 {
                     case "NONE":
@@ -263,12 +262,12 @@ namespace MelleRen
                         break;
 
                     default:
-                        nRet = true;
+                        bParseError = true;
                         break;
                 }
                 cfg.nDataBits = Convert.ToUInt32(sParamSplit[3]);
                 cfg.nStopBits = Convert.ToUInt32(sParamSplit[4]);
-                if (nRet == true)
+                if (bParseError == true)
                 {
                     strResults = "Parsing error";
                     return false;
@@ -1074,7 +1073,7 @@ namespace MelleRen
         private string ExpandControlCharacters(string strInput)
         {
             char[] strArray = new char[strInput.Length];
-            string NULA = "";
+            string strOutput = "";
 
             strInput.ToCharArray().CopyTo(strArray, 0);
 
@@ -1083,124 +1082,124 @@ namespace MelleRen
                 switch (strArray[i])
                 {
                     case '\0':
-                        NULA += "[NUL]";
+                        strOutput += "[NUL]";
                         break;
                     case (char)(1):
-                        NULA += "[SOH]";
+                        strOutput += "[SOH]";
                         break;
                     case (char)(2):
-                        NULA += "[STX]";
+                        strOutput += "[STX]";
                         break;
                     case (char)(3):
-                        NULA += "[ETX]";
+                        strOutput += "[ETX]";
                         break;
                     case (char)(4):
-                        NULA += "[EOT]";
+                        strOutput += "[EOT]";
                         break;
                     case (char)(5):
-                        NULA += "[ENQ]";
+                        strOutput += "[ENQ]";
                         break;
                     case (char)(6):
-                        NULA += "[ACK]";
+                        strOutput += "[ACK]";
                         break;
                     case (char)(7):
-                        NULA += "[BEL]";
+                        strOutput += "[BEL]";
                         break;
                     case '\b':
-                        NULA += "[BS]";
+                        strOutput += "[BS]";
                         break;
                     case '\t':
-                        NULA += "[HT]";
+                        strOutput += "[HT]";
                         break;
                     case '\n':
-                        NULA += "[LF]";
+                        strOutput += "[LF]";
                         break;
                     case '\v':
-                        NULA += "[VT]";
+                        strOutput += "[VT]";
                         break;
                     case '\f':
-                        NULA += "[FF]";
+                        strOutput += "[FF]";
                         break;
                     case '\r':
-                        NULA += "[CR]";
+                        strOutput += "[CR]";
                         break;
                     case (char)(14):
-                        NULA += "[SO]";
+                        strOutput += "[SO]";
                         break;
                     case (char)(15):
-                        NULA += "[SI]";
+                        strOutput += "[SI]";
                         break;
                     case (char)(16):
-                        NULA += "[DLE]";
+                        strOutput += "[DLE]";
                         break;
 
                     case (char)(17):
-                        NULA += "[DC1]";
+                        strOutput += "[DC1]";
                         break;
 
                     case (char)(18):
-                        NULA += "[DC2]";
+                        strOutput += "[DC2]";
                         break;
 
                     case (char)(19):
-                        NULA += "[DC3]";
+                        strOutput += "[DC3]";
                         break;
 
                     case (char)(20):
-                        NULA += "[DC4]";
+                        strOutput += "[DC4]";
                         break;
 
                     case (char)(21):
-                        NULA += "[NAK]";
+                        strOutput += "[NAK]";
                         break;
 
                     case (char)(22):
-                        NULA += "[SYN]";
+                        strOutput += "[SYN]";
                         break;
 
                     case (char)(23):
-                        NULA += "[ETB]";
+                        strOutput += "[ETB]";
                         break;
 
                     case (char)(24):
-                        NULA += "[CAN]";
+                        strOutput += "[CAN]";
                         break;
 
                     case (char)(25):
-                        NULA += "[EM]";
+                        strOutput += "[EM]";
                         break;
 
                     case (char)(26):
-                        NULA += "[SUB]";
+                        strOutput += "[SUB]";
                         break;
 
                     case (char)(27):
-                        NULA += "[ESC]";
+                        strOutput += "[ESC]";
                         break;
 
                     case (char)(28):
-                        NULA += "[FS]";
+                        strOutput += "[FS]";
                         break;
 
                     case (char)(29):
-                        NULA += "[GS]";
+                        strOutput += "[GS]";
                         break;
 
                     case (char)(30):
-                        NULA += "[RS]";
+                        strOutput += "[RS]";
                         break;
 
                     case (char)(31):
-                        NULA += "[US]";
+                        strOutput += "[US]";
                         break;
 
                     default:
-                        NULA += strArray[i].ToString();
+                        strOutput += strArray[i].ToString();
                         break;
                 }
 
             }
-            return NULA;
+            return strOutput;
         }
         /// <summary>
         /// Parses hexadecimal text, case-insensitive, from the last character upward. "1B" gives 27
@@ -1291,7 +1290,7 @@ namespace MelleRen
         public static byte[] ConvertStringToByteArray(string strInput, bool bNulTerminate = false)
         {
             int i=0;
-            byte[] cmd1 = new byte[strInput.Length + (bNulTerminate ? 1 :0)]; 
+            byte[] cmdBytes = new byte[strInput.Length + (bNulTerminate ? 1 :0)]; 
             try
             {
                 for (int j = 0; j < strInput.Length; j++)
@@ -1300,32 +1299,32 @@ namespace MelleRen
                       // "\x" or "\" too close to the end is copied literally.
                       if((j+3<strInput.Length) && strInput.Substring(j,2).Equals(@"\x"))
                       {
-                         cmd1[i++] = (byte)CHHPProtocol.AsciiToInteger(strInput.Substring(j+2, 2));
+                         cmdBytes[i++] = (byte)CHHPProtocol.AsciiToInteger(strInput.Substring(j+2, 2));
                          // Skips the rest of the four-character escape; the for loop adds the last
                          // step.
                          j = j+3;
                       }
                       else if((j + 2 < strInput.Length) && strInput.Substring(j, 1).Equals(@"\"))
                       {
-                          cmd1[i++] = (byte)CHHPProtocol.AsciiToInteger(strInput.Substring(j + 1, 2));
+                          cmdBytes[i++] = (byte)CHHPProtocol.AsciiToInteger(strInput.Substring(j + 1, 2));
                           j = j + 2;
                       }
                       else
                       {
-                          cmd1[i++] = (byte)Convert.ToChar(strInput.Substring(j, 1));
+                          cmdBytes[i++] = (byte)Convert.ToChar(strInput.Substring(j, 1));
                       }
                 }
-                Array.Resize(ref cmd1, i + (bNulTerminate ? 1 : 0));
+                Array.Resize(ref cmdBytes, i + (bNulTerminate ? 1 : 0));
                 if (bNulTerminate)
                 {
                     // The terminator lands right after the decoded data.
-                    cmd1[i] = 0;
+                    cmdBytes[i] = 0;
                 }
             }
             catch
             {
             }
-            return cmd1;
+            return cmdBytes;
         }
 
 
