@@ -829,8 +829,8 @@ namespace MelleRen
             {
                 bool bResult = false;
                 string strResults = "";
-                string strFarleft;                        
-                string strFarTop;                        
+                string strFarRight;                        
+                string strFarBottom;                        
                 string strCmd;
                 string strTerminator;
             
@@ -858,10 +858,10 @@ namespace MelleRen
                     nImageWidth--;
             
                     // Set To Fake Window First
-                    strFarleft = "EXPRGT" + nImageWidth + ";";
+                    strFarRight = "EXPRGT" + nImageWidth + ";";
                     nImageHeight--;
-                    strFarTop = "EXPBOT" + nImageHeight + ";";                        
-                    strCmd = strFarleft + strFarTop + "EXPLFT0;EXPTOP0" + strTerminator;
+                    strFarBottom = "EXPBOT" + nImageHeight + ";";                        
+                    strCmd = strFarRight + strFarBottom + "EXPLFT0;EXPTOP0" + strTerminator;
                     bResult = SendCommand(strCmd, 2000, ref strResults);
                     if (!bResult)
                     {

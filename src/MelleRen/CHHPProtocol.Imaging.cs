@@ -93,8 +93,8 @@ namespace MelleRen
             // sent.
             bool        bRet;
             string sResults = "";
-            string      sendMsg,temp,temp1;
-            int         temp2;
+            string      sendMsg,strFarBottom,strFarRight;
+            int         nLastIndex;
             string      strSave;        // save to ram or nvram
             int nWidth = 0, nHeight = 0;
 
@@ -120,11 +120,11 @@ namespace MelleRen
                     {
                         // The full-frame reset uses zero-based last indices. For a 640x480 sensor
                         // this sends EXPRGT639;EXPBOT479;EXPLFT0;EXPTOP0.
-                        temp2 = nWidth - 1;
-                        temp1 = "EXPRGT" + temp2 + ";";
-                        temp2 = nHeight - 1;
-                        temp = "EXPBOT" + temp2 + ";";
-                        sendMsg = temp1 + temp;
+                        nLastIndex = nWidth - 1;
+                        strFarRight = "EXPRGT" + nLastIndex + ";";
+                        nLastIndex = nHeight - 1;
+                        strFarBottom = "EXPBOT" + nLastIndex + ";";
+                        sendMsg = strFarRight + strFarBottom;
                         sendMsg += "EXPLFT0;EXPTOP0" + strSave;
 
                         // Reset existing user exposure window to zero
