@@ -912,21 +912,21 @@ namespace MelleRen
                             bResult = SendCommand(cmd, 2000, ref strResults);
                             if (bResult)
                             {
-                                int index1, index2;
+                                int nMSB, nLSB;
                                 for (int i = 0; i < nTotalTubeNum; i++)
                                 {
                                     // The tube index is written as two decimal digits, so 7
                                     // becomes "07" and 23 becomes "23". An index of 100 or more
                                     // produces three digits.
-                                    index1 = i / 10;
-                                    index2 = i % 10;
-                                    cmd = "JTIF" + System.Convert.ToString(index1) + System.Convert.ToString(index2) + DraviLix.MelleRenUtil.JDKFeatures2String(pTubeFeatures[i]);
+                                    nMSB = i / 10;
+                                    nLSB = i % 10;
+                                    cmd = "JTIF" + System.Convert.ToString(nMSB) + System.Convert.ToString(nLSB) + DraviLix.MelleRenUtil.JDKFeatures2String(pTubeFeatures[i]);
                                     bResult = SendCommand(cmd, 2000, ref strResults);
                                     if (!bResult)
                                     {
                                         break;
                                     }
-                                    cmd = "JTIN" + System.Convert.ToString(index1) + System.Convert.ToString(index2) + TubeName[i];
+                                    cmd = "JTIN" + System.Convert.ToString(nMSB) + System.Convert.ToString(nLSB) + TubeName[i];
                                     bResult = SendCommand(cmd, 2000, ref strResults);
                                     if (!bResult)
                                     {
