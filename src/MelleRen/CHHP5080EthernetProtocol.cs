@@ -507,25 +507,25 @@ namespace MelleRen
 		{
 			add
 			{
-				MelleRenEventHandler SerializerMethod = DataReceivedHandler;
-				MelleRenEventHandler SerializerMethodPriorToChange;
+				MelleRenEventHandler handlers = DataReceivedHandler;
+				MelleRenEventHandler handlersPriorToChange;
 				do
 				{
-					SerializerMethodPriorToChange = SerializerMethod;
-					MelleRenEventHandler SerializerMethodAfterChange = (MelleRenEventHandler)System.Delegate.Combine(SerializerMethodPriorToChange, value);
-					SerializerMethod = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref DataReceivedHandler, SerializerMethodAfterChange, SerializerMethodPriorToChange);
-				} while (SerializerMethod != SerializerMethodPriorToChange);
+					handlersPriorToChange = handlers;
+					MelleRenEventHandler handlersAfterChange = (MelleRenEventHandler)System.Delegate.Combine(handlersPriorToChange, value);
+					handlers = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref DataReceivedHandler, handlersAfterChange, handlersPriorToChange);
+				} while (handlers != handlersPriorToChange);
 			}
 			remove
 			{
-				MelleRenEventHandler SerializerMethod = DataReceivedHandler;
-				MelleRenEventHandler SerializerMethodPriorToChange;
+				MelleRenEventHandler handlers = DataReceivedHandler;
+				MelleRenEventHandler handlersPriorToChange;
 				do
 				{
-					SerializerMethodPriorToChange = SerializerMethod;
-					MelleRenEventHandler SerializerMethodAfterChange = (MelleRenEventHandler)System.Delegate.Remove(SerializerMethodPriorToChange, value);
-					SerializerMethod = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref DataReceivedHandler, SerializerMethodAfterChange, SerializerMethodPriorToChange);
-				} while (SerializerMethod != SerializerMethodPriorToChange);
+					handlersPriorToChange = handlers;
+					MelleRenEventHandler handlersAfterChange = (MelleRenEventHandler)System.Delegate.Remove(handlersPriorToChange, value);
+					handlers = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref DataReceivedHandler, handlersAfterChange, handlersPriorToChange);
+				} while (handlers != handlersPriorToChange);
 			}
 		}
 
