@@ -18,9 +18,9 @@ namespace MelleRen
 
         public override TAutoConnectState AutoConnect(string sParams, ref string sResults)
         {
-            string params_;
+            string sTempParams;
 
-            string[] s;
+            string[] splitParams;
 
             try
             {
@@ -30,22 +30,22 @@ namespace MelleRen
 
                 // Consecutive separators yield empty entries, which still count as ports and are
                 // tried in turn.
-                s = sParams.Split(' ');
-                params_ = "";
+                splitParams = sParams.Split(' ');
+                sTempParams = "";
 
                 try
                 {
-                    params_ = s[mAutoConnectPortIdx];
+                    sTempParams = splitParams[mAutoConnectPortIdx];
                     // Only the first baud rate is ever tried, because the baud index is reset to 0
                     // on every failure.
-                    params_ += "," + mBaudRates[mAutoConnectBaudIdx];
-                    params_ += "," + mParity[mAutoConnectParityIdx];
-                    params_ += "," + mDataBits[mAutoConnectDataIdx].ToString();
-                    params_ += "," + mStopBits[mAutoConnectStopIdx];
+                    sTempParams += "," + mBaudRates[mAutoConnectBaudIdx];
+                    sTempParams += "," + mParity[mAutoConnectParityIdx];
+                    sTempParams += "," + mDataBits[mAutoConnectDataIdx].ToString();
+                    sTempParams += "," + mStopBits[mAutoConnectStopIdx];
 
-                    if (Connect(params_, ref sResults))
+                    if (Connect(sTempParams, ref sResults))
                     {
-                        ParseConnectionString(params_);
+                        ParseConnectionString(sTempParams);
                         return TAutoConnectState.AUTOCONNECT_COMPLETE;
                     }
                     else
@@ -54,7 +54,7 @@ namespace MelleRen
                         // the list again.
                         mAutoConnectBaudIdx = 0;
 
-                        if (mAutoConnectPortIdx < s.Length - 1)
+                        if (mAutoConnectPortIdx < splitParams.Length - 1)
                         {
                             mAutoConnectPortIdx++;
                             return TAutoConnectState.AUTOCONNECT_TRYAGAIN;
