@@ -126,21 +126,21 @@ namespace MelleRen
 		{
 			try
 			{
-				bool iRetVal = false;
+				bool bRetVal = false;
 				if (this.mSerialPort.Open(strParams, ref strResults))
 				{
 					if (isConnected())
 					{
 						strResults = strParams;
-						iRetVal = true;
+						bRetVal = true;
 					}
 					else
 					{
 						strResults = "connection fails";
-						iRetVal = false;
+						bRetVal = false;
 					}
 				}
-				return iRetVal;
+				return bRetVal;
 			}
 			catch (Exception e)
 			{
@@ -163,15 +163,15 @@ namespace MelleRen
 			{
 				sParams = sParams.Replace(',', ' ');
 				sParams = sParams.ToUpper();
-				string[] pArray = sParams.Split(' ');
+				string[] splitParams = sParams.Split(' ');
 
 				try
 				{
 					// Builds "port,baud,parity,databits,stopbits" from the current indices, e.g.
-					// "COM3,115200,NONE,8,1" on the first try. An index past the end of pArray
+					// "COM3,115200,NONE,8,1" on the first try. An index past the end of splitParams
 					// throws, and the inner catch then goes back to the first port and falls
 					// through to TRYAGAIN.
-					sConnectionString = pArray[mAutoConnectPortIdx] + "," + mBaudRates[mAutoConnectBaudIdx] +","+ mParity[mAutoConnectParityIdx] + "," + mDataBits[mAutoConnectDataIdx].ToString() + "," + mStopBits[mAutoConnectStopIdx];
+					sConnectionString = splitParams[mAutoConnectPortIdx] + "," + mBaudRates[mAutoConnectBaudIdx] +","+ mParity[mAutoConnectParityIdx] + "," + mDataBits[mAutoConnectDataIdx].ToString() + "," + mStopBits[mAutoConnectStopIdx];
 
 					if( Connect( sConnectionString, ref sResults) )
 					{
@@ -216,7 +216,7 @@ namespace MelleRen
 									else
 									{
 										mAutoConnectStopIdx = 0;
-										if(mAutoConnectPortIdx < pArray.Length - 1)
+										if(mAutoConnectPortIdx < splitParams.Length - 1)
 										{
 											mAutoConnectPortIdx++;
 											return TAutoConnectState.AUTOCONNECT_TRYAGAIN;
@@ -306,17 +306,17 @@ namespace MelleRen
 
 					// Wait for response
 					//
-					int nBytesToWait = nTimeOut/50;
+					int nPollsToWait = nTimeOut/50;
 					// The loop polls every 50 ms, so nTimeOut/50 sets the number of polls: 2000 ms
 					// gives 40.
 					int i = 0;
-					while(i++<nBytesToWait && this.mSerialPort.BytesToRead() == 0)
+					while(i++<nPollsToWait && this.mSerialPort.BytesToRead() == 0)
 					{
 						Thread.Sleep(50);
 					}
 
 					// If got a response, read it
-					if(i<nBytesToWait)
+					if(i<nPollsToWait)
 					{
 						int nNumAvailable = this.mSerialPort.BytesToRead();
 		
@@ -523,7 +523,7 @@ namespace MelleRen
 
 				CSerialPort pPort = this.mSerialPort;
 
-				int x = 0;
+				int nProgressPos = 0;
 				sr = new StreamReader(new FileStream(sFilename, FileMode.Open, FileAccess.Read));
 				if(sr == null)
 				{
@@ -590,13 +590,13 @@ namespace MelleRen
 					{
 						// Update the progress bar
 						if (pSetPosCB != null)
-							pSetPosCB(x++);
+							pSetPosCB(nProgressPos++);
 						else
 							progress.PerformStep();
 					}
 
 					int nTotalDownloaded = 0;
-					int nnNak = 0;
+					int nRetries = 0;
 					sFileLine = sr.ReadLine();
 
 					// Each line is sent as a binary record: two raw bytes, then a hex length byte,
@@ -642,12 +642,12 @@ namespace MelleRen
 						if(pBuffer[0] == ACK_CHAR)
 						{	// ok
 							sFileLine = sr.ReadLine();
-							nnNak = 0;
+							nRetries = 0;
 						}
 						else
 						{
 							// no ack: a NAK or a timeout, the record is sent again
-							if(nnNak >= RETRIES)
+							if(nRetries >= RETRIES)
 							{
 								sResults = "Got 0x" + pBuffer[0] + " len ( " + nBytesToRead  + "). Device firmware uploading failed";
 								this.mSerialPort.DataReceived += new ICommEventHandler(this.On_DataReceived);
@@ -661,7 +661,7 @@ namespace MelleRen
 								return false;
 							}
 
-							nnNak++;
+							nRetries++;
 							continue;
 						}
 
