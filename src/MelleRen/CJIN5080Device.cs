@@ -62,10 +62,10 @@ namespace MelleRen
                 // row produce an empty field and fail the count check.
                 strParams = strParams.Replace(',', ' ');
                 strParams = strParams.ToUpper();
-                string[] IParams = strParams.Split(new char[] { ' ' });
+                string[] sParamSplit = strParams.Split(new char[] { ' ' });
 
 
-                if (IParams.Length != 5)
+                if (sParamSplit.Length != 5)
                 {
                     strResults = "Invalid Connections Paramaters";
                     return false;
@@ -78,10 +78,10 @@ namespace MelleRen
 
                 // Substring(3) drops the first three characters, so "COM12" gives 12. Input that
                 // is not numeric throws and is caught below.
-                stRS232Config.nPort = (uint)Convert.ToUInt32(IParams[0].Substring(3));
-                stRS232Config.nBaudRate = (uint)Convert.ToUInt32(IParams[1]);
+                stRS232Config.nPort = Convert.ToUInt32(sParamSplit[0].Substring(3));
+                stRS232Config.nBaudRate = Convert.ToUInt32(sParamSplit[1]);
 
-                switch (IParams[2])
+                switch (sParamSplit[2])
                 {
                     case "EVEN": stRS232Config.nParity = ParityType.Parity_EVEN;
                         break;
@@ -96,8 +96,8 @@ namespace MelleRen
                     default: bParseError = true; break;
                 }
 
-                stRS232Config.nDataBits = (uint)Convert.ToUInt32(IParams[3]);
-                stRS232Config.nStopBits = (uint)Convert.ToUInt32(IParams[4]);
+                stRS232Config.nDataBits = Convert.ToUInt32(sParamSplit[3]);
+                stRS232Config.nStopBits = Convert.ToUInt32(sParamSplit[4]);
 
 
                 // The parity error is only checked after the data and stop bits are parsed, so a
