@@ -214,7 +214,7 @@ namespace MelleRen
                 }
 
 
-                bool bFail = false;
+                bool bDone = false;
 
                 int nLoadPos = 0;
 
@@ -265,15 +265,15 @@ namespace MelleRen
 
                         sBuff = "";
 
-                        byte[] vvBuffer = new byte[nDataAvail];
+                        byte[] abReply = new byte[nDataAvail];
 
-                        MelleRen.CHHPProtocol.JdkCommRead(m_jdkSerialHandle, vvBuffer, (uint)nDataAvail, 2000);
-                        sBuff = asciiEncodingClass.GetString(vvBuffer);
+                        MelleRen.CHHPProtocol.JdkCommRead(m_jdkSerialHandle, abReply, (uint)nDataAvail, 2000);
+                        sBuff = asciiEncodingClass.GetString(abReply);
 
-                        // bFail is set together with success and serves only to stop both loops.
+                        // bDone is set together with success and serves only to stop both loops.
                         if (sBuff.Contains("Done"))
                         {
-                            bFail = true;
+                            bDone = true;
                             bSuccessful = true;
                             sResults += " load successful";
                         }
@@ -283,7 +283,7 @@ namespace MelleRen
                             // byte count under ASCII decoding.
                             for (int nCtr = 0; nCtr < sBuff.Length; nCtr++)
                             {
-                                byte cChar = vvBuffer[nCtr];
+                                byte cChar = abReply[nCtr];
 
                                 if (cChar == 0x11)
                                 {
@@ -298,7 +298,7 @@ namespace MelleRen
 
                         // Leaves the inner loop on 0x11, on "Done", or when the timeout runs out.
                         // Any other data keeps it waiting.
-                        if (bAbort || bFail || (Environment.TickCount - nTimeCount) >= nTimeOut)
+                        if (bAbort || bDone || (Environment.TickCount - nTimeCount) >= nTimeOut)
                         {
                             break;
                         }
@@ -306,7 +306,7 @@ namespace MelleRen
 
                    } while (true);
 
-                } while (!bFail && (Environment.TickCount - nTimeCount) < nTimeOut);
+                } while (!bDone && (Environment.TickCount - nTimeCount) < nTimeOut);
 
                 sRead.Close();
 
@@ -369,11 +369,11 @@ namespace MelleRen
                     // false and sResults is left unchanged.
                     if (m_jdkSerialHandle != 0 && JinConnected())
                     {
-                       string rrReved = "";
+                       string strReply = "";
 
                        // JINFLA is sent before the base flash and sent again afterwards, whatever
                        // the result. The second send's reply is ignored.
-                       if(!SendCommand("JINFLA",ref rrReved))
+                       if(!SendCommand("JINFLA",ref strReply))
                        {
                            return bRet;
                        }
@@ -389,7 +389,7 @@ namespace MelleRen
                              sResults = "Firmware load failure";
                          }
 
-                         SendCommand("JINFLA", ref rrReved);
+                         SendCommand("JINFLA", ref strReply);
 
                     }
 
@@ -493,7 +493,7 @@ namespace MelleRen
 
                     Thread.Sleep(10000);
 
-                    int nTimeout = Environment.TickCount;
+                    int nCurrTicks = Environment.TickCount;
 
                     do
                     {
@@ -508,7 +508,7 @@ namespace MelleRen
                         Thread.Sleep(300);
 
                     }
-                    while ((Environment.TickCount - nTimeout) < 10000);
+                    while ((Environment.TickCount - nCurrTicks) < 10000);
                 }
 
                 // The value is false here if the device never reappeared or the flash failed.
