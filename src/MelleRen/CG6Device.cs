@@ -39,8 +39,8 @@ namespace MelleRen
             try
             {
                 bool ret = false;
-                int nRev = 0;
-                string s = "";
+                int nRetCode = 0;
+                string sReconnect = "";
                 string sError = "";
                 SetRange cbSetRange=null;
                 if (!pSetRange.Equals(IntPtr.Zero)) 
@@ -70,9 +70,9 @@ namespace MelleRen
                     
                     // Call SDK to flash firmware to the device
                     if (FlashScanner232(sFilename,  commSettings[0], pSetPos) == CUR_SUCCESS)
-                        nRev = 1;
+                        nRetCode = 1;
                     else
-                        nRev = 0;
+                        nRetCode = 0;
                 }
                 catch (Exception ex)
                 {
@@ -83,19 +83,19 @@ namespace MelleRen
                 // cases.
                 if (!Connect(m_strConnectionSettings, ref sResults))
                 {
-                    s = ", but failed to reconnect!";
+                    sReconnect = ", but failed to reconnect!";
                 }
 
-                // Check the revision and return 
-                if (nRev == 1)
+                // Check the result and return 
+                if (nRetCode == 1)
                 {
                     // A failed reconnect adds a suffix such as "Flash succeed, but failed to
                     // reconnect!" and the result stays true.
-                    sResults = "Flash succeed" + s;
+                    sResults = "Flash succeed" + sReconnect;
                     ret = true;
                 }
                 else
-                    sResults = "Flash failed" + sError + s;
+                    sResults = "Flash failed" + sError + sReconnect;
                 return ret;
                 
             }
@@ -199,7 +199,7 @@ namespace MelleRen
             bool bDisconnected = false;
             try
             {
-                bool bRev = false;
+                bool bRet = false;
                 // Disconnect if connected
                 bDisconnected = DeviceConnected();
                 if (bDisconnected)
@@ -264,18 +264,18 @@ namespace MelleRen
                     mDataReceivedMutex.ReleaseMutex();
                     fs.Close();
                     mSerialPort.Close();
-                    // Check the revision and return 
+                    // Check the result and return 
                     if (sResults.Contains("\x06" + "."))
                     {
                         // Success is an acknowledge byte followed by a period anywhere in the
                         // reply.
-                        bRev = true;
+                        bRet = true;
                         sResults = "Flash success. ";
                     }
                     else
                         sResults = "Flash fails. ";
 
-                    if (bRev)
+                    if (bRet)
                     {
                         if (bDisconnected)
                         {
@@ -290,7 +290,7 @@ namespace MelleRen
                             sResults += "Please reconnect to the device.";
                     }                  
                 }
-                return bRev;
+                return bRet;
             }
             catch (Exception ex)
             {
