@@ -725,9 +725,7 @@ namespace MelleRen
 
             mDataReceivedMutex.ReleaseMutex();
 
-            bool ok = (ret == 1) ? true : false;
-
-            return ok;
+            return (ret == 1) ? true : false;
         }
 
         /// <summary>
@@ -892,10 +890,10 @@ namespace MelleRen
                     GetImageSize(ref nImageWidth, ref nImageHeight);
                 }
 
-                int nInputBuffer = (int)(nImageWidth * nImageHeight + 102400);
+                int nInputBuffer = nImageWidth * nImageHeight + 102400;
                 if (imageType == TImageType.BITMAP24bpp)
                 {
-                    nInputBuffer = (int)(nImageWidth * nImageHeight * 3 + 102400);
+                    nInputBuffer = nImageWidth * nImageHeight * 3 + 102400;
                 }
 
                 nImageData = Marshal.AllocHGlobal(nInputBuffer);
@@ -985,7 +983,7 @@ namespace MelleRen
                         // The progress range is the frame's share of the buffer plus 10, capped at
                         // 100. For example, 307200*100/409600 = 75, so the range is 85. The
                         // multiplication runs in int, so a very large frame overflows.
-                        nPercent = (int)(nImageWidth * nImageHeight * 100 / nInputBuffer);
+                        nPercent = nImageWidth * nImageHeight * 100 / nInputBuffer;
                         nPercent = Math.Min(nPercent + 10, 100);
                     }
                     else
@@ -1136,7 +1134,7 @@ namespace MelleRen
                             // copy the temp buffer
                             Array.Copy(nCache, 0, tempCache, nOffset, nRetCount);
                             // copy the whole buffer back
-                            Marshal.Copy(tempCache, 0, nData, (int)(nOffset + nCount));
+                            Marshal.Copy(tempCache, 0, nData, nOffset + nCount);
                         }
                     }
                 }
@@ -1334,7 +1332,7 @@ namespace MelleRen
                     {
                         // The device stores width and height, so the right and bottom edges are
                         // converted. For example, left 100 and right 300 give a width of 200.
-                        int nAdjustSize = (int)(nRight - nLeft); //width
+                        int nAdjustSize = nRight - nLeft; //width
                         strUpdateRegisters = "EXPROIW " + nAdjustSize + strWrtAccessFlag;
                         bSucceed = SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
                         if (bSucceed)
@@ -1343,7 +1341,7 @@ namespace MelleRen
                             bSucceed = SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
                             if (bSucceed)
                             {
-                                nAdjustSize = (int)(nBottom - nTop); //height
+                                nAdjustSize = nBottom - nTop; //height
                                 strUpdateRegisters = "EXPROIH " + nAdjustSize + strWrtAccessFlag;
                                 bSucceed = SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
                             }
@@ -1538,11 +1536,11 @@ namespace MelleRen
 
                 if (imageType == TImageType.BITMAP)
                 {
-                    nPicId = bLowExposure ? (int)2 : (int)3;  // low exposure for the first image
+                    nPicId = bLowExposure ? 2 : 3;  // low exposure for the first image
                 }
                 else
                 {
-                    nPicId = bLowExposure ? (int)0 : (int)1;  // low exposure for the first image
+                    nPicId = bLowExposure ? 0 : 1;  // low exposure for the first image
                 }
 
                 int nRet = 0;
@@ -1619,7 +1617,7 @@ namespace MelleRen
                     }
                     if ((nImageWidth > 0) && (nImageHeight > 0))
                     {
-                        nPercent = (int)(nImageWidth * nImageHeight * 100 / nInputBuffer);
+                        nPercent = nImageWidth * nImageHeight * 100 / nInputBuffer;
                     }
                     else
                     {
@@ -1706,7 +1704,7 @@ namespace MelleRen
                     }
                     if ((nImageWidth > 0) && (nImageHeight > 0))
                     {
-                        nPercent = (int)(nImageWidth * nImageHeight * 100 / nInputBuffer);
+                        nPercent = nImageWidth * nImageHeight * 100 / nInputBuffer;
                     }
                     else
                     {
