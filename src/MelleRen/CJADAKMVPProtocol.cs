@@ -150,7 +150,7 @@ namespace MelleRen
                 if ((this.DataReceived != null) && (this.m_jdkSerialHandle != 0))
                 {
                     string dataString = "";
-                    byte[] bret = new byte[1];
+                    byte[] oneByte = new byte[1];
                     byte[] recBytes = new byte[1000];
                     int i = 0;
                     int nBytesRead;
@@ -158,10 +158,10 @@ namespace MelleRen
                     // read. A burst that pauses longer than that is split across two events.
                     do
                     {
-                        nBytesRead = (int)JdkCommReadSerial(this.m_jdkSerialHandle, bret, 1, 10);
+                        nBytesRead = (int)JdkCommReadSerial(this.m_jdkSerialHandle, oneByte, 1, 10);
                         if (nBytesRead > 0)
                         {
-                            recBytes[i] = bret[0];
+                            recBytes[i] = oneByte[0];
                             i++;
                             // Caps one event at 1000 bytes. The remaining bytes stay in the port
                             // and are picked up on the next 200 ms tick.
@@ -261,7 +261,7 @@ namespace MelleRen
                 if (!Disconnect(ref strResults))
                     return false;
 
-                bool ok = false;
+                bool bError = false;
                 // Commas become spaces before the split, so a doubled separator yields an empty
                 // field and fails the five-field check.
                 strParams = strParams.Replace(',', ' ');
@@ -300,15 +300,15 @@ namespace MelleRen
                         r.nParity = ParityType.Parity_SPACE;
                         break;
                     default:
-                        // Here ok actually signals a parse failure. An unknown parity name is
-                        // rejected only after the data and stop bits have been converted.
-                        ok = true;
+                        // An unknown parity name is rejected only after the data and stop bits
+                        // have been converted.
+                        bError = true;
                         break;
                 }
                 r.nDataBits = Convert.ToUInt32(sa[3]);
                 r.nStopBits = Convert.ToUInt32(sa[4]);
 
-                if (ok)
+                if (bError)
                 {
                     strResults = "Parsing error";
                     return false;
@@ -1170,9 +1170,9 @@ namespace MelleRen
         {
             for (int i = 0; i < strData.Length; i++)
             { 
-                string strDigit = strData.Substring(i, 1);
-                char myChar = System.Convert.ToChar(strDigit);
-                if ((myChar >= '0') && (myChar <= '9'))
+                string strChar = strData.Substring(i, 1);
+                char ch = System.Convert.ToChar(strChar);
+                if ((ch >= '0') && (ch <= '9'))
                 {
                     return i;
                 }
@@ -1190,35 +1190,35 @@ namespace MelleRen
         {
             try
             {
-                string strReadCmd = "";
+                string strReply = "";
                 string strData;
                 bool bSucceed = false;
 
                 if ((m_jdkSerialHandle != 0))
                 {
                     // read image width
-                    if (SendCommand("IMGMAXX", 500, ref strReadCmd))
+                    if (SendCommand("IMGMAXX", 500, ref strReply))
                     {
                         // parse the first valid character
-                        int nIdx = FindFirstDigit(strReadCmd);
+                        int nIdx = FindFirstDigit(strReply);
                         // Index 0 is treated as no digit, so the reply must have at least one
                         // character before the number.
                         if (nIdx > 0)
                         {
-                            int  nCrPos = strReadCmd.IndexOf('\r');
-                            strData = strReadCmd.Substring(nIdx, nCrPos - nIdx);
+                            int  nCrPos = strReply.IndexOf('\r');
+                            strData = strReply.Substring(nIdx, nCrPos - nIdx);
                             width = System.Convert.ToInt32(strData);
                         }
 
-                        strReadCmd = "";
-                        if (SendCommand("IMGMAXY", 500, ref strReadCmd))
+                        strReply = "";
+                        if (SendCommand("IMGMAXY", 500, ref strReply))
                         {
                             // parse the first valid character
-                            nIdx = FindFirstDigit(strReadCmd);
+                            nIdx = FindFirstDigit(strReply);
                             if (nIdx > 0)
                             {
-                                int nCrPos = strReadCmd.IndexOf('\r');
-                                strData = strReadCmd.Substring(nIdx, nCrPos - nIdx);
+                                int nCrPos = strReply.IndexOf('\r');
+                                strData = strReply.Substring(nIdx, nCrPos - nIdx);
                                 height = System.Convert.ToInt32(strData);
 
                                 bSucceed = true;
@@ -1865,7 +1865,7 @@ namespace MelleRen
                 bool bSucceed = false;
                 string strRspBuf = "";
                 string strPersistFlag;
-                int nSuccessIdx = 0;
+                int nCrPos = 0;
 
                 if (bRam)
                     strPersistFlag = " %";
@@ -1876,40 +1876,40 @@ namespace MelleRen
                 bSucceed = SendCommand(strUpdateRegisters, 2000, ref strRspBuf);
                 if (bSucceed)
                 {
-                    nSuccessIdx = strRspBuf.IndexOf('\r');
-                    string strDecMode = strRspBuf.Substring(1, nSuccessIdx-1);
+                    nCrPos = strRspBuf.IndexOf('\r');
+                    string strDecMode = strRspBuf.Substring(1, nCrPos-1);
                     nDecMode = System.Convert.ToInt32(strDecMode);
 
                     strUpdateRegisters = "WINDECL" + strPersistFlag;
                     bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                     if (bSucceed)
                     {
-                        nSuccessIdx = strRspBuf.IndexOf('\r');
-                        string strLeft = strRspBuf.Substring(1, nSuccessIdx-1);
+                        nCrPos = strRspBuf.IndexOf('\r');
+                        string strLeft = strRspBuf.Substring(1, nCrPos-1);
                         nLeft = System.Convert.ToInt32(strLeft);
 
                         strUpdateRegisters = "WINDECR" + strPersistFlag;
                         bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                         if (bSucceed)
                         {
-                            nSuccessIdx = strRspBuf.IndexOf('\r');
-                            string strRight = strRspBuf.Substring(1, nSuccessIdx-1);
+                            nCrPos = strRspBuf.IndexOf('\r');
+                            string strRight = strRspBuf.Substring(1, nCrPos-1);
                             nRight = System.Convert.ToInt32(strRight);
 
                             strUpdateRegisters = "WINDECT" + strPersistFlag;                           
                             bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                             if (bSucceed)
                             {
-                                nSuccessIdx = strRspBuf.IndexOf('\r');
-                                string strTop = strRspBuf.Substring(1, nSuccessIdx-1);
+                                nCrPos = strRspBuf.IndexOf('\r');
+                                string strTop = strRspBuf.Substring(1, nCrPos-1);
                                 nTop = System.Convert.ToInt32(strTop);
 
                                 strUpdateRegisters = "WINDECB" + strPersistFlag;                            
                                 bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                                 if (bSucceed)
                                 {
-                                    nSuccessIdx = strRspBuf.IndexOf('\r');
-                                    string strBottom = strRspBuf.Substring(1, nSuccessIdx-1);
+                                    nCrPos = strRspBuf.IndexOf('\r');
+                                    string strBottom = strRspBuf.Substring(1, nCrPos-1);
                                     nBottom = System.Convert.ToInt32(strBottom);
                                 }
                             }
@@ -1943,7 +1943,7 @@ namespace MelleRen
                 bool bSucceed = false;
                 string strRspBuf = "";
                 string strPersistFlag;
-                int nSuccessIdx = 0;
+                int nCrPos = 0;
 
                 if (bRam)
                     strPersistFlag = "%";
@@ -1954,40 +1954,40 @@ namespace MelleRen
                 bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                 if (bSucceed)
                 {
-                    nSuccessIdx = strRspBuf.IndexOf('\r');
-                    string strExposureWin = strRspBuf.Substring(1, nSuccessIdx-1);
+                    nCrPos = strRspBuf.IndexOf('\r');
+                    string strExposureWin = strRspBuf.Substring(1, nCrPos-1);
                     nExpWin = System.Convert.ToInt32(strExposureWin);
 
                     strUpdateRegisters = "EXPROIX" + strPersistFlag;
                     bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                     if (bSucceed)
                     {
-                        nSuccessIdx = strRspBuf.IndexOf('\r');
-                        string strLeft = strRspBuf.Substring(1, nSuccessIdx-1);
+                        nCrPos = strRspBuf.IndexOf('\r');
+                        string strLeft = strRspBuf.Substring(1, nCrPos-1);
                         nLeft = System.Convert.ToInt32(strLeft);
 
                         strUpdateRegisters = "EXPROIY" + strPersistFlag;
                         bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                         if (bSucceed)
                         {
-                            nSuccessIdx = strRspBuf.IndexOf('\r');
-                            string strTop = strRspBuf.Substring(1, nSuccessIdx-1);
+                            nCrPos = strRspBuf.IndexOf('\r');
+                            string strTop = strRspBuf.Substring(1, nCrPos-1);
                             nTop = System.Convert.ToInt32(strTop);
 
                             strUpdateRegisters = "EXPROIW" + strPersistFlag;
                             bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                             if (bSucceed)
                             {
-                                nSuccessIdx = strRspBuf.IndexOf('\r');
-                                string strWidth = strRspBuf.Substring(1, nSuccessIdx-1);
+                                nCrPos = strRspBuf.IndexOf('\r');
+                                string strWidth = strRspBuf.Substring(1, nCrPos-1);
                                 nRight = System.Convert.ToInt32(strWidth) + nLeft;
 
                                 strUpdateRegisters = "EXPROIH" + strPersistFlag;
                                 bSucceed = SendCommand(strUpdateRegisters, 1000, ref strRspBuf);
                                 if (bSucceed)
                                 {
-                                    nSuccessIdx = strRspBuf.IndexOf('\r');
-                                    string strHeight = strRspBuf.Substring(1, nSuccessIdx-1);
+                                    nCrPos = strRspBuf.IndexOf('\r');
+                                    string strHeight = strRspBuf.Substring(1, nCrPos-1);
                                     nBottom = System.Convert.ToInt32(strHeight) + nTop;
                                 }
                             }
@@ -2020,11 +2020,11 @@ namespace MelleRen
             bool bEnabled //enable scenario windows after writing its setting
             )
         {
-            bool flag = false;
-            string str = "0";
+            bool bSucceed = false;
+            string strEnabled = "0";
             if (bEnabled)
             {
-                str = "1";
+                strEnabled = "1";
             }
             try
             {
@@ -2050,31 +2050,31 @@ namespace MelleRen
                     "X " +
                     nSpaceY +
                     "Y " +
-                    str +
+                    strEnabled +
                     "E.";
-                flag = this.SendCommand(strCmd, 2000, ref strRspBuf);
+                bSucceed = this.SendCommand(strCmd, 2000, ref strRspBuf);
             }
             catch
             {
             }
 
-            return flag;
+            return bSucceed;
         }
 
         public bool GetScenarioWindows(ref string strSceneWindows)
         {
-            bool flag = false;
+            bool bSucceed = false;
             try
             {
                 // Sent raw, with its own '#' prefix and CR, and waits for the "\r\n#" reply
                 // marker.
-                flag = this.SendBytesToDevice("#SCENWIN ?\r", 3000, ref strSceneWindows);
+                bSucceed = this.SendBytesToDevice("#SCENWIN ?\r", 3000, ref strSceneWindows);
             }
             catch
             {
             }
 
-            return flag;
+            return bSucceed;
         }
 
         /// <summary>
@@ -2088,14 +2088,14 @@ namespace MelleRen
                 if (!Disconnect(ref strResults))
                     return false;
 
-                bool ok = false;
-                string[] pairs;
+                bool bError = false;
+                string[] sa;
 
                 strParams = strParams.Replace(',', ' ');
                 strParams = strParams.ToUpper();
-                pairs = strParams.Split(' ');
+                sa = strParams.Split(' ');
 
-                if (pairs.Length != 5)
+                if (sa.Length != 5)
                 {
                     strResults = "Invalid Connections Paramaters";
                     return false;
@@ -2104,9 +2104,9 @@ namespace MelleRen
                 RS232Config r = new RS232Config();
                 r.nRxQue = 320000; //for getting images
                 r.nTxQue = 1000;
-                r.nPort = Convert.ToUInt32((pairs[0].Substring(3)));
-                r.nBaudRate = Convert.ToUInt32(pairs[1]);
-                switch (pairs[2])
+                r.nPort = Convert.ToUInt32((sa[0].Substring(3)));
+                r.nBaudRate = Convert.ToUInt32(sa[1]);
+                switch (sa[2])
                 {
                     case "EVEN":
                         r.nParity = ParityType.Parity_EVEN;
@@ -2124,13 +2124,13 @@ namespace MelleRen
                         r.nParity = ParityType.Parity_SPACE;
                         break;
                     default:
-                        ok = true;
+                        bError = true;
                         break;
                 }
-                r.nDataBits = Convert.ToUInt32(pairs[3]);
-                r.nStopBits = Convert.ToUInt32(pairs[4]);
+                r.nDataBits = Convert.ToUInt32(sa[3]);
+                r.nStopBits = Convert.ToUInt32(sa[4]);
 
-                if (ok)
+                if (bError)
                 {
                     strResults = "Parsing error";
                     return false;
