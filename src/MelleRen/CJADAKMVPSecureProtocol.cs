@@ -651,7 +651,6 @@ namespace MelleRen
 
         public virtual bool SendCommand(string sCommand, Int32 nTimeoutInMs, ref string sResults)
         {
-            bool bRetval;
             int nNumberRead;
             int bExecuteCommand;
             Byte[] pszResponse = new Byte[MelleRenUtil.DEVICE_RESPONSE_BUFFER_LEN];
@@ -685,9 +684,7 @@ namespace MelleRen
                 sResults = e.Message;
             }
             mDataReceivedMutex.ReleaseMutex();
-            bRetval = (bExecuteCommand == 1 ? true : false);
-
-            return bRetval;
+            return (bExecuteCommand == 1 ? true : false);
         }
 
         public bool SendBytesToDevice(String sCommand, Int32 nTimeoutInMs, ref string sResults)
@@ -1535,7 +1532,7 @@ namespace MelleRen
                 // The device is told to use the caller's ship command. The command is converted
                 // the same way SendCommand converts its text.
                 imageFormat.bUseShipCommand = 1;
-                imageFormat.strImageShipCommand = System.Text.Encoding.Default.GetString((Byte[])CHHPProtocol.ConvertStringToByteArray(strShipCommand, true));
+                imageFormat.strImageShipCommand = System.Text.Encoding.Default.GetString(CHHPProtocol.ConvertStringToByteArray(strShipCommand, true));
 
                 mDataReceivedMutex.WaitOne();
                 nResult = 0;
