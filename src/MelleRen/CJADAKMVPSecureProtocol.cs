@@ -227,7 +227,7 @@ namespace MelleRen
 
         public virtual bool Connect(string strParams, ref string strResults)
         {
-            bool bRetval;
+            bool bError;
             string[] strPieces;
             RS232Config pSerialConfig;
             IntPtr pDriverInfo;
@@ -239,7 +239,7 @@ namespace MelleRen
                 {
                     return false;
                 }
-                bRetval = false;
+                bError = false;
                 //Parse Params
                 strParams = strParams.Replace(',', ' ');
                 // Upper-casing lets the parity names match the case labels below in any input
@@ -278,16 +278,15 @@ namespace MelleRen
                         pSerialConfig.nParity = ParityType.Parity_SPACE;
                         break;
                     default:
-                        // bRetval is reused here as a parse-error flag. Data bits and stop bits
-                        // are still converted first, so a bad number there throws before the
-                        // parity error is reported.
-                        bRetval = true;
+                        // Data bits and stop bits are still converted first, so a bad number
+                        // there throws before the parity error is reported.
+                        bError = true;
                         break;
                 }
                 pSerialConfig.nDataBits = Convert.ToUInt32(strPieces[3]);
                 pSerialConfig.nStopBits = Convert.ToUInt32(strPieces[4]);
 
-                if (bRetval)
+                if (bError)
                 {
                     strResults = "Parsing error";
                     return false;
@@ -652,14 +651,14 @@ namespace MelleRen
         public virtual bool SendCommand(string sCommand, Int32 nTimeoutInMs, ref string sResults)
         {
             int nNumberRead;
-            int bExecuteCommand;
+            int nResult;
             Byte[] pszResponse = new Byte[MelleRenUtil.DEVICE_RESPONSE_BUFFER_LEN];
             mDataReceivedMutex.WaitOne();
             try
             {
                 // The command text goes through the shared HHP conversion before sending, and the
                 // native call fills pszResponse up to its length.
-                bExecuteCommand = JdkSdkMVPSendCommand(m_jdkSerialHandle, CHHPProtocol.ConvertStringToByteArray(sCommand, true),
+                nResult = JdkSdkMVPSendCommand(m_jdkSerialHandle, CHHPProtocol.ConvertStringToByteArray(sCommand, true),
                                                         nTimeoutInMs,
                                                         pszResponse,
                                                         pszResponse.Length,
@@ -667,7 +666,7 @@ namespace MelleRen
 
                 // Any nonzero native result fills sResults, but only exactly 1 makes the method
                 // return true.
-                if (bExecuteCommand != 0)
+                if (nResult != 0)
                 {
                     // Only NUL bytes are replaced when converting the reply, so other control
                     // characters such as CR stay in the text.
@@ -680,11 +679,11 @@ namespace MelleRen
             }
             catch (Exception e)
             {
-                bExecuteCommand = 0;
+                nResult = 0;
                 sResults = e.Message;
             }
             mDataReceivedMutex.ReleaseMutex();
-            return (bExecuteCommand == 1 ? true : false);
+            return (nResult == 1 ? true : false);
         }
 
         public bool SendBytesToDevice(String sCommand, Int32 nTimeoutInMs, ref string sResults)
@@ -738,7 +737,7 @@ namespace MelleRen
             {
                 bool bRetval = false;
                 int nResult = 0;
-                char efile = isRom ? '!' : '.'; // "." for RAM, and "!" for ROM
+                char chIsRom = isRom ? '!' : '.'; // "." for RAM, and "!" for ROM
                 SetRange setRange = null;
                 if (!pSetRange.Equals(IntPtr.Zero))
                 {
@@ -751,7 +750,7 @@ namespace MelleRen
                 nResult = 0;
                 try
                 {
-                    nResult = JdkSdkMVPLoadFirmware(m_jdkSerialHandle, sFilename, efile, pSetPos);
+                    nResult = JdkSdkMVPLoadFirmware(m_jdkSerialHandle, sFilename, chIsRom, pSetPos);
                 }
                 catch (System.Exception e)
                 {
@@ -861,33 +860,33 @@ namespace MelleRen
 
                 nNumberRead = 0;
                 //Set-up the image structure
-                ImageInfo imageFormat = new ImageInfo();
+                ImageInfo imageInfo = new ImageInfo();
 
-                imageFormat.bAcquireImage = 0;
-                imageFormat.nImageID = 0;
+                imageInfo.bAcquireImage = 0;
+                imageInfo.nImageID = 0;
                 if (bIsInverted == true)
                 {
-                    imageFormat.bInvert = 1;
+                    imageInfo.bInvert = 1;
                 }
                 else
                 {
-                    imageFormat.bInvert = 0;
+                    imageInfo.bInvert = 0;
                 }
-                imageFormat.bXmodem = 1;
+                imageInfo.bXmodem = 1;
 
-                imageFormat.nImageID = -1;
-                imageFormat.nDebugColor = 0;
-                imageFormat.strDebugInfo = "";
+                imageInfo.nImageID = -1;
+                imageInfo.nDebugColor = 0;
+                imageInfo.strDebugInfo = "";
                 // Only picture id 1 is passed on as the image id; every other id leaves it at -1.
                 // XMODEM transfer is always on.
                 if (nPictureID < 2 && nPictureID > 0)
                 {
-                    imageFormat.nImageID = nPictureID;
-                    imageFormat.bXmodem = 1;
+                    imageInfo.nImageID = nPictureID;
+                    imageInfo.bXmodem = 1;
                 }
                 else if (nPictureID == 2)
                 {
-                    imageFormat.bXmodem = 1;
+                    imageInfo.bXmodem = 1;
                 }
 
                 SetRange setRange = null;
@@ -897,7 +896,7 @@ namespace MelleRen
                 }
                 if (imageType == TImageType.BITMAP)
                 {
-                    imageFormat.nFormat = ImageFormat.JDK_BITMAP;
+                    imageInfo.nFormat = ImageFormat.JDK_BITMAP;
                     if (nImageWidth < 0 || nImageHeight < 0)
                     {
                         GetImageSize(ref nImageWidth, ref nImageHeight);
@@ -921,9 +920,9 @@ namespace MelleRen
                 }
                 else if (imageType == TImageType.JPEG)
                 {
-                    imageFormat.nFormat = ImageFormat.JDK_JPEG;
+                    imageInfo.nFormat = ImageFormat.JDK_JPEG;
                     // JPEG transfers always request quality 75.
-                    imageFormat.nJpegQuality = 75;
+                    imageInfo.nJpegQuality = 75;
                     if (setRange != null)
                     {
                         setRange.Invoke(0, 100);
@@ -938,7 +937,7 @@ namespace MelleRen
                 nResult = 0;
                 try
                 {
-                    nResult = JdkSdkMVPGetImage(m_jdkSerialHandle, ref imageFormat, nImageData, nInputBuffer, out nNumberRead, pSetPos);
+                    nResult = JdkSdkMVPGetImage(m_jdkSerialHandle, ref imageInfo, nImageData, nInputBuffer, out nNumberRead, pSetPos);
                 }
                 catch (System.Exception e)
                 {
@@ -979,20 +978,20 @@ namespace MelleRen
             bool bSuccess = false;
             try
             {
-                Image imageDataBuffer = null;
+                Image image = null;
                 // Takes a mode-2 snapshot with exposure 1000 and no ralnedextion, then fetches it
                 // as a bitmap to check its histogram.
                 bSuccess = TakePicture(2, 1000, false);
                 if (bSuccess == true)
                 {
-                    bSuccess = GetImage(ref imageDataBuffer, TImageType.BITMAP, false, -1, IntPtr.Zero, IntPtr.Zero);
+                    bSuccess = GetImage(ref image, TImageType.BITMAP, false, -1, IntPtr.Zero, IntPtr.Zero);
                     if (bSuccess == true)
                     {
-                        bSuccess = !MelleRenUtil.IsBadImage((Bitmap)imageDataBuffer, pszFileNamePrefix);
+                        bSuccess = !MelleRenUtil.IsBadImage((Bitmap)image, pszFileNamePrefix);
                         // The image is saved as <prefix>.bmp only when a prefix is given.
                         if (pszFileNamePrefix != "")
                         {
-                            imageDataBuffer.Save(pszFileNamePrefix + ".bmp");
+                            image.Save(pszFileNamePrefix + ".bmp");
                         }
                     }
                 }
@@ -1061,8 +1060,8 @@ namespace MelleRen
             // Returns the index of the first ASCII digit, or -1 when there is none.
             for (int i = 0; i < strData.Length; i++)
             {
-                string temp = strData.Substring(i, 1);
-                char ch = Convert.ToChar(temp);
+                string strChar = strData.Substring(i, 1);
+                char ch = Convert.ToChar(strChar);
                 if (ch >= '0' && ch <= '9')
                 {
                     return i;
@@ -1086,8 +1085,8 @@ namespace MelleRen
                     // digit leaves the value unchanged.
                     if (indexOfFirstNum > 0)
                     {
-                        int nLenHeight = responseData.Length;
-                        strWidthOrHeight = responseData.Substring(indexOfFirstNum, nLenHeight - indexOfFirstNum);
+                        int nReplyLen = responseData.Length;
+                        strWidthOrHeight = responseData.Substring(indexOfFirstNum, nReplyLen - indexOfFirstNum);
                         width = Convert.ToInt32(strWidthOrHeight);
                     }
 
@@ -1097,8 +1096,8 @@ namespace MelleRen
                         indexOfFirstNum = this.FindFirstDigit(responseData);
                         if (indexOfFirstNum > 0)
                         {
-                            int nLenHeight = responseData.Length;
-                            strWidthOrHeight = responseData.Substring(indexOfFirstNum, nLenHeight - indexOfFirstNum);
+                            int nReplyLen = responseData.Length;
+                            strWidthOrHeight = responseData.Substring(indexOfFirstNum, nReplyLen - indexOfFirstNum);
                             height = Convert.ToInt32(strWidthOrHeight);
                             bWholeOk = true;
                         }
@@ -1148,20 +1147,20 @@ namespace MelleRen
             {
                 bool ok = false;
                 string responseData = "";
-                string bl;
+                string suffix;
                 // The suffix "!" applies the setting to RAM only. "." applies it to stored
                 // settings.
                 if (bRam)
                 {
-                    bl = "!";
+                    suffix = "!";
                 }
                 else
                 {
-                    bl = ".";
+                    suffix = ".";
                 }
                 // The exposure window number is set first. Its result decides whether the
                 // coordinates are sent at all.
-                string command = "EXPROIE " + nExpWin + bl;
+                string command = "EXPROIE " + nExpWin + suffix;
                 ok = this.SendCommand(command, 2000, ref responseData);
                 if (ok)
                 {
@@ -1169,7 +1168,7 @@ namespace MelleRen
                     {
                         GetImageSize(ref nImageWidth, ref nImageHeight);
                     }
-                    int num;
+                    int nAdjustSize;
                     if (nImageWidth > 0 || nImageHeight > 0)
                     {
                         // If the rectangle falls outside the image, only the window number is
@@ -1181,34 +1180,34 @@ namespace MelleRen
                         // The window is first widened to the full frame (0, width-1, 0, height-1).
                         // Each later coordinate then stays valid against the previous values while
                         // it is set.
-                        command = "EXPROIX " + 0 + bl;
+                        command = "EXPROIX " + 0 + suffix;
                         this.SendCommand(command, 2000, ref responseData);
-                        num = nImageWidth - 1;
-                        command = "EXPROIW " + num + bl;
+                        nAdjustSize = nImageWidth - 1;
+                        command = "EXPROIW " + nAdjustSize + suffix;
                         this.SendCommand(command, 2000, ref responseData);
-                        command = "EXPROIY " + 0 + bl;
+                        command = "EXPROIY " + 0 + suffix;
                         this.SendCommand(command, 2000, ref responseData);
-                        num = nImageHeight - 1;
-                        command = "EXPROIH " + num + bl;
+                        nAdjustSize = nImageHeight - 1;
+                        command = "EXPROIH " + nAdjustSize + suffix;
                         this.SendCommand(command, 2000, ref responseData);
                     }
-                    command = "EXPROIX " + nLeft + bl;
+                    command = "EXPROIX " + nLeft + suffix;
                     ok = this.SendCommand(command, 2000, ref responseData);
                     if (ok)
                     {
                         // The device takes a width and height rather than right and bottom edges,
                         // for example left 100 and right 400 give 300.
-                        num = nRight - nLeft;
-                        command = "EXPROIW " + num + bl;
+                        nAdjustSize = nRight - nLeft;
+                        command = "EXPROIW " + nAdjustSize + suffix;
                         ok = this.SendCommand(command, 2000, ref responseData);
                         if (ok)
                         {
-                            command = "EXPROIY " + nTop + bl;
+                            command = "EXPROIY " + nTop + suffix;
                             ok = this.SendCommand(command, 2000, ref responseData);
                             if (ok)
                             {
-                                num = nBottom - nTop;
-                                command = "EXPROIH " + num + bl;
+                                nAdjustSize = nBottom - nTop;
+                                command = "EXPROIH " + nAdjustSize + suffix;
                                 ok = this.SendCommand(command, 2000, ref responseData);
                             }
                         }
@@ -1256,16 +1255,16 @@ namespace MelleRen
                                 // The tube index is written as two decimal digits, for example 7
                                 // gives "JTIF07" and 23 gives "JTIF23". Index 100 and above would
                                 // produce three digits.
-                                int i = nIndex / 10;
-                                int j = nIndex % 10;
-                                strCmd = "JTIF" + Convert.ToString(i) + Convert.ToString(j) + " "
+                                int nHighDigit = nIndex / 10;
+                                int nLowDigit = nIndex % 10;
+                                strCmd = "JTIF" + Convert.ToString(nHighDigit) + Convert.ToString(nLowDigit) + " "
                                     + MelleRenUtil.JDKFeatures2String(pTubeFeatures[nIndex]);
                                 retVal = SendCommand(strCmd, 2000, ref strResult);
                                 if (retVal == false)
                                 {
                                     break;
                                 }
-                                strCmd = "JTIN" + Convert.ToString(i) + Convert.ToString(j) + " "
+                                strCmd = "JTIN" + Convert.ToString(nHighDigit) + Convert.ToString(nLowDigit) + " "
                                     + TubeName[nIndex];
                                 retVal = SendCommand(strCmd, 2000, ref strResult);
                                 if (retVal == false)
@@ -1486,9 +1485,9 @@ namespace MelleRen
                 int nResult = 100;
                 nNumberRead = 0;
                 //Set-up the image structure
-                ImageInfo imageFormat = new ImageInfo();
+                ImageInfo imageInfo = new ImageInfo();
 
-                imageFormat.bAcquireImage = 0;
+                imageInfo.bAcquireImage = 0;
 
                 SetRange setRange = null;
                 if (!pSetRange.Equals(IntPtr.Zero))
@@ -1518,8 +1517,8 @@ namespace MelleRen
                 }
                 else if (imageType == TImageType.JPEG)
                 {
-                    imageFormat.nFormat = ImageFormat.JDK_JPEG;
-                    imageFormat.nJpegQuality = 75;
+                    imageInfo.nFormat = ImageFormat.JDK_JPEG;
+                    imageInfo.nJpegQuality = 75;
                     if (setRange != null)
                     {
                         setRange.Invoke(0, 50);
@@ -1531,14 +1530,14 @@ namespace MelleRen
                 }
                 // The device is told to use the caller's ship command. The command is converted
                 // the same way SendCommand converts its text.
-                imageFormat.bUseShipCommand = 1;
-                imageFormat.strImageShipCommand = System.Text.Encoding.Default.GetString(CHHPProtocol.ConvertStringToByteArray(strShipCommand, true));
+                imageInfo.bUseShipCommand = 1;
+                imageInfo.strImageShipCommand = System.Text.Encoding.Default.GetString(CHHPProtocol.ConvertStringToByteArray(strShipCommand, true));
 
                 mDataReceivedMutex.WaitOne();
                 nResult = 0;
                 try
                 {
-                    nResult = JdkSdkMVPGetImage(m_jdkSerialHandle, ref imageFormat, nImageData, nInputBuffer, out nNumberRead, pSetPos);
+                    nResult = JdkSdkMVPGetImage(m_jdkSerialHandle, ref imageInfo, nImageData, nInputBuffer, out nNumberRead, pSetPos);
                 }
                 catch (System.Exception e)
                 {
@@ -1791,7 +1790,7 @@ namespace MelleRen
         /// </summary>
         public virtual bool ConnectToDevice(string strParams, ref string strResults)
         {
-            bool bRetval;
+            bool bError;
             string[] strPieces;
             RS232Config pSerialConfig;
             IntPtr pDriverInfo;
@@ -1803,7 +1802,7 @@ namespace MelleRen
                 {
                     return false;
                 }
-                bRetval = false;
+                bError = false;
                 //Parse Params
                 strParams = strParams.Replace(',', ' ');
                 strParams = strParams.ToUpper();
@@ -1838,13 +1837,13 @@ namespace MelleRen
                         pSerialConfig.nParity = ParityType.Parity_SPACE;
                         break;
                     default:
-                        bRetval = true;
+                        bError = true;
                         break;
                 }
                 pSerialConfig.nDataBits = Convert.ToUInt32(strPieces[3]);
                 pSerialConfig.nStopBits = Convert.ToUInt32(strPieces[4]);
 
-                if (bRetval)
+                if (bError)
                 {
                     strResults = "Parsing error";
                     return false;
