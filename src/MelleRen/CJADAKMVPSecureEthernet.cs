@@ -905,8 +905,7 @@ namespace MelleRen
 
         public int BytesToRead()
         {
-            int nValue = (int)JdkCommGetDataAvailableCountEthernet(m_jdkSocketHandle);
-            return nValue;
+            return (int)JdkCommGetDataAvailableCountEthernet(m_jdkSocketHandle);
         }
 
         public void FlushBuffer()
@@ -1650,11 +1649,9 @@ namespace MelleRen
             bool bRet = false;
             try
             {
-                string strCmd;
                 // Sent as raw bytes with its own leading '#' and trailing CR. The positive timeout
                 // makes SendBytesToDevice wait for the reply.
-                strCmd = "#SCENWIN ?\r";
-                bRet = SendBytesToDevice(strCmd, 3000, ref strSceneWindows);
+                bRet = SendBytesToDevice("#SCENWIN ?\r", 3000, ref strSceneWindows);
             }
             catch
             { }
