@@ -101,7 +101,7 @@ namespace MelleRen
             nImageHeight = -1;
         }
 
-        private MelleRenEventHandler be;
+        private MelleRenEventHandler mDataReceivedHandler;
         public event MelleRenEventHandler DataReceived
         {
             // The event accessors need no lock. Each pass builds a new combined delegate and
@@ -109,27 +109,27 @@ namespace MelleRen
             // the loop retries against the newer list, so no concurrent add or remove is lost.
             add
             {
-                MelleRenEventHandler be2;
-                MelleRenEventHandler be3 = this.be;
+                MelleRenEventHandler xchg;
+                MelleRenEventHandler handler = this.mDataReceivedHandler;
                 do
                 {
-                    be2 = be3;
-                    be3 = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref this.be, (MelleRenEventHandler)Delegate.Combine(be2, value), be3);
+                    xchg = handler;
+                    handler = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref this.mDataReceivedHandler, (MelleRenEventHandler)Delegate.Combine(xchg, value), handler);
                 }
-                while (be3 != be2);
+                while (handler != xchg);
             }
             // Works the same way as add, using Delegate.Remove. Removing a handler that was never
             // added leaves the list unchanged.
             remove
             {
-                MelleRenEventHandler be2;
-                MelleRenEventHandler be3 = this.be;
+                MelleRenEventHandler xchg;
+                MelleRenEventHandler handler = this.mDataReceivedHandler;
                 do
                 {
-                    be2 = be3;
-                    be3 = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref this.be, (MelleRenEventHandler)Delegate.Remove(be2, value), be3);
+                    xchg = handler;
+                    handler = System.Threading.Interlocked.CompareExchange<MelleRenEventHandler>(ref this.mDataReceivedHandler, (MelleRenEventHandler)Delegate.Remove(xchg, value), handler);
                 }
-                while (be3 != be2);
+                while (handler != xchg);
             }
         }
 
@@ -175,29 +175,29 @@ namespace MelleRen
             {
                 // Polling is skipped when nobody is subscribed or there is no open handle, so
                 // unread data stays in the native buffer until both are present.
-                if ( be != null )
+                if ( mDataReceivedHandler != null )
                 {
                     if (this.m_jdkSocketHandle != 0)
                     {
-                        string str;
+                        string strData;
                         byte[] byRetBuffer = new byte[1000];
-                        int nNum = 0;
+                        int nBytesRead = 0;
                         // Lets the native layer pump its socket before the buffered bytes are read
                         // out.
                         JdkSdkMVPProcess();
                         // Reads at most 1000 bytes per tick. Anything more is picked up on later
                         // ticks and delivered as separate events.
-                        nNum = (int)JdkSdkMVPGetAvailableData(m_jdkSocketHandle, byRetBuffer, 1000);
-                        if (nNum > 0)
+                        nBytesRead = (int)JdkSdkMVPGetAvailableData(m_jdkSocketHandle, byRetBuffer, 1000);
+                        if (nBytesRead > 0)
                         {
                             System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
                             // The bytes are decoded as ASCII, so any byte above 0x7F reaches
                             // subscribers as '?'.
-                            str = ascii.GetString(byRetBuffer, 0, nNum);
+                            strData = ascii.GetString(byRetBuffer, 0, nBytesRead);
                             // The handler runs on the timer thread while the mutex is held. A
                             // handler that calls a command method on this object from another
                             // thread will block until it returns.
-                            be(str);
+                            mDataReceivedHandler(strData);
                         }
                     }
                 }
@@ -708,10 +708,10 @@ namespace MelleRen
                 {
                     byte[] byInputData = new byte[nNumBytesRead];
                     Marshal.Copy(pUnmanagedInputData, byInputData, 0, nNumBytesRead);
-                    MemoryStream marr = new MemoryStream(byInputData, 0, nNumBytesRead);
+                    MemoryStream stream = new MemoryStream(byInputData, 0, nNumBytesRead);
                     // The received bytes must be a complete encoded image that Image.FromStream
                     // can decode.
-                    bmData = Image.FromStream(marr);
+                    bmData = Image.FromStream(stream);
                 }
                 Marshal.FreeHGlobal(pUnmanagedInputData);
                 return bRet;
@@ -935,7 +935,7 @@ namespace MelleRen
             try
             {
                 string sResults = "";
-                string strTemp;
+                string strValue;
                 bool bRet = false;
                 if (m_jdkSocketHandle != 0)
                 {
@@ -944,25 +944,25 @@ namespace MelleRen
                     // reply like "x640" yields 640.
                     if (SendCommand("IMGMAXX", 2000, ref sResults))
                     {
-                        int n = FindFirstDigit(sResults);
+                        int nStart = FindFirstDigit(sResults);
                         int nLength;
-                        // n > 0 means the reply needs at least one character before the digits. A
-                        // reply that starts with a digit is not parsed.
-                        if (n > 0)
+                        // nStart > 0 means the reply needs at least one character before the
+                        // digits. A reply that starts with a digit is not parsed.
+                        if (nStart > 0)
                         {
                             nLength = sResults.Length;
-                            strTemp = sResults.Substring(n, nLength - n);
-                            width = System.Convert.ToInt32(strTemp);
+                            strValue = sResults.Substring(nStart, nLength - nStart);
+                            width = System.Convert.ToInt32(strValue);
                         }
                         sResults = "";
                         if (SendCommand("IMGMAXY", 2000, ref sResults))
                         {
-                            n = FindFirstDigit(sResults);
-                            if (n > 0)
+                            nStart = FindFirstDigit(sResults);
+                            if (nStart > 0)
                             {
                                 nLength = sResults.Length;
-                                strTemp = sResults.Substring(n, nLength - n);
-                                height = System.Convert.ToInt32(strTemp);
+                                strValue = sResults.Substring(nStart, nLength - nStart);
+                                height = System.Convert.ToInt32(strValue);
                                 bRet = true;
                             }
                         }
@@ -1038,13 +1038,13 @@ namespace MelleRen
                         {
                             strCmd = "EXPROIX 0" + strRam;
                             SendCommand(strCmd, 2000, ref sResults);
-                            int nTmp = nImageWidth - 1;
-                            strCmd = "EXPROIW " + nTmp + strRam;
+                            int nAdjustSize = nImageWidth - 1;
+                            strCmd = "EXPROIW " + nAdjustSize + strRam;
                             SendCommand(strCmd, 2000, ref sResults);
                             strCmd = "EXPROIY 0" + strRam;
                             SendCommand(strCmd, 2000, ref sResults);
-                            nTmp = nImageHeight - 1;
-                            strCmd = "EXPROIH " + nTmp + strRam;
+                            nAdjustSize = nImageHeight - 1;
+                            strCmd = "EXPROIH " + nAdjustSize + strRam;
                             SendCommand(strCmd, 2000, ref sResults);
                         }
                         else
@@ -1111,16 +1111,16 @@ namespace MelleRen
                                     // "JTIF13" and "JTIN13". Index 100 or higher produces longer,
                                     // non-unique names. TubeName and pTubeFeatures must hold at
                                     // least nTotalTubeNum entries.
-                                    int FirstIndex = i / 10;
-                                    int SecondIndex = i % 10;
+                                    int nHighDigit = i / 10;
+                                    int nLowDigit = i % 10;
 
-                                    sCommand = "JTIF" + Convert.ToString(FirstIndex) + Convert.ToString(SecondIndex) + " " + DraviLix.MelleRenUtil.JDKFeatures2String(pTubeFeatures[i]);
+                                    sCommand = "JTIF" + Convert.ToString(nHighDigit) + Convert.ToString(nLowDigit) + " " + DraviLix.MelleRenUtil.JDKFeatures2String(pTubeFeatures[i]);
                                     bRet = SendCommand(sCommand, 2000, ref sResults);
                                     if (bRet == false)
                                     {
                                         break;
                                     }
-                                    sCommand = "JTIN" + Convert.ToString(FirstIndex) + Convert.ToString(SecondIndex) + " " + TubeName[i];
+                                    sCommand = "JTIN" + Convert.ToString(nHighDigit) + Convert.ToString(nLowDigit) + " " + TubeName[i];
                                     bRet = SendCommand(sCommand, 2000, ref sResults);
                                     if (bRet == false)
                                     {
@@ -1159,7 +1159,7 @@ namespace MelleRen
              {
                 string sReceived = "";
                 string sCommand;
-                int nValue = -1;
+                int nSavedExpMode = -1;
                 if (nMode == 2)
                 {
                     // The current exposure mode is read from between '#' and the first '\r'.
@@ -1173,7 +1173,7 @@ namespace MelleRen
                         nStart = sReceived.IndexOf('#') + 1;
                         nEnd = sReceived.IndexOf('\r');
                         sCommand = sReceived.Substring(nStart, (nEnd - nStart));
-                        nValue = System.Convert.ToInt32(sCommand);
+                        nSavedExpMode = System.Convert.ToInt32(sCommand);
                     }
                     SendCommand("EXPMODE 0!", 2000, ref sReceived);
                     if (bLight)
@@ -1188,9 +1188,9 @@ namespace MelleRen
                     // The result of the snapshot command alone decides the return value. Restoring
                     // the exposure mode does not affect it.
                     bRet = SendCommand(sCommand, 2000, ref sReceived);
-                    if (nValue >= 0)
+                    if (nSavedExpMode >= 0)
                     {
-                        sCommand = "EXPMODE " + nValue + "!";
+                        sCommand = "EXPMODE " + nSavedExpMode + "!";
                         SendCommand(sCommand, 2000, ref sReceived);
                     }
 
