@@ -59,8 +59,7 @@ namespace MelleRen
         {
             this.Wakeup();//always wake the device up when talking to hs2
 
-            bool res = base.SendCommand(sCommand, nTimeoutInMs, ref sResults);
-            return res;
+            return base.SendCommand(sCommand, nTimeoutInMs, ref sResults);
         }
 
         /// <summary>
@@ -245,22 +244,19 @@ namespace MelleRen
 
         public override bool GetImage(IntPtr nImageData, int nInputBuffer, out int nNumberRead, ref ImageInfo pImageInfo, ref string sResults, IntPtr pSetRange, IntPtr pSetPos)
         {
-            bool ret = false;
             nNumberRead= 0;
-            return ret;
+            return false;
         }
 
         public override bool GetImage(ref System.Drawing.Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
-            bool ret = false;
-            return ret;
+            return false;
         }
 
         public override bool GetImage(IntPtr nImageData, int nInputBuffer, out int nNumberRead, TImageType imageType, bool bIsInverted, int nPictureID, ref string sResults, IntPtr pSetRange, IntPtr pSetPos)
         {
-            bool ret = false;
             nNumberRead = 0;
-            return ret;
+            return false;
         }
 
         #region Flashing methods
