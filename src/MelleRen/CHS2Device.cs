@@ -39,7 +39,7 @@ namespace MelleRen
         {
             Stopwatch sw = new Stopwatch();
             String sResults = "";
-            IntPtr p = Marshal.AllocHGlobal(1);
+            IntPtr pReplyByte = Marshal.AllocHGlobal(1);
             EnableDataReceived(0);
             // Calls base.SendCommand directly, because the override below runs Wakeup first and
             // would recurse.
@@ -49,9 +49,9 @@ namespace MelleRen
             {
                 // The 1-byte buffer is compared as a one-character ANSI string after each read, so
                 // only a single "|" byte ends the loop early.
-                int nRead = ReadBytesFromDevice(p, 0, 1, 500);
-            } while ((sw.ElapsedMilliseconds < 5000) && (!Marshal.PtrToStringAnsi(p, 1).Equals("|")));
-            Marshal.FreeHGlobal(p);
+                int nRead = ReadBytesFromDevice(pReplyByte, 0, 1, 500);
+            } while ((sw.ElapsedMilliseconds < 5000) && (!Marshal.PtrToStringAnsi(pReplyByte, 1).Equals("|")));
+            Marshal.FreeHGlobal(pReplyByte);
             EnableDataReceived(1);
         }
 
@@ -91,7 +91,7 @@ namespace MelleRen
         /// </summary>
         public override bool ConnectToDevice(string strParams, ref string strResults)
         {
-            bool bRes;
+            bool bError;
             String[] aOptions;
             RS232Config comPortInfo;
 
@@ -102,7 +102,7 @@ namespace MelleRen
                     return false; // cannot close connection
                 }
 
-                bRes = false;
+                bError = false;
 
                 // Update for linux where params come in with commas. 
                 // Windows doesn't have commas, only spaces
@@ -152,13 +152,13 @@ namespace MelleRen
                     // An unknown parity only sets the flag. The error is returned after data and
                     // stop bits are parsed, so a bad number there is reported first.
                     default:
-                        bRes = true;
+                        bError = true;
                         break;
                 }
 
                 comPortInfo.nDataBits = Convert.ToUInt32(aOptions[3]);
                 comPortInfo.nStopBits = Convert.ToUInt32(aOptions[4]);
-               if (bRes)
+               if (bError)
                {
                    strResults = "Parsing error";
                    return false;
@@ -217,11 +217,11 @@ namespace MelleRen
         /// </summary>
         public override bool DisconnectFromDevice(ref String Results)
         {
-            int bRet;
+            int nRet;
             mDataReceivedMutex.WaitOne();
             try
             {
-                bRet=JdkSdk204CommClose(m_jdkSerialHandle);
+                nRet=JdkSdk204CommClose(m_jdkSerialHandle);
                 m_jdkSerialHandle = 0;
             }
             finally
@@ -229,7 +229,7 @@ namespace MelleRen
                 mDataReceivedMutex.ReleaseMutex();
             }
             myTimer.Stop();
-            if (bRet != 1)
+            if (nRet != 1)
             {
                 return (false);
             }
@@ -271,9 +271,9 @@ namespace MelleRen
             {
                 Boolean bRet = false;
                 int nloadFWRet = 0;
-                char chBinfile = '.';
+                char chIsRom = '.';
                 if (!isRom)
-                    chBinfile = '!'; // At time of flashing (not in utility method), Jdk will change from !FM0->1 (i.e. remove the '!' for API users)
+                    chIsRom = '!'; // At time of flashing (not in utility method), Jdk will change from !FM0->1 (i.e. remove the '!' for API users)
                 // Start progress bar
                 SetRange theSetRangeCB = null;
                 if (!pSetRange.Equals(IntPtr.Zero))
@@ -288,7 +288,7 @@ namespace MelleRen
                 mDataReceivedMutex.WaitOne();
                 try
                 {
-                    nloadFWRet = JdkSdkFM204LoadFirmware(m_jdkSerialHandle, sFilename, chBinfile, pSetPos);
+                    nloadFWRet = JdkSdkFM204LoadFirmware(m_jdkSerialHandle, sFilename, chIsRom, pSetPos);
                 }
                 catch (Exception e)
                 {
