@@ -195,11 +195,11 @@ namespace MelleRen
             try
             {
 
-                bool nSuccess = false;
+                bool bSuccess = false;
                 int nTickStart;
                 string strBootFilename = "";
                 string strAppFilename = "";
-                byte[] nRead;
+                byte[] ackBytes;
                 int nRemaining;
                 int index = 0;
                 byte[] bytes;
@@ -231,18 +231,18 @@ namespace MelleRen
                         // This waits up to 3000 ms for CTS from the scanner before starting. The
                         // loop does not sleep, so it spins while waiting.
                         nTickStart = Environment.TickCount;
-                        nSuccess = false;
+                        bSuccess = false;
                         do
                         {
                             if(mSerialPort.CTSEnabled)
                             {
-                                nSuccess = true;
+                                bSuccess = true;
                                 break;
                             }
 
                         }while ((Environment.TickCount - nTickStart) < 3000);
 
-                        if (nSuccess)
+                        if (bSuccess)
                         {
                             // Sending "@" asks the boot loader for an acknowledgement. The timeout
                             // below restarts each time bytes arrive, so it ends after 1000 ms of
@@ -273,23 +273,23 @@ namespace MelleRen
                             if(nRemaining < 4)
                             {
                                 sResults = "failed to get the ack to @";
-                                nSuccess = false;
+                                bSuccess = false;
                             }
                             else
                             {
-                                nRead = new byte[nRemaining];
-                                mSerialPort.Read(ref nRead, 0, nRemaining, 500);
+                                ackBytes = new byte[nRemaining];
+                                mSerialPort.Read(ref ackBytes, 0, nRemaining, 500);
 
                                 // The first four bytes must match this fixed acknowledgement
                                 // before any boot data is sent.
-                                if (nRead[0] != 0xBF || nRead[1] != 0x10 || nRead[2] != 0x00 || nRead[3] != 0x00)
+                                if (ackBytes[0] != 0xBF || ackBytes[1] != 0x10 || ackBytes[2] != 0x00 || ackBytes[3] != 0x00)
                                 {
                                     sResults += "mismatch ack string";
-                                    nSuccess = false;
+                                    bSuccess = false;
                                 }
                                 else
                                 {
-                                    nSuccess = false;
+                                    bSuccess = false;
                                     bytes = File.ReadAllBytes(strBootFilename);
 
                                     nRemaining = bytes.Length;
@@ -355,7 +355,7 @@ namespace MelleRen
                                         if (nRemaining <= 0)
                                         {
                                             sResults = "Flash successfully";
-                                            nSuccess = true;
+                                            bSuccess = true;
                                         }
                                     }
                                 }
@@ -365,7 +365,7 @@ namespace MelleRen
                 }
                 else if (strAppFilename.Length > 0)
                 {
-                    nSuccess = false;
+                    bSuccess = false;
                     // The app path reconnects with the saved settings and then waits 3000 ms
                     // before flushing. The base loader does the transfer, and the SDK link is
                     // closed afterwards.
@@ -373,7 +373,7 @@ namespace MelleRen
                     {
                         Thread.Sleep(3000);
                         FlushBuffer();
-                        nSuccess = base.FlashDevice(strPort, strAppFilename, isRom, ref sResults, pSetRangeCB, pSetPosCB);
+                        bSuccess = base.FlashDevice(strPort, strAppFilename, isRom, ref sResults, pSetRangeCB, pSetPosCB);
 
                         FlushBuffer();
                         base.Disconnect(ref sResults);
@@ -383,7 +383,7 @@ namespace MelleRen
                 // path. Any new early return must also release it.
                 mDataReceivedMutex.ReleaseMutex();
 
-                return nSuccess;
+                return bSuccess;
 
 
             }
