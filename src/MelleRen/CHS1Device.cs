@@ -260,7 +260,7 @@ namespace MelleRen
         /// </summary>
         public bool GetImageNet(ref Image bmData, TImageType imageType, bool bIsInverted, int nPictureID, IntPtr pSetRange, IntPtr pSetPos)
         {
-            IntPtr testData = new IntPtr();
+            IntPtr pImageBuffer = new IntPtr();
             try
             {
                 //if get bitmap fails return false
@@ -268,22 +268,22 @@ namespace MelleRen
                 int nReceivedLength = 0;
                 string sResultsLocal = "";
 
-                testData = Marshal.AllocHGlobal(1440000);
-                bRetVal = GetImageFullParam(testData, 1440000, out nReceivedLength, imageType, bIsInverted, nPictureID, ref sResultsLocal, pSetRange, pSetPos);
+                pImageBuffer = Marshal.AllocHGlobal(1440000);
+                bRetVal = GetImageFullParam(pImageBuffer, 1440000, out nReceivedLength, imageType, bIsInverted, nPictureID, ref sResultsLocal, pSetRange, pSetPos);
                 if (bRetVal)
                 {
                     byte[] resultData = new byte[nReceivedLength];
-                    Marshal.Copy(testData, resultData, 0, nReceivedLength);
+                    Marshal.Copy(pImageBuffer, resultData, 0, nReceivedLength);
                     MemoryStream mmData = new MemoryStream(resultData, 0, nReceivedLength);
                     bmData = Bitmap.FromStream(mmData);
                 }
-                Marshal.FreeHGlobal(testData);
+                Marshal.FreeHGlobal(pImageBuffer);
 
                 return bRetVal;
             }
             catch
             {
-                Marshal.FreeHGlobal(testData);
+                Marshal.FreeHGlobal(pImageBuffer);
                 return false;
             }
         }
