@@ -26,10 +26,10 @@ namespace MelleRen
         /// </summary>
         private void FindDeviceType()
         {
-            string strTmp = "";
-            if(CSerialPort.FindCommPortByPID("VID_05E0", "PID_1701", ref strTmp) == true)
+            string strFoundPort = "";
+            if(CSerialPort.FindCommPortByPID("VID_05E0", "PID_1701", ref strFoundPort) == true)
             {
-                strCommPort = strTmp;
+                strCommPort = strFoundPort;
                 m_InitDeviceType = TDeviceType.FENDELIX_MVPSerialDevice;
             }
             else
@@ -118,29 +118,29 @@ namespace MelleRen
             {
                 FindDeviceType();
 
-                TAutoConnectState bRes;
+                TAutoConnectState baudState;
                 if (m_InitDeviceType == TDeviceType.FENDELIX_MVPSerialDevice)
                 {
-                    bRes = TAutoConnectState.AUTOCONNECT_FAILED;
+                    baudState = TAutoConnectState.AUTOCONNECT_FAILED;
                     // Retries for as long as auto-baud reports TRYAGAIN. There is no retry limit,
                     // so this loop ends only when auto-baud stops returning it.
                     do
                     {
-                        bRes = m_MVPDev.AutoBaud(strCommPort, ref sResults);
+                        baudState = m_MVPDev.AutoBaud(strCommPort, ref sResults);
 
-                        if(bRes == TAutoConnectState.AUTOCONNECT_COMPLETE)
+                        if(baudState == TAutoConnectState.AUTOCONNECT_COMPLETE)
                         {
                             m_MVPDev.DataReceived -= this.On_DataReceived;
                             m_MVPDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
                             return TAutoConnectState.AUTOCONNECT_COMPLETE;
                         }
                     }
-                    while (bRes == TAutoConnectState.AUTOCONNECT_TRYAGAIN);
+                    while (baudState == TAutoConnectState.AUTOCONNECT_TRYAGAIN);
                 }
                 else
                 {
-                    TAutoConnectState bReturn = m_PritatroDev.AutoConnect(sParams, ref sResults);
-                    if (bReturn == TAutoConnectState.AUTOCONNECT_COMPLETE)
+                    TAutoConnectState connectState = m_PritatroDev.AutoConnect(sParams, ref sResults);
+                    if (connectState == TAutoConnectState.AUTOCONNECT_COMPLETE)
                     {
                         m_PritatroDev.DataReceived -= this.On_DataReceived;
                         m_PritatroDev.DataReceived += new MelleRenEventHandler(On_DataReceived);
