@@ -243,6 +243,8 @@ namespace MelleRen.Tests
             string results = "";
             Assert.True(device.Connect(id, ref results));
             Assert.Equal("Opened:" + id, results);
+            // Connect returns before its event worker registers; an event raised earlier reaches nobody.
+            Thread.Sleep(1000);
             return device;
         }
 
